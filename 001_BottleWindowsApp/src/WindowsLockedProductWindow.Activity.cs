@@ -1,0 +1,398 @@
+using Bottle.Windows.App.Services;
+using Bottle.Windows.App.Views;
+using Bottle.Windows.Core.Api;
+using Bottle.Windows.Core.State;
+using System.Net;
+using System.Text.Json;
+using System.Numerics;
+using Microsoft.UI;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage.Pickers;
+using Windows.System;
+using Windows.UI;
+using WinUIApplication = Microsoft.UI.Xaml.Application;
+
+namespace Bottle.Windows.App;
+
+public sealed partial class WindowsLockedProductWindow
+{
+    private void UpdateActivityScopeLabel()
+    {
+        // The "All conversations" label appears only when no account is chosen and the runtime
+        // grants all-conversation scope.
+        var display = _activityScopeAccount is null && _runtime.HasAllConversationScope ? "All conversations" : "Conversation account";
+        _activityScope.Content = display;
+    }
+    private async Task LoadActivityAsync() => await LoadCurrentCatalogAsync(null, reset: true);
+
+    private async Task LoadCurrentAccountChoicesAsync()
+    {
+        // The request number, scope and command epoch captured here make Current() false once
+        // another load starts, the scope changes or the command epoch moves on.
+        var request = ++_activityScopeRequest;
+        var account = _activityScopeAccount;
+        var admission = _runtime.CaptureCurrentCommandEpoch();
+        bool Current() => _runtime.IsCurrentCommandEpoch(admission)
+            && request == _activityScopeRequest && account == _activityScopeAccount;
+        _activityScopeMenu.Children.Clear();
+        _activityScopeMenu.Children.Add(new TextBlock
+        {
+            Text = _runtime.CanReadCurrentWindows ? "Loading accounts…" : "Accounts unavailable",
+        });
+        // The menu is cleared and given a placeholder before this check, so a superseded call
+        // still leaves the placeholder in place.
+        if (!Current()) return;
+        var seenCursors = new HashSet<string>(StringComparer.Ordinal);
+        var seenAccounts = new HashSet<string>(StringComparer.Ordinal);
+        CurrentAccounts? snapshot = null;
+        var first = true;
+        var loading = false;
+        _accountChoicesCursor = null;
+        _accountChoicesCurrent = Current;
+        _accountChoicesLoad = async () =>
+        {
+            // Skips when superseded or already loading; after the first page it also skips when
+            // there is no cursor or the cursor was seen before, which stops a repeating cursor
+            // from looping.
+            if (!Current() || loading || !_lifetime.IsCancellationRequested && !first &&
+                (_accountChoicesCursor is null || !seenCursors.Add(_accountChoicesCursor))) return;
+            loading = true;
+            // The first page is requested with a null cursor and sets the snapshot baseline; later
+            // pages must match its AccountsAsOf.
+            var continuation = first;
+            first = false;
+            var page = await _runtime.CurrentReceipts.ListAccountsAsync(
+                _runtime.Context, continuation ? null : _accountChoicesCursor, _lifetime.Token);
+            loading = false;
+            if (!Current()) return;
+            // The next token is stored before the snapshot checks below, so a page that throws
+            // still moves the cursor forward.
+            _accountChoicesCursor = page.NextPageToken;
+            if (continuation)
+            {
+                snapshot = new CurrentAccounts(page.AccountsAsOf, "", null, page.Accounts);
+                _accountsAsOf = page.AccountsAsOf;
+            }
+            else if (!string.Equals(_accountsAsOf, page.AccountsAsOf, StringComparison.Ordinal) ||
+                snapshot is null) throw new InvalidOperationException(
+                "The conversation account list changed while loading.");
+            else snapshot = snapshot with
+            {
+                Accounts = [.. snapshot.Accounts, .. page.Accounts],
+            };
+            foreach (var row in page.Accounts)
+            {
+                // A repeated account id ends this page's rendering at that point, so rows after a
+                // duplicate are not added.
+                if (!seenAccounts.Add(row.AccountId)) return;
+                var choice = new ConversationAccountChoice(
+                    row.AccountId, row.ScopeAccountId, row.Address, row.Provider);
+                var check = new CheckBox
+                {
+                    Content = row.Address,
+                    IsChecked = string.Equals(
+                        row.ScopeAccountId, account, StringComparison.Ordinal),
+                    MinWidth = 280,
+                    Tag = choice,
+                };
+                // Checking one box unchecks all the others, so the menu acts as a single-choice
+                // list.
+                check.Checked += (_, _) =>
+                {
+                    foreach (var child in _activityScopeMenu.Children.OfType<CheckBox>())
+                    {
+                        var isSelected = ReferenceEquals(child, check);
+                        child.IsChecked = isSelected;
+                        if (isSelected) ToolTipService.SetToolTip(child, null);
+                    }
+                };
+                // Unchecking the last checked box rechecks it; a scope can be changed only by
+                // choosing another account.
+                check.Unchecked += (_, _) =>
+                {
+                    if (_activityScopeMenu.Children.OfType<CheckBox>().Any(child => child.IsChecked == true)) return;
+                    check.IsChecked = true;
+                    ToolTipService.SetToolTip(check, "Select another account to switch");
+                };
+                // This second Checked handler does the actual switch; it runs after the
+                // exclusivity handler above.
+                check.Checked += async (_, _) =>
+                {
+                    if (!Current()) return;
+                    try
+                    {
+                        var scope = choice.ScopeAccountId;
+                        var admission = _runtime.CaptureCurrentCommandEpoch();
+                        CurrentActivityWindow window;
+                        try
+                        {
+                            window = await _runtime.CurrentReceipts.OpenAccountSummariesAsync(
+                                _runtime.Context, row.AccountId, snapshot!.AccountsAsOf,
+                                _authoritativeProjectionRevision, _lifetime.Token);
+                        }
+                        catch (LockedOperationException exception) when (
+                            exception.Status == HttpStatusCode.Conflict)
+                        {
+                            await EstablishCurrentBaselineAsync();
+                            window = await _runtime.CurrentReceipts.OpenAccountSummariesAsync(
+                                _runtime.Context, row.AccountId, _accountsAsOf,
+                                _authoritativeProjectionRevision, _lifetime.Token);
+                        }
+                        // The command epoch is checked again after the awaits, so a switch that
+                        // finished late does not replace newer state.
+                        if (!_runtime.IsCurrentCommandEpoch(admission)) return;
+                        if (!OpenCurrentWindow(window)) return;
+                        // The scope is committed only after the window opens, so a failed open
+                        // leaves the previous scope as it was.
+                        _activityScopeAccount = scope;
+                        DisplayCurrentWindow();
+                        UpdateActivityScopeLabel();
+                        _currentCatalogCursor = window.NewerCursor;
+                        _currentCatalogPage = new(window.Conversations, window.NewerCursor);
+                        // Paging history belongs to the old scope, so previous cursors, rendered
+                        // pages and direction are reset before publishing.
+                        _catalogPrevious.Clear();
+                        _catalogRenderedPages.Clear();
+                        _catalogPreviousTrimmed = false;
+                        _catalogPageDirection = null;
+                        PublishCatalog(window.Conversations);
+                        if (_currentWindowBodies.Count > 0)
+                            await PublishConversationResponseAsync(_currentWindowBodies.Values.First(), false);
+                        _accountChoicesCursor = null;
+                        _activityScopeMenu.Children.Clear();
+                        _activityScopeMenu.Children.Add(new TextBlock { Text = "Loading accounts…" });
+                        _activityScopeAsOf = null;
+                        _activityScopeChoices.Hide();
+                        // The account menu is rebuilt so that its check marks and tooltips show
+                        // the new scope.
+                        await LoadCurrentAccountChoicesAsync();
+                    }
+                    catch (Exception exception) { await HandleWorkspaceErrorAsync(exception, WorkspaceFailureStage.ActivityLoad); }
+                };
+                ToolTipService.SetToolTip(
+                    check, row.ScopeAccountId == _activityScopeAccount ? "Selected" : "Select to switch");
+                _activityScopeMenu.Children.Add(check);
+            }
+        };
+        // Keeps fetching pages while nothing has been rendered and a cursor remains, so a first
+        // page whose rows are all cut off does not leave an empty menu.
+        do await _accountChoicesLoad();
+        while (Current() && _activityScopeMenu.Children.Count == 0 && _accountChoicesCursor is not null);
+    }
+
+    private async Task<bool> RetireCurrentSelectionAsync(
+        LockedActivityConversation conversation, Func<bool> current)
+    {
+        // Current is checked before and after the runtime call so that a superseded retire neither
+        // starts nor clears state.
+        if (!current()) return false;
+        await _runtime.RetireCurrentConversationAsync(conversation, current);
+        if (!current()) return false;
+        // Bumping the epoch and replacing the navigation token makes in-flight loads for the
+        // retired conversation fail their currency checks.
+        _activityEpoch++;
+        _activityNavigationToken = Guid.NewGuid();
+        _composer.SetConversationStatus("Select a conversation to write a message.");
+        ResetMessageObservation();
+        ResetConversationVisit();
+        _displayedActivityConversation = null;
+        _selectedActivityConversation = null;
+        _activityItems.Items.Clear();
+        _currentWindowBodies.Clear();
+        _activityHistory = new ConversationHistoryWindow();
+        _currentWindowHistory = false;
+        _activityOlderCursor = null;
+        _activityNewerCursor = null;
+        return true;
+    }
+
+    private void PublishCatalog(IReadOnlyList<LockedActivityConversation> rows)
+    {
+        // A scroll anchor is captured only while paging, so ordinary republishes do not restore an
+        // old position.
+        var anchor = _catalogPaging ? ScrollPageView.Capture(_activityConversations, CatalogItemKey) : null;
+        var restoring = _catalogRestoring;
+        _catalogRestoring = true;
+        // Suppresses the selection handler while items are rebuilt; otherwise clearing and
+        // reselecting would start conversation loads.
+        _selectingNotification = true;
+        try
+        {
+            _activityConversations.Items.Clear();
+            foreach (var row in rows)
+            {
+                var displayed = _displayedActivityConversation;
+                // Revisions are compared as arbitrarily large integers; a row keeps the displayed
+                // copy only when that copy is strictly newer, so a stale page cannot overwrite
+                // fresher data.
+                var shown = displayed is not null
+                    && displayed.ActivityConversationProjectionId == row.ActivityConversationProjectionId
+                    && BigInteger.Parse(displayed.Revision) > BigInteger.Parse(row.Revision)
+                        ? displayed : row;
+                _activityConversations.Items.Add(shown);
+                if (displayed?.ActivityConversationProjectionId == shown.ActivityConversationProjectionId)
+                {
+                    _displayedActivityConversation = shown;
+                    _activityConversations.SelectedItem = shown;
+                }
+            }
+            var selected = _displayedActivityConversation;
+            // A displayed conversation missing from this page but in the current scope is
+            // appended, so the selection stays visible across pages.
+            if (selected is not null && selected.ScopeAccountId == _activityScopeAccount
+                && rows.All(row => row.ActivityConversationProjectionId != selected.ActivityConversationProjectionId))
+            {
+                _activityConversations.Items.Add(selected);
+                _activityConversations.SelectedItem = selected;
+            }
+            ScrollPageView.Restore(_activityConversations, anchor, CatalogItemKey);
+        }
+        finally
+        {
+            _selectingNotification = false;
+            // The previous restoring flag is restored instead of being cleared, because this call
+            // can run inside an outer restore.
+            _catalogRestoring = restoring;
+        }
+    }
+
+    private async Task PageCatalogAsync(bool older)
+    {
+        // A paging request consumes the pending direction even when it returns early.
+        _catalogPageDirection = null;
+        if (_catalogPaging || _catalogRestoring || !_runtime.CanReadCurrentWindows) return;
+        _catalogPaging = true;
+        try
+        {
+            var scope = _activityScopeAccount;
+            var cursor = older ? _currentCatalogCursor : _catalogPrevious.LastOrDefault();
+            // Paging older stops when there is no cursor or that page is already rendered.
+            if (older && (cursor is null || _catalogRenderedPages.Any(x => x.Cursor == cursor))) return;
+            if (!older && _catalogPrevious.Count == 0)
+            {
+                // When earlier cursors were dropped, going newer past the start reloads from the
+                // top instead.
+                if (_catalogPreviousTrimmed) await LoadCurrentCatalogAsync(null, reset: true);
+                return;
+            }
+            // The expected request number is predicted before the load, which is assumed to
+            // increment _catalogRequest once; any other value means a newer load won.
+            var request = _catalogRequest + 1;
+            await LoadCurrentCatalogAsync(cursor, false, older ? 1 : -1);
+            if (scope != _activityScopeAccount || request != _catalogRequest) return;
+            // The previous cursor is popped only when the newer page actually became the first
+            // rendered page.
+            if (!older && _catalogRenderedPages[0].Cursor == cursor)
+                _catalogPrevious.RemoveAt(_catalogPrevious.Count - 1);
+        }
+        finally { _catalogPaging = false; }
+    }
+
+    private void WireCatalogScroll()
+    {
+        _activityConversations.Loaded += (_, _) =>
+        {
+            var scroll = FindActivityScroll(_activityConversations);
+            // Loaded can fire more than once; handlers are attached only once per ScrollViewer
+            // instance.
+            if (scroll is null || ReferenceEquals(scroll, _catalogScroll)) return;
+            _catalogScroll = scroll;
+            _catalogGestureOffset = scroll.VerticalOffset;
+            scroll.AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler(async (_, input) =>
+            {
+                var delta = input.GetCurrentPoint(scroll).Properties.MouseWheelDelta;
+                if (delta == 0) return;
+                // A negative wheel delta scrolls down, so it is treated as a request for older
+                // pages (direction 1).
+                _catalogPageDirection = delta < 0 ? 1 : -1;
+                await AdmitCatalogEdgeAsync(scroll);
+            }), true);
+            scroll.DirectManipulationStarted += (_, _) =>
+            {
+                _catalogGestureOffset = scroll.VerticalOffset;
+                // A direction of 0 means a touch or scrollbar drag whose direction is resolved
+                // from the offset change once the view settles.
+                _catalogPageDirection = 0;
+            };
+            scroll.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, input) =>
+            {
+                for (var element = input.OriginalSource as DependencyObject; element is not null;
+                    element = VisualTreeHelper.GetParent(element))
+                {
+                    if (element is ScrollBar)
+                    {
+                        _catalogGestureOffset = scroll.VerticalOffset;
+                        _catalogPageDirection = 0;
+                        return;
+                    }
+                }
+            }), true);
+            _activityConversations.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(async (_, input) =>
+            {
+                if (input.Key is not (VirtualKey.PageUp or VirtualKey.PageDown or VirtualKey.End
+                    or VirtualKey.Home or VirtualKey.Up or VirtualKey.Down)) return;
+                _catalogPageDirection = input.Key is VirtualKey.PageUp or VirtualKey.Home or VirtualKey.Up
+                    ? -1 : 1;
+                await AdmitCatalogEdgeAsync(scroll);
+            }), true);
+            scroll.ViewChanged += async (_, input) =>
+            {
+                if (_catalogRestoring) return;
+                var start = _catalogGestureOffset;
+                // The direction is inferred only when none is pending and the offset moved by more
+                // than one pixel.
+                if (_catalogPageDirection is null && Math.Abs(scroll.VerticalOffset - start) > 1)
+                    _catalogPageDirection = Math.Sign(scroll.VerticalOffset - start);
+                if (!input.IsIntermediate)
+                {
+                    await AdmitCatalogEdgeAsync(scroll, true);
+                    _catalogGestureOffset = scroll.VerticalOffset;
+                }
+            };
+        };
+    }
+
+    private async Task AdmitCatalogEdgeAsync(ScrollViewer scroll, bool final = false)
+    {
+        if (_catalogRestoring || !ReferenceEquals(scroll, _catalogScroll)
+            || _catalogPageDirection is not { } direction) return;
+        // A pending 0 is resolved to the sign of the offset change since the gesture started; no
+        // movement gives 0, and that pages nowhere.
+        if (direction == 0) direction = Math.Sign(scroll.VerticalOffset - _catalogGestureOffset);
+        if (_catalogPaging || !_runtime.CanReadCurrentWindows || _lifetime.IsCancellationRequested)
+        {
+            _catalogPageDirection = null;
+            return;
+        }
+        try
+        {
+            // The edge zone is 80 pixels; with ScrollableHeight 1000, an offset of 920 or more
+            // triggers loading older items.
+            if (direction > 0 && scroll.ScrollableHeight - scroll.VerticalOffset <= 80
+                && _currentCatalogCursor is not null)
+            {
+                await PageCatalogAsync(true);
+                return;
+            }
+            if (direction < 0 && scroll.VerticalOffset <= 80
+                && (_catalogPrevious.Count > 0 || _catalogPreviousTrimmed))
+            {
+                await PageCatalogAsync(false);
+                return;
+            }
+            // Only a settled view clears a pending direction that reached no edge; intermediate
+            // events keep it for the final check.
+            if (final) _catalogPageDirection = null;
+        }
+        catch (Exception exception)
+        {
+            await HandleWorkspaceErrorAsync(exception, WorkspaceFailureStage.CatalogPaging);
+        }
+    }
+}

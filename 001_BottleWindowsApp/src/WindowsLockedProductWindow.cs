@@ -1,0 +1,510 @@
+using Bottle.Windows.Core.Api;
+using Bottle.Windows.Core.Auth;
+using Bottle.Windows.Core.Notifications;
+using Bottle.Windows.Core.Platform;
+using Windows.Storage;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Bottle.Windows.App.Services;
+using Bottle.Windows.App.ViewModels;
+using Bottle.Windows.Core.Attachments;
+using Bottle.Windows.Core.State;
+using Bottle.Windows.App.Views;
+using Bottle.Windows.Core.Productivity;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Input;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Documents;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
+using Windows.Graphics;
+using Windows.Storage.Pickers;
+using Windows.System;
+
+namespace Bottle.Windows.App;
+
+/// <summary>
+/// The launch window: conversation history, messages, search, and the account controls.
+/// </summary>
+public sealed partial class WindowsLockedProductWindow : Window
+{
+    private string _nativeCaptionStatus;
+    private ContentDialog _settingsDialog;
+
+    private readonly TextBlock _settingsVersions = new();
+    private readonly WindowsLockedProductApiRuntime _runtime;
+    private readonly WindowsDisclosureJournal _disclosureJournal;
+    private readonly Func<CancellationToken, Task> _logout;
+    private readonly Func<Task> _revoked;
+    private readonly Func<Task> _refreshSession;
+    private readonly CancellationTokenSource _lifetime = new();
+    // ---- native activity inbox ----
+    private readonly ListView _activityConversations = new() { SelectionMode = ListViewSelectionMode.Single };
+    private readonly ListView _activityItems = new() { SelectionMode = ListViewSelectionMode.None };
+    private readonly TextBlock _activityStatus = new() { FontWeight = FontWeights.SemiBold };
+    private LockedRevisioned<LockedActivityConversation> _selectedActivityConversation;
+    private readonly ComboBox
+        _accounts = new(),
+        _folders = new();
+    private readonly ListView
+        _threads = new() { SelectionMode = ListViewSelectionMode.Single },
+        _messages = new() { SelectionMode = ListViewSelectionMode.Single };
+    private readonly TextBlock _disclosedContent = LockedMailPresentation.Create();
+    private readonly ListView _attachments = new()
+    {
+        SelectionMode = ListViewSelectionMode.None,
+    };
+
+    private readonly TextBlock _mailStatus = new() { FontWeight = FontWeights.SemiBold };
+    private readonly TextBlock _settingsStatus = new() { FontWeight = FontWeights.SemiBold };
+    private readonly CheckBox
+        _assignments = new() { Content = "Work assignments and reminders" },
+        _deliveryFailures = new() { Content = "Message delivery problems" },
+        _internalChat = new() { Content = "New internal conversation activity" },
+        _mentions = new() { Content = "Mentions and replies to me" },
+        _newCommunications = new() { Content = "All other new communications" };
+    private readonly ListView
+        _templates = new() { SelectionMode = ListViewSelectionMode.Single },
+        _signatures = new() { SelectionMode = ListViewSelectionMode.Single };
+    private LockedNotificationSettingsViewData _preferences;
+    private bool _loaded;
+    private int _activityEpoch;
+    private int _mailEpoch;
+    private bool _selectingNotification;
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private bool _refreshRequested;
+
+
+    private WindowsWorkspaceResources _workspaceResources;
+    private string _currentCatalogCursor;
+    private string _catalogRequestCursor;
+    private string _catalogSnapshot;
+    private string _activityScopeAccount;
+    private readonly List<string> _catalogPrevious = [];
+    private bool _catalogPreviousTrimmed;
+    private bool _catalogPaging;
+    private bool _catalogRestoring;
+    private readonly List<CatalogRenderedPage> _catalogRenderedPages = [];
+    private int? _catalogPageDirection;
+    private double _catalogGestureOffset;
+    private ScrollViewer _catalogScroll;
+    private long _catalogRequest;
+    private readonly DropDownButton _activityScope = new() { Width = 220, HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = Visibility.Collapsed };
+    private readonly Flyout _activityScopeChoices = new();
+    private readonly StackPanel _activityScopeMenu = new();
+    private Func<Task> _accountChoicesLoad;
+    private Func<bool> _accountChoicesCurrent;
+    private string _accountChoicesCursor;
+    private long _activityScopeRequest;
+    private LockedActivityConversation _activitySelection;
+    private ConversationHistoryWindow _activityHistory;
+    private bool _currentWindowHistory;
+    private bool _activityPageGesture;
+    private readonly Dictionary<string, System.Text.Json.JsonElement> _currentWindowBodies = new();
+    private LockedActivityConversation _displayedActivityConversation;
+    private ScrollViewer _activityScroll;
+    private Button _activityJump;
+    private Guid _activityNavigationToken;
+    private bool _activityHistoryLoading;
+    private bool _activityRestoring;
+    private bool _followActivityLatest;
+    private int _activityScrollDirection;
+    private double _activityGestureOffset;
+    private long _activityHistoryRetryAt;
+    private LockedConversationVisit _mailVisit;
+    private LockedRevisioned<LockedActivityConversation> _mailVisitProjection;
+    private LockedOrganizationContext _mailVisitContext;
+    private string _mailVisitThreadId;
+    private ConversationOpeningClock _mailOpeningClock;
+    private MessageVisibilityObservations _mailObservations;
+    private bool _mailVisitOpened, _mailVisitPositioned;
+    private bool _mailObservationSubmitting, _refreshingMailSelection;
+    private string _mailOpenKey;
+    private MessageVisibilityObservations _observations;
+    private readonly Dictionary<ListViewItem, (string Id, bool WasFullyVisible)> _observationRows = new();
+    private DispatcherQueueTimer _observationTimer;
+    private string _observationGeneration;
+    private bool _observationForeground, _observationSubmitting;
+    private LockedConversationVisit _conversationVisit;
+    private LockedOrganizationContext _visitContext;
+    private ConversationOpeningClock _openingClock;
+    private bool _visitOpened;
+    private bool _visitPositioned;
+    private bool _openingSubmitting;
+    private string _visitOpenKey;
+    private Grid _messageSurface;
+    private Grid _messageListPane;
+    private Grid _messageDetail;
+    private FrameworkElement _messageDivider;
+    private Button _messageBack;
+    private FrameworkElement _messageEmpty;
+    private FrameworkElement _messageHistoryNavigation;
+    private ContentControl _workspacePage;
+    private Grid _workspaceSurface;
+    private Border _inlineCompose;
+    private ScrollViewer _inlineComposeScroll;
+    private bool _messagesShowList;
+    private readonly SemaphoreSlim _receivedMediaGate = new(1);
+    private AutoSuggestBox _workspaceSearch;
+    private readonly ListView _searchResults = new()
+    {
+        SelectionMode = ListViewSelectionMode.None,
+        MaxHeight = 320,
+        MinWidth = 340,
+    };
+    private readonly TextBlock _searchStatus = new();
+    private Flyout _searchFlyout;
+    private CancellationTokenSource _searchCancellation;
+    private Func<bool> _searchCurrent;
+    private long _searchRequest;
+    private string _searchQuery, _searchCursor;
+    private ulong? _searchSnapshot;
+    private bool _searchPaging, _searchOpening, _searchOwnNavigation;
+    private readonly HashSet<string> _searchCursors = [], _searchResultIds = [];
+    private ConversationCacheLease _catalogReadAdmission, _catalogPaintAdmission;
+    private ConversationCacheLease _messageReadAdmission, _messagePaintAdmission;
+    private ConversationCacheLease _mailReadAdmission, _mailPaintAdmission;
+    private ContentDialog _protectedDialog;
+    private bool _protectedDialogLocalOnly;
+    private string _activityOlderCursor;
+    private string _activityNewerCursor;
+    private string _activitySnapshot;
+    private string _mailThreadCursor;
+    private string _mailThreadSnapshot;
+    private string _mailOlderCursor;
+    private string _mailMessageSnapshot;
+    private NavigationView _navigation;
+    private readonly Dictionary<string, FrameworkElement> _pages = [];
+    private LockedComposePane _composer;
+    private LockedDirectoryPane _directory;
+    private readonly TextBlock _workspaceStatus = new() { FontWeight = FontWeights.SemiBold };
+    private bool _conversationActionBusy;
+    private string _workspacePageKey;
+
+    // ---- custom app window ----
+    // One app-owned top container: the compose button beside the search field,
+    // and right-side settings and account controls.
+    private void BuildWindowChrome()
+    {
+        FrameworkElement shell = _workspaceResources.CreateElement<Grid>("BottleChrome");
+        var host = (ContentControl)shell.FindName("NavigationHost");
+        host.Content = _navigation;
+        FrameworkElement search = BuildWorkspaceSearch();
+        var titleBar = (TitleBar)shell.FindName("BottleTitleBar");
+        KeyboardAccelerator find = new() { Key = VirtualKey.F, Modifiers = VirtualKeyModifiers.Control };
+        // Ctrl+F is marked handled so it focuses the search field without reaching other handlers.
+        find.Invoked += (_, __) => { _workspaceSearch.Focus(FocusState.Programmatic); __.Handled = true; };
+        shell.KeyboardAccelerators.Add(find);
+        // Two F6 accelerators are registered, plain for forward traversal and Shift for backward,
+        // and each lambda captures its own value of backwards.
+        foreach (bool backwards in new[] { false, true })
+        {
+            KeyboardAccelerator traverse = new()
+            {
+                Key = VirtualKey.F6,
+                Modifiers = backwards ? VirtualKeyModifiers.Shift : VirtualKeyModifiers.None,
+            };
+            traverse.Invoked += (_, args) =>
+            {
+                // While the search flyout is open, F6 and Shift+F6 move focus through the flyout's
+                // own items instead of jumping back to the search box.
+                if (_searchFlyout?.IsOpen == true)
+                {
+                    FocusManager.TryMoveFocus(backwards
+                        ? FocusNavigationDirection.Previous
+                        : FocusNavigationDirection.Next);
+                    args.Handled = true;
+                    return;
+                }
+                // Focus moves to the search field only once it has an automation peer, so the
+                // accelerator is left unhandled until the field is in the tree.
+                if (Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.FromElement(_workspaceSearch) != null)
+                {
+                    _workspaceSearch.Focus(FocusState.Keyboard);
+                    args.Handled = true;
+                }
+            };
+            shell.KeyboardAccelerators.Add(traverse);
+        }
+        var actions = (StackPanel)shell.FindName("HeaderActions");
+        Style HeaderButton = _workspaceResources.GetStyle("HeaderButtonStyle");
+
+        Button compose = Action("New conversation", ShowComposeAsync, false, true);
+        compose.Content = _workspaceResources.CreateElement<SymbolIcon>("HeaderComposeIcon");
+        compose.Style = HeaderButton;
+        AutomationProperties.SetName(compose, "New conversation");
+        ToolTipService.SetToolTip(compose, "New conversation (Ctrl+N)");
+
+        var searchRow = new Grid { ColumnSpacing = 6 };
+        searchRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        searchRow.ColumnDefinitions.Add(new ColumnDefinition());
+        Grid.SetColumn(search, 1);
+        searchRow.Children.Add(compose);
+        searchRow.Children.Add(search);
+        ((ContentControl)shell.FindName("SearchHost")).Content = searchRow;
+
+        var settingsButton = new Button
+        {
+            Content = (UIElement)_workspaceResources.CreateElement<SymbolIcon>("HeaderSettingsIcon"),
+            Style = HeaderButton,
+        };
+        AutomationProperties.SetName(settingsButton, "Settings");
+        ToolTipService.SetToolTip(settingsButton, "Settings");
+        // Failures while showing the dialog are swallowed so a click cannot throw out of the event
+        // handler.
+        settingsButton.Click += async (_, __) => { try { await ShowSettingsAsync(); } catch { } };
+        actions.Children.Add(settingsButton);
+        actions.Children.Add(BuildAccountFlyout(HeaderButton));
+        // The saved appearance is read back as "dark", "light" or anything else; any other value,
+        // a missing key or a non-string value falls back to the system theme.
+        string appearance = ApplicationData.Current.LocalSettings.Values["Bottle.Appearance"] as string;
+        shell.RequestedTheme = appearance == "dark" ? ElementTheme.Dark : appearance == "light" ? ElementTheme.Light : ElementTheme.Default;
+
+        bool chromeAttached = false;
+        object accessibility = null;
+        Activated += Reattach;
+        shell.ActualThemeChanged += (_, __) => SetCaptionButtonColors();
+        // Caption adjacency is recomputed whenever the title bar, header actions, search row or
+        // search field change size, so the layout tracks each of them.
+        titleBar.SizeChanged += (_, __) => ApplyCaptionAdjacency(shell);
+        actions.SizeChanged += (_, __) => ApplyCaptionAdjacency(shell);
+        searchRow.SizeChanged += (_, __) => ApplyCaptionAdjacency(shell);
+        _workspaceSearch.SizeChanged += (_, __) => ApplyCaptionAdjacency(shell);
+        Closed += (_, __) => Detach();
+        // Caption adjacency and the minimum window size are applied first on load and then on
+        // every resize of the shell.
+        shell.Loaded += (_, __) => { ApplyCaptionAdjacency(shell); ApplyMinimumSize(); };
+        shell.SizeChanged += (_, __) => { ApplyCaptionAdjacency(shell); ApplyMinimumSize(); };
+        // The shell becomes the window content only after every handler is attached, so its first
+        // Loaded event already runs the layout adjustments.
+        Content = shell;
+    }
+    private async Task ShowSettingsAsync()
+    {
+        // Only one settings dialog is shown at a time; a second request returns while one is open.
+        if (_settingsDialog != null)
+        {
+            return;
+        }
+        StackPanel Group(string Title, params FrameworkElement[] Children)
+        {
+            var Stack = new StackPanel { Spacing = 8 };
+            Stack.Children.Add(new TextBlock { Text = Title, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = (Brush)Application.Current.Resources["CapabilityButtonBackground"] });
+            foreach (FrameworkElement Child in Children)
+            {
+                Stack.Children.Add(Child);
+            }
+            return Stack;
+        }
+        var Host = new Grid { MinWidth = 430, MaxWidth = 480, MaxHeight = 578 };
+        var scaled = new System.Collections.Generic.List<(FrameworkElement Element, double Size, double? Width, double? Height)>();
+        double contentScale = 1;
+        void ApplyContentScale()
+        {
+            // The scale is the smaller of width/430 and height/578, capped at 1 and floored at
+            // 0.65. For example, a 344 by 578 host gives min(0.8, 1) = 0.8, so a 54-pixel icon
+            // becomes 43.2 pixels and 13-point text becomes 10.4 points.
+            double scale = Math.Max(.65, Math.Min(1, Math.Min(Host.ActualWidth / 430, Host.ActualHeight / 578)));
+            // If the scale has not changed, the per-element work is skipped.
+            if (scale == contentScale) { return; }
+            contentScale = scale;
+            foreach (var item in scaled)
+            {
+                // Entries recorded without a width or height get NaN, which restores automatic
+                // sizing instead of scaling a fixed size.
+                item.Element.Width = item.Width is double w ? w * scale : double.NaN;
+                item.Element.Height = item.Height is double h ? h * scale : double.NaN;
+                // Only text blocks have their font scaled. Entries stored with size 0 are
+                // containers, whose size comes from their width and height.
+                if (item.Element is TextBlock text) { text.FontSize = item.Size * scale; }
+            }
+        }
+        Host.SizeChanged += (_, __) => ApplyContentScale();
+        var Stack = new StackPanel { Spacing = 13 };
+        Host.Children.Add(Stack);
+        TextBlock Tile(FluentIconGlyph Glyph, FluentIconStyle Style = FluentIconStyle.Regular)
+        {
+            var Icon = new TextBlock { Text = ((char)Glyph).ToString(), FontSize = 26, Width = 54, Height = 54, MinHeight = 54, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center, FontFamily = new FontFamily(Style == FluentIconStyle.Filled ? "Segoe Fluent Icons,Segoe MDL2 Assets" : "Segoe MDL2 Assets"), Foreground = (Brush)Application.Current.Resources["CapabilityButtonBackground"], IsHitTestVisible = false };
+            // Every tile is registered for scaling with its base font of 26 and box of 54, so
+            // later scaling always starts from these base values and does not compound.
+            scaled.Add((Icon, 26, 54, 54));
+            return Icon;
+        }
+        var TileBorder = new Border { Width = 70, Height = 70, CornerRadius = new CornerRadius(35), Background = (Brush)Application.Current.Resources["BackgroundTertiaryBrush"], Child = Tile(FluentIconGlyph.CategorySettings) };
+        scaled.Add((TileBorder, 0, 70, 70));
+        var Header = new TextBlock { Text = "Bottle", FontSize = 20, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center };
+        scaled.Add((Header, 20, null, null));
+        // The version comes from the assembly's informational version attribute, with a fixed
+        // fallback when the attribute is absent. The API line is added only when
+        // EnvironmentVersion returns a string.
+        var Version = new TextBlock { Text = "Version " + (typeof(WindowsLockedProductWindow).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false).OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion ?? "2.6.0") + " (Windows)\nBuild 2633" + (EnvironmentVersion() is string Versions ? "\nAPI " + Versions : ""), FontSize = 13, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Opacity = .7 };
+        scaled.Add((Version, 13, null, null));
+        Hyperlink ExtHyperlink(string Link, string Label) { Hyperlink Result = new() { NavigateUri = new Uri(Link) }; Result.Inlines.Add(new Run { Text = Label }); AutomationProperties.SetHelpText(Result, "Opens in your browser"); AutomationProperties.SetName(Result, Label + ", link"); return Result; }
+        var Buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
+        foreach (var (Glyph, Name) in new[] { (FluentIconGlyph.Globe, "Website"), (FluentIconGlyph.Star, "GitHub"), (FluentIconGlyph.GitHub, "GitHub"), (FluentIconGlyph.Service, "Admin"), (FluentIconGlyph.Mail, "Support") })
+        {
+            var Button = new Button { Content = Tile(Glyph), Width = 70, Height = 70, Padding = new Thickness(), Background = null, BorderBrush = null };
+            scaled.Add((Button, 0, 70, 70));
+            ToolTipService.SetToolTip(Button, Name);
+            AutomationProperties.SetName(Button, Name);
+            AutomationProperties.SetHelpText(Button, "Opens in your browser");
+            Buttons.Children.Add(Button);
+        }
+        var Documents = new TextBlock { TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
+        Documents.Inlines.Add(new Run { Text = "Documents: " });
+        Documents.Inlines.Add(ExtHyperlink("https://vendor.example/terms/", "Terms"));
+        Documents.Inlines.Add(new Run { Text = ", " });
+        Documents.Inlines.Add(ExtHyperlink("https://vendor.example/cookies/", "Usage Policy"));
+        Documents.Inlines.Add(new Run { Text = ", and " });
+        Documents.Inlines.Add(ExtHyperlink("https://vendor.example/privacy/", "Privacy Policy"));
+        scaled.Add((Documents, 13, null, null));
+        Buttons.BorderThickness = new Thickness(0); Buttons.BorderBrush = null;
+        var Header2 = new Grid(); Header2.Children.Add(Tile(FluentIconGlyph.CategorySettings, FluentIconStyle.Filled)); Header2.Children.Add(Tile(FluentIconGlyph.Settings));
+        // The stacked filled and regular settings glyphs are inserted ahead of the link buttons as
+        // the first item in the row.
+        Buttons.Children.Insert(0, Header2);
+        Stack.Children.Add(TileBorder);
+        Stack.Children.Add(Header);
+        Stack.Children.Add(Version);
+        Stack.Children.Add(Buttons);
+        Stack.Children.Add(Documents);
+        _settingsVersions.Width = 400;
+        _settingsVersions.HorizontalAlignment = HorizontalAlignment.Center;
+        _settingsVersions.TextAlignment = TextAlignment.Center;
+        _settingsVersions.TextWrapping = TextWrapping.Wrap;
+        _settingsVersions.Opacity = .68;
+        Stack.Children.Add(_settingsVersions);
+        ContentDialog Dialog = new()
+        {
+            Title = "Settings",
+            Content = Host,
+            CloseButtonText = "Done",
+            XamlRoot = Content.XamlRoot,
+        };
+        // The dialog is recorded before it is shown, so that clicks made while it is opening hit
+        // the single-instance guard.
+        _settingsDialog = Dialog;
+        ScrollViewer.SetVerticalScrollBarVisibility(Host, ScrollBarVisibility.Hidden);
+        AutomationProperties.SetName(Host, "Settings");
+        // The version refresh is started without awaiting it, so the dialog opens at once while
+        // the text fills in later.
+        _ = RefreshSettingsVersionsAsync(_lifetime.Token);
+
+        try { await Dialog.ShowAsync(); }
+        finally { _settingsDialog = null; await RefreshStateAsync(); }
+    }
+
+    /// <summary>Builds the matching action flyout attached to the account button.</summary>
+    private Button BuildAccountFlyout(Style style)
+    {
+        PersonPicture avatar = _workspaceResources.CreateElement<PersonPicture>("HeaderAccountPicture");
+        // A second picture is created because one element cannot sit in both the button and the
+        // flyout header.
+        PersonPicture headerAvatar = _workspaceResources.CreateElement<PersonPicture>("HeaderAccountPicture");
+        headerAvatar.Width = headerAvatar.Height = 40;
+        Button button = new() { Content = avatar, Style = style };
+        AutomationProperties.SetName(button, "Account and status");
+        ToolTipService.SetToolTip(button, "Account and status");
+        var accountName = new TextBlock { Text = "Your account", FontSize = 16, FontWeight = FontWeights.SemiBold };
+        var accountEmail = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 220, FontSize = 12 };
+        var accountLabels = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
+        accountLabels.Children.Add(accountName);
+        accountLabels.Children.Add(accountEmail);
+        var accountHeader = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Padding = new Thickness(16), Background = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 33, 121, 61)) };
+        accountHeader.Children.Add(headerAvatar);
+        accountHeader.Children.Add(accountLabels);
+        accountName.Foreground = accountEmail.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
+        var content = new StackPanel { Width = 300 };
+        content.Children.Add(accountHeader);
+        var body = new StackPanel { Spacing = 10, Padding = new Thickness(16) };
+        content.Children.Add(body);
+        var presenter = new Style(typeof(FlyoutPresenter));
+        presenter.Setters.Add(new Setter(Control.PaddingProperty, new Thickness()));
+        Flyout flyout = new() { Content = content, FlyoutPresenterStyle = presenter };
+        button.Flyout = flyout;
+
+        void AddItem(string text, Func<Task> run)
+        {
+            Button item = new() { Content = text, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+            // Exceptions from menu actions are swallowed so an async void click handler cannot
+            // crash the app.
+            item.Click += async (_, __) => { try { await run(); } catch { } };
+            body.Children.Add(item);
+        }
+        AddItem("Profile", ShowProfileAsync);
+        var workspaceShortcut = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+        // The shortcut clears the busy flag, hides the flyout and switches to the message list
+        // before the catalog restore is started without awaiting it.
+        workspaceShortcut.Click += (_, __) => { _conversationActionBusy = false; flyout.Hide(); ShowPage("Messages"); _messagesShowList = true; ShowMessagePaneMode(); _ = restoreCatalogAsync(); };
+        body.Children.Add(workspaceShortcut);
+        AddItem("Settings", ShowSettingsAsync);
+        AddItem("Support", ShowSupportAsync);
+        body.Children.Add(_workspaceResources.CreateElement<Border>("AccountDivider"));
+        body.Children.Add(new TextBlock { Text = "APPEARANCE", FontSize = 11, Opacity = .7 });
+        var themes = new RadioButtons
+        {
+            Header = "Theme",
+            MaxColumns = 3,
+        };
+        foreach (string value in new[] { "System", "Light", "Dark" })
+        {
+            themes.Items.Add(value);
+        }
+        string savedTheme = ApplicationData.Current.LocalSettings.Values["Bottle.Appearance"] as string;
+        // Indices 0, 1 and 2 match the "System", "Light" and "Dark" items; any stored value other
+        // than "light" or "dark" selects System.
+        themes.SelectedIndex = savedTheme == "light" ? 1 : savedTheme == "dark" ? 2 : 0;
+        themes.SelectionChanged += (_, __) =>
+        {
+            // The stored value is written back in lowercase, which is the form the startup read in
+            // BuildWindowChrome expects.
+            string value = themes.SelectedIndex == 1 ? "light" : themes.SelectedIndex == 2 ? "dark" : "system";
+            ApplicationData.Current.LocalSettings.Values["Bottle.Appearance"] = value;
+            // The theme is applied to the current content at once, so no restart is needed.
+            if (Content is FrameworkElement shell)
+            {
+                shell.RequestedTheme = value == "dark" ? ElementTheme.Dark
+                    : value == "light" ? ElementTheme.Light
+                    : ElementTheme.Default;
+            }
+        };
+        body.Children.Add(themes);
+        body.Children.Add(_workspaceResources.CreateElement<Border>("AccountDivider"));
+        // The flyout is hidden before sign-out is awaited, so the menu does not stay open during
+        // the call.
+        AddItem("Sign out", async () => { flyout.Hide(); await _logout(_lifetime.Token); });
+        int request = 0;
+        flyout.Opened += async (_, __) =>
+        {
+            // Each opening takes a sequence number, and only the result of the latest opening
+            // updates the labels; an older response that arrives late is ignored.
+            int current = Interlocked.Increment(ref request);
+            try
+            {
+                LockedCurrentDisplayState state = await _runtime.CurrentDisplayStateAsync(_lifetime.Token);
+                // The identity is shown only for a valid session with a known identity. In every
+                // other case, including a failure or a newer opening, the code falls through to
+                // the generic labels below.
+                if (current == request && state.RecoveryState == LockedStartupRecoveryState.ValidSession && state.Identity != null)
+                {
+                    BottleLogoView.ApplyDefaultPerson(avatar, state.Identity.Name, state.Identity.ProductAccountId, ImageElementReporting.WindowsAccountAvatar, true);
+                    BottleLogoView.ApplyDefaultPerson(headerAvatar, state.Identity.Name, state.Identity.ProductAccountId, ImageElementReporting.WindowsAccountAvatar, true);
+                    accountName.Text = string.IsNullOrWhiteSpace(state.Identity.Name) ? "Your account" : state.Identity.Name;
+                    accountEmail.Text = state.Identity.Email;
+                    return;
+                }
+            }
+            catch { }
+            accountName.Text = "Your account";
+            accountEmail.Text = string.Empty;
+        };
+        // Every time the window is activated, a settle call is started without awaiting it, tied
+        // to the window's lifetime token.
+        Activated += (_, __) => _ = _runtime.SettleRetainedProtectedRolloutAsync(_lifetime.Token);
+        return button;
+    }
+}
