@@ -109,6 +109,8 @@ public partial class App : Application
             try { _notificationDelivery?.HandleActivation(notification.Argument); }
             catch (InvalidDataException) { /* A malformed OS callback must not kill active session state. */ }
         }
+        // Launched with --shell, the live shell (MainWindow) opens instead of the locked gate.
+        if (MainWindow.ShellRequested) { await MainWindow.OpenShellAsync(window => _window = window, CancellationToken.None); return; }
         var appLink = ReadProtocolActivation(activation);
         // Redirects and cookies are off, so every request and response is handled explicitly
         // against the configured base address.
@@ -692,6 +694,109 @@ public partial class App : Application
         catch (OperationCanceledException)
         {
             // A replaced session cancels this loop.
+        }
+    }
+
+    /// <summary>
+    /// Re-checks the active session with the server and moves the window onto the result. An
+    /// unforced check runs only when the access token is within two minutes of expiry, or when the
+    /// runtime is not ready and 30 seconds have passed since the last check, and it gives way to a
+    /// session transition already running; a forced check waits for it. The runtime is kept while
+    /// the token and authority come back unchanged; retireFirst retires it anyway, because its
+    /// authority was refused.
+    /// </summary>
+    private async Task ReauthorizeActiveAsync(bool force, bool retireFirst = false)
+    {
+        var bootstrap = _lockedBootstrap;
+        var session = _lockedSession;
+        var window = _window;
+        // The sign-in gate owns no session.
+        if (bootstrap is null || session is null || window is null or WindowsLockedSignInGateWindow) return;
+        var now = DateTimeOffset.UtcNow;
+        var runtime = _lockedRuntime;
+        // A workspace hidden for recovery is retried like a runtime that is not ready.
+        var hidden = window.Content is FrameworkElement { Visibility: Visibility.Collapsed };
+        if (!force && !retireFirst && session.AccessTokenExpiresAt - now > TimeSpan.FromMinutes(2) &&
+            (runtime?.IsReady != false && !hidden || now < _lastSessionCheck.AddSeconds(30)))
+            return;
+        if (!await _sessionTransition.WaitAsync(force || retireFirst ? Timeout.InfiniteTimeSpan : TimeSpan.Zero)) return;
+        var revoke = false;
+        try
+        {
+            // Another transition may have replaced the session or window while this call waited.
+            if (!ReferenceEquals(_lockedSession, session) || !ReferenceEquals(_window, window)) return;
+            runtime = _lockedRuntime;
+            _lastSessionCheck = DateTimeOffset.UtcNow;
+            LockedNativeSessionCredentials next;
+            try { next = await bootstrap.ReauthorizeAsync(session, CancellationToken.None); }
+            catch (Exception error)
+            {
+                WindowsSignInFailure.Mark(error, WindowsSignInFailureStage.SavedSessionRestore);
+                _sessionRecoverySupport = "Session recovery: " + bootstrap.RecoverySupportStage + " " +
+                    WindowsSignInFailure.SupportCode(error);
+                if (!ReferenceEquals(_lockedSession, session) || !ReferenceEquals(_window, window)) return;
+                // The server refused the credentials: the session is over on this device.
+                if (error is LockedOperationException { Status: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden } or
+                    HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden })
+                {
+                    revoke = true;
+                    return;
+                }
+                LockedNativeSessionCredentials? stored = null;
+                try { stored = _lockedVault.Restore(DateTimeOffset.UtcNow); }
+                catch (Exception) { }
+                // A transient failure with the same stored authority leaves the workspace shown;
+                // the session watch tries again.
+                if (session.CanRetainPresentationAfterRenewalFailure(error, stored, DateTimeOffset.UtcNow)) return;
+                // The saved family no longer matches this session: the window leaves, the saved
+                // sign-in stays for Retry.
+                if (error is SessionGateException)
+                {
+                    ShowLockedGate();
+                    if (_window is WindowsLockedSignInGateWindow gate) gate.ShowCallbackFailure(error);
+                    return;
+                }
+                ProtectRetainedWorkspaceForRecovery(window, error);
+                return;
+            }
+            if (!ReferenceEquals(_lockedSession, session) || !ReferenceEquals(_window, window)) return;
+            _sessionRecoverySupport = "Session recovery: " + bootstrap.RecoverySupportStage + ".";
+            // A workspace hidden for recovery is rebuilt, never shown again as it was.
+            hidden = window.Content is FrameworkElement { Visibility: Visibility.Collapsed };
+            var unchanged = !retireFirst && !hidden &&
+                next.AccessToken == session.AccessToken && next.AccessTokenExpiresAt == session.AccessTokenExpiresAt &&
+                next.RequiresOrganizationSelection == session.RequiresOrganizationSelection &&
+                (runtime is null ? next.RequiresOrganizationSelection : SameAuthority(runtime.Context, next));
+            if (unchanged)
+            {
+                _lockedSession = next;
+                runtime?.UpdateBackendVersion(next.BackendVersion);
+                return;
+            }
+            try { await ShowLockedAsync(next); }
+            catch (LocalWorkFlushException error)
+            {
+                // The window keeps its unsaved work; the session watch tries again.
+                WindowsSignInFailure.Mark(error, WindowsSignInFailureStage.WorkspaceCreation);
+                _sessionRecoverySupport = "Session recovery: workspace.flush " + WindowsSignInFailure.SupportCode(error);
+            }
+            catch (Exception error)
+            {
+                // A window whose runtime was already retired cannot stay; otherwise the failure
+                // is reported where a gate shows it.
+                if (_window is WindowsLockedProductWindow && _lockedRuntime is null)
+                {
+                    ShowLockedGate();
+                    if (_window is WindowsLockedSignInGateWindow gate) gate.ShowCallbackFailure(error);
+                }
+                else ShowLockedLaunchFailure(error);
+            }
+        }
+        finally
+        {
+            _sessionTransition.Release();
+            // Revocation takes the transition semaphore itself.
+            if (revoke) await RevokeLockedSessionAsync();
         }
     }
 

@@ -159,5 +159,5 @@ public sealed partial class MainWindow : Window
     }
 
     private async void OnLoadOlderInternalMessages(object sender, RoutedEventArgs args) => await ViewModel.LoadOlderInternalMessagesAsync(_lifetime.Token);
-    private async void OnSendInternalChat(object sender, RoutedEventArgs args) => await ViewModel.SendInternalChatAsync(_lifetime.Token);
+    private async void OnSendInternalChat(object sender, RoutedEventArgs args) => await ViewModel.SendInternalChatMessageAsync(_lifetime.Token);
 }

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             {
                 DraftDocumentReference attachment =
                     await _runtime.Documents.RegisterAsync(file, _lifetime.Token);
-                await ViewModel.AttachAsync(attachment, _lifetime.Token);
+                await ViewModel.AttachDocumentAsync(attachment, _lifetime.Token);
             }
         }
         catch (Exception)

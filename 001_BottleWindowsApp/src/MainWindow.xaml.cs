@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnDiscloseEmail(object sender, RoutedEventArgs args)
     {
-        await ViewModel.DiscloseSelectedEmailAsync(CancellationToken.None);
+        await ViewModel.LoadDisclosedBodyAsync(CancellationToken.None);
         // A null result after disclosure hides the viewer instead of leaving a previous email
         // visible.
         if (ViewModel.DisclosureHtml is null)
@@ -262,12 +262,12 @@ public sealed partial class MainWindow : Window
 
     private async void OnCreateDraft(object sender, RoutedEventArgs args)
     {
-        await ViewModel.CreateDraftAsync(
+        await ViewModel.SaveDraftAsync(
+            ViewModel.ComposeBody,
+            CancellationToken.None,
             ViewModel.SelectedFromIdentity,
             ViewModel.ComposeRecipient,
-            ViewModel.ComposeSubject,
-            ViewModel.ComposeBody,
-            CancellationToken.None);
+            ViewModel.ComposeSubject);
     }
 
     private async void OnLoadSmsNumbers(object sender, RoutedEventArgs args)
@@ -367,7 +367,7 @@ public sealed partial class MainWindow : Window
     {
         if (sender is Button { DataContext: DraftAttachmentRowViewModel attachment })
         {
-            await ViewModel.RemoveDraftAttachmentAsync(attachment, _lifetime.Token);
+            await ViewModel.RemoveAttachmentAsync(attachment, _lifetime.Token);
         }
     }
 

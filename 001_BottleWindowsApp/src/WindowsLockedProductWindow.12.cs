@@ -76,7 +76,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         _runtime.ConfirmedWithdrawal += Withdraw;
         // Text or navigation changes made by the search itself set the own-navigation flag and
         // must not cancel it.
-        _search.TextChanged += (_, _) =>
+        _workspaceSearch.TextChanged += (_, _) =>
         {
             if (!_searchOwnNavigation)
                 CancelWorkspaceSearch(true);

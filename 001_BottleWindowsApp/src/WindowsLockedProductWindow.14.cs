@@ -14,66 +14,7 @@ namespace Bottle.Windows.App;
 
 public sealed partial class WindowsLockedProductWindow : Window
 {
-    private async Task RefreshProfile()
-    {
-        // Each call takes a new sequence number; only the call holding the latest number may write
-        // to the profile controls.
-        long request = ++_profileRequest;
-        if (!_runtime.CanReadCurrentWindows || _lifetime.IsCancellationRequested) return;
-        var admission = _runtime.CaptureCurrentCommandEpoch();
-        try
-        {
-            var account = await _runtime.Profile.ReadAsync(_runtime.Context,_lifetime.Token);
-            // The profile read can finish after another refresh started, the command epoch moved
-            // or the window closed; any of these discards the result so older data never
-            // overwrites newer.
-            if(request!=_profileRequest||!_runtime.IsCurrentCommandEpoch(admission)||_lifetime.IsCancellationRequested)return;
-            name.Text = account.Value.User.DisplayName;
-            email.Text = account.Value.EmailAddress;
-            avatar.DisplayName=headerAvatar.DisplayName=account.Value.User.DisplayName;
-            // The old picture is cleared before the avatar download so the new name never shows
-            // beside the previous user's image; with no avatar id it stays cleared.
-            avatar.ProfilePicture=headerAvatar.ProfilePicture=null;
-
-            var avatarId=account.Value.User.AvatarId;
-            if(avatarId!=null)
-            {
-                byte[] bytes=await _runtime.Profile.ReadAvatarAsync(_runtime.Context,avatarId,_lifetime.Token);
-                // Checked again after the second await, because the session or request can change
-                // while the avatar bytes download.
-                if(request!=_profileRequest||!_runtime.IsCurrentCommandEpoch(admission)||_lifetime.IsCancellationRequested)return;
-                using var stream=new InMemoryRandomAccessStream();
-                using(var writer=new DataWriter(stream))
-                {
-                    writer.WriteBytes(bytes);
-                    await writer.StoreAsync();
-                    // Detaching keeps the stream open when the writer is disposed; otherwise
-                    // disposing the writer would close the stream before the image reads it.
-                    writer.DetachStream();
-                }
-                // The writer leaves the position at the end, so the stream is rewound to zero
-                // before decoding; decoding at 128 pixels wide bounds memory for large avatars.
-                stream.Seek(0); var image=new BitmapImage{ DecodePixelWidth=128 }; await image.SetSourceAsync(stream);
-                // Decoding is a third await, so currency is tested once more before the image is
-                // shown.
-                if(request==_profileRequest&&_runtime.IsCurrentCommandEpoch(admission)&&!_lifetime.IsCancellationRequested)
-                    avatar.ProfilePicture=headerAvatar.ProfilePicture=image;
-            }
-        }
-        catch(OperationCanceledException){}
-        catch(Exception){}
-    }
-
-    /// <summary>
-    /// The flyout is hidden before the action runs; failures are passed to the workspace error
-    /// handler rather than escaping the event.
-    /// </summary>
-    private RoutedEventHandler FlyoutCommand(Func<Task> action)=>async (sender,e)=>
-    {
-        flyout.Hide();
-        try{await action();}
-        catch(Exception ex){await HandleWorkspaceErrorAsync(ex);}
-    };
+    private long _profileRequest;
 
     private sealed class CommunicationPageAdmission
     {

@@ -27,7 +27,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     /// conversation. Returns true only if the request is still admitted and the target is still the
     /// selected item after every await.
     /// </summary>
-    private async Task<bool> PresentActivityConversationAsync(LockedNotificationRoute route,
+    public async Task<bool> ActivateNotificationAsync(LockedNotificationRoute route,
         Func<bool>? admittedCurrent = null)
     {
         if (!Admitted()) return false;
@@ -67,9 +67,9 @@ public sealed partial class WindowsLockedProductWindow : Window
         if (!Admitted() || !_runtime.CurrentCacheEpoch(cacheLease) || epoch != _activityEpoch ||
             scope != _activityScopeAccount || !ReferenceEquals(navigationAtRequest, _navigation.SelectedItem))
             return false;
-        _runtime.CheckCurrentWindow("activity_conversation", new((
+        _runtime.CheckCurrentWindow("activity_conversation", [(
             record.Value.ActivityConversationProjectionId, record.Value.Revision,
-            record.Value.ScopeAccountId)));
+            record.Value.ScopeAccountId)]);
         SelectPage("all");
         // Incrementing the catalog request counter makes catalog loads already in flight stale, so
         // they cannot overwrite the list filled below.
@@ -110,7 +110,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         if (communicationId is not null)
         {
             var targetItem = _activityItems.Items.OfType<ListViewItem>().FirstOrDefault(item =>
-                (item.Tag as LockedActivityConversationMessage)?.CommunicationId == communicationId);
+                (item.Tag as LockedActivityItem)?.CommunicationId == communicationId);
             // The route names a message that is not in the loaded items, so this is a failure
             // rather than a silent open at the top.
             if (targetItem is null) return false;

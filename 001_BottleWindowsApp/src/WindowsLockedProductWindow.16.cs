@@ -1,5 +1,4 @@
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Platform;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Dispatching;
@@ -15,15 +14,13 @@ using Windows.Foundation;
 using Windows.System;
 using WinRT;
 using Windows.UI;
-using RuntimeContext=Bottle.Windows.Core.LockedAppRuntimeContext;
-using WorkspaceNavKind=Bottle.Windows.Core.LockedWorkspaceNavigationTargetKind;
 namespace Bottle.Windows.App;
 public sealed partial class WindowsLockedProductWindow:Window{
  /// <summary>
  /// Opens a search or activity result, taking the refresh gate so it cannot interleave with a
  /// workspace refresh. A second open while one is running is ignored through _searchOpening.
  /// </summary>
- async Task OpenActivityNotificationAsync(LockedCommunicationSearchResult result){
+ async Task OpenWorkspaceSearchResultAsync(LockedCommunicationSearchResult result){
   // current reports whether this search session is still live. Every await below is followed by a
   // recheck, and a stale session returns without touching the UI.
   if(_searchOpening)return;var current=_searchCurrent;if(current==null||!current()||_searchCancellation==null)return;
@@ -42,7 +39,7 @@ public sealed partial class WindowsLockedProductWindow:Window{
    var account=_activityScopeAccount;
    var conversation=await _runtime.Activity.ReadAsync(_runtime.Context,result.Target.ContactConversationId,token,account);
    if(!(current?.Invoke()??false))return;
-   _runtime.CheckCurrentWindow("activity_conversation",(conversation.Value.ActivityConversationProjectionId,conversation.Value.Revision,account));
+   _runtime.CheckCurrentWindow("activity_conversation",[(conversation.Value.ActivityConversationProjectionId,conversation.Value.Revision,account)]);
    // _searchOwnNavigation marks the page switch as coming from this method, and it is cleared even
    // if SelectPage throws.
    _searchOwnNavigation=true;try{SelectPage("all");}finally{_searchOwnNavigation=false;}
@@ -76,7 +73,7 @@ public sealed partial class WindowsLockedProductWindow:Window{
   }}
   finally{if(gate)_refreshGate.Release();if(request==_searchRequest){_searchOpening=false;_searchResults.IsEnabled=true;}}
  }
- async Task RefreshMailVisitAsync(){
+ async Task RefreshMailSelectionAsync(){
   var threadId=_mailVisitThreadId;var context=_mailVisitContext;if(threadId==null||context==null)return;
   var epoch=_mailEpoch;
   var latest=await _runtime.EmailRead.ReadThreadAsync(context,threadId,_lifetime.Token);

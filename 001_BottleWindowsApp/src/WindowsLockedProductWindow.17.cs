@@ -35,7 +35,7 @@ public sealed partial class WindowsLockedProductWindow : Window {
 			stack.Children.Add(name);
 			panel.Children.Add(new Border { Child = stack, Padding = new(10), CornerRadius = new(12), BorderThickness = new(1), BorderBrush = new SolidColorBrush(Colors.Gray) });
 			if (file.State != "available") { stack.Children.Add(new TextBlock { Text = file.State == "scanning" ? "Preparing attachment…" : "Attachment unavailable", TextWrapping = TextWrapping.Wrap }); continue; }
-			stack.Children.Add(Action("Save attachment", () => SaveAttachmentAsync(file, current), false, false));
+			stack.Children.Add(Action("Save attachment", () => DisclosePickedAttachmentAsync(file, current), false, false));
 			if (file.MediaType is not ("image/jpeg" or "image/png" or "image/gif" or "image/webp")) continue;
 			byte[]? bytes = null;
 			try {

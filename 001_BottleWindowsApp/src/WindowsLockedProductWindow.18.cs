@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage.Streams;
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Security;
 
 namespace Bottle.Windows.App;
 
@@ -138,7 +137,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             _lifetime.Token);
         // The stream's declared length and type must equal the confirmed disclosure, or nothing is
         // written.
-        if (response.Kind != LockedResponseKind.Stream
+        if (response.Kind != LockedResponseKind.Binary
             || response.Stream is null
             || response.ContentLength != sizeBytes
             || response.ContentType != mediaType)

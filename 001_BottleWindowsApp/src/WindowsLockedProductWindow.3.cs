@@ -571,7 +571,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     /// trimmed. For example, "a/b:c.txt" becomes "a_b_c.txt". An empty or all-blank name falls back
     /// to "attachment".
     /// </summary>
-    private static string SafeFileName(string value)
+    internal static string SafeFileName(string value)
     {
         var safe = new string([.. value.Select(character =>
             char.IsControl(character) || character is '/' or ':' or '\\'

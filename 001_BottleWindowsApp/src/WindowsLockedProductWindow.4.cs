@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using Bottle.Windows.App.Services;
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Notifications;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
 using Microsoft.UI.Xaml;
@@ -41,7 +40,7 @@ public sealed partial class WindowsLockedProductWindow : Window {
     bool admissionCurrent() => admittedCurrent?.Invoke() ??
       (epoch == _activityEpoch &&
        _activityNavigationToken == navigation &&
-       _runtime.CanRequestCurrentWindows &&
+       _runtime.CanReadCurrentWindows &&
        !_lifetime.IsCancellationRequested &&
        cacheLease != null &&
        _runtime.CurrentCacheEpoch(cacheLease));
@@ -113,7 +112,7 @@ public sealed partial class WindowsLockedProductWindow : Window {
     try {
       exact = await _runtime.Activity.ReadAsync(_runtime.Context,
           conversation.ContactConversationId, _lifetime.Token,
-          scopeAccountId: conversation.ScopeAccountId);
+          communicationAccountId: conversation.ScopeAccountId);
     } catch (LockedOperationException refused)
         when (refused.Status == HttpStatusCode.NotFound &&
               refused.Error.Code == "resource_not_found") {
@@ -159,7 +158,7 @@ public sealed partial class WindowsLockedProductWindow : Window {
       }
       exact = await _runtime.Activity.ReadAsync(_runtime.Context,
           conversation.ContactConversationId, _lifetime.Token,
-          scopeAccountId: conversation.ScopeAccountId);
+          communicationAccountId: conversation.ScopeAccountId);
       if (!current() || exact.Value.ActivityConversationProjectionId !=
           conversation.ActivityConversationProjectionId) {
         return false;

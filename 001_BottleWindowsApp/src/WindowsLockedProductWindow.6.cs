@@ -29,42 +29,6 @@ using Bottle.Windows.App.Views;
 namespace Bottle.Windows.App;
 
 public sealed partial class WindowsLockedProductWindow : Window {
-    private readonly CancellationTokenSource _lifetime = new();
-    private readonly ListView _activityConversations = new() { SelectionMode = ListViewSelectionMode.Single, IsItemClickEnabled = false };
-    private readonly ListView _activityItems = new() {
-        SelectionMode = ListViewSelectionMode.None,
-        IsItemClickEnabled = true,
-        SelectedItem = null,
-        HorizontalContentAlignment = HorizontalAlignment.Stretch
-    };
-    private readonly TextBlock _activityStatus = Text(true);
-    private WindowsWorkspaceResources _workspaceResources = null!;
-    private readonly DropDownButton _activityScope = new();
-    private readonly Flyout _activityScopeChoices = new();
-    private readonly StackPanel _activityScopeMenu = new() {
-        Spacing = 8,
-        Padding = new Thickness(16)
-    };
-    private Func<Task> _accountChoicesLoad = () => Task.CompletedTask;
-    private Func<bool> _accountChoicesCurrent = () => false;
-    private string? _accountChoicesCursor;
-    private long _activityScopeRequest;
-    private Button _activityJump = null!;
-    private Grid _messageSurface = null!;
-    private Grid _messageListPane = null!;
-    private Grid _messageDetail = null!;
-    private FrameworkElement _messageDivider = null!;
-    private Button _messageBack = null!;
-    private FrameworkElement _messageEmpty = null!;
-    private FrameworkElement _messageHistoryNavigation = null!;
-    private ContentControl _workspacePage = null!;
-    private Grid _workspaceSurface = null!;
-    private Border _inlineCompose = null!;
-    private ScrollViewer _inlineComposeScroll = null!;
-    private bool _messagesShowList = true;
-    private NavigationView _navigation = null!;
-    private Views.LockedComposePane _composer = null!;
-    private string? _workspacePageKey;
 
     private FrameworkElement BuildMessagesSurface() {
         _messageSurface = _workspaceResources.CreateElement<Grid>("MessageSurface");
@@ -132,7 +96,7 @@ public sealed partial class WindowsLockedProductWindow : Window {
         foreach (Button action in new[] {
             Action("Details", ShowActivityDetailsAsync),
             Action("Read full message", DiscloseActivityAsync, accent: true),
-            Action("Save recording", SaveRecordingAsync),
+            Action("Save recording", SavePickedRecordingAsync),
             Action("Pin thread", () => ChangeThreadAsync("pin")),
             Action("Unpin thread", () => ChangeThreadAsync("unpin")),
             Action("Mark read", () => ChangeThreadAsync("read")),
@@ -247,31 +211,6 @@ public sealed partial class WindowsLockedProductWindow : Window {
         UpdateObservationVisibility();
     }
 
-    private async Task ShowProfileAsync() {
-        if (_current is null) return;
-        var input = await ProfileDialog.ShowAsync(Content.XamlRoot, _current);
-        if (input is null) return;
-        Busy = true; ErrorText = null;
-        try {
-            var environment = await _client.UpdateLockedProfileAsync(input, _lifetime.Token);
-            _current = LockedOrganizationContext.Create(environment);
-            AccountText.Text = "Unlocked · " + _current.Display;
-            // The conversation list is reloaded for the updated organisation before the dialog
-            // window closes.
-            await ReloadForScopeAsync(default);
-            Close();
-        } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) {
-        } catch (HttpRequestException) {
-            ErrorText = "Could not save your profile. Try again..";
-        } catch {
-            ErrorText = "Could not save your profile. Try again.";
-        } finally {
-            // Once the window lifetime has ended, the busy state is left as it is and is not
-            // reset.
-            if (!_lifetime.IsCancellationRequested) Busy = false;
-        }
-    }
-
     private Task ShowSupportAsync() {
         var help = new StackPanel { Spacing = 12 };
         foreach ((string labelText, string uri) item in new[] {
@@ -289,6 +228,24 @@ public sealed partial class WindowsLockedProductWindow : Window {
         }, false, true);
     }
 
+    /// <summary>
+    /// Bumped by every row load that renders received media; a render continues only while no
+    /// later load has bumped it.
+    /// </summary>
+    private long _activityRequest;
+    private WindowsAttachmentExchange? _attachmentExchange;
+    private WindowsAttachmentExchange WindowsAttachmentExchange => _attachmentExchange ??= new(_runtime);
+    private static readonly JsonElement NoReceivedBody = JsonDocument.Parse("{}").RootElement.Clone();
+
+    /// <summary>
+    /// The disclosed body held for the row's exact communication and revision; without one there
+    /// is no received media to show yet.
+    /// </summary>
+    private JsonElement ReceivedBody(LockedActivityItem activity) =>
+        _currentWindowBodies.TryGetValue(activity.CommunicationId + ":" + activity.Revision, out var body) ? body : NoReceivedBody;
+
+    private static Button SecondaryButton(string label) => new() { Content = label, Margin = new Thickness(0, 4, 0, 0) };
+
     private void AttachReceivedMedia(ListViewItem row, StackPanel message, TextBlock body, LockedActivityItem activity) {
         // Only text-message activities carry received media; other channels leave the message
         // untouched.
@@ -304,11 +261,11 @@ public sealed partial class WindowsLockedProductWindow : Window {
             // recycling the row cancels any download still running, and the source from an earlier
             // load is cancelled first.
             var token = cancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-            var context = _current;
+            var context = _runtime.Context;
             // Every row load bumps the shared request counter. A render keeps going only while no
             // later load has bumped it, so older renders stop adding content.
             long request = ++_activityRequest;
-            _ = RenderReceivedAttachmentsAsync(media, activity.Value, context, () => request == _activityRequest, token.Token);
+            _ = RenderReceivedAttachmentsAsync(media, ReceivedBody(activity), context, () => request == _activityRequest, token.Token);
         };
         row.Unloaded += (_, _) => {
             // Unloading cancels the render and empties the panel. When the row is reused and
@@ -324,11 +281,11 @@ public sealed partial class WindowsLockedProductWindow : Window {
         if (!value.TryGetProperty("attachments", out var attachments) || attachments.ValueKind != JsonValueKind.Array) return;
         // At most ten attachments are rendered per message, however many the payload lists.
         foreach (JsonElement attachment in attachments.EnumerateArray().Take(10)) {
-            string id = attachment.TryGetProperty("id", out var idValue) && idValue.ValueKind == JsonValueKind.String ? idValue.GetString() ?? "" : "";
+            string id = attachment.TryGetProperty("attachmentId", out var idValue) && idValue.ValueKind == JsonValueKind.String ? idValue.GetString() ?? "" : "";
             // Entries without a string id cannot be fetched and are skipped silently.
             if (id.Length == 0) continue;
-            string fileName = attachment.TryGetProperty("file_name", out var nameValue) && nameValue.ValueKind == JsonValueKind.String ? nameValue.GetString() ?? "" : "";
-            string mime = attachment.TryGetProperty("mime_type", out var typeValue) && typeValue.ValueKind == JsonValueKind.String ? typeValue.GetString() ?? "" : "";
+            string fileName = attachment.TryGetProperty("fileName", out var nameValue) && nameValue.ValueKind == JsonValueKind.String ? nameValue.GetString() ?? "" : "";
+            string mime = attachment.TryGetProperty("mediaType", out var typeValue) && typeValue.ValueKind == JsonValueKind.String ? typeValue.GetString() ?? "" : "";
             bool image = WindowsAttachmentExchange.IsImage(mime);
             if (!image) {
                 // The button label uses the sanitised file name. A missing name shows as "Save

@@ -307,7 +307,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         Button disclose = new() { Content = "Read full message" };
         disclose.Click += OnDiscloseMessage;
         Button saveAttachment = new() { Content = "Save attachment" };
-        saveAttachment.Click += OnSaveAttachment;
+        saveAttachment.Click += (_, _) => SaveSelectedAttachment();
         StackPanel email = Panel(Heading("Inbox"),
             Buttons(Action("Refresh", LoadMailAsync), Action("New email", () => OpenComposerAsync("email"))),
             _accounts, _folders, _threads, _messages,

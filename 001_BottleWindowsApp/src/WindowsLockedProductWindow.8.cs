@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Media;
 using Bottle.Windows.App.Services;
 using Bottle.Windows.App.Views;
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Identity;
 using Bottle.Windows.Core.State;
 using System.Net;
 using System.Text;
@@ -31,9 +30,11 @@ public sealed partial class WindowsLockedProductWindow : Window
         foreach (UIElement element in elements) panel.Children.Add(element);
         return panel;
     }
-    private Button Action(string label, Func<Task> action, bool cachedReadOnly = false, bool localTextSms = false)
+    private Button Action(string label, Func<Task> action, bool cachedReadOnly = false, bool localTextSms = false, bool accent = false)
     {
         Button button = new() { Content = label, Margin = new Thickness(0, 0, 6, 6), HorizontalAlignment = HorizontalAlignment.Stretch };
+        // An accent action takes the platform accent button style from XamlControlsResources.
+        if (accent) button.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
         button.Click += async (_, _) =>
         {
             // Disabling the button during the await prevents a second click from starting the same
@@ -175,7 +176,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             "pin" => await _runtime.ChannelThreads.PutPinAsync(_runtime.Context, item.ChannelThreadId, current.ETag, _lifetime.Token),
             "unpin" => await _runtime.ChannelThreads.DeletePinAsync(_runtime.Context, item.ChannelThreadId, current.ETag, _lifetime.Token),
             "read" or "unread" => await _runtime.ChannelThreads.PutReadStateAsync(_runtime.Context, item.ChannelThreadId, action == "read" ? LockedThreadReadState.Read : LockedThreadReadState.Unread, current.ETag, _lifetime.Token),
-            _ => await _runtime.ChannelThreads.PutWorkflowAsync(_runtime.Context, item.ChannelThreadId, action == "complete" ? LockedThreadWorkflowState.Completed : action == "needs_reply" ? LockedThreadWorkflowState.NeedsReply : LockedThreadWorkflowState.None, current.ETag, _lifetime.Token)
+            _ => await _runtime.ChannelThreads.PutWorkflowAsync(_runtime.Context, item.ChannelThreadId, action == "complete" ? LockedThreadWorkflowState.Complete : action == "needs_reply" ? LockedThreadWorkflowState.NeedsReply : LockedThreadWorkflowState.Open, current.ETag, _lifetime.Token)
         };
         // Anything other than Confirmed, such as a conflict or unknown result, asks for a refresh
         // rather than a retry, because the change may already have been applied.

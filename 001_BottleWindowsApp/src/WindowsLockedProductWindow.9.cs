@@ -289,7 +289,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             return;
         var epoch = _activityEpoch;
         var token = _activityNavigationToken;
-        var front = _observationRows.FirstOrDefault(x => x.Value.Active).Value;
+        var front = _observationRows.FirstOrDefault(x => x.Value.Visible).Value;
         // With no newer cursor the reader is at the latest items, so the refresh reads the newest
         // page; otherwise it stays centred on the active row.
         var requestCenter = _activityNewerCursor is null

@@ -28,8 +28,8 @@ public sealed partial class WindowsLockedProductWindow
     }
 
     private async Task AdmitDisplayedConversationAsync(
-        LockedActivityConversation conversation, int epoch, bool fromCache,
-        string? savedAnchor, Func<bool>? admittedCurrent = null)
+        LockedActivityConversation conversation, int epoch, bool fromCache = false,
+        string? savedAnchor = null, Func<bool>? admittedCurrent = null)
     {
         if (!_currentWindowHistory) return;
         var admission = _runtime.CaptureCurrentCommandEpoch();
@@ -41,7 +41,7 @@ public sealed partial class WindowsLockedProductWindow
             && _displayedActivityConversation?.ContactConversationId
                 == conversation.ContactConversationId
             && WindowsCommandAdmission.Matches(
-                _runtime.MessageAgentHub.CurrentCommandEpoch, epoch, admittedCurrent);
+                _activityEpoch, epoch, admittedCurrent);
         if (!Current()) return;
         var current = await _runtime.Activity.ReadAsync(_runtime.Context,
             conversation.ContactConversationId, _lifetime.Token,

@@ -1,16 +1,11 @@
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Auth;
-using Bottle.Windows.Core.Notifications;
-using Bottle.Windows.Core.Platform;
 using Windows.Storage;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Bottle.Windows.App.Services;
 using Bottle.Windows.App.ViewModels;
-using Bottle.Windows.Core.Attachments;
 using Bottle.Windows.Core.State;
 using Bottle.Windows.App.Views;
-using Bottle.Windows.Core.Productivity;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
@@ -20,9 +15,11 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Graphics;
 using Windows.Storage.Pickers;
+using Windows.Storage.Streams;
 using Windows.System;
 
 namespace Bottle.Windows.App;
@@ -37,7 +34,7 @@ public sealed partial class WindowsLockedProductWindow : Window
 
     private readonly TextBlock _settingsVersions = new();
     private readonly WindowsLockedProductApiRuntime _runtime;
-    private readonly WindowsDisclosureJournal _disclosureJournal;
+    private readonly WindowsDisclosureJournal _disclosureJournal = new();
     private readonly Func<CancellationToken, Task> _logout;
     private readonly Func<Task> _revoked;
     private readonly Func<Task> _refreshSession;
@@ -101,7 +98,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     private string _accountChoicesCursor;
     private long _activityScopeRequest;
     private LockedActivityConversation _activitySelection;
-    private ConversationHistoryWindow _activityHistory;
+    private ConversationHistoryWindow _activityHistory = new();
     private bool _currentWindowHistory;
     private bool _activityPageGesture;
     private readonly Dictionary<string, System.Text.Json.JsonElement> _currentWindowBodies = new();
@@ -119,19 +116,19 @@ public sealed partial class WindowsLockedProductWindow : Window
     private LockedRevisioned<LockedActivityConversation> _mailVisitProjection;
     private LockedOrganizationContext _mailVisitContext;
     private string _mailVisitThreadId;
-    private ConversationOpeningClock _mailOpeningClock;
-    private MessageVisibilityObservations _mailObservations;
+    private ConversationOpeningClock _mailOpeningClock = new();
+    private MessageVisibilityObservations _mailObservations = new((Func<string>?)null);
     private bool _mailVisitOpened, _mailVisitPositioned;
     private bool _mailObservationSubmitting, _refreshingMailSelection;
     private string _mailOpenKey;
-    private MessageVisibilityObservations _observations;
-    private readonly Dictionary<ListViewItem, (string Id, bool WasFullyVisible)> _observationRows = new();
-    private DispatcherQueueTimer _observationTimer;
+    private MessageVisibilityObservations _observations = new((Func<string>?)null);
+    private readonly Dictionary<ListViewItem, (string CommunicationId, bool Visible)> _observationRows = new();
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer _observationTimer;
     private string _observationGeneration;
     private bool _observationForeground, _observationSubmitting;
     private LockedConversationVisit _conversationVisit;
     private LockedOrganizationContext _visitContext;
-    private ConversationOpeningClock _openingClock;
+    private ConversationOpeningClock _openingClock = new();
     private bool _visitOpened;
     private bool _visitPositioned;
     private bool _openingSubmitting;
@@ -147,7 +144,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     private Grid _workspaceSurface;
     private Border _inlineCompose;
     private ScrollViewer _inlineComposeScroll;
-    private bool _messagesShowList;
+    private bool _messagesShowList = true;
     private readonly SemaphoreSlim _receivedMediaGate = new(1);
     private AutoSuggestBox _workspaceSearch;
     private readonly ListView _searchResults = new()
@@ -183,7 +180,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     private LockedDirectoryPane _directory;
     private readonly TextBlock _workspaceStatus = new() { FontWeight = FontWeights.SemiBold };
     private bool _conversationActionBusy;
-    private string _workspacePageKey;
+    private string _workspacePageKey = "all";
 
     // ---- custom app window ----
     // One app-owned top container: the compose button beside the search field,
@@ -233,7 +230,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         var actions = (StackPanel)shell.FindName("HeaderActions");
         Style HeaderButton = _workspaceResources.GetStyle("HeaderButtonStyle");
 
-        Button compose = Action("New conversation", ShowComposeAsync, false, true);
+        Button compose = Action("New conversation", () => OpenComposerAsync("sms"), false, true);
         compose.Content = _workspaceResources.CreateElement<SymbolIcon>("HeaderComposeIcon");
         compose.Style = HeaderButton;
         AutomationProperties.SetName(compose, "New conversation");
@@ -282,6 +279,142 @@ public sealed partial class WindowsLockedProductWindow : Window
         // The shell becomes the window content only after every handler is attached, so its first
         // Loaded event already runs the layout adjustments.
         Content = shell;
+
+        // Each activation attaches the custom title bar once the shell is in a live XAML tree, then
+        // refreshes the caption colours and the interactive regions beside the caption buttons.
+        void Reattach(object sender, WindowActivatedEventArgs args)
+        {
+            if (shell.XamlRoot is null) return;
+            try
+            {
+                if (!chromeAttached)
+                {
+                    ExtendsContentIntoTitleBar = true;
+                    SetTitleBar(titleBar);
+                    chromeAttached = true;
+                }
+                if (accessibility is null)
+                {
+                    var settings = new global::Windows.UI.ViewManagement.AccessibilitySettings();
+                    settings.HighContrastChanged += OnHighContrastChanged;
+                    accessibility = settings;
+                }
+            }
+            catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException || exception.HResult == unchecked((int)0x80070490))
+            {
+                _nativeCaptionStatus = $"Native caption unavailable (0x{exception.HResult:X8})";
+                return;
+            }
+            SetCaptionButtonColors();
+            ApplyCaptionAdjacency(shell);
+        }
+
+        // High-contrast changes may arrive off the UI thread, so the colours are queued to the
+        // dispatcher.
+        void OnHighContrastChanged(global::Windows.UI.ViewManagement.AccessibilitySettings sender, object args) =>
+            DispatcherQueue.TryEnqueue(SetCaptionButtonColors);
+
+        // The accessibility settings outlive the window, so the handler is removed on close.
+        void Detach()
+        {
+            Activated -= Reattach;
+            if (accessibility is global::Windows.UI.ViewManagement.AccessibilitySettings settings)
+                settings.HighContrastChanged -= OnHighContrastChanged;
+            accessibility = null;
+        }
+    }
+
+    /// <summary>
+    /// The caption buttons sit on the dark branded bar, so they are drawn light; in high contrast
+    /// they take the title bar's system brushes and the contrast wordmark replaces the logo.
+    /// Nothing is set before content extends into the title bar.
+    /// </summary>
+    private void SetCaptionButtonColors()
+    {
+        if (Content is not FrameworkElement shell || !ExtendsContentIntoTitleBar) return;
+        try
+        {
+            bool high = new global::Windows.UI.ViewManagement.AccessibilitySettings().HighContrast;
+            if (shell.FindName("BottleWordmark") is FrameworkElement wordmark)
+                wordmark.Visibility = high ? Visibility.Collapsed : Visibility.Visible;
+            if (shell.FindName("BottleContrastWordmark") is FrameworkElement contrastWordmark)
+                contrastWordmark.Visibility = high ? Visibility.Visible : Visibility.Collapsed;
+            var caption = AppWindow.TitleBar;
+            var titleBar = shell.FindName("BottleTitleBar") as TitleBar;
+            caption.PreferredTheme = high ? TitleBarTheme.UseDefaultAppMode : TitleBarTheme.Dark;
+            var foreground = high && titleBar?.Foreground is SolidColorBrush foregroundBrush ? foregroundBrush.Color : Colors.White;
+            caption.ButtonForegroundColor = caption.ButtonInactiveForegroundColor =
+                caption.ButtonHoverForegroundColor = caption.ButtonPressedForegroundColor = foreground;
+            var action = high && titleBar?.Background is SolidColorBrush actionBrush ? actionBrush.Color : global::Windows.UI.Color.FromArgb(0xFF, 0x17, 0x45, 0x2A);
+            caption.ButtonHoverBackgroundColor = caption.ButtonPressedBackgroundColor = action;
+            caption.ButtonBackgroundColor = caption.ButtonInactiveBackgroundColor = Colors.Transparent;
+            _nativeCaptionStatus = $"{caption.PreferredTheme}; foreground {caption.ButtonForegroundColor}";
+        }
+        catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException || exception.HResult == unchecked((int)0x80070490))
+        {
+            _nativeCaptionStatus = $"Native caption unavailable (0x{exception.HResult:X8})";
+        }
+    }
+
+    /// <summary>
+    /// Keeps the header actions clear of the caption buttons and registers the search row and the
+    /// header actions as pass-through regions, so clicks on them are not taken as title-bar drags.
+    /// RightInset is in physical pixels and margins in effective pixels, so it is divided by the
+    /// scale.
+    /// </summary>
+    private void ApplyCaptionAdjacency(FrameworkElement shell)
+    {
+        if (!ExtendsContentIntoTitleBar || shell.XamlRoot is null) return;
+        try
+        {
+            var scale = shell.XamlRoot.RasterizationScale;
+            var actions = (FrameworkElement)shell.FindName("HeaderActions");
+            actions.Margin = new Thickness(8, 0, 4 + AppWindow.TitleBar.RightInset / scale, 0);
+            var rects = new List<RectInt32>();
+            foreach (var element in new[] { ((ContentControl)shell.FindName("SearchHost")).Content as FrameworkElement, actions })
+            {
+                // Collapsed or not yet measured elements get no zero-size region.
+                if (element is null || element.ActualWidth <= 0 || element.ActualHeight <= 0) continue;
+                var bounds = element.TransformToVisual(null).TransformBounds(new global::Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
+                rects.Add(new RectInt32(
+                    (int)Math.Floor(bounds.X * scale), (int)Math.Floor(bounds.Y * scale),
+                    (int)Math.Ceiling(bounds.Width * scale), (int)Math.Ceiling(bounds.Height * scale)));
+            }
+            InputNonClientPointerSource.GetForWindowId(AppWindow.Id)
+                .SetRegionRects(NonClientRegionKind.Passthrough, rects.ToArray());
+        }
+        catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException || exception.HResult == unchecked((int)0x80070490))
+        {
+            // Caption metrics are advisory; without them the header keeps its default padding.
+        }
+    }
+
+    /// <summary>
+    /// The window is not resized below 480 by 360 effective pixels, the smallest size at which the
+    /// list, the thread and the header still fit; the presenter takes physical pixels.
+    /// </summary>
+    private void ApplyMinimumSize()
+    {
+        if (AppWindow.Presenter is not OverlappedPresenter presenter || Content?.XamlRoot is not { } root) return;
+        var scale = root.RasterizationScale;
+        presenter.PreferredMinimumWidth = (int)Math.Ceiling(480 * scale);
+        presenter.PreferredMinimumHeight = (int)Math.Ceiling(360 * scale);
+    }
+
+    /// <summary>
+    /// The API version the service reported for this session, when it reported one.
+    /// </summary>
+    private string? EnvironmentVersion() => _runtime.BackendVersion;
+
+    /// <summary>
+    /// Fills the version line of the settings dialog from the build metadata and the API version;
+    /// the text is left alone when the dialog closed meanwhile.
+    /// </summary>
+    private async Task RefreshSettingsVersionsAsync(CancellationToken token)
+    {
+        ProductBuildDiagnostics build = await Task.Run(() => WindowsProductBuildMetadata.Read(), token);
+        if (token.IsCancellationRequested || _settingsDialog is null) return;
+        _settingsVersions.Text = $"App {build.ProductVersion} · build {build.BuildNumber}\nAPI {_runtime.BackendVersion ?? "unavailable"}";
     }
     private async Task ShowSettingsAsync()
     {
@@ -395,7 +528,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         _ = RefreshSettingsVersionsAsync(_lifetime.Token);
 
         try { await Dialog.ShowAsync(); }
-        finally { _settingsDialog = null; await RefreshStateAsync(); }
+        finally { _settingsDialog = null; await RefreshWorkspaceAsync(); }
     }
 
     /// <summary>Builds the matching action flyout attached to the account button.</summary>
@@ -435,11 +568,11 @@ public sealed partial class WindowsLockedProductWindow : Window
             item.Click += async (_, __) => { try { await run(); } catch { } };
             body.Children.Add(item);
         }
-        AddItem("Profile", ShowProfileAsync);
-        var workspaceShortcut = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+        AddItem("Profile", PresentProfileAsync);
+        var workspaceShortcut = new Button { Content = "Messages", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         // The shortcut clears the busy flag, hides the flyout and switches to the message list
         // before the catalog restore is started without awaiting it.
-        workspaceShortcut.Click += (_, __) => { _conversationActionBusy = false; flyout.Hide(); ShowPage("Messages"); _messagesShowList = true; ShowMessagePaneMode(); _ = restoreCatalogAsync(); };
+        workspaceShortcut.Click += (_, __) => { _conversationActionBusy = false; flyout.Hide(); SelectPage("all"); _messagesShowList = true; UpdateMessageLayout(); _ = restoreCatalogAsync(); };
         body.Children.Add(workspaceShortcut);
         AddItem("Settings", ShowSettingsAsync);
         AddItem("Support", ShowSupportAsync);
@@ -505,6 +638,72 @@ public sealed partial class WindowsLockedProductWindow : Window
         // Every time the window is activated, a settle call is started without awaiting it, tied
         // to the window's lifetime token.
         Activated += (_, __) => _ = _runtime.SettleRetainedProtectedRolloutAsync(_lifetime.Token);
+        // Restores the conversation list of the current scope, from the protected cache first.
+        async Task restoreCatalogAsync()
+        {
+            try { await LoadCurrentCatalogAsync(null, reset: true); }
+            catch (Exception error) { await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.CatalogPaging); }
+        }
+        async Task RefreshProfile()
+        {
+            // Each call takes a new sequence number; only the call holding the latest number may write
+            // to the profile controls.
+            long request = ++_profileRequest;
+            if (!_runtime.CanReadCurrentWindows || _lifetime.IsCancellationRequested) return;
+            var admission = _runtime.CaptureCurrentCommandEpoch();
+            try
+            {
+                var account = await _runtime.Profile.ReadAsync(_runtime.Context,_lifetime.Token);
+                // The profile read can finish after another refresh started, the command epoch moved
+                // or the window closed; any of these discards the result so older data never
+                // overwrites newer.
+                if(request!=_profileRequest||!_runtime.IsCurrentCommandEpoch(admission)||_lifetime.IsCancellationRequested)return;
+                accountName.Text = account.Value.User.DisplayName;
+                accountEmail.Text = account.Value.EmailAddress;
+                avatar.DisplayName=headerAvatar.DisplayName=account.Value.User.DisplayName;
+                // The old picture is cleared before the avatar download so the new name never shows
+                // beside the previous user's image; with no avatar id it stays cleared.
+                avatar.ProfilePicture=headerAvatar.ProfilePicture=null;
+
+                var avatarId=account.Value.User.AvatarId;
+                if(avatarId!=null)
+                {
+                    byte[] bytes=await _runtime.Profile.ReadAvatarAsync(_runtime.Context,avatarId,_lifetime.Token);
+                    // Checked again after the second await, because the session or request can change
+                    // while the avatar bytes download.
+                    if(request!=_profileRequest||!_runtime.IsCurrentCommandEpoch(admission)||_lifetime.IsCancellationRequested)return;
+                    using var stream=new InMemoryRandomAccessStream();
+                    using(var writer=new DataWriter(stream))
+                    {
+                        writer.WriteBytes(bytes);
+                        await writer.StoreAsync();
+                        // Detaching keeps the stream open when the writer is disposed; otherwise
+                        // disposing the writer would close the stream before the image reads it.
+                        writer.DetachStream();
+                    }
+                    // The writer leaves the position at the end, so the stream is rewound to zero
+                    // before decoding; decoding at 128 pixels wide bounds memory for large avatars.
+                    stream.Seek(0); var image=new BitmapImage{ DecodePixelWidth=128 }; await image.SetSourceAsync(stream);
+                    // Decoding is a third await, so currency is tested once more before the image is
+                    // shown.
+                    if(request==_profileRequest&&_runtime.IsCurrentCommandEpoch(admission)&&!_lifetime.IsCancellationRequested)
+                        avatar.ProfilePicture=headerAvatar.ProfilePicture=image;
+                }
+            }
+            catch(OperationCanceledException){}
+            catch(Exception){}
+        }
+
+        /// <summary>
+        /// The flyout is hidden before the action runs; failures are passed to the workspace error
+        /// handler rather than escaping the event.
+        /// </summary>
+        RoutedEventHandler FlyoutCommand(Func<Task> action)=>async (sender,e)=>
+        {
+            flyout.Hide();
+            try{await action();}
+            catch(Exception ex){await HandleWorkspaceErrorAsync(ex);}
+        };
         return button;
     }
 }

@@ -46,7 +46,9 @@ public static class WindowsLiveComposition
         await cache.InitializeAsync(context, cancellationToken);
         var api = new CommunicationsReadService(transport, cache);
         var realtimeApi = new RealtimeApiService(transport);
-        var mail = new MailProductService(transport, cache, new WindowsDraftAttachmentUploader(http));
+        // One uploader serves the mail service and the document store that streams picked files.
+        var uploader = new WindowsDraftAttachmentUploader(http);
+        var mail = new MailProductService(transport, cache, uploader);
         var voice = new VoiceProductService(transport, cache);
         var digest = new ThreadDigestService(transport, cache);
         var notifications = new LockedNotificationCenterService(
@@ -98,7 +100,7 @@ public static class WindowsLiveComposition
             ),
             cache,
             () => new SystemRealtimeSocket(),
-            notificationConvergence: convergence,
+            notificationCenter: convergence,
             composePresence: composePresence
         );
         // Lacking compose capability is not fatal here: only the gate's SessionGateException falls
@@ -135,7 +137,7 @@ public static class WindowsLiveComposition
             convergence,
             canonical,
             composePresence,
-            new WindowsDraftDocumentStore(),
+            new WindowsDraftDocumentStore(uploader),
             cache,
             context
         );

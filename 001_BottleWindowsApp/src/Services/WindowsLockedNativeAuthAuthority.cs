@@ -223,7 +223,7 @@ internal sealed class WindowsLockedNativeAuthAuthority
 
     private static WindowsLockedNativeTransaction DecodeTransaction(LockedOperationResponse response)
     {
-        if (response.Kind != LockedResponseKind.Data ||
+        if (response.Kind != LockedResponseKind.Json ||
             response.Schema != "native_auth_transaction_created.v1" ||
             response.Bytes is null)
         {
@@ -309,5 +309,5 @@ internal sealed class WindowsLockedNativeAuthAuthority
     private static readonly Regex Verifier = new("^[A-Za-z0-9._~-]{43,128}$", RegexOptions.CultureInvariant);
     private static readonly Regex Proof = new("^[A-Za-z0-9_-]{43}$", RegexOptions.CultureInvariant);
     private static readonly Uri VerifiedCallback =
-        new("https://beta.messaging-service.example/native/callback");
+        new("https://beta.bottlesms.example/native/callback");
 }

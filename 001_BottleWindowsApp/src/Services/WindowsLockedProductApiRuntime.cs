@@ -32,6 +32,7 @@ public sealed record WindowsLockedProductApiRuntime(
     ConversationDiskCache _currentDisk;
     ConversationCacheOwner _currentDiskOwner;
     string _currentDiskAuthority;
+    LockedNativeSessionCredentials _credentials = null!;
     public ConversationCacheRuntime ConversationCache { get; private set; } = null!;
     public LockedOperationExecutor Executor { get; private init; } = null!;
     public string? BackendVersion { get; private set; }
@@ -79,7 +80,7 @@ public sealed record WindowsLockedProductApiRuntime(
     internal bool CurrentCacheEpoch(ConversationCacheLease lease) => CanReadPresentationWindows && _currentDisk.IsCurrentEpoch(lease);
     internal Task<ConversationCacheLease> OpenCurrentCacheAsync(Func<bool>? currentOperation = null) =>
         _currentDisk.OpenCurrentAsync(_currentDiskOwner, _currentDiskAuthority, () => CanReadPresentationWindows, _lifetime.Token, currentOperation);
-    internal async Task<CurrentConversationCatalog?> RestoreCurrentCatalogAsync(string account, Func<bool> current) {
+    internal async Task<CurrentConversationCatalog?> RestoreCurrentCatalogAsync(string? account, Func<bool> current) {
         var lease = await OpenCurrentCacheAsync(current);
         var restored = await _currentDisk.ReadCurrentCatalogAsync(lease, account, _lifetime.Token);
         // Scope is re-checked after the disk read because the await may span an authority or
@@ -95,11 +96,12 @@ public sealed record WindowsLockedProductApiRuntime(
         }
         return restored;
     }
-    internal async Task PersistCurrentCatalogAsync(string account, LockedActivityPage<LockedActivityConversation> page, string? cursor, LockedActivityConversation? selected, Func<bool> current) {
+    internal async Task PersistCurrentCatalogAsync(string? account, LockedActivityPage<LockedActivityConversation> page, string? cursor, LockedActivityConversation? selected, Func<bool> current) {
         var lease = await OpenCurrentCacheAsync(current);
         CheckCurrentWindow("activity_conversation", page.Items.Select(x => (x.ActivityConversationProjectionId, x.Revision, x.ScopeAccountId)));
+        // The all-conversations scope has no account id.
         await _currentDisk.SaveCurrentCatalogAsync(lease, new CurrentConversationCatalog(
-            account, page.Items, page.SnapshotRevision, page.NextCursor, cursor,
+            account!, page.Items, page.SnapshotRevision, page.NextCursor, cursor,
             _currentDiskAuthority, selected), _lifetime.Token);
         if (!current() || !CanReadPresentationWindows) {
             throw new ConversationCacheScopeException();
@@ -260,6 +262,17 @@ public sealed record WindowsLockedProductApiRuntime(
         }
     }
     public event Action? ReceiverRevoked;
+    /// <summary>
+    /// Settles the deferred start of the shared sync and cache loops once the window is in the
+    /// foreground with current authority: it starts them when they have not started (at most once)
+    /// and completes with that start. Without current authority nothing is started; the protected
+    /// presentation that is already retained stays as it is.
+    /// </summary>
+    public async Task SettleRetainedProtectedRolloutAsync(CancellationToken token) {
+        if (token.IsCancellationRequested || !CanReadCurrentWindows) return;
+        StartAfterForeground();
+        if (_startup is { } startup) await startup.WaitAsync(token);
+    }
     public void StartAfterForeground() {
         if (!CanReadCurrentWindows) return;
         // Startup runs at most once; cancellation after disposal is silent, and other failures
@@ -309,7 +322,8 @@ public sealed record WindowsLockedProductApiRuntime(
             new LockedProfileService(executor), new LockedChannelThreadWorkflowService(executor),
             new LockedSmsWorkflowService(executor), new LockedCommunicationDisclosureService(executor),
             new LockedAttachmentService(http, () => runtime?.IsReady == true)) {
-            Executor = executor, _acceptSharedSession = acceptSharedSession, BackendVersion = credentials.BackendVersion
+            Executor = executor, _acceptSharedSession = acceptSharedSession, BackendVersion = credentials.BackendVersion,
+            _credentials = credentials
         };
         // Presentation ownership holds while the live credential family still describes the same
         // session, user, organisation, authorization revision and identical permission and
@@ -389,7 +403,7 @@ public sealed record WindowsLockedProductApiRuntime(
             () => runtime._currentDiskAuthority,
             () => runtime._realtime?.CacheWorkScope,
             async (conversation, account, ct) =>
-                (await runtime.Activity.ReadAsync(context, conversation, ct, account: account)).Value,
+                (await runtime.Activity.ReadAsync(context, conversation, ct, communicationAccountId: account)).Value,
             async (conversation, cursor, anchor, limit, ct) =>
                 context.Permissions.Contains(
                     "communications_disclose_content")

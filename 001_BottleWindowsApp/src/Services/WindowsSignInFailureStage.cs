@@ -28,4 +28,9 @@ internal enum WindowsSignInFailureStage
     WorkspaceChrome = 19,
     WorkspaceDisplay = 20,
     WorkspaceHistory = 21,
+
+    // Bounds of the workspace stages (those after a completed sign-in) that IsWorkspaceFailure
+    // reads: they take the numbers of the first and the last of them.
+    LocalStateOpen = RuntimeCreation,
+    ActiveSchema = WorkspaceHistory,
 }

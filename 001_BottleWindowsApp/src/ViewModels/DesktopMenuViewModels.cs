@@ -1,5 +1,4 @@
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Notifications;
 using Bottle.Windows.Core.Session;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
@@ -196,7 +195,7 @@ public sealed class LiveShellConversationDataSource : IShellConversationDataSour
         }
         // Lists every thread of the target account and picks the match locally; null when the
         // thread is absent, an exception when the id appears twice.
-        var value = await _service.ListThreadsAsync(_context, accountId: conversation.Target.AccountId, cancellationToken: cancellationToken);
+        var value = await _service.ListThreadsAsync(_context, mailboxId: conversation.Target.AccountId!, cursor: null, connectivity: ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
         return value.Value.Data.SingleOrDefault(value => value.Id == conversation.Target.ThreadId);
     }
 }

@@ -27,7 +27,7 @@ public sealed class LockedActivityShellDataSource : IShellConversationDataSource
 
     public async Task<IReadOnlyList<ActivityConversation>> LoadAsync(CancellationToken cancellationToken)
     {
-        var page = await _service.ListAllAsync(_context, cancellationToken: cancellationToken);
+        var page = await _service.ListAllAsync(_context, cursor: null, cancellationToken: cancellationToken);
         // Replaces the cache only after every item converts; a bad revision throws and leaves the
         // previous list in place.
         _current = page.Items.Select(ToShell).ToArray();
@@ -41,7 +41,7 @@ public sealed class LockedActivityShellDataSource : IShellConversationDataSource
 
     public async Task<IReadOnlyList<CustomerActivity>> LoadActivityAsync(ActivityConversation conversation, CancellationToken cancellationToken)
     {
-        var items = await _service.ListActivityAsync(_context, conversation.Id, cancellationToken: cancellationToken);
+        var items = await _service.ListActivityAsync(_context, conversation.Id, cursor: null, cancellationToken: cancellationToken);
         // The service's item order is reversed before mapping, so the shell receives the opposite
         // order to the one the service returns.
         return items.Items.Reverse().Select(item => ToShell(item, conversation)).ToArray();

@@ -23,8 +23,8 @@ public sealed class LockedCrewShellSource
     public async Task<IReadOnlyList<NativeCrew>> ListAsync(string query, CancellationToken cancellationToken)
     {
         // A blank or whitespace query is sent as null, so no filter is applied.
-        var crews = await _directory.ListCrewsAsync(_context, query: string.IsNullOrWhiteSpace(query) ? null : query, limit: 50, cancellationToken: cancellationToken);
-        var threads = await _chat.ListThreadsAsync(_context, cancellationToken: cancellationToken);
+        var crews = await _directory.ListCrewsAsync(_context, cursor: null, query: string.IsNullOrWhiteSpace(query) ? null : query, limit: 50, cancellationToken: cancellationToken);
+        var threads = await _chat.ListThreadsAsync(_context, null, cancellationToken);
         return crews.Items.Select(value =>
         {
             // SingleOrDefault throws if two crew threads share a crew id; a crew with no thread

@@ -8,11 +8,6 @@ namespace Bottle.Windows.App.ViewModels;
 
 public sealed partial class ShellViewModel : INotifyPropertyChanged
 {
-    private string _inboxStatus = "Bottle Inbox waits for an authorized product session.";
-    private string _inboxDisclosurePlainText = "Select an authorized email to reveal its protected content.";
-    private string _inboxDisclosureHtml = "<p>Protected email HTML is hidden until disclosure is requested.</p>";
-    int _inboxLoadGeneration;
-    int _inboxSearchLoadGeneration;
 
     public string InboxStatus
     {
@@ -34,7 +29,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task LoadInboxMailboxesAsync(CancellationToken cancellationToken)
     {
-        if (_reads is null || ReadContext is null)
+        if (_reads is null || _organizationContext is null)
         {
             PurgeInboxUi("Inbox requires an authorized Bottle product session.");
             return;
@@ -45,7 +40,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         InboxStatus = "Loading authorized mailboxes…";
         try
         {
-            var result = await _reads.ListMailboxesAsync(ReadContext, cancellationToken: cancellationToken);
+            var result = await _reads.ListMailboxesAsync(_organizationContext, ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             if (generation != _inboxLoadGeneration) return;
             InboxMailboxes.Clear();
             foreach (var mailbox in result.Value.Data) InboxMailboxes.Add(new MailboxRowViewModel(mailbox));
@@ -65,7 +60,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 // The flag is set before the await, so a concurrent reload cannot start a second
                 // restore.
                 _inboxRouteRestoreAttempted = true;
-                var route = await _inboxRoutes.RestoreAsync(ReadContext, cancellationToken);
+                var route = await _inboxRoutes.RestoreAsync(_organizationContext, cancellationToken);
                 if (route is not null) await RestoreInboxRouteAsync(route, cancellationToken);
             }
         }
@@ -161,11 +156,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
         // Mark-read runs only after history loaded and the route was saved. It is skipped for
         // threads with no unread count, and its failure leaves the opened thread in place.
-        if (_sharedWork is null || ReadContext is null || row.Source.ReadState.UnreadCount == 0) return;
+        if (_mailService is null || _organizationContext is null || row.Source.ReadState.UnreadCount == 0) return;
         try
         {
-            await _sharedWork.MarkReadAsync(
-                ReadContext,
+            await _mailService.MarkReadAsync(
+                _organizationContext,
                 row.Source.Id,
                 new MarkEmailThreadReadRequest(
                     row.Source.LatestCommunicationId,
@@ -190,10 +185,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         // be disclosed, and activity results yield no target.
         var communicationId = _selectedInboxMessage?.Source.Id
             ?? (_selectedInboxSearchResult?.Source.Channel == "email" ? _selectedInboxSearchResult.Source.CommunicationId : null);
-        if (_sharedWork is null || ReadContext is null || communicationId is null || !CanDisclose) return;
+        if (_mailService is null || _organizationContext is null || communicationId is null || !CanDisclose) return;
         try
         {
-            var content = await _sharedWork.GetContentAsync(ReadContext, communicationId, cancellationToken);
+            var content = await _mailService.GetContentAsync(_organizationContext, communicationId, cancellationToken);
             InboxDisclosurePlainText = content.PlainText;
             InboxDisclosureHtml = content.SanitizedHtml;
             InboxAttachments.Clear();
@@ -238,8 +233,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task SearchAssociationContactsAsync(CancellationToken cancellationToken)
     {
-        if (_directory is null || ReadContext is null || AssociationTarget() is null
-            || !ReadContext.Session.PermissionSet.Contains("communication:reassign"))
+        if (_directory is null || _organizationContext is null || AssociationTarget() is null
+            || !_organizationContext.Session.PermissionSet.Contains("communication:reassign"))
         {
             ClearAssociationPicker("Select a server-authored unmatched inbound email before searching Contacts.");
             return;
@@ -247,7 +242,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         AssociationStatus = "Searching existing active Contacts…";
         try
         {
-            var result = await _directory.ListContactsAsync(ReadContext, AssociationContactQuery, "active", null, cancellationToken: cancellationToken);
+            var result = await _directory.ListContactsAsync(_organizationContext, AssociationContactQuery, "active", null, ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             AssociationContacts.Clear();
             SelectedAssociationContact = null;
             // Archived or spam contacts are never offered, even if the server returns them for the
@@ -280,7 +275,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         var target = AssociationTarget();
         var selected = SelectedAssociationContact;
-        if (!CanAssociateSelectedInboxEmail || _sharedWork is null || ReadContext is null || target is null || selected is null) return;
+        if (!CanAssociateSelectedInboxEmail || _mailService is null || _organizationContext is null || target is null || selected is null) return;
         // A new endpoint opens a new association operation. Reusing the previous key with its new expected revision
         // would rightly conflict and leave a successful rapid sequence stranded at the start step.
         if (!_contactAssociationIntents.TryGetValue(target.CommunicationId, out var intent)
@@ -300,13 +295,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         AssociationStatus = $"Associating this inbound email with {selected.DisplayName}…";
         try
         {
-            var outcome = await _sharedWork.AssociateContactAsync(
-                ReadContext,
+            var outcome = await _mailService.AssociateContactAsync(
+                _organizationContext,
                 target.CommunicationId,
                 new AssociateCommunicationContactRequest(
                     intent.ContactId,
                     intent.ExpectedAssociationRevision,
-                    RebindHistoricalThread: false,
+                    MoveHistoricalThread: false,
                     "Confirmed by a Bottle Windows user",
                     intent.IdempotencyKey),
                 cancellationToken);
@@ -361,8 +356,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     public async Task CreateContactForSelectedInboundAsync(CancellationToken cancellationToken)
     {
         var target = AssociationTarget();
-        if (!CanCreateContactForSelectedInboxEmail || _sharedWork is null
-            || ReadContext is null || target is null) return;
+        if (!CanCreateContactForSelectedInboxEmail || _mailService is null
+            || _organizationContext is null || target is null) return;
         var contact = CurrentContactCreateInput(target);
         if (contact is null) return;
         // The create intent is looked up by communication only, and is never replaced here once
@@ -389,14 +384,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         AssociationStatus = "Creating the email-only Contact and confirming this exact sender association…";
         try
         {
-            var result = await _sharedWork.CreateContactForCommunicationAsync(
-                ReadContext,
+            var result = await _mailService.CreateContactForCommunicationAsync(
+                _organizationContext,
                 target.CommunicationId,
                 target.EndpointId,
                 target.NormalizedEmail,
                 new CreateContactForCommunicationRequest(
                     intent.ExpectedAssociationRevision,
-                    RebindHistoricalThread: false,
+                    MoveHistoricalThread: false,
                     intent.Contact,
                     "Created by a Bottle Windows user from the selected unknown inbound sender",
                     intent.IdempotencyKey),
@@ -504,7 +499,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     private async Task LoadInboxPageAsync(bool append, CancellationToken cancellationToken)
     {
-        if (_reads is null || ReadContext is null || _selectedInboxMailbox is null || _selectedInboxFolder is null
+        if (_reads is null || _organizationContext is null || _selectedInboxMailbox is null || _selectedInboxFolder is null
             || (append && _inboxCursor is null)) return;
         // Each call takes a fresh generation. A response whose generation is no longer current is
         // dropped, and its failure is not reported either.
@@ -519,8 +514,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         InboxStatus = append ? $"Loading more {queue.DisplayName} threads…" : $"Loading {folder.DisplayName} · {queue.DisplayName}…";
         try
         {
-            var result = await _reads.ListMailboxFolderAsync(ReadContext, mailbox, folder.Source, queue.Filter,
-                cursor, snapshot, cancellationToken: cancellationToken);
+            var result = await _reads.ListMailboxFolderAsync(_organizationContext, mailbox, folder.Source, queue.Filter,
+                cursor, snapshot, ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             // Besides the generation check, re-verify that mailbox, folder and queue filter are
             // unchanged, so a page fetched for an earlier selection is never merged into the
             // current list.
@@ -594,7 +589,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     private async Task LoadInboxSearchPageAsync(bool append, CancellationToken cancellationToken)
     {
-        if (_reads is null || ReadContext is null || string.IsNullOrWhiteSpace(_inboxSearchQuery)
+        if (_reads is null || _organizationContext is null || string.IsNullOrWhiteSpace(_inboxSearchQuery)
             || (append && _inboxSearchCursor is null)) return;
         var generation = ++_inboxSearchLoadGeneration;
         var query = _inboxSearchQuery;
@@ -603,7 +598,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         InboxStatus = append ? "Loading more authorized search results…" : "Searching…";
         try
         {
-            var result = await _reads.SearchAsync(ReadContext, query, cursor, snapshot, cancellationToken: cancellationToken);
+            var result = await _reads.SearchAsync(_organizationContext, query, cursor, snapshot, ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             // Drop the response if a newer search started or the query changed meanwhile. Search
             // uses its own generation counter, separate from the inbox list.
             if (generation != _inboxSearchLoadGeneration || _inboxSearchQuery != query) return;

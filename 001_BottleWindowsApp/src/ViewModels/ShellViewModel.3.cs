@@ -19,7 +19,7 @@ public sealed partial class ShellViewModel
     {
         // Appending needs a cursor; with no cursor there are no further pages, so the call does
         // nothing.
-        if (_reads is null || _guard is null || _selectedInboxThread is null
+        if (_reads is null || _organizationContext is null || _selectedInboxThread is null
             || append && _inboxMessageCursor is null)
         {
             return;
@@ -36,11 +36,11 @@ public sealed partial class ShellViewModel
         try
         {
             var page = await _reads.ListEmailThreadMessagesAsync(
-                _guard,
+                _organizationContext,
                 thread,
                 cursor,
                 snapshotAt,
-                cancellationToken: cancellationToken);
+                ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             // The generation check drops a response that a newer load, a purge or a thread switch
             // has overtaken; comparing the thread id as well guards against a switch that did not
             // bump the generation.
@@ -115,7 +115,7 @@ public sealed partial class ShellViewModel
         CancellationToken cancellationToken,
         AuthorizedInboxRoute? restoreRoute = null)
     {
-        if (_reads is null || _guard is null || _selectedInboxMailbox is null)
+        if (_reads is null || _organizationContext is null || _selectedInboxMailbox is null)
         {
             return;
         }
@@ -126,9 +126,9 @@ public sealed partial class ShellViewModel
         try
         {
             var folders = await _reads.ListMailboxFoldersAsync(
-                _guard,
+                _organizationContext,
                 mailbox,
-                cancellationToken: cancellationToken);
+                ReadConnectivity.NetworkPreferred, cancellationToken: cancellationToken);
             // The generation and the mailbox id are both checked so folders of a mailbox that is
             // no longer selected are never shown.
             if (generation != _inboxLoadGeneration
@@ -196,13 +196,13 @@ public sealed partial class ShellViewModel
         // A saved route whose mailbox is no longer listed is forgotten so it is not retried on the
         // next start.
         var mailbox = InboxMailboxes.SingleOrDefault(value => value.Source.Id == route.MailboxId);
-        if (mailbox is null || _inboxRoutes is null || _guard is null)
+        if (mailbox is null || _inboxRoutes is null || _organizationContext is null)
         {
             // Forgetting needs both the store and the guard; without them only the status is
             // updated.
-            if (_inboxRoutes is not null && _guard is not null)
+            if (_inboxRoutes is not null && _organizationContext is not null)
             {
-                await _inboxRoutes.ForgetAsync(_guard, cancellationToken);
+                await _inboxRoutes.ForgetAsync(_organizationContext, cancellationToken);
             }
 
             InboxStatus = "The saved Inbox route is no longer authorized.";
@@ -229,9 +229,9 @@ public sealed partial class ShellViewModel
         var thread = InboxThreads.SingleOrDefault(value => value.Source.Id == route.ThreadId);
         if (thread is null)
         {
-            if (_inboxRoutes is not null && _guard is not null)
+            if (_inboxRoutes is not null && _organizationContext is not null)
             {
-                await _inboxRoutes.ForgetAsync(_guard, cancellationToken);
+                await _inboxRoutes.ForgetAsync(_organizationContext, cancellationToken);
             }
 
             InboxStatus = "The saved Inbox thread is no longer in the authorized route.";
@@ -247,9 +247,9 @@ public sealed partial class ShellViewModel
                 value => value.Source.Id == route.CommunicationId);
             if (message is null)
             {
-                if (_inboxRoutes is not null && _guard is not null)
+                if (_inboxRoutes is not null && _organizationContext is not null)
                 {
-                    await _inboxRoutes.ForgetAsync(_guard, cancellationToken);
+                    await _inboxRoutes.ForgetAsync(_organizationContext, cancellationToken);
                 }
 
                 InboxStatus = "The saved Inbox message is no longer in the authorized route.";
@@ -266,14 +266,14 @@ public sealed partial class ShellViewModel
 
     private async Task RememberInboxRouteAsync(CancellationToken cancellationToken)
     {
-        if (_inboxRoutes is null || _guard is null
+        if (_inboxRoutes is null || _organizationContext is null
             || _selectedInboxMailbox is null || _selectedInboxFolder is null)
         {
             return;
         }
 
         await _inboxRoutes.RememberAsync(
-            _guard,
+            _organizationContext,
             new AuthorizedInboxRoute(
                 _selectedInboxMailbox.Id,
                 _selectedInboxFolder.Key,
@@ -528,13 +528,13 @@ public sealed partial class ShellViewModel
         NativeSmsMessagingService? smsMessaging = null,
         ComposePresenceConvergence? composePresence = null)
     {
-        _compose = compose;
-        _mail = mail;
-        _voice = voice;
-        _threadDigests = threadDigests;
-        _notificationService = notificationService;
-        _guard = context;
-        _documents = documents;
+        _composeCoordinator = compose;
+        _mailService = mail;
+        _voiceService = voice;
+        _threadDigestService = threadDigests;
+        _notificationCenter = notificationService;
+        _organizationContext = context;
+        _draftStore = documents;
         ContactRows = [];
         CrewRows = [];
         InternalRecipients = [];
@@ -634,17 +634,17 @@ public sealed partial class ShellViewModel
     public ProductBuildDiagnostics BuildDiagnostics { get; }
     /// <summary>
     /// Live mode needs both the mail service and an authorized context; CanDisclose and CanCompose
-    /// depend on this check before dereferencing _guard.
+    /// depend on this check before dereferencing _organizationContext.
     /// </summary>
-    public bool IsLive => _mail is not null && _guard is not null;
-    public bool CanUseSmsInitiation => _smsInitiation is not null && _guard is not null;
+    public bool IsLive => _mailService is not null && _organizationContext is not null;
+    public bool CanUseSmsInitiation => _smsInitiation is not null && _organizationContext is not null;
     public bool CanStartSmsConversation =>
         CanUseSmsInitiation
         && !_smsInitiationBusy
         && _selectedSmsNumber?.Source is { Silenced: false }
         && _selectedSmsContact?.IsEligible == true;
     public bool CanUseSmsMessaging =>
-        _smsMessaging is not null && _guard is not null;
+        _smsMessaging is not null && _organizationContext is not null;
     public bool IsSmsSelected => Selected?.Source.Target.Channel == "sms";
     public Visibility SmsConversationVisibility =>
         IsSmsSelected ? Visibility.Visible : Visibility.Collapsed;
@@ -689,10 +689,10 @@ public sealed partial class ShellViewModel
         }
     }
     /// <summary>
-    /// The null-forgiving operator depends on IsLive having already confirmed that _guard is set.
+    /// The null-forgiving operator depends on IsLive having already confirmed that _organizationContext is set.
     /// </summary>
-    public bool CanDisclose => IsLive && _guard!.Session.Capabilities
+    public bool CanDisclose => IsLive && _organizationContext!.Session.Capabilities
         .Contains("mail-content.v1");
-    public bool CanCompose => IsLive && _compose is not null && _guard!.Session.Capabilities
-        .Contains("mail-compose.v1") && _guard!.Session.PermissionSet.Contains("mail:send");
+    public bool CanCompose => IsLive && _composeCoordinator is not null && _organizationContext!.Session.Capabilities
+        .Contains("mail-compose.v1") && _organizationContext!.Session.PermissionSet.Contains("mail:send");
 }

@@ -6,12 +6,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Api.Diagnostics;
-using Bottle.Windows.Core.Attachment;
-using Bottle.Windows.Core.Attachment.Handlers;
-using Bottle.Windows.Core.Communication;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Deployment;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
 using Microsoft.Windows.AppNotifications;
@@ -30,9 +25,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         && _draft is not null
         && !_draftAttachmentRemovalPending
         && !_draftAttachmentRemovalRequiresRefresh
-        && _workspace.Session.Capabilities.Contains("mail-draft-attachments.v1")
-        && _workspace.Session.FeatureSet.Contains("mailDraftAttachments");
-    public bool CanWorkflow => IsLive && _workspace.Session.PermissionSet.Contains("communication:workflow");
+        && _organizationContext.Session.Capabilities.Contains("mail-draft-attachments.v1")
+        && _organizationContext.Session.FeatureSet.Contains("mailDraftAttachments");
+    public bool CanWorkflow => IsLive && _organizationContext.Session.PermissionSet.Contains("communication:workflow");
     public bool CanChangeSelectedWorkState => CanWorkflow
         && _selectedEmailThread is not null && !_workStateBusy.Contains(_selectedEmailThread.Id);
     public bool CanChangeSelectedInboxWorkState => CanChangeSelectedWorkState
@@ -43,7 +38,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     public string WorkStateActionHelpText => _selectedEmailThread?.WorkState.State == "complete"
         ? "Reopens this email thread for the team"
         : "Completes this email thread for the team";
-    public bool CanInternalNote => IsLive && _workspace.Session.PermissionSet.Contains("communication:internal-note:write");
+    public bool CanInternalNote => IsLive && _organizationContext.Session.PermissionSet.Contains("communication:internal-note:write");
     public bool CanChangeSelectedPin => CanInternalNote
         && _selectedEmailThread is not null
         && SelectedActivity?.Source.Channel == "email";
@@ -64,32 +59,32 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         && AttachmentsReady
         && _collision?.ReviewCommunicationId is not null;
     public bool CanMutateSelectedEmail => _selectedEmailThread is not null;
-    public bool CanDiscloseTranscript => _transcripts is not null
-        && _workspace is not null
+    public bool CanDiscloseTranscript => _voiceService is not null
+        && _organizationContext is not null
         && SelectedActivity?.Source.Channel == "voice_history"
-        && _workspace.Session.FeatureSet.Contains("omnichannelTimeline")
-        && _workspace.Session.PermissionSet.Contains("voice:transcript:read");
-    public bool CanReadThreadDigest => _threadDigests is not null
-        && _workspace is not null
+        && _organizationContext.Session.FeatureSet.Contains("omnichannelTimeline")
+        && _organizationContext.Session.PermissionSet.Contains("voice:transcript:read");
+    public bool CanReadThreadDigest => _threadDigestService is not null
+        && _organizationContext is not null
         && _selectedEmailThread is not null
-        && _workspace.Session.Capabilities.Contains("communications.v1")
-        && _workspace.Session.Capabilities.Contains("ai-artifacts.v1")
-        && _workspace.Session.FeatureSet.Contains("aiSummaries")
-        && _workspace.Session.PermissionSet.Contains("mail:read")
-        && _workspace.Session.PermissionSet.Contains("communication:summary:read");
+        && _organizationContext.Session.Capabilities.Contains("communications.v1")
+        && _organizationContext.Session.Capabilities.Contains("ai-artifacts.v1")
+        && _organizationContext.Session.FeatureSet.Contains("aiSummaries")
+        && _organizationContext.Session.PermissionSet.Contains("mail:read")
+        && _organizationContext.Session.PermissionSet.Contains("communication:summary:read");
     /// <summary>
     /// The source is offered for review only when the digest is ready and belongs to the currently
     /// selected email thread.
     /// </summary>
     public bool CanReviewThreadDigestSource =>
         _threadDigest?.State == "ready" && _threadDigest.Source?.Id == _selectedEmailThread?.Id;
-    public bool CanReadNotifications => _notificationCenter is not null && _workspace is not null
-        && _workspace.Session.Capabilities.Contains("notifications.v1")
-        && _workspace.Session.Capabilities.Contains("omnichannel_notifications")
-        && _workspace.Session.FeatureSet.Contains("omnichannelNotifications")
-        && _workspace.Session.PermissionSet.Contains("notification:read");
+    public bool CanReadNotifications => _notificationCenter is not null && _organizationContext is not null
+        && _organizationContext.Session.Capabilities.Contains("notifications.v1")
+        && _organizationContext.Session.Capabilities.Contains("omnichannel_notifications")
+        && _organizationContext.Session.FeatureSet.Contains("omnichannelNotifications")
+        && _organizationContext.Session.PermissionSet.Contains("notification:read");
     public bool CanManageNotificationPreferences => CanReadNotifications
-        && _notificationCenter!.SupportsPreferences && _workspace.Session.PermissionSet.Contains("notification:preferences:write");
+        && _notificationCenter!.SupportsPreferences && _organizationContext.Session.PermissionSet.Contains("notification:preferences:write");
     public bool CanSaveNotificationPreferences => CanManageNotificationPreferences
         && !_notificationPreferenceBusy && !_notificationPreferencesRequireReload
         && NotificationPreferences.Count > 0;
@@ -238,7 +233,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
     public void RefreshComposePresence()
     {
-        if (_composePresence is null || _workspace is null || Selected is null || !_workspace.Session.Capabilities.Contains("compose-presence.v1"))
+        if (_composePresence is null || _organizationContext is null || Selected is null || !_organizationContext.Session.Capabilities.Contains("compose-presence.v1"))
         {
             ComposePresenceStatus = string.Empty;
             return;
@@ -251,14 +246,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         };
         // An unsupported channel yields the default tuple, whose null members skip the presence
         // lookup.
-        if (target.Item1 is null || target.ThreadId is null || !_composePresence.TryRead(_workspace, target.Item1, target.ThreadId, out var presence) || presence is null)
+        if (target.Item1 is null || target.ThreadId is null || !_composePresence.TryRead(_organizationContext, target.Item1, target.ThreadId, out var presence) || presence is null)
         {
             ComposePresenceStatus = string.Empty;
             return;
         }
         // Only other users whose presence has not expired are counted. The current user's own
         // entry is excluded.
-        var others = presence.Composers.Where(value => value.UserId != _workspace.Session.UserId && value.ExpiresAt > DateTimeOffset.UtcNow).Select(value => value.DisplayName).ToArray();
+        var others = presence.Composers.Where(value => value.UserId != _organizationContext.Session.UserId && value.ExpiresAt > DateTimeOffset.UtcNow).Select(value => value.DisplayName).ToArray();
         // With three or more composers, two names are shown and the rest are counted. For example,
         // 5 composers show "A, B, and 3 others are composing…".
         ComposePresenceStatus = others.Length switch
@@ -381,7 +376,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
     public async Task ApplyCommunicationsInvalidationAsync(CommunicationsInvalidation invalidation, CancellationToken cancellationToken)
     {
-        if (!IsLive || _workspace is not { } workspace) return;
+        if (!IsLive || _organizationContext is not { } workspace) return;
         // Any change of organization, authorization revision or cache generation, or an explicit
         // purge, means the content on screen may no longer be permitted. Everything visible is
         // wiped instead of being refreshed.
@@ -436,13 +431,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task LoadSmsNumbersAsync(CancellationToken cancellationToken)
     {
-        if (!CanUseSmsInitiation || _smsInitiation is null || _workspace is null) return;
+        if (!CanUseSmsInitiation || _smsInitiation is null || _organizationContext is null) return;
         SmsStatus = "Loading authorized texting numbers…";
         try
         {
             // Only the first page of up to 100 numbers is requested. HasNextPage is reported in
             // the status text, not fetched.
-            var page = await _smsInitiation.ListNumbersAsync(_workspace, 1, 100, cancellationToken);
+            var page = await _smsInitiation.ListNumbersAsync(_organizationContext, 1, 100, cancellationToken);
             SmsNumbers.Clear();
             foreach (var number in page.Data) SmsNumbers.Add(new SmsNumberRowViewModel(number));
             // The first number that is not silenced is preferred. A silenced number is chosen only
@@ -466,13 +461,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task SearchSmsContactsAsync(CancellationToken cancellationToken)
     {
-        if (!CanUseSmsInitiation || _smsInitiation is null || _workspace is null || _selectedSmsNumber is null || _selectedSmsNumber.Source.Silenced)
+        if (!CanUseSmsInitiation || _smsInitiation is null || _organizationContext is null || _selectedSmsNumber is null || _selectedSmsNumber.Source.Silenced)
             return;
         var number = _selectedSmsNumber.Source;
         SmsStatus = "Searching authorized text contacts…";
         try
         {
-            var page = await _smsInitiation.ListContactsAsync(_workspace, number.Id, SmsContactSearch, 1, 100, cancellationToken);
+            var page = await _smsInitiation.ListContactsAsync(_organizationContext, number.Id, SmsContactSearch, 1, 100, cancellationToken);
             // The user may have picked another texting number during the search. Contacts for the
             // old number are discarded so they are never offered under the new one.
             if (_selectedSmsNumber?.Source.Id != number.Id) return;
@@ -497,7 +492,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task StartSmsConversationAsync(CancellationToken cancellationToken)
     {
-        if (!CanStartSmsConversation || _smsInitiation is null || _workspace is null
+        if (!CanStartSmsConversation || _smsInitiation is null || _organizationContext is null
             || _selectedSmsNumber is null || _selectedSmsContact is null) return;
         var number = _selectedSmsNumber.Source;
         var contact = _selectedSmsContact.Source;
@@ -511,7 +506,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // Key("sms_conversation") goes with the request, so a repeat after an unknown outcome
             // can resolve to the same conversation. The list is then reloaded to find the row for
             // the returned conversation Id.
-            var conversation = await _smsInitiation.FindOrCreateAsync(_workspace, number.Id, contact.Id, Key("sms_conversation"), cancellationToken);
+            var conversation = await _smsInitiation.FindOrCreateAsync(_organizationContext, number.Id, contact.Id, Key("sms_conversation"), cancellationToken);
             var value = await _dataSource.LoadAsync(cancellationToken);
             Conversations.Clear();
             foreach (var item in value) Conversations.Add(new ConversationRowViewModel(item));
@@ -548,63 +543,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         SmsStatus = status;
     }
 
-    private async Task LoadSelectedSmsAsync(ActivityConversation conversation, int generation, CancellationToken cancellationToken)
-    {
-        // SMS history requires an SMS target, the communications.v1 capability and both read
-        // permissions. When any is missing, the history is cleared, but only if this selection is
-        // still current.
-        if (!conversation.Target.IsSms || _smsMessages is null || _workspace is null || !conversation.Capabilities.Contains("communications.v1")
-            || !_workspace.Session.PermissionSet.Contains("mail:read") || !_workspace.Session.PermissionSet.Contains("communication:sms-message:read"))
-        {
-            if (generation == _selectionGeneration) ClearSmsMessages("Text messages are not available for this account.");
-            return;
-        }
-        SmsMessageStatus = "Refreshing authorized message history…";
-        try
-        {
-            var page = await _smsMessages.ListMessagesAsync(_workspace, conversation.Target.ThreadId!, 1, 100, cancellationToken);
-            // Another selection may have started while the request was in flight. Results for an
-            // older generation must not overwrite the messages of the current selection.
-            if (generation != _selectionGeneration) return;
-            _smsMessagesCurrent = true; SmsMessages.Clear();
-            foreach (var message in page.Data) SmsMessages.Add(message);
-            SmsMessageStatus = page.Data.Count == 0 ? "No Bottle messages have been delivered yet." : page.Pagination.HasNextPage ? "Showing the newest 100 Bottle messages." : "Bottle message history is current.";
-            SmsReplyBody = string.Empty;
-        }
-        catch (SessionGateException) { ClearSmsMessages("Text disclosure authorization changed. Sign in again."); }
-        catch (Exception) { if (generation == _selectionGeneration) ClearSmsMessages("Messages are unavailable. Refresh when access is restored."); }
-    }
-
     public Task RefreshSelectedSmsAsync(CancellationToken cancellationToken)
-        => Selected is { } selection ? LoadSelectedSmsAsync(selection.Source, _selectionGeneration, cancellationToken) : Task.CompletedTask;
-
-    public async Task SendSmsReplyAsync(CancellationToken cancellationToken)
-    {
-        if (!CanSendSmsReply || _smsReplies is null || !_smsMessagesCurrent || _workspace?.Session is not { } session
-            || Selected is not { Source.Target.Channel: "sms" } selection) return;
-        // The reply is anchored to the last loaded message: its sender number, carrier number and
-        // UpdatedAt go to the server. If the conversation changed since loading, the send fails
-        // with OutboundConflictException. Callers rely on CanSendSmsReply and _smsMessagesCurrent
-        // to ensure SmsMessages is not empty here, because [^1] throws on an empty list.
-        var body = SmsReplyBody.Trim(); var first = SmsMessages[^1]; var target = selection.Source.Target;
-        _smsReplyBusy = true; OnPropertyChanged(nameof(CanSendSmsReply));
-        SmsMessageStatus = "Sending through Bottle…";
-        try
-        {
-            // Key("sms_reply") is passed with the send, so a retried request can be recognised as
-            // the same reply.
-            var receipt = await _smsReplies.SendAsync(session, target.ThreadId!, body, "user_submitted", first.FromNumber, first.CarrierNumberId, first.UpdatedAt, Key("sms_reply"), cancellationToken);
-            // After a send, the loaded history no longer matches the server. Clearing it resets
-            // _smsMessagesCurrent, so a second reply cannot be sent until the conversation is
-            // refreshed.
-            ClearSmsMessages("Reply saved. Delivery will update after the next Bottle refresh.");
-            ApplyOutboundAction(new OutboundActionReceipt(receipt.CommunicationId, receipt.ThreadId, receipt.State, receipt.Gateway, receipt.UpdatedAt, receipt.ProviderAction, receipt.RecoveryAction));
-        }
-        catch (SessionGateException) { ClearSmsMessages("Text reply authorization changed. Sign in again."); }
-        catch (OutboundConflictException) { ClearSmsMessages("The conversation changed after opening. Refresh before sending again."); }
-        catch (Exception) { SmsMessageStatus = "Send outcome is unknown. Refresh the conversation before retrying."; }
-        finally { _smsReplyBusy = false; OnPropertyChanged(nameof(CanSendSmsReply)); }
-    }
+        => Selected is { } selection ? LoadDisclosedMessagesAsync(selection.Source, _selectionGeneration, cancellationToken) : Task.CompletedTask;
 
     private void ClearSmsMessages(string status)
     {
@@ -627,11 +567,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task RefreshNotificationsAsync(CancellationToken cancellationToken)
     {
-        if (!CanReadNotifications || _notificationCenter is null || _workspace is null) return;
+        if (!CanReadNotifications || _notificationCenter is null || _organizationContext is null) return;
         try
         {
             NotificationStatus = "Refreshing notifications.";
-            var page = await _notificationCenter.ListPageAsync(_workspace, "all", null, cancellationToken);
+            var page = await _notificationCenter.ListPageAsync(_organizationContext, "all", null, cancellationToken);
             // Unread count comes from the page's UnseenCount. The scope is reported as not purged
             // because the list call succeeded.
             ApplyNotificationSnapshot(new NotificationCenterSnapshot(page.Items, page.UnseenCount, 0, false));
@@ -647,11 +587,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
     public async Task LoadNotificationPreferencesAsync(CancellationToken cancellationToken)
     {
-        if (!CanManageNotificationPreferences || _notificationCenter is null || _workspace is null) return;
+        if (!CanManageNotificationPreferences || _notificationCenter is null || _organizationContext is null) return;
         NotificationPreferenceStatus = "Loading current Bottle notification preferences.";
         try
         {
-            var preferences = await _notificationCenter.ListPreferencesAsync(_workspace, cancellationToken);
+            var preferences = await _notificationCenter.ListPreferencesAsync(_organizationContext, cancellationToken);
             ApplyNotificationPreferences(preferences);
             NotificationPreferenceStatus = preferences.Count == 0
                 ? "Bottle has no editable notification preferences for this account."
@@ -668,7 +608,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
     public async Task SaveNotificationPreferencesAsync(CancellationToken cancellationToken)
     {
-        if (!CanSaveNotificationPreferences || _notificationCenter is null || _workspace is null) return;
+        if (!CanSaveNotificationPreferences || _notificationCenter is null || _organizationContext is null) return;
         _notificationPreferenceBusy = true;
         OnPropertyChanged(nameof(CanSaveNotificationPreferences));
         NotificationPreferenceStatus = "Saving the complete preference set to Bottle.";
@@ -678,7 +618,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // unchanged ones. Key("notification_preferences") identifies this save attempt.
             var request = new ReplaceNotificationPreferencesRequest(NotificationPreferences.Select(value => new ReplaceNotificationPreference(
                 value.Source.Channel, value.Source.AccountId, value.Enabled, value.Source.SuppressUntil)).ToArray(), Key("notification_preferences"));
-            ApplyNotificationPreferences(await _notificationCenter.ReplacePreferencesAsync(_workspace, request, DateTimeOffset.UtcNow, cancellationToken));
+            ApplyNotificationPreferences(await _notificationCenter.ReplacePreferencesAsync(_organizationContext, request, DateTimeOffset.UtcNow, cancellationToken));
             NotificationPreferenceStatus = "Bottle notification preferences saved.";
         }
         catch (SessionGateException)

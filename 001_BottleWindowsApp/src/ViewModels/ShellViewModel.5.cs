@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Threading;
 using Bottle.Windows.App.Services;
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Caching;
 using Bottle.Windows.Core.Contracts;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
@@ -44,27 +43,27 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         if (
             !CanReadNotifications ||
-            _authorization is null ||
-            _session is null)
+            _notificationCenter is null ||
+            _organizationContext is null)
         {
             return;
         }
         NativeNotificationRoute route;
         try
         {
-            if (!_notificationLaunch.Accept(selected.Source, _session))
+            if (!_notificationLaunch.Accept(selected.Source, _organizationContext))
             {
                 return;
             }
             // Accept retains the route and Consume takes it. A null here means nothing was
             // retained, which is treated as a contract failure and handled by the catch below.
-            route = _notificationLaunch.Consume(_session)
+            route = _notificationLaunch.Consume(_organizationContext)
                 ?? throw new ContractViolationException(
                     "Notification route was not retained.");
             if (selected.Source.State == "unread")
             {
-                await _authorization.MarkReadAsync(
-                    _session,
+                await _notificationCenter.MarkReadAsync(
+                    _organizationContext,
                     selected.Source.Id,
                     Key("notification_read"),
                     cancellationToken);
@@ -120,15 +119,15 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         if (
             !CanReadNotifications ||
-            _authorization is null ||
-            _session is null)
+            _notificationCenter is null ||
+            _organizationContext is null)
         {
             return;
         }
         try
         {
-            var current = await _authorization.FindAsync(
-                _session,
+            var current = await _notificationCenter.FindAsync(
+                _organizationContext,
                 notificationId,
                 cancellationToken);
             // Only a notification present in the current authorized snapshot is opened. It is
@@ -203,11 +202,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             ClearThreadDigest("Refresh the existing AI digest for this authorized email thread.");
             OnPropertyChanged(nameof(CanReadThreadDigest));
             await LoadFromIdentitiesAsync(claimedSource);
-            await LoadSelectedSmsAsync(claimedSource, generation, CancellationToken.None);
+            await LoadDisclosedMessagesAsync(claimedSource, generation, CancellationToken.None);
             var draftId = _selectedEmailThread?.DraftId;
-            if (draftId is not null && _quickActions is not null && _session is not null)
+            if (draftId is not null && _mailService is not null && _organizationContext is not null)
             {
-                await RestoreDraftAsync(draftId, CancellationToken.None);
+                await LoadDraftAsync(draftId, CancellationToken.None);
             }
             LoadState = "Current";
         }
@@ -260,8 +259,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         if (
             !CanDiscloseTranscript ||
-            _voice is null ||
-            _session is null ||
+            _voiceService is null ||
+            _organizationContext is null ||
             SelectedActivity is null)
         {
             return;
@@ -270,8 +269,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         try
         {
             TranscriptStatus = "Authorizing the current transcript source.";
-            var detail = await _voice.GetCallAsync(
-                _session,
+            var detail = await _voiceService.GetCallAsync(
+                _organizationContext,
                 communicationId,
                 cancellationToken);
             // Only the "available" state fetches text. Any other state is mapped by
@@ -279,8 +278,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // catch.
             if (detail.Transcript.State == "available")
             {
-                var text = await _voice.GetTranscriptAsync(
-                    _session,
+                var text = await _voiceService.GetTranscriptAsync(
+                    _organizationContext,
                     detail,
                     cancellationToken);
                 TranscriptText = text;
@@ -316,8 +315,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         if (
             !CanReadThreadDigest ||
-            _threadDigests is null ||
-            _session is null ||
+            _threadDigestService is null ||
+            _organizationContext is null ||
             _selectedEmailThread is null)
         {
             return;
@@ -330,8 +329,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             "Authorizing the current thread digest source.";
         try
         {
-            var result = await _threadDigests.GetAsync(
-                _session,
+            var result = await _threadDigestService.GetAsync(
+                _organizationContext,
                 threadId,
                 expectedSource,
                 cancellationToken);
@@ -452,319 +451,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         };
         ActionStatus = "Transcript state refreshed from Bottle.";
     }
-    public async Task DiscloseSelectedEmailAsync(
-        CancellationToken cancellationToken)
-    {
-        // The selection is captured once, so the checks and the communication id refer to the same
-        // row even if it changes later.
-        var selectedActivity = SelectedActivity;
-        if (!CanDiscloseEmailBody || _communications == null ||
-            _session == null || selectedActivity == null) { return; }
-        var communicationId = selectedActivity.Source.CommunicationId;
-        // The generation and communication id are recorded so that a body arriving after the
-        // selection changed is never shown against another message.
-        var generation = _selectionGeneration;
-        try
-        {
-            EmailDisclosureStatus = "Fetching current Gmail-fidelity body from the authorized custom domain.";
-            var result = await _communications.GetEmailBodyAsync(
-                _session, communicationId, cancellationToken);
-            // A late result for a message that is no longer selected is dropped without touching
-            // the display.
-            if (!IsCurrentEmailDisclosure(generation, communicationId)) { return; }
-            EmailHtmlUri = result.Content.HtmlUrl;
-            EmailDocumentUrl = null;
-            EmailBodyHtml = result.Content.Html;
-            EmailDownloadAvailable = true;
-            // A null Html body is treated as truncated content, and the per-load URI is used
-            // instead.
-            EmailTruncationShown = result.Content.Html == null;
-            EmailDisclosureStatus =
-                "Body disclosed in a locked sandbox from its per-load URI.";
-            ActionStatus = "Email ownership confirmed and body disclosed.";
-        }
-        catch (SessionGateException)
-        {
-            // A revoked session clears the disclosed body only when it still belongs to the
-            // current selection.
-            if (IsCurrentEmailDisclosure(generation, communicationId))
-            {
-                ClearEmailDisclosure("Session revoked; disclosed content was cleared.");
-            }
-        }
-    }
-
     private bool IsCurrentEmailDisclosure(int generation, string communicationId)
     {
         var activity = SelectedActivity;
         return generation == _selectionGeneration &&
             activity is { Source.Channel: "email" } &&
             activity.Source.CommunicationId == communicationId;
-    }
-
-    public async Task CreateDraftAsync(
-        FromIdentity selectedFrom,
-        string recipientAddress,
-        string subject,
-        string plainText,
-        CancellationToken cancellationToken)
-    {
-        if (!CanCreateDraft || _drafts == null || _session == null)
-        {
-            return;
-        }
-        try
-        {
-            // One key is created per call and kept in _draftCreateIntent together with the inputs,
-            // so an unfinished create can be matched later.
-            var idempotencyKey = CorrelationId.New();
-            _draftCreateIntent = new DraftCreateIntent(
-                selectedFrom.UserId,
-                recipientAddress,
-                subject,
-                plainText,
-                idempotencyKey);
-            var result = await _drafts.CreateAsync(
-                _session,
-                selectedFrom.UserId,
-                recipientAddress,
-                subject,
-                plainText,
-                idempotencyKey,
-                cancellationToken);
-            // The intent is dropped only on a definite refusal or on success. It stays in place
-            // after an incomplete result or an exception.
-            if (result.State == "personalNotAllowed")
-            {
-                _draftCreateIntent = null;
-                ActionStatus = "Private mailbox drafting is not available for email.";
-                return;
-            }
-            if (result.State != "ok" || result.Draft == null || result.ThreadId == null)
-            {
-                ActionStatus = "Draft creation did not complete. Try again safely.";
-                return;
-            }
-            _draftCreateIntent = null;
-            // The new draft id is written onto the selected thread record, so reselecting the
-            // thread restores this draft.
-            _selectedEmailThread = _selectedEmailThread with
-            {
-                DraftId = result.Draft.Id
-            };
-            var representation = DraftRepresentation.Create(plainText);
-            _draft = new DraftWorkspaceRowViewModel(
-                result.Draft,
-                _selectedEmailThread.Id,
-                representation,
-                _selectedEmailThread.Subject);
-            _draftText = plainText;
-            OnPropertyChanged(nameof(SelectedDraft));
-            OnPropertyChanged(nameof(CanEditDraft));
-            OnPropertyChanged(nameof(HasSelectedDraft));
-            ActionStatus = "Draft saved. It is league-visible and not sent.";
-        }
-        catch (BottleTransportException exception)
-        {
-            ActionStatus = exception.OutcomeUnknown
-                ? "Draft creation outcome is unknown. Retry the same action safely."
-                : "Bottle is offline. Retry draft creation after reconnecting.";
-        }
-        catch (Exception)
-        {
-            ActionStatus = "Draft creation did not complete locally. Retry safely.";
-        }
-    }
-
-    public async Task SendDraftAsync(
-        bool afterCollisionReview,
-        CancellationToken cancellationToken)
-    {
-        if (!CanSendDraft || _drafts == null || _session == null ||
-            _draft == null)
-        {
-            return;
-        }
-        try
-        {
-            if (!afterCollisionReview)
-            {
-                EditableDraftState = "Saving draft, then running collision check.";
-            }
-            // The draft is saved before sending and then reloaded. This refreshes the revision and
-            // collision state that the send decision depends on.
-            await _drafts.SaveAsync(
-                _session,
-                _draft.Draft.Id,
-                _draft.Draft.Revision,
-                _draftText,
-                cancellationToken);
-            await RestoreDraftAsync(_draft.Draft.Id, cancellationToken);
-            // The reload can clear the draft, for example when it no longer exists, and then the
-            // send stops here.
-            if (_draft == null)
-            {
-                return;
-            }
-            // A non-clear collision state blocks sending until the caller retries with
-            // afterCollisionReview set to true.
-            if (_draft.CollisionState != "clear" && !afterCollisionReview)
-            {
-                EditableDraftState = "Collision review is required before sending.";
-                ActionStatus = "Review replies since the last draft update before sending.";
-                return;
-            }
-            var result = await _drafts.SendAsync(
-                _session,
-                _draft.Draft.Id,
-                cancellationToken);
-            if (result.State == "sent")
-            {
-                EditableDraftState = "Sent from the selected private mailbox.";
-                ActionStatus = "Email sent from the selected private mailbox.";
-                // The workspace is cleared only after a confirmed "sent". Every other outcome
-                // keeps the draft in place for review.
-                ClearDraftWorkspace();
-            }
-            else
-            {
-                EditableDraftState = result.State switch
-                {
-                    "collisionReviewRequired" =>
-                        "Sending outcome was not durably determined. Review before retrying.",
-                    "notReady" => "The private mailbox is not ready for sending.",
-                    "outcomeMissing" =>
-                        "Sending must be reconciled for an existing provider outcome.",
-                    _ => "The draft is already being sent.",
-                };
-                ActionStatus = "Send was not confirmed. Review the draft and retry safely.";
-            }
-        }
-        catch (BottleHttpException exception)
-        {
-            EditableDraftState = exception.Code switch
-            {
-                "stale" => "The draft or collision state is stale; refresh and review.",
-                "policy_denied" => "Mailbox policy or size limits were denied.",
-                "rate_limited" => "Send is temporarily rate limited.",
-                "provider_unavailable" => "The provider is unavailable; retry later.",
-                "mailbox_token_unavailable" =>
-                    "The private mailbox needs recovery before send can resume.",
-                _ => "The draft cannot be sent in its current state.",
-            };
-            ActionStatus = "Send did not complete; Bottle state was preserved.";
-        }
-        catch (BottleTransportException exception)
-        {
-            // The draft is kept when the outcome is unknown, because the provider may already have
-            // sent it.
-            EditableDraftState =
-                "Connectivity is unavailable; sending may need reconciliation.";
-            ActionStatus = exception.OutcomeUnknown
-                ? "Send outcome is unknown. Retry only through Bottle recovery."
-                : "Bottle is offline. Retry send after reconnecting.";
-        }
-    }
-
-    public async Task DiscardDraftAsync(CancellationToken cancellationToken)
-    {
-        if (!CanDiscardDraft || _drafts == null || _session == null ||
-            _draft == null)
-        {
-            return;
-        }
-        try
-        {
-            await _drafts.DiscardAsync(_session, _draft.Draft.Id, cancellationToken);
-            // The workspace is cleared only after the server confirms the discard. On errors the
-            // local draft is preserved.
-            ClearDraftWorkspace();
-            ActionStatus = "Draft discarded.";
-        }
-        catch (BottleHttpException exception)
-        {
-            ActionStatus = exception.Code switch
-            {
-                "stale" => "The draft changed elsewhere; refresh required.",
-                "send_in_progress" => "The draft is being sent and cannot be discarded now.",
-                _ => "Draft could not be discarded safely.",
-            };
-        }
-        catch (BottleTransportException)
-        {
-            ActionStatus = "Bottle is offline. The draft is preserved.";
-        }
-    }
-
-    public async Task AttachAsync(
-        DraftDocumentReference document,
-        CancellationToken cancellationToken)
-    {
-        if (!CanAttach || _drafts == null || _session == null ||
-            _draft == null)
-        {
-            return;
-        }
-        try
-        {
-            await _drafts.AttachAsync(
-                _session,
-                _draft.Draft.Id,
-                _draft.Draft.Revision,
-                document,
-                cancellationToken);
-            // The draft is reloaded after attaching so its revision advances. The next save or
-            // attach would otherwise send the old revision.
-            await RestoreDraftAsync(_draft.Draft.Id, cancellationToken);
-            ActionStatus = "Attachment added and malware scan requested.";
-        }
-        catch (BottleHttpException exception)
-        {
-            ActionStatus = exception.Code switch
-            {
-                "attachment_changed" => "The selected file changed; choose it again.",
-                "attachment_missing" => "The selected file is no longer available.",
-                "attachment_unreadable" => "The selected file could not be read.",
-                "attachment_limit_exceeded" => "The attachment exceeds the 20 MiB limit.",
-                "mime_rejected" => "The selected file type is not allowed.",
-                _ => "Attachment upload requires a current editable draft.",
-            };
-        }
-        catch (BottleTransportException)
-        {
-            ActionStatus = "Bottle is offline. Attachment staging failed safely.";
-        }
-    }
-
-    public async Task RemoveDraftAttachmentAsync(
-        DraftAttachmentRowViewModel row,
-        CancellationToken cancellationToken)
-    {
-        if (!CanAttach || _drafts == null || _session == null ||
-            _draft == null)
-        {
-            return;
-        }
-        try
-        {
-            await _drafts.RemoveAttachmentAsync(
-                _session,
-                _draft.Draft.Id,
-                _draft.Draft.Revision,
-                row.Attachment.AttachmentId,
-                cancellationToken);
-            // The reload moves the draft revision past this removal for the same reason.
-            await RestoreDraftAsync(_draft.Draft.Id, cancellationToken);
-            ActionStatus = "Attachment removed from the draft.";
-        }
-        catch (BottleHttpException)
-        {
-            ActionStatus = "Attachment removal requires a current editable draft.";
-        }
-        catch (BottleTransportException)
-        {
-            ActionStatus = "Bottle is offline. Attachment was preserved.";
-        }
     }
 
     public void ReportAttachmentSelectionFailure()
@@ -778,8 +470,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         if (
             !CanWorkflow ||
-            _quickActions is null ||
-            _session is null ||
+            _mailService is null ||
+            _organizationContext is null ||
             _selectedEmailThread is null)
         {
             return;
@@ -816,8 +508,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         NotifySelectedWorkState();
         try
         {
-            var result = await _quickActions.SetWorkStateAsync(
-                _session,
+            var result = await _mailService.SetWorkStateAsync(
+                _organizationContext,
                 thread.Id,
                 new SetEmailWorkStateRequest(
                     intent.State,
@@ -885,8 +577,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         }
         if (
             !CanMoveSelectedInboxThread ||
-            _quickActions is null ||
-            _session is null ||
+            _mailService is null ||
+            _organizationContext is null ||
             _selectedInboxThread is null
         )
         {
@@ -917,8 +609,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         var destination = FolderDisplayName(folder);
         try
         {
-            var result = await _quickActions.SetFolderAsync(
-                _session,
+            var result = await _mailService.SetFolderAsync(
+                _organizationContext,
                 thread.Id,
                 new SetEmailFolderRequest(
                     intent.Folder,
@@ -1097,15 +789,15 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         string plainText,
         CancellationToken cancellationToken)
     {
-        if (!CanInternalNote || _quickActions == null || _session == null ||
+        if (!CanInternalNote || _mailService == null || _organizationContext == null ||
             _selectedEmailThread == null)
         {
             return;
         }
         try
         {
-            var result = await _quickActions.CreateInternalNoteAsync(
-                _session,
+            var result = await _mailService.CreateInternalNoteAsync(
+                _organizationContext,
                 _selectedEmailThread.Id,
                 new CreateInternalNoteRequest(plainText, Key("note")),
                 cancellationToken);
@@ -1119,7 +811,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task MarkReadAsync(CancellationToken cancellationToken)
     {
-        if (_quickActions == null || _session == null || Selected == null ||
+        if (_mailService == null || _organizationContext == null || Selected == null ||
             Selected.Source.Target.Channel != "email")
         {
             return;
@@ -1128,8 +820,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             // The latest sequence sent with the request bounds the read mark to what this row had
             // loaded.
-            await _quickActions.MarkReadAsync(
-                _session,
+            await _mailService.MarkReadAsync(
+                _organizationContext,
                 Selected.Source.Target.ThreadId,
                 new MarkEmailThreadReadRequest(
                     Selected.Source.Target.CommunicationId,
@@ -1146,13 +838,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     public async Task SetPinAsync(bool pinned, CancellationToken cancellationToken)
     {
-        if (!CanChangeSelectedPin || _quickActions == null || _session == null ||
+        if (!CanChangeSelectedPin || _mailService == null || _organizationContext == null ||
             _selectedEmailThread == null || SelectedActivity == null)
         { return; }
         try
         {
-            await _quickActions.SetPinAsync(
-                _session,
+            await _mailService.SetPinAsync(
+                _organizationContext,
                 _selectedEmailThread.Id,
                 SelectedActivity.Source.CommunicationId,
                 pinned,
@@ -1169,14 +861,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     public async Task RefreshDraftAsync(CancellationToken cancellationToken)
     {
         if (_draft == null) { return; }
-        await RestoreDraftAsync(_draft.Draft.Id, cancellationToken);
+        await LoadDraftAsync(_draft.Draft.Id, cancellationToken);
     }
     /// <summary>
     /// The revision and state form the pending request's identity. The key is valid only while both
     /// still match the thread.
     /// </summary>
     private sealed record WorkStateMutationIntent(
-        int ExpectedRevision,
+        long ExpectedRevision,
         string State,
         string IdempotencyKey);
     /// <summary>
@@ -1184,7 +876,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// both still match the thread.
     /// </summary>
     private sealed record FolderPlacementMutationIntent(
-        int ExpectedRevision,
+        long ExpectedRevision,
         string Folder,
         string IdempotencyKey);
 }

@@ -19,23 +19,23 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// Attaches a selected document. The transfer state is recorded before any upload, so an
     /// interrupted transfer resumes with the same stage, upload, finalize and remove keys.
     /// </summary>
-    private async Task AttachDocumentAsync(DraftDocumentReference document, CancellationToken cancellationToken)
+    public async Task AttachDocumentAsync(DraftDocumentReference document, CancellationToken cancellationToken)
     {
-        if (!CanAttach || _worker is null || _restoreKey is null || _draft is null || _documentStore is null) { return; }
-        var workspace = _worker.DraftWorkspace;
+        if (!CanAttach || _mailService is null || _organizationContext is null || _draft is null || _draftStore is null) { return; }
+        var workspace = _mailService.DraftWorkspace;
         // Tracks whether the workspace now owns the document token. Until it does, every exit path
         // must release the token itself.
         var retained = false;
         try
         {
             DraftAttachmentTransferState transfer;
-            if (!workspace.TryRestoreAttachment(_restoreKey, _draft.Draft.Id, out var pending) || pending is null)
+            if (!workspace.TryRestoreAttachment(_organizationContext, _draft.Draft.Id, out var pending) || pending is null)
             {
                 transfer = new DraftAttachmentTransferState(_draft.Draft.Id, document.Token, document.FileName,
                     document.DeclaredContentType, document.SizeBytes, document.Sha256, _draft.Draft.AttachmentIds.Count,
                     _draft.Draft.Revision, Key("attachment_stage"), Key("attachment_upload"), Key("attachment_finalize"),
                     Key("attachment_remove"), null, "selected", DateTimeOffset.UtcNow);
-                await workspace.RememberAttachmentAsync(_restoreKey, transfer, cancellationToken);
+                await workspace.RememberAttachmentAsync(_organizationContext, transfer, cancellationToken);
                 retained = true;
             }
             else
@@ -44,20 +44,20 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 // refused until the pending one finishes.
                 if (pending.Sha256 != document.Sha256 || pending.SizeBytes != document.SizeBytes || pending.FileName != document.FileName)
                 {
-                    _documentStore.Release(document.Token);
+                    _draftStore.Release(document.Token);
                     throw new InvalidOperationException("Retry the pending attachment before selecting another file.");
                 }
                 transfer = pending;
                 // The same file was selected again under a new token. The pending transfer keeps
                 // its original token, so the duplicate is released.
-                if (document.Token != transfer.DocumentToken) { _documentStore.Release(document.Token); }
+                if (document.Token != transfer.DocumentToken) { _draftStore.Release(document.Token); }
                 retained = true;
             }
             await ResumeAttachmentAsync(transfer, cancellationToken);
         }
         catch
         {
-            if (!retained) { _documentStore.Release(document.Token); }
+            if (!retained) { _draftStore.Release(document.Token); }
             ActionStatus = "Attachment transfer is paused. Select the same file or reopen this draft to retry safely.";
         }
         OnPropertyChanged(nameof(CanSendCurrentDraft));
@@ -68,42 +68,42 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// goes through a recorded create intent, which keeps its idempotency keys across retries until
     /// the server answers definitively.
     /// </summary>
-    private async Task SaveDraftAsync(string plainText, CancellationToken cancellationToken, FromIdentity? selectedFrom,
+    public async Task SaveDraftAsync(string plainText, CancellationToken cancellationToken, FromIdentity? selectedFrom,
         string recipientAddress, string subject)
     {
-        if (!CanSaveDraft || _worker is null || _http is null || _restoreKey is null) { return; }
+        if (!CanSaveDraft || _mailService is null || _composeCoordinator is null || _organizationContext is null) { return; }
         var failure = 0;
         try
         {
             if (_draft is not null)
             {
-                var workspace = _worker.DraftWorkspace;
+                var workspace = _mailService.DraftWorkspace;
                 // A stored edit is reused only if it targets the same revision and text. Otherwise
                 // a fresh intent with a new key replaces it, so a changed edit is never sent under
                 // an old key.
-                if (!workspace.TryRestoreEdit(_restoreKey, _draft.Draft.Id, out var intent) || intent is null ||
+                if (!workspace.TryRestoreEdit(_organizationContext, _draft.Draft.Id, out var intent) || intent is null ||
                     intent.ExpectedRevision != _draft.Draft.Revision || intent.PlainText != plainText)
                 {
                     intent = new DraftEditIntent(_draft.Draft.Id, _draft.Draft.Revision, _draft.ETag, plainText,
                         Key("draft_update"), DateTimeOffset.UtcNow);
-                    await workspace.RememberEditAsync(_restoreKey, intent, cancellationToken);
+                    await workspace.RememberEditAsync(_organizationContext, intent, cancellationToken);
                 }
-                _draft = await _http.UpdateAsync(intent.DraftId,
+                _draft = await _composeCoordinator.UpdateAsync(intent.DraftId,
                     new UpdateDraftRequest(intent.ExpectedRevision, new PlainTextContent(intent.PlainText),
                         _draft.Draft.SignatureReference, _draft.Draft.TemplateReference, intent.IdempotencyKey),
                     intent.ETag, cancellationToken);
-                await workspace.ClearEditAsync(_restoreKey, intent.DraftId, cancellationToken);
+                await workspace.ClearEditAsync(_organizationContext, intent.DraftId, cancellationToken);
                 ApplyDraft(_draft);
                 ActionStatus = "Draft changes saved privately by Bottle.";
                 return;
             }
             if ((selectedFrom ?? FromIdentities.FirstOrDefault()) is not { } from) { return; }
-            var workspace2 = _worker.DraftWorkspace;
-            if (!workspace2.TryRestoreCreate(_restoreKey, out var create) || create is null)
+            var workspace2 = _mailService.DraftWorkspace;
+            if (!workspace2.TryRestoreCreate(_organizationContext, out var create) || create is null)
             {
                 create = new DraftCreateIntent(from.MailboxId, from.FromEndpointId, recipientAddress, null, subject,
                     plainText, Key("recipient"), Key("draft"), DateTimeOffset.UtcNow);
-                await workspace2.RememberCreateAsync(_restoreKey, create, cancellationToken);
+                await workspace2.RememberCreateAsync(_organizationContext, create, cancellationToken);
             }
             else if (create.MailboxId != from.MailboxId || create.FromEndpointId != from.FromEndpointId ||
                 create.RecipientAddress != recipientAddress || create.Subject != subject || create.PlainText != plainText)
@@ -115,15 +115,15 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // the resolved endpoint instead of resolving again.
             if (create.ToEndpointId is null)
             {
-                var resolved = await _worker.ResolveRecipientAsync(_restoreKey,
+                var resolved = await _mailService.ResolveRecipientAsync(_organizationContext,
                     new ResolveEmailRecipientRequest(create.MailboxId, create.RecipientAddress, create.ResolveKey), cancellationToken);
                 create = create with { ToEndpointId = resolved.Id, UpdatedAt = DateTimeOffset.UtcNow };
-                await workspace2.RememberCreateAsync(_restoreKey, create, cancellationToken);
+                await workspace2.RememberCreateAsync(_organizationContext, create, cancellationToken);
             }
-            _draft = await _http.CreateAsync(new CreateDraftRequest(create.MailboxId, null, create.FromEndpointId,
+            _draft = await _composeCoordinator.CreateAsync(new CreateDraftRequest(create.MailboxId, null, create.FromEndpointId,
                 create.ToEndpointId, create.Subject, new PlainTextContent(create.PlainText), Array.Empty<string>(), null, null,
                 1, create.CreateKey, true), cancellationToken);
-            await workspace2.ClearCreateAsync(_restoreKey, cancellationToken);
+            await workspace2.ClearCreateAsync(_organizationContext, cancellationToken);
             _collision = null;
             ApplyDraft(_draft);
             ActionStatus = "Draft saved privately. Ready to send.";
@@ -146,9 +146,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         // starts over with new keys. This runs outside the catch blocks because it awaits.
         switch (failure)
         {
-            case 1: await _worker.DraftWorkspace.ClearCreateAsync(_restoreKey, cancellationToken);
+            case 1: await _mailService.DraftWorkspace.ClearCreateAsync(_organizationContext, cancellationToken);
                 ActionStatus = "Draft was rejected. Review recipient, From, and permissions."; break;
-            case 2: await _worker.DraftWorkspace.ClearCreateAsync(_restoreKey, cancellationToken);
+            case 2: await _mailService.DraftWorkspace.ClearCreateAsync(_organizationContext, cancellationToken);
                 ActionStatus = "Draft fields do not satisfy the Bottle compose contract."; break;
         }
     }
@@ -157,40 +157,40 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// Discards the current draft under a recorded discard intent. A stored intent is reused only
     /// while the revision and ETag still match.
     /// </summary>
-    private async Task DiscardDraftAsync(CancellationToken cancellationToken)
+    public async Task DiscardDraftAsync(CancellationToken cancellationToken)
     {
-        if (!CanDiscardDraft || _draft is null || _http is null || _worker is null || _restoreKey is null) { return; }
-        var workspace = _worker.DraftWorkspace;
+        if (!CanDiscardDraft || _draft is null || _composeCoordinator is null || _mailService is null || _organizationContext is null) { return; }
+        var workspace = _mailService.DraftWorkspace;
         var draftId = _draft.Draft.Id;
         var staleRevision = false;
         try
         {
-            if (!workspace.TryRestoreDiscard(_restoreKey, draftId, out var intent) || intent is null ||
+            if (!workspace.TryRestoreDiscard(_organizationContext, draftId, out var intent) || intent is null ||
                 intent.ExpectedRevision != _draft.Draft.Revision || intent.ETag != _draft.ETag)
             {
                 intent = new DraftDiscardIntent(draftId, _draft.Draft.Revision, _draft.ETag, Key("draft_discard"),
                     DateTimeOffset.UtcNow);
-                await workspace.RememberDiscardAsync(_restoreKey, intent, cancellationToken);
+                await workspace.RememberDiscardAsync(_organizationContext, intent, cancellationToken);
             }
             // Local cleanup runs only after the server confirms the discard. A failure before this
             // point keeps the intent so a retry reuses its key.
-            await _http.DiscardAsync(intent.DraftId, new DiscardDraftRequest(intent.ExpectedRevision, intent.IdempotencyKey),
+            await _composeCoordinator.DiscardAsync(intent.DraftId, new DiscardDraftRequest(intent.ExpectedRevision, intent.IdempotencyKey),
                 intent.ETag, cancellationToken);
             // The pending attachment's document token is released before its record is cleared.
             // After clearing, the token can no longer be found.
-            if (_documentStore is not null && workspace.TryRestoreAttachment(_restoreKey, draftId, out var attachment) &&
+            if (_draftStore is not null && workspace.TryRestoreAttachment(_organizationContext, draftId, out var attachment) &&
                 attachment is not null)
             {
-                _documentStore.Release(attachment.DocumentToken);
+                _draftStore.Release(attachment.DocumentToken);
             }
-            await workspace.ClearAttachmentAsync(_restoreKey, draftId, cancellationToken);
-            await workspace.ClearAttachmentRemovalAsync(_restoreKey, draftId, cancellationToken);
-            await workspace.ClearEditAsync(_restoreKey, draftId, cancellationToken);
-            await workspace.ClearSendAsync(_restoreKey, draftId, cancellationToken);
-            await workspace.ClearDraftAsync(_restoreKey, draftId, cancellationToken);
+            await workspace.ClearAttachmentAsync(_organizationContext, draftId, cancellationToken);
+            await workspace.ClearAttachmentRemovalAsync(_organizationContext, draftId, cancellationToken);
+            await workspace.ClearEditAsync(_organizationContext, draftId, cancellationToken);
+            await workspace.ClearSendAsync(_organizationContext, draftId, cancellationToken);
+            await workspace.ClearDraftAsync(_organizationContext, draftId, cancellationToken);
             // The discard intent is cleared last. If an earlier clear fails, a retry still replays
             // the same discard key.
-            await workspace.ClearDiscardAsync(_restoreKey, draftId, cancellationToken);
+            await workspace.ClearDiscardAsync(_organizationContext, draftId, cancellationToken);
             ClearDraftWorkspace();
             ActionStatus = "Private Bottle draft discarded.";
         }
@@ -213,7 +213,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(CanDiscardDraft));
         try
         {
-            await workspace.ClearDiscardAsync(_restoreKey, draftId, cancellationToken);
+            await workspace.ClearDiscardAsync(_organizationContext, draftId, cancellationToken);
             ActionStatus = "Draft changed on the server. Refresh it before discarding.";
         }
         catch

@@ -14,16 +14,16 @@ namespace Bottle.Windows.App.ViewModels;
 
 public sealed partial class ShellViewModel : INotifyPropertyChanged
 {
-    private async Task LoadDisclosedBodyAsync(CancellationToken cancellationToken)
+    public async Task LoadDisclosedBodyAsync(CancellationToken cancellationToken)
     {
-        if (!(CanDisclose && _email is not null && _session is not null)) return;
+        if (!(CanDisclose && _mailService is not null && _organizationContext is not null)) return;
         var conversation = SelectedActivity;
         if (conversation is not { Source.Channel: "email" }) return;
         var generation = _selectionGeneration;
         var communicationId = conversation.Source.CommunicationId;
         try
         {
-            var content = await _email.GetContentAsync(_session, communicationId, cancellationToken).ConfigureAwait(true);
+            var content = await _mailService.GetContentAsync(_organizationContext, communicationId, cancellationToken).ConfigureAwait(true);
             // The fetch is awaited, so the user may have picked another item meanwhile. Both the
             // selection generation and the communication id must still match, or a late response
             // would overwrite the newer selection's disclosure.
@@ -59,13 +59,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
     private async Task LoadDisclosedMessagesAsync(ActivityConversation conversation, int generation, CancellationToken cancellationToken)
     {
-        if (conversation.Target.Channel != "sms" || _smsMessaging is null || _session is null) { ClearSmsMessages("Select a text conversation to disclose its messages."); return; }
+        if (conversation.Target.Channel != "sms" || _smsMessaging is null || _organizationContext is null) { ClearSmsMessages("Select a text conversation to disclose its messages."); return; }
         // Sending is disabled before the await, so no reply can go out against the previous
         // thread's messages while this one loads.
         var threadId = conversation.Target.ThreadId; _smsMessagesCurrent = false; OnPropertyChanged(nameof(CanSendSmsReply)); SmsMessageStatus = "Loading full text history from Bottle…";
         try
         {
-            var result = await _smsMessaging.ListAsync(_session, threadId, 1, 100, ReadConnectivity.Fresh, cancellationToken).ConfigureAwait(true);
+            var result = await _smsMessaging.ListAsync(_organizationContext, threadId, 1, 100, ReadConnectivity.Fresh, cancellationToken).ConfigureAwait(true);
             // A stale result is dropped when the generation changed or a different conversation is
             // now selected.
             if (generation != _selectionGeneration || Selected?.Id != conversation.Id) return;
@@ -77,7 +77,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             foreach (var message in Enumerable.Reverse(result.Value.Data)) SmsMessages.Add(new SmsMessageRowViewModel(message));
             // A remembered reply intent wins over the empty body, so retrying the unchanged text
             // reuses its idempotency key.
-            if (_smsMessaging.Workspace.TryRestore(_session, threadId, out var intent) && intent is not null) { SmsReplyBody = intent.Body; SmsMessageStatus = "A prior reply outcome is unknown. Retry the unchanged text to reuse its key."; }
+            if (_smsMessaging.Workspace.TryRestore(_organizationContext, threadId, out var intent) && intent is not null) { SmsReplyBody = intent.Body; SmsMessageStatus = "A prior reply outcome is unknown. Retry the unchanged text to reuse its key."; }
             else { SmsReplyBody = string.Empty; SmsMessageStatus = result.FromProtectedCache ? "Offline protected copy. Sending is unavailable until Bottle reconnects." : result.Value.Pagination.HasNextPage ? "Showing the 100 most recent text messages." : "Full text history loaded from current Bottle state."; }
             OnPropertyChanged(nameof(CanSendSmsReply));
         }
@@ -85,18 +85,18 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         catch (Exception) { if (generation == _selectionGeneration && Selected?.Id == conversation.Id) ClearSmsMessages("Text history is unavailable. Retry after reconnecting."); }
     }
 
-    private async Task RemoveAttachmentAsync(DraftAttachmentRowViewModel row, CancellationToken cancellationToken)
+    public async Task RemoveAttachmentAsync(DraftAttachmentRowViewModel row, CancellationToken cancellationToken)
     {
         // The busy set's Add returns false for an attachment already being removed, so a double
         // click starts no second request. The finally block frees the id.
-        if (_email is null || _session is null || _draft is null || !row.CanRemove || _draftAttachmentRemovalRequiresRefresh || !_draftAttachmentRemovalBusy.Add(row.Source.AttachmentId)) return;
-        var workspace = _email.DraftWorkspace;
+        if (_mailService is null || _organizationContext is null || _draft is null || !row.CanRemove || _draftAttachmentRemovalRequiresRefresh || !_draftAttachmentRemovalBusy.Add(row.Source.AttachmentId)) return;
+        var workspace = _mailService.DraftWorkspace;
         var draftId = _draft.Draft.Id;
         var attachmentIdentifier = row.Source.AttachmentId;
         try
         {
             DraftAttachmentRemovalIntent? removal;
-            if (workspace.TryRestoreAttachmentRemoval(_session, draftId, out removal) && removal is not null)
+            if (workspace.TryRestoreAttachmentRemoval(_organizationContext, draftId, out removal) && removal is not null)
             {
                 // A draft holds one remembered removal at a time. A pending removal for another
                 // attachment must finish before a new one can start.
@@ -114,19 +114,19 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 DraftAttachmentTransferState? restoredAttachment;
                 // If this attachment's transfer state is still protected, its RemoveKey is reused
                 // so the server sees the same idempotency key. Otherwise a fresh key is made.
-                if (workspace.TryRestoreAttachment(_session, draftId, out restoredAttachment)
+                if (workspace.TryRestoreAttachment(_organizationContext, draftId, out restoredAttachment)
                     && restoredAttachment?.AttachmentId == attachmentIdentifier)
                     key = restoredAttachment.RemoveKey;
                 else key = Key("attachment_remove");
                 removal = new DraftAttachmentRemovalIntent(draftId, attachmentIdentifier, key, DateTimeOffset.UtcNow);
                 // The intent is persisted before the network call, so an interrupted or unknown
                 // outcome can be retried with the same key after a restart.
-                await workspace.RememberAttachmentRemovalAsync(_session, removal, cancellationToken).ConfigureAwait(true);
+                await workspace.RememberAttachmentRemovalAsync(_organizationContext, removal, cancellationToken).ConfigureAwait(true);
             }
             _draftAttachmentRemovalPending = true;
             NotifyDraftMutationAvailability();
-            var document = await _email.RemoveAttachmentAsync(
-                _session,
+            var document = await _mailService.RemoveAttachmentAsync(
+                _organizationContext,
                 removal.DraftId,
                 removal.AttachmentId,
                 removal.IdempotencyKey,
@@ -135,21 +135,21 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // in place for a retry.
             if (document.UploadState != "removed")
                 throw new ContractViolationException("Attachment removal receipt was not final.");
-            if (workspace.TryRestoreAttachment(_session, draftId, out var protectedAttachment)
+            if (workspace.TryRestoreAttachment(_organizationContext, draftId, out var protectedAttachment)
                 && protectedAttachment?.AttachmentId == attachmentIdentifier)
             {
                 // The local transfer token is released only when the protected transfer belongs to
                 // the attachment that was just removed.
-                _attachmentClient?.Release(protectedAttachment.DocumentToken);
-                await workspace.ClearAttachmentAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+                _draftStore?.Release(protectedAttachment.DocumentToken);
+                await workspace.ClearAttachmentAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
             }
             // The intent is cleared only after a final receipt. Clearing it earlier would lose the
             // key needed for a retry.
-            await workspace.ClearAttachmentRemovalAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+            await workspace.ClearAttachmentRemovalAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
             _draftAttachmentRemovalPending = false;
             try
             {
-                var updated = await _email.GetDraftAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+                var updated = await _mailService.GetDraftAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
                 _draft = updated;
                 _draftAttachmentRemovalRequiresRefresh = false;
                 ApplyDraft(_draft);
@@ -176,7 +176,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             // The server rejected the request outright, so the intent is discarded and a later
             // attempt gets a new key.
-            await workspace.ClearAttachmentRemovalAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+            await workspace.ClearAttachmentRemovalAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
             _draftAttachmentRemovalPending = false;
             NotifyDraftMutationAvailability();
             ActionStatus = "Attachment removal was rejected. Refresh the draft before retrying.";
@@ -195,10 +195,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     private async Task LoadDraftAsync(string draftId, CancellationToken cancellationToken)
     {
-        if (_email is null || _session is null) return;
+        if (_mailService is null || _organizationContext is null) return;
         try
         {
-            _draft = await _email.GetDraftAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+            _draft = await _mailService.GetDraftAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
             // A successful load resets every refresh and pending flag before recovery re-derives
             // them from protected state.
             _draftDiscardRequiresRefresh = false;
@@ -207,7 +207,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             ApplyDraft(_draft);
             var restoredStaleRemoval = false;
             DraftAttachmentRemovalIntent? staleRemoval;
-            if (_email.DraftWorkspace.TryRestoreAttachmentRemoval(_session, draftId, out staleRemoval) && staleRemoval is not null)
+            if (_mailService.DraftWorkspace.TryRestoreAttachmentRemoval(_organizationContext, draftId, out staleRemoval) && staleRemoval is not null)
             {
                 // If the draft still lists the attachment, the remembered removal never took
                 // effect and stays pending. If the attachment is gone, the removal completed and
@@ -218,20 +218,20 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                     _draftAttachmentRemovalPending = true;
                     NotifyDraftMutationAvailability();
                 }
-                else if (_attachmentClient is not null
-                    && _email.DraftWorkspace.TryRestoreAttachment(_session, draftId, out var protectedAttachment)
+                else if (_draftStore is not null
+                    && _mailService.DraftWorkspace.TryRestoreAttachment(_organizationContext, draftId, out var protectedAttachment)
                     && protectedAttachment?.AttachmentId == staleRemoval.AttachmentId)
                 {
-                    _attachmentClient.Release(protectedAttachment.DocumentToken);
-                    await _email.DraftWorkspace.ClearAttachmentAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+                    _draftStore.Release(protectedAttachment.DocumentToken);
+                    await _mailService.DraftWorkspace.ClearAttachmentAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
                 }
                 if (!restoredStaleRemoval)
                 {
-                    await _email.DraftWorkspace.ClearAttachmentRemovalAsync(_session, draftId, cancellationToken).ConfigureAwait(true);
+                    await _mailService.DraftWorkspace.ClearAttachmentRemovalAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
                     _draftAttachmentRemovalPending = false;
                 }
             }
-            if (_email.DraftWorkspace.TryRestoreEdit(_session, draftId, out var restoredEdit) && restoredEdit is not null
+            if (_mailService.DraftWorkspace.TryRestoreEdit(_organizationContext, draftId, out var restoredEdit) && restoredEdit is not null
                 && restoredEdit.ExpectedRevision == _draft.Draft.Revision)
             {
                 ComposeBody = restoredEdit.PlainText;
@@ -239,7 +239,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             }
             else ActionStatus = "Private Bottle draft restored.";
             // A transfer is not resumed while a removal is pending for the draft.
-            if (!restoredStaleRemoval && _email.DraftWorkspace.TryRestoreAttachment(_session, draftId, out var pending) && pending is not null)
+            if (!restoredStaleRemoval && _mailService.DraftWorkspace.TryRestoreAttachment(_organizationContext, draftId, out var pending) && pending is not null)
             {
                 try { await ResumeAttachmentAsync(pending, cancellationToken).ConfigureAwait(true); }
                 catch (BottleTransportException) { ActionStatus = "Draft restored; its attachment transfer will resume after reconnecting."; }
@@ -254,19 +254,19 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     private async Task<InternalThreadIntent> PrepareInternalThreadIntentAsync(string kind, string id, string? initialMessage, CancellationToken cancellationToken)
     {
         // Callers must handle this exception. It is thrown before anything is remembered.
-        if (_session is null || _internalChatWorkspace is null) throw new InvalidOperationException("Internal-chat workspace is unavailable.");
+        if (_organizationContext is null || _internalChatWorkspace is null) throw new InvalidOperationException("Internal-chat workspace is unavailable.");
         InternalThreadIntent? existing;
-        if (_internalChatWorkspace.TryRestoreThread(_session, kind, id, out existing) && existing is not null)
+        if (_internalChatWorkspace.TryRestoreThread(_organizationContext, kind, id, out existing) && existing is not null)
         {
             // An existing intent is reused only when it carries an initial message. Otherwise it
             // is cleared and replaced with a new key and the new message.
             if (existing.InitialMessage is not null) return existing;
-            await _internalChatWorkspace.ClearThreadAsync(_session, kind, id, cancellationToken).ConfigureAwait(true);
+            await _internalChatWorkspace.ClearThreadAsync(_organizationContext, kind, id, cancellationToken).ConfigureAwait(true);
         }
         var intent = new InternalThreadIntent(kind, id, Key("internal_thread"), DateTimeOffset.UtcNow, initialMessage);
         // The intent is remembered before it is returned, so the thread creation can be retried
         // with the same key.
-        await _internalChatWorkspace.RememberThreadAsync(_session, intent, cancellationToken).ConfigureAwait(true);
+        await _internalChatWorkspace.RememberThreadAsync(_organizationContext, intent, cancellationToken).ConfigureAwait(true);
         return intent;
     }
 }

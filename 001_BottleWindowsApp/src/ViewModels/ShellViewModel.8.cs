@@ -158,12 +158,12 @@ public sealed class InboxQueueFilterRowViewModel
 
 public sealed partial class ShellViewModel : INotifyPropertyChanged
 {
-    private async Task SendDraftAsync(bool afterCollisionReview, CancellationToken cancellationToken)
+    public async Task SendDraftAsync(bool afterCollisionReview, CancellationToken cancellationToken)
     {
-        if (_draft is null || _email is null || _durableState is null || _session is null) return;
+        if (_draft is null || _composeCoordinator is null || _mailService is null || _organizationContext is null) return;
 
-        var workspace = _durableState.DraftWorkspace;
-        if (!workspace.TryRestoreSend(_session, _draft.Draft.Id, out var intent) ||
+        var workspace = _mailService.DraftWorkspace;
+        if (!workspace.TryRestoreSend(_organizationContext, _draft.Draft.Id, out var intent) ||
             intent is null ||
             intent.ExpectedDraftRevision != _draft.Draft.Revision)
         {
@@ -173,7 +173,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             intent = new DraftSendIntent(_draft.Draft.Id, _draft.Draft.Revision, _draft.Draft.BaseThreadRevision ?? 1, Key("send"), DateTimeOffset.UtcNow);
             // The intent is persisted before the request goes out, so a crash or lost response
             // still leaves the same key for the next attempt.
-            await workspace.RememberSendAsync(_session, intent, cancellationToken);
+            await workspace.RememberSendAsync(_organizationContext, intent, cancellationToken);
         }
 
         // The override is attached only on the explicit after-review path and only when the server
@@ -188,11 +188,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         try
         {
             var draftId = _draft.Draft.Id;
-            await _email.SendAsync(draftId, request, cancellationToken);
+            await _composeCoordinator.SendAsync(draftId, request, cancellationToken);
             // The send intent is cleared only after the server accepted the send; an exception
             // skips this and keeps the key for the retry.
-            await workspace.ClearSendAsync(_session, draftId, cancellationToken);
-            await workspace.ClearDraftAsync(_session, draftId, cancellationToken);
+            await workspace.ClearSendAsync(_organizationContext, draftId, cancellationToken);
+            await workspace.ClearDraftAsync(_organizationContext, draftId, cancellationToken);
             ClearDraftWorkspace();
             ActionStatus = "Email queued by Bottle.";
         }
@@ -221,10 +221,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(CanSendAfterReview));
     }
 
-    private async Task SendInternalChatMessageAsync(CancellationToken cancellationToken)
+    public async Task SendInternalChatMessageAsync(CancellationToken cancellationToken)
     {
         if (_internalChat is null ||
-            _session is null ||
+            _organizationContext is null ||
             _internalChatWorkspace is null ||
             (_internalThreadId is null && _pendingInternalRecipientId is null) ||
             string.IsNullOrWhiteSpace(InternalChatBody))
@@ -240,7 +240,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 var recipientId = _pendingInternalRecipientId;
                 // A direct thread is requested only for a user recipient; every other kind is
                 // created as a crew thread.
-                var threadIntent = await RestoreOrCreateThreadIntentAsync(
+                var threadIntent = await PrepareInternalThreadIntentAsync(
                     recipientKind == "user" ? "direct" : "crew",
                     recipientId,
                     InternalChatBody.Trim(),
@@ -255,7 +255,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 }
 
                 var creation = await _internalChat.CreateThreadAsync(
-                    _session,
+                    _organizationContext,
                     recipientKind,
                     recipientId,
                     threadIntent.InitialMessage,
@@ -264,7 +264,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                     cancellationToken);
                 // The creation intent is cleared only after the server returned the new thread, so
                 // an unknown outcome keeps the same key for the retry.
-                await _internalChatWorkspace.ClearThreadAsync(_session, threadIntent.TargetKind, recipientId, cancellationToken);
+                await _internalChatWorkspace.ClearThreadAsync(_organizationContext, threadIntent.TargetKind, recipientId, cancellationToken);
                 _pendingInternalRecipientKind = null;
                 _pendingInternalRecipientId = null;
                 InternalChatBody = string.Empty;
@@ -276,12 +276,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             InternalMessageIntent messageIntent;
             // The same rule as thread creation: a stored message intent for this thread is reused
             // only when its body equals the trimmed input.
-            if (!_internalChatWorkspace.TryRestoreMessage(_session, _internalThreadId, out var restored) || restored is null)
+            if (!_internalChatWorkspace.TryRestoreMessage(_organizationContext, _internalThreadId, out var restored) || restored is null)
             {
                 messageIntent = new InternalMessageIntent(_internalThreadId, InternalChatBody.Trim(), Key("internal_message"), DateTimeOffset.UtcNow);
                 // The intent is written before sending, so a failed or lost response still leaves
                 // the key for a retry.
-                await _internalChatWorkspace.RememberMessageAsync(_session, messageIntent, cancellationToken);
+                await _internalChatWorkspace.RememberMessageAsync(_organizationContext, messageIntent, cancellationToken);
             }
             else if (restored.Body != InternalChatBody.Trim())
             {
@@ -294,7 +294,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             }
 
             await _internalChat.SendAsync(
-                _session,
+                _organizationContext,
                 messageIntent.ThreadId,
                 messageIntent.Body,
                 Array.Empty<string>(),
@@ -302,7 +302,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 cancellationToken);
             // Cleared only after a successful send; every catch below leaves the stored intent and
             // its key in place.
-            await _internalChatWorkspace.ClearMessageAsync(_session, messageIntent.ThreadId, cancellationToken);
+            await _internalChatWorkspace.ClearMessageAsync(_organizationContext, messageIntent.ThreadId, cancellationToken);
             InternalChatBody = string.Empty;
             await ReloadInternalMessagesAsync(cancellationToken);
             InternalChatStatus = "Message delivered to the Bottle team conversation.";
@@ -325,9 +325,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         }
     }
 
-    private async Task SendSmsReplyAsync(CancellationToken cancellationToken)
+    public async Task SendSmsReplyAsync(CancellationToken cancellationToken)
     {
-        if (!CanSendSmsReply || _smsMessaging is null || _session is null || Selected is null)
+        if (!CanSendSmsReply || _smsMessaging is null || _organizationContext is null || Selected is null)
         {
             return;
         }
@@ -340,7 +340,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         var bodyText = SmsReplyBody;
         // A stored key for this thread is reused, so retrying unchanged text replays the earlier
         // operation instead of sending a second text.
-        var idempotencyKey = _smsMessaging.Workspace.TryRestore(_session, threadId, out var intent) && intent is not null
+        var idempotencyKey = _smsMessaging.Workspace.TryRestore(_organizationContext, threadId, out var intent) && intent is not null
             ? intent.IdempotencyKey
             : Key("sms_reply");
         _smsReplyBusy = true;
@@ -348,7 +348,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         SmsMessageStatus = "Sending text and confirming Bottle readback…";
         try
         {
-            var confirmation = await _smsMessaging.SendTextAndConfirmAsync(_session, threadId, bodyText, idempotencyKey, cancellationToken);
+            var confirmation = await _smsMessaging.SendTextAndConfirmAsync(_organizationContext, threadId, bodyText, idempotencyKey, cancellationToken);
             // If the selection changed during the send, the result is dropped without touching the
             // current UI; the busy flag is still reset in finally.
             if (generation != _selectionGeneration || Selected?.Id != selectedId)
@@ -357,7 +357,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             }
 
             SmsReplyBody = string.Empty;
-            await LoadSelectedSmsAsync(Selected.Source, _selectionGeneration, cancellationToken);
+            await LoadDisclosedMessagesAsync(Selected.Source, _selectionGeneration, cancellationToken);
             // IdempotentReplay means the server matched the key to an earlier send and confirmed
             // it without sending again.
             SmsMessageStatus = confirmation.IdempotentReplay

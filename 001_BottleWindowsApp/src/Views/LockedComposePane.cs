@@ -287,6 +287,104 @@ public sealed partial class LockedComposePane : UserControl {
     private void Unknown(){_status.Text="Send is not confirmed. Retry Send to check the previous message; your current text is retained.";Apply();}
     private async Task CompleteAsync(string status){_state=new ComposeState{Channel=_state.Channel,ThreadId=_state.ThreadId,FromId=_state.FromId};await PurgePendingAsync();Apply();_status.Text=status;}
 
+    /// <summary>
+    /// Sends on the composition's channel. The exact request (its idempotency key, the email ETag
+    /// and collision choice, the frozen SMS snapshot) is written to the protected journal with
+    /// Pending set before each network call, and the journal is purged only once the server
+    /// confirms. An unknown outcome keeps everything, so Send retries the same request.
+    /// </summary>
+    private async Task SendAsync() {
+        Ready();
+        if (_state.Upload is not null) { _status.Text = "Finish the pending upload before sending."; return; }
+        // A Company handle is sent to only while its identity is verified for the current owner.
+        if (_state.Pending is null && _state.CompanyRecipient is not null && !_companyIdentityVerified) { _state.SmsSend = null; _status.Text = "The selected Company handle is not verified. Select it again in Companies."; return; }
+        switch (_state.Channel) {
+            case "email": await SendEmailAsync(); break;
+            case "sms": await SendSmsAsync(); break;
+            case "note": await SendNoteAsync(); break;
+            default: throw new InvalidDataException("The composer channel is unknown.");
+        }
+    }
+
+    /// <summary>
+    /// The edits are saved to the server draft first (an earlier unresolved create or update is
+    /// finished with its own key), then email.draft.send is issued with If-Match on the saved ETag
+    /// and the composition's SendKey as Idempotency-Key.
+    /// </summary>
+    private async Task SendEmailAsync() {
+        if (_state.ConflictKnown) { _status.Text = "The draft changed. Use Review draft before sending again."; return; }
+        if (_state.Pending != "send") {
+            if (_state.FromId.Length == 0) { _status.Text = "Choose a sending account before sending."; return; }
+            if (_state.CompanyRecipient is null && _state.To.Trim().Length == 0 && _state.Cc.Trim().Length == 0 && _state.Bcc.Trim().Length == 0) { _status.Text = "Add at least one recipient."; return; }
+            await SaveDraftAsync(); Ready();
+            if (_state.Pending is not null || _state.Draft is null) return;
+            // A collision reviewed with "Allow send after review" keeps its send_anyway choice.
+            _state.SendWrite ??= new LockedEmailDraftSend("none", null);
+            _state.SendETag = _state.Draft.ETag;
+            _state.Pending = "send"; await PersistAsync();
+        }
+        LockedEmailSendAcceptance accepted;
+        try { accepted = await _runtime.EmailCompose.SendAsync(_runtime.Context, _state.Draft!.Draft.EmailDraftId, _state.SendWrite!, _state.SendETag!, _state.SendKey, _token); }
+        catch (LockedOutcomeUnknownException) { Unknown(); return; }
+        await CompleteAsync(accepted.Replayed ? "Email send confirmed." : "Email accepted for delivery.");
+    }
+
+    /// <summary>
+    /// Sends the snapshot RunAsync froze for this Send. Without a thread, the thread is first
+    /// created from the sending account and the recipient under CreateKey; the journal then holds
+    /// the new thread with Pending "send", so a retry never creates a second thread. Text typed
+    /// during the send is kept as the next message.
+    /// </summary>
+    private async Task SendSmsAsync() {
+        var snapshot = _state.SmsSend;
+        if (_state.Pending is null) {
+            void Refuse(string message) { _state.SmsSend = null; _status.Text = message; }
+            if (snapshot is null || (snapshot.Text is null && snapshot.AttachmentIds.Count == 0)) { Refuse("Enter a message."); return; }
+            if (_state.ThreadId is null) {
+                if (_state.FromId.Length == 0) { Refuse("Choose a sending account before sending."); return; }
+                _state.To = _state.To.Trim();
+                if (_state.To.Length == 0) { Refuse("Enter a phone number or SMS short code."); return; }
+                _ = _state.CompanyRecipient?.SmsRecipient() ?? LockedSmsRecipient.ParseDirect(_state.To);
+            }
+            (await SmsConstraintsAsync()).Validate(snapshot.Text ?? "", _state.Attachments);
+            _state.Pending = _state.ThreadId is null ? "create" : "send"; await PersistAsync();
+        }
+        if (snapshot is null) throw new InvalidDataException("Unconfirmed SMS is preserved but lacks its original immutable send snapshot.");
+        try {
+            if (_state.Pending == "create") {
+                var recipient = _state.CompanyRecipient?.SmsRecipient() ?? LockedSmsRecipient.ParseDirect(_state.To);
+                var created = await _runtime.Sms.CreateThreadAsync(_runtime.Context, _state.FromId, recipient, _state.CreateKey, _token);
+                if (created is not LockedMutationOutcome<LockedSmsThreadResult>.Confirmed { Value: var thread }) { Unknown(); return; }
+                Ready(); _state.ThreadId = thread.Thread.ChannelThreadId; _state.Pending = "send"; await PersistAsync();
+            }
+            var sent = await _runtime.Sms.SendAsync(_runtime.Context, _state.ThreadId!, snapshot.Text, snapshot.AttachmentIds, snapshot.IdempotencyKey, _token);
+            if (sent is not LockedMutationOutcome<LockedSmsAcceptance>.Confirmed) { Unknown(); return; }
+        } catch (Exception error) when (error is SessionGateException or LockedOperationException { Status: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden }) {
+            // The SMS session is asked to confirm itself; the unresolved request stays journaled.
+            _requestSmsSessionConfirmation();
+            throw;
+        }
+        var remaining = snapshot.RemainingText(_body.Text);
+        await CompleteAsync("Message sent.");
+        if (remaining.Length > 0) { _state.Text = remaining; Apply(); await PersistAsync(); }
+    }
+
+    /// <summary>
+    /// The note text is frozen with Pending "send" and created on the channel thread under
+    /// SendKey.
+    /// </summary>
+    private async Task SendNoteAsync() {
+        if (_state.ThreadId is null) { _status.Text = "Select a conversation to add an internal note."; return; }
+        if (_state.Pending is null) {
+            if (string.IsNullOrWhiteSpace(_state.Text)) { _status.Text = "Enter an internal note."; return; }
+            _state.Text = _state.Text.Normalize(NormalizationForm.FormC);
+            _state.Pending = "send"; await PersistAsync();
+        }
+        var outcome = await _runtime.ChannelThreads.CreateInternalNoteAsync(_runtime.Context, _state.ThreadId, _state.Text, [], _state.SendKey, _token);
+        if (outcome is not LockedMutationOutcome<LockedInternalNote>.Confirmed) { Unknown(); return; }
+        await CompleteAsync("Internal note added.");
+    }
+
     private async Task LoadDraftsAsync() {
         Ready();
         if(_state.Channel=="sms"){await LoadFromAsync(preserveSmsSelection:true);Ready();Apply();_status.Text=_from.SelectedItem is null?(_state.FromId.Length==0?"Choose a sending account before sending.":"The retained sending account is unavailable. Your text is retained."):"Sending account revalidated.";return;} _draftPageGeneration++; _draftPageAdmission=_runtime.CaptureCurrentCommandEpoch(); _draftCursor=_draftSnapshot=null;_draftCursors.Clear();_drafts.Items.Clear(); await LoadDraftPageAsync(); _status.Text=_drafts.Items.Count==0?"No saved email drafts.":"Choose a draft, then Open draft.";
@@ -332,7 +430,7 @@ public sealed partial class LockedComposePane : UserControl {
         // the chosen From account. Account pages are scanned up to 200 times 100, so 20,000
         // accounts. They must all share one snapshot revision and never repeat a cursor. An
         // account found but not active or not SMS-enabled fails instead of falling back.
-        Ready(); string? accountId=_state.FromId; if(_state.ThreadId is not null){var targetAdmission=_runtime.CaptureCurrentCommandEpoch();var thread=await _runtime.ChannelThreads.ReadAsync(_runtime.Context,_state.ThreadId,_token);Ready();if(!_runtime.IsCurrentCommandEpoch(targetAdmission))throw new SessionGateException("Target changed during current revalidation.");if(thread.Thread.Channel!="sms")throw new InvalidDataException("The selected thread is not SMS.");_runtime.CheckCurrentWindow("channel_thread",(thread.Thread.ChannelThreadId,thread.Thread.Revision.ToString(CultureInfo.InvariantCulture),thread.Thread.CommunicationAccountId));accountId=thread.Thread.CommunicationAccountId;} string? cursor=null,snapshot=null;var visited=new HashSet<string>();for(var pages=0;pages<200;pages++){var page=await _runtime.EmailRead.ListAccountsAsync(_runtime.Context,cursor,100,_token);Ready();snapshot??=page.Page.SnapshotRevision;if(page.Page.SnapshotRevision!=snapshot)throw new InvalidDataException("The account catalog changed. Retry the operation.");var account=page.Accounts.FirstOrDefault(x=>x.CommunicationAccountId==accountId);if(account is not null){if(account.State!="active"||!account.CanSendSms||!account.EnabledChannels.Contains("sms")||account.SmsSendConstraints is null)throw new InvalidDataException("The selected SMS account is not authorized for sending.");return account.SmsSendConstraints;}cursor=page.Page.NextCursor;if(cursor is null)break;if(!visited.Add(cursor))throw new InvalidDataException("Account pagination repeated.");}throw new InvalidDataException("The authorized SMS account is unavailable.");
+        Ready(); string? accountId=_state.FromId; if(_state.ThreadId is not null){var targetAdmission=_runtime.CaptureCurrentCommandEpoch();var thread=await _runtime.ChannelThreads.ReadAsync(_runtime.Context,_state.ThreadId,_token);Ready();if(!_runtime.IsCurrentCommandEpoch(targetAdmission))throw new SessionGateException("Target changed during current revalidation.");if(thread.Thread.Channel!="sms")throw new InvalidDataException("The selected thread is not SMS.");_runtime.CheckCurrentWindow("channel_thread",[(thread.Thread.ChannelThreadId,thread.Thread.Revision.ToString(CultureInfo.InvariantCulture),thread.Thread.CommunicationAccountId)]);accountId=thread.Thread.CommunicationAccountId;} string? cursor=null,snapshot=null;var visited=new HashSet<string>();for(var pages=0;pages<200;pages++){var page=await _runtime.EmailRead.ListAccountsAsync(_runtime.Context,cursor,100,_token);Ready();snapshot??=page.Page.SnapshotRevision;if(page.Page.SnapshotRevision!=snapshot)throw new InvalidDataException("The account catalog changed. Retry the operation.");var account=page.Accounts.FirstOrDefault(x=>x.CommunicationAccountId==accountId);if(account is not null){if(account.State!="active"||!account.CanSendSms||!account.EnabledChannels.Contains("sms")||account.SmsSendConstraints is null)throw new InvalidDataException("The selected SMS account is not authorized for sending.");return account.SmsSendConstraints;}cursor=page.Page.NextCursor;if(cursor is null)break;if(!visited.Add(cursor))throw new InvalidDataException("Account pagination repeated.");}throw new InvalidDataException("The authorized SMS account is unavailable.");
     }
     private async Task UploadAsync() {
         Ready(); var pending=_state.Upload;if(pending is null)return;if(_state.Channel=="sms")(await SmsConstraintsAsync()).Validate(_state.Text,[.._state.Attachments,new LockedAttachment("pending_local_selection",pending.Request.FileName,pending.Request.MediaType,pending.Request.SizeBytes,pending.Request.Sha256,"scanning")]);var file=await StorageApplicationPermissions.FutureAccessList.GetFileAsync(pending.Token);await using var stream=await file.OpenStreamForReadAsync();

@@ -116,10 +116,10 @@ public sealed partial class LockedDirectoryPane : UserControl
 
         // The message list loads older pages in the opposite direction from the other lists. Each
         // epoch callback lets paging ignore results from a list that has since been reset.
-        ScrollPageView.Attach(_contacts, false, CanLoadMoreContacts, LoadMoreContactsAsync, ContactPageEpoch);
-        ScrollPageView.Attach(_threads, false, CanLoadMoreThreads, LoadMoreThreadsAsync, ThreadPageEpoch);
-        ScrollPageView.Attach(_recipients, false, CanLoadMoreRecipients, LoadMoreRecipientsAsync, RecipientPageEpoch);
-        ScrollPageView.Attach(_messages, true, CanLoadOlderMessages, LoadOlderMessagesAsync, MessagePageEpoch);
+        ScrollPageView.Attach(_contacts, false, CanPageContacts, LoadMoreContactsAsync, ContactPageGeneration);
+        ScrollPageView.Attach(_threads, false, CanPageThreads, LoadMoreThreadsAsync, ThreadPageGeneration);
+        ScrollPageView.Attach(_recipients, false, CanPageRecipients, LoadMoreRecipientsAsync, RecipientPageGeneration);
+        ScrollPageView.Attach(_messages, true, CanPageMessages, LoadOlderMessagesAsync, MessagePageGeneration);
 
         _editor.Children.Add(_contactStatus);
         foreach (TextBox field in ContactFields())
@@ -174,9 +174,9 @@ public sealed partial class LockedDirectoryPane : UserControl
         UpdateEnabled();
         _runtime.ReadinessChanged += OnReadinessChanged;
         _runtime.ConfirmedWithdrawal += OnSharedChatWithdrawal;
-        // On cancellation OnCancelled runs. Every async path here also checks _ct after its
+        // On cancellation DetachRuntime runs. Every async path here also checks _ct after its
         // awaits.
-        _ct.Register(OnCancelled);
+        _ct.Register(DetachRuntime);
     }
 
     /// <summary>
@@ -314,7 +314,7 @@ public sealed partial class LockedDirectoryPane : UserControl
             Ready(true);
             if (!_restored)
             {
-                PendingEnvelope? envelope = await ReadPendingAsync(_runtime.Context, _cacheGeneration, _ct);
+                PendingEnvelope? envelope = await LoadPendingEnvelopeAsync(_runtime.Context, _ct);
                 // Readiness is checked again after the await, because it may have changed while
                 // the pending envelope was read.
                 Ready(true);
@@ -340,7 +340,7 @@ public sealed partial class LockedDirectoryPane : UserControl
             {
                 try
                 {
-                    await RestoreUserDraftAsync(draft);
+                    await RestoreDraftAsync(draft);
                 }
                 catch
                 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Bottle.Windows.App.State;
 using Bottle.Windows.App.Services;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Contracts;
@@ -13,7 +12,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Text;
 
 namespace Bottle.Windows.App.Views;
 
@@ -118,7 +116,7 @@ public sealed partial class LockedDirectoryPane : UserControl
         // A null read means a new contact, which makes the next save a create instead of an
         // update.
         _creatingContact = current is null;
-        SetContactFields(current is null ? new() : LockedContactMutation.From(current.Contact));
+        SetContactFields(current is null ? new("", null, null, null) : LockedContactMutation.From(current.Contact));
         _contactStatus.Text = current is null ? "New contact" : current.Contact.Archived ? "Archived contact" : "Contact details";
         _endpoints.Text = current is null ? "" : string.Join("\n", current.Contact.Endpoints.Select(
             x => (x.Label ?? x.Kind) + ": " + x.Value + (x.IsPrimary ? " (primary)" : "")));
@@ -144,7 +142,7 @@ public sealed partial class LockedDirectoryPane : UserControl
             {
                 _status.Text = "Enter a display name."; return;
             }
-            var mutation = (_contact is null ? new LockedContactMutation() :
+            var mutation = (_contact is null ? new LockedContactMutation("", null, null, null) :
                 LockedContactMutation.From(_contact.Contact)) with
             {
                 DisplayName = _name.Text.Trim().Normalize(), GivenName = Empty(_given.Text),
@@ -376,6 +374,26 @@ public sealed partial class LockedDirectoryPane : UserControl
             StackPanel stack when stack.Tag is string id => id,
             _ => "" });
     }
+    /// <summary>
+    /// Adds a row of the open thread, or replaces the held copy of the same message with the one
+    /// just read. The row is admitted for painting at the current command epoch, so a later
+    /// withdrawal notice can tell whether it predates the paint. A row hidden while it awaits
+    /// re-admission stays hidden when a listing page repeats it; only an exact read of that message
+    /// (allowDuplicatePage) admits it again.
+    /// </summary>
+    private void AddChatMessage(LockedChatMessage row, bool allowDuplicatePage)
+    {
+        if (_thread is null || row.ThreadId != _thread.Thread.ThreadId)
+            throw new ContractViolationException("Internal-chat message crossed thread scope.");
+        int index = _messageRows.FindIndex(x => x.MessageId == row.MessageId);
+        if (index >= 0)
+        {
+            if (!allowDuplicatePage && PendingChatAdmission(row.MessageId)) return;
+            _messageRows[index] = row;
+        }
+        else _messageRows.Add(row);
+        _messagePaintAdmissions[row.MessageId] = _runtime.CaptureCurrentCommandEpoch();
+    }
     private async Task SendAsync()
     {
         if (!CanSend) return;
@@ -426,15 +444,15 @@ public sealed partial class LockedDirectoryPane : UserControl
         // The target is the newest message by the same ordering the render uses.
         var target = _messageRows.OrderBy(x =>
             x.SentAt).ThenBy(x => x.MessageId, StringComparer.Ordinal).Last();
-        if (!IsCurrentChat(generation, threadId)) return;
+        if (!IsCurrentChatAdmission(generation, threadId, epoch)) return;
         // The thread is read again just before marking to get the current ReadStateETag for the
         // conditional update.
         var page = await _runtime.InternalChat.ReadThreadAsync(_runtime.Context, threadId, _ct);
-        if (!IsCurrentChat(generation, threadId)) return;
+        if (!IsCurrentChatAdmission(generation, threadId, epoch)) return;
         Ready();
         await _runtime.InternalChat.MarkReadAsync(_runtime.Context, page.Thread.ThreadId,
             target.MessageId, page.ReadStateETag, _ct);
-        if (!IsCurrentChat(generation, threadId)) return;
+        if (!IsCurrentChatAdmission(generation, threadId, epoch)) return;
         Ready(); _status.Text = "Conversation marked read."; await LoadThreadsAsync();
     }
     private async Task ClearPendingAsync()

@@ -18,7 +18,7 @@ namespace Bottle.Windows.App.Views;
 
 public sealed partial class LockedDirectoryPane : UserControl
 {
-    private async Task LoadPendingAsync()
+    public static async Task PurgePendingAsync()
     {
         await PendingGate.WaitAsync();
         try

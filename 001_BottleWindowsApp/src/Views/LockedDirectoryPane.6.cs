@@ -16,24 +16,24 @@ public sealed partial class LockedDirectoryPane : UserControl
     // MARK: - Local unsent draft persistence
 
     private async Task SavePendingAsync(
-        Func<bool> currentOwner, Bottle.Windows.Core.Api.LockedOrganizationContext scope,
-        PendingMutation mutation, DirectoryUserDraft draft, CancellationToken ct)
+        Func<bool>? currentOwner, Bottle.Windows.Core.Api.LockedOrganizationContext scope,
+        PendingMutation? mutation, DirectoryUserDraft? draft, CancellationToken ct)
     {
         // Ownership is rechecked before and after every await, because the pane's owner can change
         // while waiting on the gate, encryption or storage; a stale save must never overwrite the
         // current owner's record.
-        ThrowIfPendingStale(currentOwner, ct);
+        EnsureFlushOwner(currentOwner, ct);
         // The gate serializes saves so two writers never share the temp file or race the replace
         // step.
         await PendingGate.WaitAsync(ct);
         try
         {
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
             // Permissions and capabilities are sorted ordinally so the same authorization scope
             // always serializes to the same bytes.
             var envelope = JsonSerializer.SerializeToUtf8Bytes(new PendingEnvelope(
                 scope.UserId, scope.SessionId, scope.OrganizationId, scope.AuthorizationRevision,
-                Owners: null,
+                CacheGeneration: LockedNativeSessionService.OwnedWorkScope(scope),
                 scope.Permissions.Order(StringComparer.Ordinal).ToArray(),
                 scope.Capabilities.Order(StringComparer.Ordinal).ToArray(), mutation, draft));
             byte[] protectedEnvelope;
@@ -48,27 +48,27 @@ public sealed partial class LockedDirectoryPane : UserControl
                 // draft content does not linger in this buffer.
                 Array.Clear(envelope);
             }
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
             var folder = ApplicationData.Current.LocalFolder;
             var temp = await folder.CreateFileAsync(
                 "locked-directory-pending.protected.tmp", CreationCollisionOption.ReplaceExisting);
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
             await FileIO.WriteBytesAsync(temp, protectedEnvelope);
             ct.ThrowIfCancellationRequested();
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
             StorageFile? existing = null;
             try
             {
                 existing = await folder.GetFileAsync(PendingFile);
             }
             catch (FileNotFoundException) { /* no prior canonical record: expected */ }
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
             // The canonical record is swapped in only after the encrypted temp file is fully
             // written, so a failure earlier leaves the previous record intact; MoveAndReplaceAsync
             // is needed when one exists, since RenameAsync targets only the name.
             if (existing is not null) await temp.MoveAndReplaceAsync(existing);
             else await temp.RenameAsync(PendingFile, NameCollisionOption.ReplaceExisting);
-            ThrowIfPendingStale(currentOwner, ct);
+            EnsureFlushOwner(currentOwner, ct);
         }
         finally
         {

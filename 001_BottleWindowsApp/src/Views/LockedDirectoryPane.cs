@@ -84,7 +84,7 @@ public sealed partial class LockedDirectoryPane : UserControl
     {
         AutomationProperties.SetName(_companies, "Companies, including archived Companies");
         ScrollPageView.Attach(_companies, false, () => CanShowMoreCompanies,
-            async () => { if (CanShowMoreCompanies) await LoadCompanyPageAsync(false); }, () => _companyPages.Seen.Count);
+            async () => { if (CanShowMoreCompanies) await LoadCompanyPageAsync(false); }, () => _companyPages.Identities.Count);
         AutomationProperties.SetName(_companyEndpoints, "Company handles");
         // Dirty means the text differs from the stored value of the selected handle. For a new
         // handle the comparison is against null, so any text, even empty, counts as a change.
@@ -105,11 +105,11 @@ public sealed partial class LockedDirectoryPane : UserControl
         };
         _newEndpoint.Click += (_, _) => { ShowEndpoint(null); UpdateEnabled(); };
         _saveEndpoint.Click += async (_, _) => await RunAsync(SaveCompanyEndpointAsync);
-        _unlinkEndpoint.Click += async (_, _) => await RunAsync(UnlinkCompanyEndpointAsync);
+        _unlinkEndpoint.Click += async (_, _) => await RunAsync(UnlinkSelectedEndpointAsync);
         _composeEndpoint.Click += async (_, _) => await RunAsync(ComposeCompanyEndpointAsync);
         var companyPanel = new StackPanel { Spacing = 10 };
         foreach (var item in new UIElement[] { _companyQuery, Action("Search Companies", LoadCompaniesAsync), _companies,
-            _companyTitle, Action("Reload Company handles", ReloadCompanyAsync), _companyEndpoints, _composeEndpoint,
+            _companyTitle, Action("Reload Company handles", RetryCurrentCompanyAsync), _companyEndpoints, _composeEndpoint,
             _newEndpoint, _endpointKind, _endpointValue, _endpointLabel, _endpointPrimary, _saveEndpoint, _unlinkEndpoint })
             companyPanel.Children.Add(item);
         _tabs.Items.Add(new PivotItem { Header = "Companies", Content = new ScrollViewer { Content = companyPanel } });
@@ -300,6 +300,12 @@ public sealed partial class LockedDirectoryPane : UserControl
         _companies.Items.Clear(); _companyEndpoints.Items.Clear(); _companyQuery.Text = _endpointValue.Text = _endpointLabel.Text = "";
         _endpointPrimary.IsChecked = false; _companyTitle.Text = "Select a Company";
     }
+
+    /// <summary>
+    /// More Companies load only under the same rules as the other directory lists: nothing
+    /// pending or running, a continuation left and the page admission still current.
+    /// </summary>
+    private bool CanShowMoreCompanies => CanPage(_companyPages);
 
     private bool CanEditContacts => _runtime.Context.Permissions.Contains("contacts_write");
     private bool CanChat => _runtime.Context.Capabilities.Contains("internal_chat") && _runtime.Context.Permissions.Contains("internal_chat_read");

@@ -58,7 +58,7 @@ public sealed partial class LockedDirectoryPane : UserControl
 
     private async void OnUnlinkEndpointClick(object sender, RoutedEventArgs e)
     {
-        await RunAsync(UnlinkCompanyEndpointAsync, null);
+        await RunAsync(UnlinkSelectedEndpointAsync, null);
     }
 
     private async void OnComposeEndpointClick(object sender, RoutedEventArgs e)

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Bottle.Windows.Core.Sync;
 
 namespace Bottle.Windows.Core.Api;
 

@@ -23,10 +23,10 @@ public interface IBottleJsonTransport
         HttpMethod method,
         string route,
         AuthorizedOrganizationContext context,
-        object? body,
-        string? idempotencyKey,
-        string? ifMatch,
-        CancellationToken cancellationToken);
+        object? body = null,
+        string? idempotencyKey = null,
+        string? ifMatch = null,
+        CancellationToken cancellationToken = default);
 }
 
 public interface IDraftAttachmentUploader
@@ -59,8 +59,24 @@ public enum LockedCredentialKind
     Anonymous, AccessToken, RefreshToken, RealtimeTicket, ReceiverActivation, ReceiverRefresh,
 }
 
-public enum LockedDisclosureKind { Communication, Recording, Transcript }
+/// <summary>
+/// Message, EmailMessage and MessagingPage name the same communication-content disclosure
+/// (communication.disclose) as Communication.
+/// </summary>
+public enum LockedDisclosureKind
+{
+    Communication, Recording, Transcript,
+    Message = Communication, EmailMessage = Communication, MessagingPage = Communication,
+}
 
 public enum LockedResponseKind { Json, Binary, EventStream, Empty }
 
-public enum ReadConnectivity { NetworkPreferred, ProtectedCacheOnly }
+/// <summary>
+/// Fresh and CurrentPreferred ask for the same read as NetworkPreferred: the network first, the
+/// protected cache only when the transport fails.
+/// </summary>
+public enum ReadConnectivity
+{
+    NetworkPreferred, ProtectedCacheOnly,
+    Fresh = NetworkPreferred, CurrentPreferred = NetworkPreferred,
+}

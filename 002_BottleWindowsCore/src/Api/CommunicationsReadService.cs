@@ -19,10 +19,10 @@ public sealed class CommunicationsReadService
 		this.transport = transport;
 		this.cache = cache;
 	}
-	public Task<CommunicationsReadResult<ListEnvelope<ActivityConversation>>> ListAllAsync(AuthorizedOrganizationContext context, string? cursor, ReadConnectivity connectivity, CancellationToken cancellationToken) =>
+	public Task<CommunicationsReadResult<ListEnvelope<ActivityConversation>>> ListAllAsync(AuthorizedOrganizationContext context, string? cursor = null, ReadConnectivity connectivity = ReadConnectivity.NetworkPreferred, CancellationToken cancellationToken = default) =>
 		ReadAsync(context, "all:" + (cursor ?? "initial"), BottleApiRoutes.ActivityConversations(cursor), connectivity, b => CommunicationsJson.DecodeAllResponse(b, context.OrganizationId), cancellationToken);
 	public Task<CommunicationsReadResult<ListEnvelope<CustomerActivity>>> ListActivityAsync(
-		AuthorizedOrganizationContext context, ActivityConversation conversation, string? cursor, ReadConnectivity connectivity, CancellationToken cancellationToken)
+		AuthorizedOrganizationContext context, ActivityConversation conversation, string? cursor = null, ReadConnectivity connectivity = ReadConnectivity.NetworkPreferred, CancellationToken cancellationToken = default)
 	{
 		// Guards against reading a conversation from another organization through this context.
 		if (conversation.OrganizationId != context.OrganizationId) throw new SessionGateException("Conversation belongs to another Organization.");

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Platform;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
 
@@ -18,7 +17,7 @@ public interface INotificationCenterService
     bool SupportsPreferences { get; }
     Task<NotificationCenterPage> ListPageAsync(AuthorizedOrganizationContext context,
         string state, string? cursor, CancellationToken cancellationToken);
-    Task<NotificationCenterItem> FindAsync(AuthorizedOrganizationContext context,
+    Task<NotificationCenterItem?> FindAsync(AuthorizedOrganizationContext context,
         string notificationId, CancellationToken cancellationToken);
     /// <summary>
     /// The idempotency key lets a retried mark-read be sent again under the same key.

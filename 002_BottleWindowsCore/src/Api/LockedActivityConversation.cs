@@ -25,4 +25,19 @@ public sealed record LockedActivityConversation(
   /// </summary>
   public string PartyLabel =>
       $"{(PinnedThreadCount > 0 ? "📌 Pinned · " : "")}{(Company is null ? ContactId is null ? "" : "Contact" : "Company")}";
+
+  /// <summary>The full name of the party the conversation is with, as shown in its row.</summary>
+  [System.Text.Json.Serialization.JsonIgnore]
+  public string MemberFullName => DisplayName;
+
+  /// <summary>The hash of the topic action the row offers, or null when it offers none.</summary>
+  public string? TopicActionHash { get; init; }
+
+  /// <summary>When the latest activity happened, in Unix milliseconds; the catalog orders rows by it.</summary>
+  [System.Text.Json.Serialization.JsonIgnore]
+  public long LastActivityAtUnixMs => LatestActivity.OccurredAt.ToUnixTimeMilliseconds();
+
+  /// <summary>The activities the row carries: its latest activity.</summary>
+  [System.Text.Json.Serialization.JsonIgnore]
+  public IReadOnlyList<LockedActivityItem> Activities => [LatestActivity];
 }

@@ -712,7 +712,7 @@ public sealed class LockedActivityService
     }
     private static JsonElement Parse(LockedOperationResponse response, string schema)
     {
-        if (response.Kind != LockedOperationResultKind.Json || response.Schema != schema || response.Bytes == null)
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes == null)
             throw new ContractViolationException("Locked activity response is invalid.");
         // The root is cloned so it stays usable after the document is disposed.
         using var document = JsonDocument.Parse(response.Bytes);

@@ -1,12 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Bottle.Windows.Core.Connectors;
-using Bottle.Windows.Core.Containers;
-using Bottle.Windows.Core.Local;
-using Bottle.Windows.Core.Roots;
-using Bottle.Windows.Core.Security;
-using Bottle.Windows.Core.Inspector;
-using Bottle.Windows.Core.Models;
 
 namespace Bottle.Windows.Core.Api;
 

@@ -522,7 +522,7 @@ public sealed class LockedAttachmentService
             // violation.
             throw new LockedOperationException(
                 response.StatusCode,
-                new(envelope.Error.Code, envelope.Error.Message, envelope.Error.Retryable, envelope.Error.Details));
+                new(envelope.Error.Code, envelope.Error.Message, envelope.Error.Retryable, envelope.Error.Details), null);
         }
         catch (JsonException)
         {

@@ -199,7 +199,7 @@ public sealed class LockedChannelThreadWorkflowService
                 new LockedOperationRequest(
                     Path(channelThreadId),
                     Headers: new Dictionary<string, string> { ["Idempotency-Key"] = idempotencyKey },
-                    BodyBytes: body),
+                    Body: body),
                 context,
                 cancellationToken);
             return new LockedMutationOutcome<LockedInternalNote>.Confirmed(
@@ -234,7 +234,7 @@ public sealed class LockedChannelThreadWorkflowService
         var request = new LockedOperationRequest(
             Path(channelThreadId),
             Headers: new Dictionary<string, string> { ["If-Match"] = etag },
-            BodyBytes: body);
+            Body: body);
         try
         {
             using var response = await _executor.ExecuteAsync(
@@ -413,7 +413,7 @@ public sealed class LockedChannelThreadWorkflowService
 
     private static JsonElement Parse(LockedOperationResponse response, string schema)
     {
-        if (response.Kind != LockedOperationResponseKind.Buffered
+        if (response.Kind != LockedResponseKind.Json
             || response.Schema != schema
             || response.Bytes is null)
         {

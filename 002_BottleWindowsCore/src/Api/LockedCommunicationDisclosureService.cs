@@ -3,8 +3,6 @@ using Bottle.Windows.Core.Contracts;
 
 namespace Bottle.Windows.Core.Api;
 
-public enum LockedDisclosureKind { Communication, Recording, Transcript }
-
 public sealed record LockedCommunicationDisclosure(LockedDisclosureKind Kind, string CommunicationId, string Schema, JsonElement Representation);
 
 /// <summary>

@@ -102,7 +102,7 @@ public sealed class LockedCommunicationDiscoveryService
         try
         {
             using var response = await executor.ExecuteAsync(operationId, new LockedOperationRequest(
-                PathParameters: new Dictionary<string, string> { ["communicationId"] = communicationId },
+                Path: new Dictionary<string, string> { ["communicationId"] = communicationId },
                 Headers: new Dictionary<string, string> { ["If-Match"] = etag }, Body: body), context, cancellationToken);
             return new LockedMutationOutcome<LockedCommunicationVersion>.Confirmed(
                 DecodeMutation(response, schema, communicationId));
@@ -175,7 +175,7 @@ public sealed class LockedCommunicationDiscoveryService
     {
         // The response must be JSON, tagged with the expected schema, and carry a body before any
         // parsing is attempted.
-        if (response.Kind != LockedOperationResponseKind.Json || response.Schema != schema || response.Bytes is null)
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null)
             throw new ContractViolationException("Communication response binding changed.");
         return JsonDocument.Parse(response.Bytes);
     }

@@ -125,7 +125,7 @@ public sealed class LockedContactAdapter
             website = mutation.Website,
         }, new JsonSerializerOptions(JsonSerializerDefaults.Web));
         using var response = await executor.ExecuteAsync(operation,
-            new LockedOperationRequest(contactId is null ? null : LockedEmailReadAdapter.Path("contactId", contactId), Header: headers, Body: json),
+            new LockedOperationRequest(contactId is null ? null : LockedEmailReadAdapter.Path("contactId", contactId), Headers: headers, Body: json),
             context, ct);
         using var document = LockedEmailReadAdapter.Open(response, schema);
         return new(DecodeContact(LockedEmailReadAdapter.Data(document.RootElement).GetProperty("contact")),

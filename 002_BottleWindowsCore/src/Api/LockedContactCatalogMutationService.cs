@@ -864,7 +864,7 @@ public sealed class LockedContactCatalogMutationService(LockedOperationExecutor 
         // Any non-success kind, a different schema name, or an empty body is rejected before
         // parsing.
         if (
-            response.Kind != LockedResponseKind.Success
+            response.Kind != LockedResponseKind.Json
             || response.Schema != schema
             || response.Bytes is null
         )

@@ -6,7 +6,33 @@ using Bottle.Windows.Core.Contracts;
 namespace Bottle.Windows.Core.Api;
 
 /// <summary>Locked encrypted contact conversation message-body cache capability.</summary>
-public sealed record LockedCacheMessagePage(LockedActivityPage<LockedActivityItem> Page, IReadOnlyList<JsonElement> Contents);
+public sealed record LockedCacheMessagePage(LockedActivityPage<LockedActivityItem> Page, IReadOnlyList<JsonElement> Contents)
+{
+    public IReadOnlyList<LockedActivityItem> Items => Page.Items;
+    public string SnapshotRevision => Page.SnapshotRevision;
+    public string? NextCursor => Page.NextCursor;
+    public string? OlderCursor => Page.OlderCursor;
+    public string? NewerCursor => Page.NewerCursor;
+
+    /// <summary>The cursor that continues reading older history: the older cursor, else the next one.</summary>
+    public string? ContinuationCursor => Page.OlderCursor ?? Page.NextCursor;
+
+    /// <summary>
+    /// The newest snapshot any header of the page was read at: the page snapshot, or a later
+    /// per-item snapshot. Revisions compare as decimal integers.
+    /// </summary>
+    public string FinalSnapshotRevision => (Page.ItemSnapshots?.Values ?? [])
+        .Append(Page.SnapshotRevision)
+        .MaxBy(x => BigInteger.Parse(x, CultureInfo.InvariantCulture))!;
+
+    /// <summary>The 1-based position of this page within one read.</summary>
+    public int PageIndex { get; init; } = 1;
+
+    /// <summary>Whether the read holds further pages of the same snapshot after this one.</summary>
+    public bool HasMorePersisted { get; init; }
+
+    public static implicit operator LockedActivityPage<LockedActivityItem>(LockedCacheMessagePage page) => page.Page;
+}
 
 public sealed class LockedConversationCacheService
 {

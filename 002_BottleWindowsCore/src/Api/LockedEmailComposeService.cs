@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Locked;
 using Bottle.Windows.Core.Session;
 
 namespace Bottle.Windows.Core.Api;
@@ -129,7 +128,7 @@ public sealed class LockedEmailComposeService
     private static JsonDocument Open(LockedOperationResponse response,string schema,string dataKey,bool page)=>Open(response,schema,[dataKey],page);
     private static JsonDocument Open(LockedOperationResponse response,string schema,string[] dataKeys,bool page,bool metadataLease=false)
     {
-        if(response.Kind!=LockedOperationResponseKind.Success||response.Schema!=schema||response.Bytes is null)throw new ContractViolationException("Locked email compose response is invalid.");
+        if(response.Kind!=LockedResponseKind.Json||response.Schema!=schema||response.Bytes is null)throw new ContractViolationException("Locked email compose response is invalid.");
         // The document is disposed on any validation failure. On success the caller owns it and
         // must dispose it. Meta key sets differ: pages carry page and lease fields, a single
         // identity carries only lease fields, and writes carry neither.

@@ -300,6 +300,69 @@ public sealed partial class LockedInternalChatService
         }
     }
 
+    /// <summary>
+    /// Opens a direct thread with a user or a crew thread, carrying its first message. The body is
+    /// {recipient: {kind, id}, initialMessage: {text, mentionUserIds}}; mentions are sorted as in
+    /// SendAsync so a retry under the same key sends the same body.
+    /// </summary>
+    private static async Task<LockedChatThreadCreation> CreateThreadAsync(Func<LockedOperationRequest, Task<LockedOperationResponse>> send, string recipientKind, string recipientId, string initialMessage, IReadOnlyList<string> mentionUserIds, string idempotencyKey)
+    {
+        if (recipientKind is not ("user" or "crew"))
+        {
+            throw new ContractViolationException("Internal-chat recipient kind is invalid.");
+        }
+
+        RequireId(recipientId);
+        RequireIdempotency(idempotencyKey);
+        ValidateText(initialMessage);
+        if (mentionUserIds.Count > 20 || mentionUserIds.Distinct(StringComparer.Ordinal).Count() != mentionUserIds.Count)
+        {
+            throw new ContractViolationException("Internal-chat mentions are invalid.");
+        }
+
+        foreach (var mentionUserId in mentionUserIds)
+        {
+            RequireId(mentionUserId);
+        }
+
+        try
+        {
+            var body = JsonSerializer.SerializeToUtf8Bytes(
+                new
+                {
+                    recipient = new { kind = recipientKind, id = recipientId },
+                    initialMessage = new { text = initialMessage, mentionUserIds = mentionUserIds.Order(StringComparer.Ordinal).ToArray() }
+                },
+                new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            using var response = await send(new LockedOperationRequest(
+                null,
+                null,
+                new Dictionary<string, string> { ["Idempotency-Key"] = idempotencyKey },
+                body));
+            var data = Parse(response, "internal_chat_thread_created.v1").GetProperty("data");
+            var thread = Thread(data.GetProperty("thread"));
+            var message = Message(data.GetProperty("message"));
+            // The thread must be the one asked for: a crew thread names the crew, a direct thread
+            // holds the user. The first message must belong to it and carry the text sent.
+            if ((recipientKind == "crew" ? thread.Kind != "crew" || thread.CrewId != recipientId
+                    : thread.Kind != "direct" || !thread.Participants.Any(p => p.UserId == recipientId))
+                || message.ThreadId != thread.ThreadId || message.Text != initialMessage)
+            {
+                throw new ContractViolationException("Internal-chat thread creation changed input.");
+            }
+
+            // The response tag versions the thread; the first message carries none until it is
+            // read on its own.
+            return new LockedChatThreadCreation(thread, message, StrongETag(response.ETag), null);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or TaskCanceledException)
+        {
+            // The thread may already exist; a retry must reuse the same key.
+            throw new LockedOutcomeUnknownException(
+                new LockedRetryBinding("internal_chat.thread.create", recipientId, idempotencyKey), exception);
+        }
+    }
+
     private static LockedChatThread Thread(JsonElement item)
     {
         var kind = Required(item, "kind");

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Network;
 using Bottle.Windows.Core.Session;
 
 namespace Bottle.Windows.Core.Api;
@@ -149,7 +148,7 @@ public sealed class LockedNativeSessionService(LockedProductJourneys journeys)
     {
         // Schema is checked both in the transport metadata and inside the body, so a body cannot
         // be reused under a different operation.
-        if (response.Kind != LockedOperationResponseKind.Success || response.Schema != schema) { throw new ContractViolationException("Unexpected locked session response schema."); }
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema) { throw new ContractViolationException("Unexpected locked session response schema."); }
         if (response.Bytes is null) { throw new ContractViolationException("Locked session response body is absent."); }
         using var document = JsonDocument.Parse(response.Bytes);
         if (!document.RootElement.GetProperty("success").GetBoolean() || document.RootElement.GetProperty("meta").GetProperty("schema").GetString() != schema)

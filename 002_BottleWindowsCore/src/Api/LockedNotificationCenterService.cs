@@ -81,7 +81,7 @@ public sealed class LockedNotificationCenterService : INotificationCenterService
     /// The buffer is zeroed in the finally block, so the response bytes are cleared whether
     /// decoding succeeds, returns null or throws. A response can therefore be decoded only once.
     /// </summary>
-    private static T Decode<T>(LockedOperationResponse response) { if (response.Kind != LockedOperationResponseKind.Bytes || response.Bytes is null) throw new ContractViolationException("Locked notification response is not JSON."); try { return JsonSerializer.Deserialize<T>(response.Bytes, Json) ?? throw new ContractViolationException("Locked notification response decoded to null."); } finally { Array.Clear(response.Bytes); } }
+    private static T Decode<T>(LockedOperationResponse response) { if (response.Kind != LockedResponseKind.Json || response.Bytes is null) throw new ContractViolationException("Locked notification response is not JSON."); try { return JsonSerializer.Deserialize<T>(response.Bytes, Json) ?? throw new ContractViolationException("Locked notification response decoded to null."); } finally { Array.Clear(response.Bytes); } }
     private static NotificationCenterItem Project(ProductNotification value, string organizationId)
     {
         // The thread id is required for every target. A null id is checked as an empty string so

@@ -322,7 +322,7 @@ public sealed class LockedNotificationReceiverService
     /// </summary>
     private static JsonElement Envelope(LockedOperationResponse response, string schema)
     {
-        if (response.Kind != LockedOperationResultKind.Json ||
+        if (response.Kind != LockedResponseKind.Json ||
             response.Schema != schema ||
             response.Bytes is null)
         {

@@ -2,9 +2,6 @@ namespace Bottle.Windows.Core.Api;
 using System.Net;
 using System.Text.Json;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Diagnostics;
-using Bottle.Windows.Core.Infrastructure;
-using Bottle.Windows.Core.Paths;
 using Bottle.Windows.Core.Session;
 
 /// <summary>
@@ -12,7 +9,6 @@ using Bottle.Windows.Core.Session;
 /// other read failures.
 /// </summary>
 public sealed class LockedResponseSizeException() : IOException("Response exceeds the bounded buffer.");
-public enum LockedCredentialKind { Anonymous, ContactInvitation, AccessToken }
 public sealed record LockedCredential(LockedCredentialKind Kind, string Value,
     ProductBearer? AccessBearer = null)
 {

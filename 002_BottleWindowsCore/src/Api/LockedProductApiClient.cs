@@ -10,7 +10,7 @@ public sealed record LockedRetryBinding(
     string OperationId,
     string ResourceId,
     string IdempotencyKey,
-    string ETag);
+    string? ETag = null);
 
 public sealed class LockedOutcomeUnknownException : Exception
 {

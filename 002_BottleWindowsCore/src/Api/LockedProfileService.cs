@@ -129,7 +129,7 @@ public sealed class LockedProfileService
 internal static class LockedApiShape
 {
     public static JsonElement Parse(LockedOperationResponse response, string schema,
-        LockedOrganizationContext context, bool paged)
+        LockedOrganizationContext context, bool paged = false)
     {
         if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null)
             throw new ContractViolationException("Locked Product API response is invalid.");

@@ -27,7 +27,7 @@ public sealed class LockedSessionAdmissionService
     public async Task<LockedNativeSessionCredentials> AcceptAsync(LockedNativeSessionCredentials original, string key, CancellationToken ct)
     {
         using var response = await _executor.ExecuteAsync("session.contract.accept", LockedCredential.Access(new(original.AccessToken)),
-            new(Headers: Headers(original.ETag, key), Body: Body(new { schema = Contract })), ct: ct);
+            new(Headers: Headers(original.ETag, key), Body: Body(new { schema = Contract })), null, ct);
         var updated = LockedNativeSessionService.DecodeSessionMutation(response, "session_contract_accepted.v1", original);
         // An accepted long-lived session must carry a policy, have no expiry, and keep the same
         // session, user and active organization that were captured before the call.
@@ -44,7 +44,7 @@ public sealed class LockedSessionAdmissionService
         if (operation is not ("session.contract.accept" or "session.refresh.native") || installed.Session.SessionPolicy is null) throw new ContractViolationException("Session acknowledgement is not admitted.");
         // The acknowledgement authenticates with the refresh token rather than the access token.
         using var response = await _executor.ExecuteAsync("session.attempt.ack", new LockedCredential(LockedCredentialKind.RefreshToken, installed.RefreshToken, null),
-            new(Headers: Headers(installed.ETag, ackKey), Body: Body(new { operation, attemptIdempotencyKey = Key(originalKey) })), ct: ct);
+            new(Headers: Headers(installed.ETag, ackKey), Body: Body(new { operation, attemptIdempotencyKey = Key(originalKey) })), null, ct);
         var data = Envelope(response, "session_attempt_acknowledged.v1", installed.Session.ActiveOrganization?.OrganizationId, null).GetProperty("data");
         // The returned ETag must be a quoted value starting with "session_" and 42 to 122
         // characters long including both quotes.
@@ -114,7 +114,7 @@ public sealed class LockedSessionAdmissionService
         => Envelope(response, schema, context.OrganizationId, context.AuthorizationRevision);
     static JsonElement Envelope(LockedOperationResponse response, string schema, string organization, ulong? revision)
     {
-        if (response.Kind != LockedResultKind.Authenticated || response.Schema != schema || response.Bytes is null) throw new ContractViolationException("Unexpected session admission response.");
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null) throw new ContractViolationException("Unexpected session admission response.");
         // The parsed document is disposed on return, so the root is cloned before leaving; a
         // JsonElement from a disposed JsonDocument cannot be read.
         using var document = JsonDocument.Parse(response.Bytes); var root = document.RootElement; Exact(root, "success", "data", "meta");

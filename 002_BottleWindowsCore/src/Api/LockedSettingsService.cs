@@ -277,7 +277,7 @@ public sealed class LockedSettingsService
     {
         // Only a success response carrying the exact expected schema and a body is decoded;
         // anything else is a contract violation, not a soft failure.
-        if (response.Kind != LockedOperationResponseKind.Success || response.Schema != schema || response.Bytes is null)
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null)
             throw new ContractViolationException("Locked settings response is invalid.");
         using var document = JsonDocument.Parse(response.Bytes);
         var root = document.RootElement;

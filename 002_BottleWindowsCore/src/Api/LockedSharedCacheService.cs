@@ -75,7 +75,7 @@ public sealed class LockedSharedCacheService
         // shape check.
         using var response = await executor.ExecuteAsync(id, new LockedOperationRequest(path, null, key is null ? null : new Dictionary<string, string> { ["Idempotency-Key"] = Id(key) }, JsonSerializer.SerializeToUtf8Bytes(body)), context, ct);
         // A non-JSON response, an empty body or a body over 1 MiB is rejected before parsing.
-        if (response.Kind != ProviderResponseKind.Json || response.Bytes is null || response.Bytes.Length > 1_048_576) throw new ContractViolationException("Shared bounded JSON required.");
+        if (response.Kind != LockedResponseKind.Json || response.Bytes is null || response.Bytes.Length > 1_048_576) throw new ContractViolationException("Shared bounded JSON required.");
         using var document = JsonDocument.Parse(response.Bytes);
         // success must be literally true. GetBoolean throws if the member is not a JSON boolean.
         var root = document.RootElement; Exact(root, "success", "data", "meta"); if (!root.GetProperty("success").GetBoolean()) throw new ContractViolationException("Shared success flag differs.");

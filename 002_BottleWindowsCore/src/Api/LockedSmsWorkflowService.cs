@@ -127,7 +127,7 @@ public sealed class LockedSmsWorkflowService
 
     private static JsonElement Parse(LockedOperationResponse response)
     {
-        if (response.Kind != LockedOperationResponseKind.Json || response.Bytes is null) throw new ContractViolationException("SMS response is not locked JSON.");
+        if (response.Kind != LockedResponseKind.Json || response.Bytes is null) throw new ContractViolationException("SMS response is not locked JSON.");
         using JsonDocument document = JsonDocument.Parse(response.Bytes); return document.RootElement.Clone();
     }
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Bottle.Windows.Core.Storage;
 namespace Bottle.Windows.Core.Api;
 public sealed record LockedSyncSnapshotPage(LockedSyncBinding Binding, string ResourceType, IReadOnlyList<LockedSyncResource> Resources, string NextCursor, string SnapshotRevision);
 /// <summary>

@@ -105,7 +105,7 @@ public sealed class LockedTemplateSignatureMutationService
     }
     private static JsonDocument Open(LockedOperationResponse response, string schema, string dataKey)
     {
-        if (response.Kind != LockedOperationOutcomeKind.Success || response.Schema != schema || response.Bytes is null) throw new ContractViolationException("Locked catalog mutation response is invalid.");
+        if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null) throw new ContractViolationException("Locked catalog mutation response is invalid.");
         // On any shape failure the document is disposed before rethrowing, because the caller only
         // takes ownership of a document that passed every check.
         var document = JsonDocument.Parse(response.Bytes); try { var root = document.RootElement; Exact(root, "success", "data", "meta"); if (!root.GetProperty("success").GetBoolean()) throw new ContractViolationException("Success envelope is false."); Exact(root.GetProperty("data"), dataKey); Exact(root.GetProperty("meta"), "requestId", "schema", "organizationId", "authorizationRevision"); return document; }

@@ -228,7 +228,7 @@ public sealed class NativeDirectoryService
     {
         try
         {
-            BottleJsonResponse response = await transport.SendAsync(method, route, context, bodyObject: body,
+            BottleJsonResponse response = await transport.SendAsync(method, route, context, body: body,
                 idempotencyKey: idempotencyKey, cancellationToken: cancellationToken);
             // A JSON literal null is treated as a contract violation rather than returned as a
             // null T.

@@ -56,6 +56,15 @@ public static partial class ThreadDigestContract{
     !BoundedId(item.SourcePartId)||item.StartByte<0||item.EndByte<=item.StartByte||item.Supports is not{Count:>0 and <=20}||item.Supports.Any(support=>!ValidSupportPointer(support,value)))||
    !HasCompleteProvenance(value)||!BoundedId(value.ModelVersion)||value.SafetyDisposition!="accepted")throw new ContractViolationException("Ready digest structured result is invalid.");
  }
+ /// <summary>
+ /// An anchor may support only a claim the result carries: the fixed copy pointers, the optional
+ /// suggestion fields when present, and an existing open-question or commitment index.
+ /// </summary>
+ static bool ValidSupportPointer(string value,ThreadDigestResult result)=>value switch{
+  "/digest/headline" or "/digest/currentState" or "/workflowSuggestions/status"=>true,
+  "/workflowSuggestions/nextAction"=>result.WorkflowSuggestions?.NextAction is not null,
+  "/workflowSuggestions/dueAt"=>result.WorkflowSuggestions?.DueAt is not null,
+  _=>IndexedSupportPointer(value,"/openQuestions/",result.OpenQuestions?.Count??0)||IndexedSupportPointer(value,"/commitments/",result.Commitments?.Count??0)};
  static bool IndexedSupportPointer(string value,string prefix,int count){if(!value.StartsWith(prefix,StringComparison.Ordinal))return false;
   // Rejects leading zeros so each index has one spelling, matching the pointers
   // HasCompleteProvenance builds: "/openQuestions/0" and "/openQuestions/12" pass, while

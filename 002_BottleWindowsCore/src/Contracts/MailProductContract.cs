@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
-using Bottle.Windows.Core.Internal;
 
 namespace Bottle.Windows.Core.Contracts;
 

@@ -15,9 +15,9 @@ public sealed record NativeCrew(
     [property: JsonPropertyName("avatarUrl")] string AvatarUrl,
     [property: JsonPropertyName("icon")] NativeCrewIcon Icon,
     [property: JsonPropertyName("memberCount")] int MemberCount,
-    [property: JsonPropertyName("latestActivity")] NativeCrewActivity LatestActivity,
+    [property: JsonPropertyName("latestActivity")] NativeCrewActivity? LatestActivity,
     [property: JsonPropertyName("readState")] NativeCrewReadState ReadState,
-    [property: JsonPropertyName("target")] NativeCrewTarget Target,
+    [property: JsonPropertyName("target")] NativeCrewTarget? Target,
     [property: JsonPropertyName("updatedAt")] DateTimeOffset UpdatedAt);
 
 /// <summary>
@@ -26,3 +26,23 @@ public sealed record NativeCrew(
 public sealed record NativeCrewIcon(
     [property: JsonPropertyName("kind")] string Kind,
     [property: JsonPropertyName("label")] string Label);
+
+/// <summary>
+/// Absent while the crew has no message yet; SafePreview is the server's redacted text.
+/// </summary>
+public sealed record NativeCrewActivity(
+    [property: JsonPropertyName("safePreview")] string SafePreview);
+
+/// <summary>
+/// Scope is always "viewer": the unread count is the signed-in user's own.
+/// </summary>
+public sealed record NativeCrewReadState(
+    [property: JsonPropertyName("scope")] string Scope,
+    [property: JsonPropertyName("unreadCount")] int UnreadCount);
+
+/// <summary>
+/// Absent until the crew has a thread; Path must be the thread's message route.
+/// </summary>
+public sealed record NativeCrewTarget(
+    [property: JsonPropertyName("threadId")] string ThreadId,
+    [property: JsonPropertyName("path")] string Path);

@@ -38,3 +38,8 @@ public sealed record StageDraftAttachmentRequest(
     [property: JsonPropertyName("ordinal")] int Ordinal,
     [property: JsonPropertyName("sha256")] string Sha256,
     [property: JsonPropertyName("sizeBytes")] long SizeBytes);
+
+/// <summary>Request body for one plain-text internal note on a mail thread.</summary>
+public sealed record CreateInternalNoteRequest(
+    [property: JsonPropertyName("plainText")] string PlainText,
+    [property: JsonPropertyName("idempotencyKey")] string IdempotencyKey);

@@ -149,7 +149,7 @@ public sealed class CanonicalRealtimeClient
                         var result = await _catchup.CatchUpAsync(context, control, cancellationToken);
                         communicationsEligible = true;
                         await NotifyMetadataInvalidatedAsync(new CommunicationsInvalidation(context.OrganizationId, context.AuthorizationRevision,
-                            context.CacheGeneration, result.AcceptedSequence, "catchup"), cancellationToken);
+                            context.CacheGeneration, result.AcceptedSequence, "catchup", context.OrganizationId, false), cancellationToken);
                         _log?.Record("realtime_catchup_complete", result.AcceptedSequence, 0);
                         break;
                     case "receiver.scope_revoked":
@@ -262,8 +262,8 @@ public sealed class CanonicalRealtimeClient
         // the same sequence is skipped.
         _resourceSequences[resourceKey] = value.ChangeSequence.Value;
         var invalidation = new CommunicationsInvalidation(context.OrganizationId, context.AuthorizationRevision,
-            context.CacheGeneration, value.ChangeSequence.Value, resource, scopedKey);
-        await _allProjection.ApplyAndRefetchAsync(context, invalidation, bounded: true, cancellationToken);
+            context.CacheGeneration, value.ChangeSequence.Value, resource, scopedKey, false);
+        await _allProjection.ApplyAndRefetchAsync(context, invalidation, foregroundAndOnline: true, cancellationToken);
         await NotifyMetadataInvalidatedAsync(invalidation, cancellationToken);
         _log?.Record("realtime_metadata_applied", value.ChangeSequence.Value, 0);
     }

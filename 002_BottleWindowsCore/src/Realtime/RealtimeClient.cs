@@ -35,4 +35,5 @@ public enum LockedSessionRecoveryReason
     /// Values start at 1, so a default-initialized reason is 0 and matches no named reason.
     /// </summary>
     AccessExpired = 1, AuthorityRejected, ProtocolPurgeRequired,
+    SyncResyncRequired, AuthorizationRevisionMismatch, ProactiveRefresh, ProtectedResourceUnavailable,
 }

@@ -133,16 +133,16 @@ public sealed class SharedCacheSyncCoordinator
         }
         // Registration is needed only when the opened installation does not already attest this
         // session. It is marked registered on disk only after the server accepted it.
-        if (!opened.AlreadyAttestsSession)
+        if (!opened.Registered)
             {
-                await _sessionAdmission.RegisterAsync(_context, opened.InstallationId, choice.AccountId!, ct);
+                await _sessionAdmission.RegisterAsync(_context, opened.Client, choice.AccountId!, ct);
                 if (!SameOwnerRead(choice))
                 {
                     throw new IOException("Current selection changed during installation registration.");
                 }
-                await _disk.MarkCacheInstallationRegisteredAsync(await _openStore(ct), opened.InstallationId, ct);
+                await _disk.MarkCacheInstallationRegisteredAsync(await _openStore(ct), opened.Client, ct);
             }
-            var admission = await _sessionAdmission.ReadAsync(_context, opened.InstallationId, choice.AccountId!, ct);
+            var admission = await _sessionAdmission.ReadAsync(_context, opened.Client, choice.AccountId!, ct);
         if (!SameOwnerRead(choice))
         {
             throw new IOException("Current selection changed during cache admission.");

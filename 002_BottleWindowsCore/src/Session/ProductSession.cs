@@ -86,4 +86,14 @@ public static class MailCapabilityGate
     }
 }
 
-public sealed class SessionGateException(string message) : Exception(message);
+/// <summary>
+/// RecoveryReason is the recovery the gate failure asks for; a plain gate failure means the
+/// authority was rejected.
+/// </summary>
+public sealed class SessionGateException(
+    string message,
+    Realtime.LockedSessionRecoveryReason recoveryReason = Realtime.LockedSessionRecoveryReason.AuthorityRejected)
+    : Exception(message)
+{
+    public Realtime.LockedSessionRecoveryReason RecoveryReason { get; } = recoveryReason;
+}

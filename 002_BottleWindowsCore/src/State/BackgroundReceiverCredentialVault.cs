@@ -47,7 +47,7 @@ public interface IBackgroundReceiverCredentialVault
         BackgroundRefreshToken token,
         CancellationToken cancellationToken);
 
-    ValueTask<BackgroundRefreshToken> RestoreRefreshAsync(
+    ValueTask<BackgroundRefreshToken?> RestoreRefreshAsync(
         string backgroundReceiverId,
         CancellationToken cancellationToken);
 

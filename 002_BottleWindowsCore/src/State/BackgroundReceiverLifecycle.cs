@@ -16,46 +16,6 @@ public sealed record ActiveBackgroundReceiver(
     DateTimeOffset RefreshExpiresAt,
     long AuthorizationRevision);
 
-public interface IBackgroundReceiverTransport
-{
-    Task<BackgroundReceiverEnrollment> EnrollAsync(
-        AuthorizedOrganizationContext context,
-        BackgroundReceiverEnrollmentRequest request,
-        string idempotencyKey,
-        CancellationToken cancellationToken);
-
-    Task<BackgroundReceiverActivation> ActivateAsync(
-        BackgroundReceiverEnrollment enrollment,
-        BackgroundReceiverActivationRequest request,
-        string idempotencyKey,
-        CancellationToken cancellationToken);
-
-    Task<BackgroundReceiverRefresh> RefreshAsync(
-        string backgroundReceiverId,
-        BackgroundRefreshToken refreshToken,
-        string idempotencyKey,
-        CancellationToken cancellationToken);
-
-    Task RevokeAsync(
-        AuthorizedOrganizationContext context,
-        string backgroundReceiverId,
-        CancellationToken cancellationToken);
-}
-
-public interface IBackgroundReceiverCredentialVault
-{
-    Task StoreRefreshAsync(
-        string backgroundReceiverId,
-        BackgroundRefreshToken refreshToken,
-        CancellationToken cancellationToken);
-
-    Task<BackgroundRefreshToken?> RestoreRefreshAsync(
-        string backgroundReceiverId,
-        CancellationToken cancellationToken);
-
-    Task PurgeAsync(string backgroundReceiverId, CancellationToken cancellationToken);
-}
-
 public sealed class BackgroundReceiverCredentialRejectedException(string message) : Exception(message);
 
 /// <summary>

@@ -1,3 +1,5 @@
+using Bottle.Windows.Core.Api;
+
 namespace Bottle.Windows.Core.State;
 
 /// <summary>
@@ -17,7 +19,36 @@ public sealed record CurrentCacheJob(
     string? Snapshot = null,
     string? MessageId = null,
     string? MessageRevision = null,
-    string? AttachmentId = null);
+    string? AttachmentId = null)
+{
+    /// <summary>The job's conversation; the same value as ConversationId.</summary>
+    public string? ContactConversationId => ConversationId;
+
+    /// <summary>The cursor the job reads next; the same value as Cursor.</summary>
+    public string? NextCursor => Cursor;
+
+    /// <summary>The snapshot the next page must come from; the same value as Snapshot.</summary>
+    public string? ExpectedSnapshotRevision => Snapshot;
+
+    // A publication job also names the frame it publishes: the owner generation it is for, the
+    // authority and projection it belongs to, the member and topic it shows, the exact headers of
+    // the frame and the nonce of its cursor handoff. These are not stored in the job row.
+    public long PublicationGeneration { get; init; }
+    public string? CurrentAuthority { get; init; }
+    public string? ActivityConversationProjectionId { get; init; }
+    public string? FullName { get; init; }
+    public string? MemberPublicId { get; init; }
+    public string? TopicActionHash { get; init; }
+    public bool IsUnread { get; init; }
+    public IReadOnlyList<LockedActivityItem> Headers { get; init; } = [];
+    public string? Nonce { get; init; }
+    public string? OlderCursor { get; init; }
+    public byte[]? VerifierHash { get; init; }
+    /// <summary>The purpose the frame is written under, after the conversation id.</summary>
+    public string? TargetPurpose { get; init; }
+    /// <summary>The cached purpose the frame is adopted from.</summary>
+    public string? SourcePurpose { get; init; }
+}
 
 /// <summary>
 /// LastPhysicalKey and FullBatch come with Jobs for the caller to resume the next read.

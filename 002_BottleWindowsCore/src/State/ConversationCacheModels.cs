@@ -12,7 +12,26 @@ public sealed record ConversationCacheLease(
     string? CurrentAuthority = null,
     [property: JsonIgnore] Func<bool>? IsCurrent = null,
     [property: JsonIgnore] string? LocalNegativeWitness = null,
-    [property: JsonIgnore] bool LocalWitnessKnown = true);
+    [property: JsonIgnore] bool LocalWitnessKnown = true)
+{
+    /// <summary>
+    /// A current-mode lease whose owner callback checks the live owner, authority and epoch. The
+    /// callback is also the lease's IsCurrent check unless another one is given.
+    /// </summary>
+    internal ConversationCacheLease(
+        ConversationCacheOwner owner, string? canonicalGeneration, long epoch,
+        string? localNegativeWitness, Func<bool>? isCurrent, string currentAuthority, Func<bool> ownerCurrent)
+        : this(owner, canonicalGeneration!, epoch, currentAuthority, isCurrent ?? ownerCurrent, localNegativeWitness)
+        => _ownerCurrent = ownerCurrent;
+
+    [JsonIgnore] private readonly Func<bool>? _ownerCurrent;
+
+    /// <summary>
+    /// Whether the owner that opened this lease is still the live owner. A lease opened without an
+    /// owner callback falls back to IsCurrent, and one with neither is not current.
+    /// </summary>
+    public bool OwnerCurrent() => (_ownerCurrent ?? IsCurrent)?.Invoke() == true;
+}
 
 /// <summary>
 /// A loaded window of messages; OlderCursor and NewerCursor page outward from it, and RangeId falls
@@ -52,4 +71,42 @@ public sealed record CurrentConversationCatalog(
     string? NextCursor,
     string? RequestCursor,
     string Authority,
-    LockedActivityConversation? Selected = null);
+    LockedActivityConversation? Selected = null)
+{
+    /// <summary>
+    /// A catalog read back from the current sync records. A requested sync state is held as
+    /// RequestedSyncBlocked, any other as UnscopedSyncBlocked. The account is the one account all
+    /// rows share, or null when they span several or there are none.
+    /// </summary>
+    internal CurrentConversationCatalog(
+        string ownerNamespace, string snapshotOrCanonicalGeneration, string scope,
+        IReadOnlyList<LockedActivityConversation> conversations, string? nextCursor, string? authority,
+        BlockedSyncState? syncBlocked, bool requested)
+        : this(conversations.Select(x => x.ScopeAccountId).Distinct(StringComparer.Ordinal).Count() == 1
+                ? conversations[0].ScopeAccountId! : null!,
+            conversations, snapshotOrCanonicalGeneration, nextCursor, null, authority!)
+    {
+        OwnerNamespace = ownerNamespace;
+        Scope = scope;
+        UnscopedSyncBlocked = requested ? null : syncBlocked;
+        RequestedSyncBlocked = requested ? syncBlocked : null;
+    }
+
+    /// <summary>The rows of the catalog; the same list as Items.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<LockedActivityConversation> Conversations { get => Items; init => Items = value; }
+
+    /// <summary>The snapshot revision, or the canonical generation the rows were saved under.</summary>
+    [JsonIgnore]
+    public string? SnapshotOrCanonicalGeneration { get => SnapshotRevision; init => SnapshotRevision = value; }
+
+    /// <summary>The cache namespace of the owner the rows were saved for.</summary>
+    public string? OwnerNamespace { get; init; }
+
+    /// <summary>"discovery" for the unscoped catalog or "scoped" for one scoped sync.</summary>
+    public string? Scope { get; init; }
+
+    public BlockedSyncState? UnscopedSyncBlocked { get; init; }
+
+    public BlockedSyncState? RequestedSyncBlocked { get; init; }
+}

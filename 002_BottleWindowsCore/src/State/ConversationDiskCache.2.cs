@@ -62,14 +62,14 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
     /// <summary>Release disposable unpinned snapshot files before admitting a new frame snapshot.</summary>
     private async Task ReclaimAttachments(long bytes, ConversationCacheLease lease, CancellationToken ct)
     {
-        if (bytes <= AdditionalBudget(_capacity().BudgetBytes, _capacity().FreeBytes)) return;
+        if (bytes <= AdditionalBudget(_capacity().Total, _capacity().Free)) return;
         // Rows are visited oldest time first, with id breaking ties. The oldest attachment files
         // are freed first.
         foreach (var row in Rows("SELECT id,payload,kind FROM records WHERE ns=$0 AND kind IN ('retained_attachment','attachment') ORDER BY time,id", null, lease.Owner.Namespace))
         {
             // The budget is re-checked before each file so reclaiming stops as soon as the request
             // fits. When the first check passes, nothing is touched.
-            if (bytes <= AdditionalBudget(_capacity().BudgetBytes, _capacity().FreeBytes)) return;
+            if (bytes <= AdditionalBudget(_capacity().Total, _capacity().Free)) return;
             var relative = await Unseal<string>((byte[])row[1], $"{lease.Owner.Namespace}:{(string)row[2]}:{(string)row[0]}", ct); Require(lease);
             // A retained_attachment whose id still has a live attachment record shares that file.
             // In that case only the retained record is dropped and the file stays.

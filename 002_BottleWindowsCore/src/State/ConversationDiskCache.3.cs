@@ -31,23 +31,23 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
             // rows with equal timestamps, so a boundary row is never repeated or skipped. For
             // example, after a boundary at time 5 with id "b", "older" returns time 5 with id "a",
             // then rows at time 4.
-            rows = Rows(basis + $" AND (r.time {op} $3 OR (r.time=$3 AND r.id COLLATE BINARY {op} $4)) ORDER BY r.time {order},r.id COLLATE BINARY {order} LIMIT $5", lease.Owner.Namespace, conversation, range, boundary.Time, boundary.Id, limit);
+            rows = Rows(basis + $" AND (r.time {op} $3 OR (r.time=$3 AND r.id COLLATE BINARY {op} $4)) ORDER BY r.time {order},r.id COLLATE BINARY {order} LIMIT $5", null, lease.Owner.Namespace, conversation, range, boundary.Time, boundary.Id, limit);
             // Newer rows are fetched ascending so the LIMIT keeps the ones nearest the boundary.
             // Reversing them restores the newest-first order every branch returns.
             if (boundary.Direction == "newer") rows.Reverse();
         }
-        else if (window.Anchor is { } anchor && Rows(basis + " AND r.id=$3", lease.Owner.Namespace, conversation, range, anchor).FirstOrDefault() is { } anchorRow)
+        else if (window.Anchor is { } anchor && Rows(basis + " AND r.id=$3", null, lease.Owner.Namespace, conversation, range, anchor).FirstOrDefault() is { } anchorRow)
         {
             // This is the half of the page strictly after the anchor. It is fetched ascending and
             // then reversed, so the page stays newest-first. With a limit of 20 it holds at most
             // 10 rows.
-            rows = Rows(basis + " AND (r.time>$3 OR (r.time=$3 AND r.id COLLATE BINARY>$4)) ORDER BY r.time ASC,r.id COLLATE BINARY ASC LIMIT $5", lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit / 2);
+            rows = Rows(basis + " AND (r.time>$3 OR (r.time=$3 AND r.id COLLATE BINARY>$4)) ORDER BY r.time ASC,r.id COLLATE BINARY ASC LIMIT $5", null, lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit / 2);
             // The older half includes the anchor itself, through <=, and fills the rest of the
             // limit. If only 3 newer rows exist, up to 17 older rows follow, so the anchor stays
             // on the page even near the newest edge.
-            rows.Reverse(); rows.AddRange(Rows(basis + " AND (r.time<$3 OR (r.time=$3 AND r.id COLLATE BINARY<=$4)) ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $5", lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit - rows.Count));
+            rows.Reverse(); rows.AddRange(Rows(basis + " AND (r.time<$3 OR (r.time=$3 AND r.id COLLATE BINARY<=$4)) ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $5", null, lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit - rows.Count));
         }
-        else rows = Rows(basis + " ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $3", lease.Owner.Namespace, conversation, range, limit);
+        else rows = Rows(basis + " ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $3", null, lease.Owner.Namespace, conversation, range, limit);
         var items = new List<LockedActivityItem>();
         // The associated identity binds each sealed payload to its namespace, kind and id. A
         // payload copied onto another row fails to unseal.
@@ -55,7 +55,7 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
         string? older = window.OlderCursor, newer = window.NewerCursor;
         // Rows are newest-first, so the first row gives the newer cursor and the last gives the
         // older one. An empty page keeps the window's stored cursors.
-        if (rows.Count > 0) { newer = Cursor(rows[0], "newer", newer); older = Cursor(rows[^1], "older", older); }
+        if (rows.Count > 0) { newer = Cursor(new LocalBoundary(lease.Owner.Namespace, conversation, purpose, window.RangeId, (long)rows[0][1]!, (string)rows[0][0]!, "newer")); older = Cursor(new LocalBoundary(lease.Owner.Namespace, conversation, purpose, window.RangeId, (long)rows[^1][1]!, (string)rows[^1][0]!, "older")); }
         Require(lease);
         // The witness is checked again after the awaited decryption. A scope change during the
         // await then discards the page instead of returning rows read under an earlier state.
@@ -149,7 +149,7 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
             // The finally block removes a leftover temp on failure or cancellation.
             await File.WriteAllBytesAsync(temp, sealed_, ct);
             Require(lease); ct.ThrowIfCancellationRequested(); File.Move(temp, target, true);
-            using var tx = _db!.BeginTransaction(); await Write("attachment", id, file, lease, tx, ct, message: message); tx.Commit();
+            using var tx = _db!.BeginTransaction(); await Write("attachment", id, file, lease, tx, ct, parent: message); tx.Commit();
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
         return true;

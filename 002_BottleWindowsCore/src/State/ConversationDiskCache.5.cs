@@ -174,13 +174,13 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
             // After a scope change, new ids therefore never collide with jobs left from the
             // earlier scope.
             var job=CurrentJobScope(lease,tx);
-            var prefix="current:"+lease.CurrentAuthority+":"+job.Scope+":"+job.Version+":";
+            var prefix="current:"+lease.CurrentAuthority+":"+job.SyncScope+":"+job.RepresentationVersion+":";
             await WriteCurrentJobCore(lease,new CurrentCacheJob(prefix+"history:"+(account??"all")+
                 ":"+decoded.ContactConversationId,"history",decoded.ContactConversationId,account,
-                null,0,false,10,0,null,null,null,null),tx,null,ct,allowFence:true);
+                null,0,false,10,0,null,null,null,null),tx,null,ct);
             await WriteCurrentJobCore(lease,new CurrentCacheJob(prefix+"refresh:"+projection+":"+
                 decoded.Revision,"refresh",decoded.ContactConversationId,account,null,0,false,0,0,
-                null,null,null,null),tx,null,ct,allowFence:true);
+                null,null,null,null),tx,null,ct);
         }
         // Links the reference to its local record. local_id reuses the resource id, and local_kind
         // reuses the resource type. The account and projection stay null unless the value is an
@@ -439,7 +439,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
     /// or deleted. An update removes proofs under both the old and the new key, so a proof cannot
     /// outlive the data it covered.
     /// </summary>
-    static readonly (string name,string kind,string sql)[] CurrentCompatibilityObjects=
+    static readonly (string Name,string Type,string Sql)[] CurrentCompatibilityObjects=
     [
     ("current_read_proofs","table","""
 CREATE TABLE current_read_proofs (

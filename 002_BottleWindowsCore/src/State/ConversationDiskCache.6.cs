@@ -64,7 +64,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
         var lease = new ConversationCacheLease(
             owner, null, _currentEpoch, authority,
             () => currentOwner() && (currentOperation?.Invoke() ?? true),
-            negative.Witness, negative.Complete);
+            negative.Digest, negative.Known);
         Require(lease);
         await Task.CompletedTask;
         return lease;

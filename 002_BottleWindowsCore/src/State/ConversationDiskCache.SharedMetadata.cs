@@ -68,7 +68,7 @@ public sealed partial class ConversationDiskCache
                 found[2] is string sql && sql.TrimEnd(';').Trim() == expected.Sql.TrimEnd(';').Trim()));
     }
     (bool Known, string? Digest) CurrentNegativeWitness(string owner, string fingerprint,
-        SqliteTransaction tx)
+        SqliteTransaction? tx = null)
     {
         if (Rows("SELECT name FROM sqlite_master WHERE type='table' AND " +
             "name='shared_sync_state'", tx).Count == 0) return (true, null);
@@ -90,7 +90,7 @@ public sealed partial class ConversationDiskCache
     /// proof never counts as current.
     /// </summary>
     bool HasCurrentWitness(ConversationCacheLease lease, string kind, string id,
-        SqliteTransaction? tx, (bool Known, string? Digest)? validated = null)
+        SqliteTransaction? tx = null, (bool Known, string? Digest)? validated = null)
     {
         if (lease.CanonicalGeneration is not null) return true;
         var current = validated ?? CurrentNegativeWitness(lease.Owner.Namespace,

@@ -203,7 +203,7 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
             // Replacing the owner and authority, then bumping the epoch, invalidates every lease
             // handed out before this call.
             Open(); _currentAuthority = authority; _currentOwner = owner; _currentOwnerCheck = currentOwner;
-            Interlocked.Increment(ref _currentEpoch);
+            _epoch = Math.Max(_epoch, Interlocked.Increment(ref _currentEpoch)); Volatile.Write(ref _currentEpoch, _epoch);
             // The lease captures the current _epoch value, not _currentEpoch. Its ownerCurrent
             // check compares the two live fields and does not use the captured value.
             var lease = new ConversationCacheLease(owner, null, _epoch, null, null, authority,
@@ -421,7 +421,7 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
             anchor ?? original?.Anchor, original?.AnchorOffset, original?.RangeId ?? Guid.NewGuid().ToString("N"),
             lease.CurrentAuthority, conversation);
         await SavePageAsync(lease, conversation.ContactConversationId, page.Page, page.Contents, window,
-            CurrentPurpose(conversation.ScopeAccountId), ct, currentSnapshot: true);
+            CurrentPurpose(conversation.ScopeAccountId), ct, currentRead: true);
     }
 
     public Task<ConversationDiskPage?> ReadCurrentCursorAsync(
@@ -500,8 +500,8 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
                 // copy, or when there is no stored copy, so that a later arrival is still fenced.
                 // A broad fence withdraws at revision 0 regardless.
                 if (broadMessageFence || existing is null || Decimal(withdrawal.Revision, (string)existing[0]!) >= 0)
-                    await Withdraw(withdrawal.ResourceId, lease, tx, ct, revision: broadMessageFence ? "0" : withdrawal.Revision,
-                        retainAttachmentFiles: retainAttachmentFiles);
+                    await Withdraw(withdrawal.ResourceId, lease, tx, ct, deletedRevision: broadMessageFence ? "0" : withdrawal.Revision,
+                        keepAttachmentFiles: retainAttachmentFiles);
             }
             else if (withdrawal.ResourceType == "activity_conversation")
             {
@@ -596,7 +596,7 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
                             // Read the persisted envelope with its typed boundary; never accept raw JSON.
                             var item = await Unseal<LockedActivityItem>((byte[])existing[1]!,
                                 owner.Namespace + ":message:" + pair.Key, ct);
-                            await Withdraw(pair.Key, nextLease, tx, ct, replaceAttachmentsWithExactProofs: true);
+                            await Withdraw(pair.Key, nextLease, tx, ct, keepAttachmentFiles: true);
                             await WriteJob(nextLease, new ConversationCacheJob("repair:" + pair.Key,
                                 item.ContactConversationId, null, 0, 0, pair.Key, false, 0, null), tx, ct);
                         }

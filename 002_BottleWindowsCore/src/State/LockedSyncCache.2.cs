@@ -343,6 +343,37 @@ public sealed partial class LockedSyncCache(
             .ThenBy(x => x.ResourceKey, StringComparer.Ordinal).ToArray()
     };
 
+    /// <summary>
+    /// A state covers known resource types, each once. Every row and tombstone belongs to the
+    /// state's generation and to a covered type, carries a positive decimal revision, and is the
+    /// only entry for its type and key, so no key is both live and withdrawn. Summary types carry
+    /// exactly their summary fields.
+    /// </summary>
+    private static void Validate(LockedSyncCacheState state)
+    {
+        static bool Positive(string? revision) =>
+            revision is { Length: > 0 and <= 20 } && revision[0] != '0' &&
+            ulong.TryParse(revision, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _);
+        if (string.IsNullOrEmpty(state.CacheGenerationId) ||
+            state.CoveredResourceTypes.Any(x => !LockedSyncCacheState.ResourceTypes.Contains(x)) ||
+            state.CoveredResourceTypes.Distinct(StringComparer.Ordinal).Count() != state.CoveredResourceTypes.Count)
+            throw new Contracts.ContractViolationException("Protected cache coverage is invalid.");
+        var keys = new HashSet<(string Type, string Key)>();
+        foreach (var resource in state.Resources)
+        {
+            if (!state.CoveredResourceTypes.Contains(resource.ResourceType) ||
+                resource.CacheGenerationId != state.CacheGenerationId || !Positive(resource.Revision) ||
+                !keys.Add((resource.ResourceType, resource.ResourceKey)))
+                throw new Contracts.ContractViolationException("Protected cache resource is invalid.");
+            RequireSummaryBoundary(resource);
+        }
+        foreach (var tombstone in state.Tombstones)
+            if (!state.CoveredResourceTypes.Contains(tombstone.ResourceType) ||
+                tombstone.CacheGenerationId != state.CacheGenerationId || !Positive(tombstone.DeletedRevision) ||
+                !keys.Add((tombstone.ResourceType, tombstone.ResourceKey)))
+                throw new Contracts.ContractViolationException("Protected cache tombstone is invalid.");
+    }
+
     private static void RequireSummaryBoundary(LockedSyncResource resource)
     {
         string[]? allowed = resource.ResourceType switch

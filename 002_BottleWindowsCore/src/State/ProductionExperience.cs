@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Contracts;
-using Bottle.Windows.Core.Messaging;
 using Bottle.Windows.Core.Session;
 
 namespace Bottle.Windows.Core.State;

@@ -41,11 +41,15 @@ public interface IProtectedCacheBlobStore
 }
 
 /// <summary>
-/// Numeric values are set explicitly; keep them when adding members.
+/// Numeric values are set explicitly; keep them when adding members. Refresh, Remove and
+/// CacheOnly are the names the delivery path uses for Show, Withdraw and Ignore.
 /// </summary>
 public enum SemanticPushActionKind
 {
     Show = 0,
     Withdraw = 1,
-    Ignore = 2
+    Ignore = 2,
+    Refresh = Show,
+    Remove = Withdraw,
+    CacheOnly = Ignore
 }

@@ -6,12 +6,12 @@ public sealed partial class LockedDirectoryPane:UserControl
  /// Work runs only after any saved pending envelope for the current scope has been restored once,
  /// so a stale draft or unconfirmed change is never overwritten by new work.
  /// </summary>
- async Task RunAsync(Func<Task> work,Func<bool>? admittedCurrent=null){if(_busy||_refreshing||_ct.IsCancellationRequested||admittedCurrent?.Invoke()==false)return;_busy=true;UpdateEnabled();try{Ready(restoring:true);if(!_restored){var pending=await ReadPendingAsync(_runtime.Context,_cacheGeneration!,_ct);if(admittedCurrent?.Invoke()==false)return;
+ async Task RunAsync(Func<Task> work,Func<bool>? admittedCurrent=null){if(_busy||_refreshing||_ct.IsCancellationRequested||admittedCurrent?.Invoke()==false)return;_busy=true;UpdateEnabled();try{Ready(restoring:true);if(!_restored){var pending=await LoadPendingEnvelopeAsync(_runtime.Context,_ct);if(admittedCurrent?.Invoke()==false)return;
    Ready(restoring:true);
    _pending=pending?.Mutation;
    // If the draft cannot be restored, the restore is marked undone so the next run tries again. A
    // draft with authored content stops the requested work so the user sees that content first.
-   _restored=true;var draft=pending?.UserDraft;if(draft!=null){try{await RestoreUserDraftAsync(draft);}catch{_restored=false;throw;}if(HasAuthoredContent(draft))return;}if(_pending!=null){PresentPending();return;}}
+   _restored=true;var draft=pending?.UserDraft;if(draft!=null){try{await RestoreDraftAsync(draft);}catch{_restored=false;throw;}if(HasAuthoredContent(draft))return;}if(_pending!=null){PresentPending();return;}}
    if(admittedCurrent?.Invoke()==false)return;
    // Cancellation is swallowed only when the pane itself is cancelled. With an admission check,
    // failures are rethrown only while that admission is still current, so stale failures stay
@@ -77,11 +77,11 @@ public sealed partial class LockedDirectoryPane:UserControl
    // No draft is written while a mutation is pending, because the pending envelope already holds
    // the exact request to retry.
    var draft=_pending==null?new DirectoryUserDraft(_tabs.SelectedIndex,changed?replacement:null,changed?_contact?.Contact.ContactId:null,changed?_contact?.ETag:null,changed&&_creatingContact,_body.Text,_creatingChat,_body.Text.Length>0?_thread?.Thread.ThreadId:null,recipient?.Kind,recipient?.Id,_query.Text,_recipientQuery.Text,CaptureCompanyDraft(),_conversationHandle):null;
-   await WriteEnvelopeAsync(_runtime.Context,_cacheGeneration,_pending,draft,_ct,currentOwner);
+   await SavePendingAsync(currentOwner,_runtime.Context,_pending,draft,_ct);
    // Ownership is checked again after the write, because it may have moved during the await.
    if(!_runtime.CanRetainAuthoredWork||!currentOwner())throw new InvalidOperationException("Directory draft owner changed after local flush.");}finally{IsEnabled=wasEnabled&&_restored&&!_ct.IsCancellationRequested&&_runtime.IsReady;}}
  static bool HasAuthoredContent(DirectoryUserDraft draft)=>draft.ContactFields!=null||!string.IsNullOrEmpty(draft.Text)||draft.Company!=null;
- Task WritePendingAsync(LockedOrganizationContext scope,string generation,PendingMutation mutation,CancellationToken ct)=>WriteEnvelopeAsync(scope,generation,mutation,null,ct,null);
+ Task WritePendingAsync(LockedOrganizationContext scope,string generation,PendingMutation mutation,CancellationToken ct)=>SavePendingAsync(null,scope,mutation,null,ct);
  async Task<LockedCursorPage<LockedChatMessage>> RecoverOlderChatPageAsync(string thread,int generation,long admission,Func<bool> admittedCurrent)
   {
    var oldest=_messageRows.OrderBy(x=>x.SentAt).ThenBy(x=>x.MessageId,StringComparer.Ordinal).FirstOrDefault();
