@@ -98,6 +98,23 @@ public sealed partial class WindowsLockedProductWindow : Window
         };
     }
 
+    /// <summary>
+    /// Confirmed withdrawals arrive from the runtime, possibly off the UI thread; the withdrawn rows
+    /// are removed on the dispatcher.
+    /// </summary>
+    private void OnConfirmedWithdrawal(SharedSyncWithdrawalNotice notice) =>
+        DispatcherQueue.TryEnqueue(() => ReflectRuntimeWithdrawalForAuthoredWork(notice));
+
+    /// <summary>
+    /// A readiness change can end the authority a running search was admitted under; such a search
+    /// is cancelled on the dispatcher. A search that is still current keeps running.
+    /// </summary>
+    private void ApplyRuntimeReadiness() => DispatcherQueue.TryEnqueue(() =>
+    {
+        if (_searchCurrent?.Invoke() == false)
+            CancelWorkspaceSearch(true);
+    });
+
     private void ReflectRuntimeWithdrawalForAuthoredWork(SharedSyncWithdrawalNotice notice)
     {
         if (_lifetime.IsCancellationRequested || !_runtime.CanRetainAuthoredWork)
@@ -139,7 +156,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             ResetConversationVisit();
             HashSet<string> remaining = _activityHistory.Items
                 .Where(x => x.CommunicationId != notice.ResourceId)
-                .Select(x => x.MessageId)
+                .Select(x => x.CommunicationId)
                 .ToHashSet(StringComparer.Ordinal);
             _activityHistory.ReconcileAuthority(remaining);
             // Body keys start with the communication id followed by ':', so an exact prefix match

@@ -133,7 +133,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             defaultChannel == "email" ? "reply" : "new",
             defaultChannel == "email" ? route.GetProperty("sourceCommunicationId").GetString() : null,
             ValidEpoch,
-            conversationBound: true);
+            switchMode: true);
     }
 
     private async Task ReplyToMailAsync(string intent)
@@ -161,7 +161,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             null,
             () => !_lifetime.IsCancellationRequested && epoch == _activityEpoch &&
                   _selectedActivityConversation?.Value.ActivityConversationProjectionId == conversation.ActivityConversationProjectionId,
-            conversationBound: true);
+            switchMode: true);
     }
 
     private async Task ChangeThreadAsync(string action)

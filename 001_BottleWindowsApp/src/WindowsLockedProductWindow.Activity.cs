@@ -32,6 +32,128 @@ public sealed partial class WindowsLockedProductWindow
     private async Task LoadActivityAsync() => await LoadCurrentCatalogAsync(null, reset: true);
 
     /// <summary>
+    /// Shows one page of the conversation list of the current scope. A reset starts again from the
+    /// newest page and first shows the catalog kept in the protected cache, so the list appears
+    /// before the service answers. Otherwise cursor names the page to show, and direction says
+    /// whether it is older (1) or newer (-1) than the page on screen. Every call takes a new catalog
+    /// request number, so a load that a later one overtook drops its result.
+    /// </summary>
+    private async Task LoadCurrentCatalogAsync(string? cursor, bool reset, int? direction = null)
+    {
+        var page = new CommunicationPageAdmission
+        {
+            request = ++_catalogRequest,
+            product = this,
+            account = _activityScopeAccount,
+            retained = _displayedActivityConversation,
+        };
+        if (reset)
+        {
+            _catalogPrevious.Clear();
+            _catalogPreviousTrimmed = false;
+            _catalogPageDirection = null;
+            _catalogSnapshot = null;
+            UpdateActivityScopeLabel();
+            // The scope menu is shown once a list is loaded for a scope.
+            _activityScope.Visibility = Visibility.Visible;
+        }
+        // Without the all-conversation scope a list exists only for a chosen account.
+        if (page.account is null && !_runtime.HasAllConversationScope)
+        {
+            _activityConversations.Items.Clear();
+            _catalogRenderedPages.Clear();
+            _activityStatus.Text = "Choose a conversation account to see its conversations.";
+            return;
+        }
+        if (reset && _runtime.CanReadPresentationWindows)
+        {
+            try
+            {
+                var restored = await _runtime.RestoreCurrentCatalogAsync(page.account, page.AnyCurrent);
+                if (!page.AnyCurrent()) return;
+                if (restored is not null)
+                {
+                    _catalogRequestCursor = null;
+                    _currentCatalogCursor = restored.NextCursor;
+                    _catalogSnapshot = restored.SnapshotRevision;
+                    PublishCatalog(restored.Items);
+                }
+            }
+            catch (ConversationCacheScopeException) when (!page.AnyCurrent())
+            {
+                return;
+            }
+            catch (ConversationCacheScopeException)
+            {
+                // The protected catalog belongs to another owner or epoch; the service copy below
+                // replaces it.
+            }
+        }
+        if (!_runtime.CanReadCurrentWindows)
+        {
+            if (_activityConversations.Items.Count == 0)
+                _activityStatus.Text = "Conversations load once the secure connection is ready.";
+            return;
+        }
+        long admission = _runtime.CaptureCurrentCommandEpoch();
+        var lease = page.cacheLease = await _runtime.OpenCurrentCacheAsync(page.AnyCurrent);
+        _catalogReadAdmission = lease;
+        if (!page.LiveCurrent() || !_runtime.IsCurrentCommandEpoch(admission)) return;
+        var result = page.account is null
+            ? await _runtime.Activity.ListAllAsync(_runtime.Context, cursor, _lifetime.Token, 20)
+            : await _runtime.Activity.ListAccountAsync(_runtime.Context, page.account, cursor, _lifetime.Token, 20);
+        if (!page.LiveCurrent() || !_runtime.IsCurrentCommandEpoch(admission)) return;
+        // A continuation from another listing snapshot would mix two views of the list, and a
+        // cursor that comes back unchanged would page forever.
+        if (cursor is not null && _catalogSnapshot is not null && result.SnapshotRevision != _catalogSnapshot)
+        {
+            _currentCatalogCursor = null;
+            _activityStatus.Text = "The conversation list changed. Refresh to see the current list.";
+            return;
+        }
+        if (result.NextCursor is not null && result.NextCursor == cursor)
+            throw new InvalidDataException("Conversation pagination repeated.");
+        try
+        {
+            await _runtime.PersistCurrentCatalogAsync(page.account, result, cursor, _displayedActivityConversation, page.CacheCurrent);
+        }
+        catch (ConversationCacheCapacityException)
+        {
+            // A full cache keeps the page online only; the review limits still apply to it.
+            _runtime.CheckCurrentWindow("activity_conversation",
+                result.Items.Select(x => (x.ActivityConversationProjectionId, x.Revision, x.ScopeAccountId)));
+        }
+        if (!page.LiveCurrent()) return;
+        // Paging older keeps the cursor of the page it leaves, so the newer page can be shown
+        // again; at most 50 are kept, and dropping the oldest means the top reloads from the start.
+        if (direction > 0)
+        {
+            _catalogPrevious.Add(_catalogRequestCursor);
+            if (_catalogPrevious.Count > 50)
+            {
+                _catalogPrevious.RemoveAt(0);
+                _catalogPreviousTrimmed = true;
+            }
+        }
+        _catalogRequestCursor = cursor;
+        _currentCatalogCursor = result.NextCursor;
+        _catalogSnapshot = result.SnapshotRevision;
+        _catalogRenderedPages.Clear();
+        _catalogRenderedPages.Add(new CatalogRenderedPage(result.Items, cursor, result.NextCursor, lease));
+        PublishCatalog(result.Items);
+        _catalogPaintAdmission = lease;
+        if (direction is { } moved && _catalogScroll is { } scroll)
+        {
+            // An older page starts at its top and a newer page at its bottom, next to the page left.
+            var restoring = _catalogRestoring;
+            _catalogRestoring = true;
+            try { scroll.ChangeView(null, moved > 0 ? 0 : scroll.ScrollableHeight, null, disableAnimation: true); }
+            finally { _catalogRestoring = restoring; }
+        }
+        _activityStatus.Text = result.Items.Count == 0 && cursor is null ? "No conversations yet." : "";
+    }
+
+    /// <summary>
     /// Fills the conversation-account menu from the first page of readable accounts; further pages
     /// load as the menu scrolls, through the loader kept in _accountChoicesLoad.
     /// </summary>

@@ -90,4 +90,169 @@ public sealed partial class WindowsLockedProductWindow
                 "Activity disposition was not changed.");
         }
     }
+
+    /// <summary>
+    /// Shows one conversation: its saved window from the protected cache at once, then its current
+    /// window from the service, at the latest message or centred on communicationId. A plain
+    /// selection also admits the visit (read tracking and the reply composer); callers that name a
+    /// message position the row first and admit the visit themselves. Returns true when the
+    /// requested window is on screen and still current.
+    /// </summary>
+    private async Task<bool> LoadConversationAsync(LockedActivityConversation conversation,
+        string? communicationId = null, Func<bool>? admittedCurrent = null)
+    {
+        if (admittedCurrent?.Invoke() == false) return false;
+        var epoch = ++_activityEpoch;
+        _activityNavigationToken = Guid.NewGuid();
+        ResetConversationVisit();
+        ResetMessageObservation();
+        _displayedActivityConversation = conversation;
+        _selectedActivityConversation = null;
+        _activityItems.Items.Clear();
+        _currentWindowBodies.Clear();
+        _activityHistory = new ConversationHistoryWindow();
+        _currentWindowHistory = false;
+        _activityOlderCursor = _activityNewerCursor = null;
+        _activityHistoryLoading = false;
+        _followActivityLatest = communicationId is null;
+        _messagesShowList = false;
+        UpdateMessageLayout();
+        var displayed = new DisplayedConversationAdmission
+        {
+            epoch = epoch,
+            product = this,
+            conversation = conversation,
+            admittedCurrent = admittedCurrent,
+        };
+        try
+        {
+            if (communicationId is null && _runtime.CanReadPresentationWindows)
+            {
+                try
+                {
+                    var restored = await _runtime.RestoreCurrentMessagesAsync(conversation, displayed.Current);
+                    if (!displayed.Current()) return false;
+                    if (restored is { } cached) ApplyCurrentCachedPage(cached.Page, cached.Window);
+                }
+                catch (ConversationCacheScopeException) when (displayed.Current())
+                {
+                    // A saved window of another owner or epoch is not shown; the current window
+                    // below replaces it.
+                }
+            }
+            if (!displayed.Current()) return false;
+            if (!_runtime.CanReadCurrentWindows)
+            {
+                _activityStatus.Text = _activityHistory.Items.Count > 0
+                    ? "Showing saved messages. Current messages load once the secure connection is ready."
+                    : "This conversation loads once the secure connection is ready.";
+                return communicationId is null && _activityHistory.Items.Count > 0;
+            }
+            var loaded = await LoadCurrentMessageWindowAsync(conversation, epoch, null,
+                communicationId is null ? "latest" : "refresh", communicationId,
+                admittedCurrent is null ? null : displayed.Current);
+            if (!loaded || !displayed.Current()) return false;
+            if (communicationId is null)
+                await AdmitDisplayedConversationAsync(conversation, epoch, false, null, admittedCurrent);
+            return displayed.Current();
+        }
+        catch (Exception error) when (admittedCurrent is null && error is not OperationCanceledException)
+        {
+            // A plain selection reports its own failure; an admitted caller (a notification or a
+            // search result) receives the exception and decides.
+            if (displayed.Current()) await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.ConversationOpen);
+            return false;
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Pins or unpins a conversation (through its channel threads), or applies the archived or spam
+    /// disposition to its current version; the list is then reloaded to show the result.
+    /// </summary>
+    private async Task SetConversationFlagAsync(LockedActivityConversation conversation, string flag,
+        bool value, int pinnedThreadCount = 0)
+    {
+        if (_conversationActionBusy || !_runtime.IsReady) return;
+        _conversationActionBusy = true;
+        try
+        {
+            if (flag == "pinned")
+            {
+                await _runtime.Activity.SetPinnedAsync(_runtime.Context, conversation, value, _lifetime.Token);
+                _activityStatus.Text = value ? "Conversation pinned."
+                    : pinnedThreadCount > 1 ? $"{pinnedThreadCount} pinned threads were unpinned." : "Conversation unpinned.";
+            }
+            else
+            {
+                // The disposition is conditional on the version read here, so a change made
+                // elsewhere meanwhile is refused rather than overwritten.
+                var current = await _runtime.Activity.ReadAsync(_runtime.Context,
+                    conversation.ContactConversationId, _lifetime.Token, conversation.ScopeAccountId);
+                if (current.Value.ActivityConversationProjectionId != conversation.ActivityConversationProjectionId)
+                    throw new InvalidDataException("The conversation changed. Refresh and choose again.");
+                await _runtime.Activity.PutDispositionAsync(_runtime.Context, current.Value,
+                    value ? flag : "active", current.ETag, _lifetime.Token);
+                _activityStatus.Text = !value ? "Conversation restored."
+                    : flag == "spam" ? "Conversation marked as spam." : "Conversation archived.";
+            }
+            await LoadActivityAsync();
+        }
+        catch (Exception error) { await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.Action); }
+        finally { _conversationActionBusy = false; }
+    }
+
+    /// <summary>
+    /// Opens the contact (or company) behind the conversation in Contacts for editing; with
+    /// several parties, choice names the one picked.
+    /// </summary>
+    private async Task EditConversationPartyAsync(LockedActivityConversation conversation,
+        LockedConversationContactChoice? choice = null)
+    {
+        try
+        {
+            SelectPage("people");
+            await _directory.EditConversationContactAsync(conversation, choice);
+        }
+        catch (Exception error) { await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.Directory); }
+    }
+
+    /// <summary>
+    /// Exports the conversation's history to a file the user picks. The export is written as the
+    /// service prepares it; a failed export leaves an empty file rather than partial content.
+    /// </summary>
+    private async Task ExportConversationAsync(LockedActivityConversation conversation)
+    {
+        if (_conversationActionBusy || !_runtime.IsReady) return;
+        _conversationActionBusy = true;
+        try
+        {
+            var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = SafeFileName(conversation.DisplayName + " conversation") };
+            picker.FileTypeChoices.Add("Bottle conversation export", [".json"]);
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            var file = await picker.PickSaveFileAsync();
+            if (file is null || _lifetime.IsCancellationRequested) return;
+            _activityStatus.Text = "Preparing the export…";
+            await using (var target = await file.OpenStreamForWriteAsync())
+            {
+                target.SetLength(0);
+                try
+                {
+                    await _runtime.Activity.ExportAsync(_runtime.Context, conversation, target, _lifetime.Token);
+                    await target.FlushAsync(_lifetime.Token);
+                }
+                catch
+                {
+                    target.SetLength(0);
+                    throw;
+                }
+            }
+            _activityStatus.Text = "Conversation exported.";
+        }
+        catch (Exception error) { await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.Action); }
+        finally { _conversationActionBusy = false; }
+    }
 }

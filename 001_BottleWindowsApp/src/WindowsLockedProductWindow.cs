@@ -280,11 +280,10 @@ public sealed partial class WindowsLockedProductWindow : Window
         // Loaded event already runs the layout adjustments.
         Content = shell;
 
-        // Each activation attaches the custom title bar once the shell is in a live XAML tree, then
-        // refreshes the caption colours and the interactive regions beside the caption buttons.
+        // The first activation extends the shell into the title bar; every activation then refreshes
+        // the caption colours and the interactive regions beside the caption buttons.
         void Reattach(object sender, WindowActivatedEventArgs args)
         {
-            if (shell.XamlRoot is null) return;
             try
             {
                 if (!chromeAttached)

@@ -72,4 +72,34 @@ public sealed class ConversationDiskCacheTests
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public async Task AConversationPageIsRestoredOnceTheSharedSyncHasOpened()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "bottle-cache-" + Guid.NewGuid().ToString("N"));
+        var ct = CancellationToken.None;
+        var item = new LockedActivityItem("comm_0123456789abcdef", "cc_0123456789abcdef", "thread_0123456789abcdef", Account,
+            "sms", "inbound", DateTimeOffset.Parse("2025-03-01T10:00:00Z"), "See you at noon", "Avery Stone", "+15551234567", "3", "");
+        var conversation = new LockedActivityConversation("acp_0123456789abcdef", "cc_0123456789abcdef", "5", "active",
+            item.OccurredAt, 1, "unread", 0, "Avery Stone", item, ScopeAccountId: Account);
+        try
+        {
+            var (disk, runtime) = Open(folder);
+            await using (runtime)
+            {
+                // The shared sync opening first adds the read-proof tables that current reads filter on.
+                var lease = await runtime.EnsureAsync(ct);
+                await disk.OpenSharedSyncAsync(lease, "session_0123456789abcdef", ct);
+                await disk.SaveCurrentPageAsync(lease, conversation, new LockedCacheMessagePage(
+                    new LockedActivityPage<LockedActivityItem>([item], "12", null, "older_0123456789abcdef", null), []),
+                    null, "latest", ct);
+                var restored = await runtime.RestoreAsync(conversation.ContactConversationId, ct, Account);
+                Assert.Equal([item], restored!.Page.Items);
+            }
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
 }

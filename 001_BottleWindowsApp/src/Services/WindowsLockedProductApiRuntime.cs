@@ -263,6 +263,25 @@ public sealed record WindowsLockedProductApiRuntime(
     }
     public event Action? ReceiverRevoked;
     /// <summary>
+    /// The state the account controls show. The identity comes from the profile of the current
+    /// session and is given only while current windows stay readable across the read; the session's
+    /// own display name stands in when the profile carries a blank one.
+    /// </summary>
+    public async Task<LockedCurrentDisplayState> CurrentDisplayStateAsync(CancellationToken token) {
+        LockedCurrentDisplayState Recovering() => new(CanReadPresentationWindows
+            ? LockedStartupRecoveryState.ProtectedPresentation : LockedStartupRecoveryState.Unavailable, null);
+        if (!CanReadCurrentWindows) return Recovering();
+        var context = Context;
+        var profile = (await Profile.ReadAsync(context, token)).Value;
+        if (!CanReadCurrentWindows || token.IsCancellationRequested) return Recovering();
+        if (profile.User.UserId != context.UserId)
+            throw new InvalidDataException("Profile crossed the session user.");
+        var name = string.IsNullOrWhiteSpace(profile.User.DisplayName)
+            ? _credentials.Session.User?.DisplayName ?? "" : profile.User.DisplayName;
+        return new(LockedStartupRecoveryState.ValidSession,
+            new LockedDisplayIdentity(context.UserId, name, profile.EmailAddress));
+    }
+    /// <summary>
     /// Settles the deferred start of the shared sync and cache loops once the window is in the
     /// foreground with current authority: it starts them when they have not started (at most once)
     /// and completes with that start. Without current authority nothing is started; the protected

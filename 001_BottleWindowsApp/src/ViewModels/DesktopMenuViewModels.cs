@@ -379,9 +379,10 @@ public sealed class TimelineFilterRowViewModel
     [
         All,
         new TimelineFilterRowViewModel(ActivityTimelineFilter.Email, "Email"),
-        new TimelineFilterRowViewModel(ActivityTimelineFilter.Sms, "Text"),
+        new TimelineFilterRowViewModel(ActivityTimelineFilter.Text, "Text"),
+        new TimelineFilterRowViewModel(ActivityTimelineFilter.EmailAndText, "Email and text"),
         new TimelineFilterRowViewModel(ActivityTimelineFilter.InternalChat, "Chat"),
-        new TimelineFilterRowViewModel(ActivityTimelineFilter.VoiceHistory, "Call history")
+        new TimelineFilterRowViewModel(ActivityTimelineFilter.CallHistory, "Call history")
     ];
 }
 

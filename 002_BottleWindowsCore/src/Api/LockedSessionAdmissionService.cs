@@ -27,7 +27,7 @@ public sealed class LockedSessionAdmissionService
     public async Task<LockedNativeSessionCredentials> AcceptAsync(LockedNativeSessionCredentials original, string key, CancellationToken ct)
     {
         using var response = await _executor.ExecuteAsync("session.contract.accept", LockedCredential.Access(new(original.AccessToken)),
-            new(Headers: Headers(original.ETag, key), Body: Body(new { schema = Contract })), null, ct);
+            new(Headers: Headers(original.ETag, key), Body: Body(new { acceptedContract = Contract })), null, ct);
         var updated = LockedNativeSessionService.DecodeSessionMutation(response, "session_contract_accepted.v1", original);
         // An accepted long-lived session must carry a policy, have no expiry, and keep the same
         // session, user and active organization that were captured before the call.
@@ -44,7 +44,7 @@ public sealed class LockedSessionAdmissionService
         if (operation is not ("session.contract.accept" or "session.refresh.native") || installed.Session.SessionPolicy is null) throw new ContractViolationException("Session acknowledgement is not admitted.");
         // The acknowledgement authenticates with the refresh token rather than the access token.
         using var response = await _executor.ExecuteAsync("session.attempt.ack", new LockedCredential(LockedCredentialKind.RefreshToken, installed.RefreshToken, null),
-            new(Headers: Headers(installed.ETag, ackKey), Body: Body(new { operation, attemptIdempotencyKey = Key(originalKey) })), null, ct);
+            new(Headers: Headers(installed.ETag, ackKey), Body: Body(new { operationId = operation, idempotencyKey = Key(originalKey) })), null, ct);
         var data = Envelope(response, "session_attempt_acknowledged.v1", installed.Session.ActiveOrganization?.OrganizationId, null).GetProperty("data");
         // The returned ETag must be a quoted value starting with "session_" and 42 to 122
         // characters long including both quotes.
@@ -54,7 +54,7 @@ public sealed class LockedSessionAdmissionService
     {
         // A null account means the "all" selection; otherwise the identifier is validated before
         // it is sent.
-        var body = selectedAccount is null ? Body(new { type = "all", id = "all" }) : Body(new { id = Id(selectedAccount) });
+        var body = selectedAccount is null ? Body(new { type = "all", id = "all" }) : Body(new { communicationAccountId = Id(selectedAccount) });
         using var response = await _executor.ExecuteAsync("session.communication_account.select", new(Body: body), context, ct);
         var values = Envelope(response, "communication_account_selected.v1", context).GetProperty("data");
         var selected = Selection(values, context);

@@ -8,4 +8,4 @@ namespace Bottle.Windows.Core.State;
 /// <summary>
 /// All is the zero value, so an uninitialized filter shows every kind.
 /// </summary>
-public enum ActivityTimelineFilter { All, Email, Text, InternalChat, CallHistory }
+public enum ActivityTimelineFilter { All, Email, Text, InternalChat, CallHistory, EmailAndText }

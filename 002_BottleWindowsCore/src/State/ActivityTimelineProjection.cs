@@ -67,6 +67,7 @@ public static class ActivityTimelineProjection
         ActivityTimelineFilter.Text => channel == "sms",
         ActivityTimelineFilter.InternalChat => channel == "internal_chat",
         ActivityTimelineFilter.CallHistory => channel == "voice_history",
+        ActivityTimelineFilter.EmailAndText => channel is "email" or "sms",
         _ => false
     };
 }

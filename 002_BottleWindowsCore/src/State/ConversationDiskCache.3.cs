@@ -22,7 +22,10 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
         // this owner fingerprint that matches the supplied negative page digest. A null witness
         // parameter disables the check. The filter is only added when the proof table was detected
         // at open, so older schemas still read.
-        bool filterWitness = lease.CanonicalGeneration == null && _currentProofSchemaPresent; if (filterWitness) basis += " AND ($witness IS NULL OR EXISTS(SELECT 1 FROM current_read_proofs proof WHERE proof.ns=r.ns AND proof.kind=r.kind AND proof.id=r.id AND proof.owner_fingerprint=$fingerprint AND proof.negative_page_sha256=$witness))"; string range = purpose + ":" + window.RangeId;
+        bool filterWitness = lease.CanonicalGeneration == null && _currentProofSchemaPresent; if (filterWitness) basis += " AND ($7 IS NULL OR EXISTS(SELECT 1 FROM current_read_proofs proof WHERE proof.ns=r.ns AND proof.kind=r.kind AND proof.id=r.id AND proof.owner_fingerprint=$6 AND proof.negative_page_sha256=$7))"; string range = purpose + ":" + window.RangeId;
+        // Command binds values by position only, so the filter's fingerprint and witness travel as
+        // $6 and $7, after the at most six values each query below binds.
+        object?[] V(params object?[] values) => [.. values, .. Enumerable.Repeat<object?>(DBNull.Value, 6 - values.Length), lease.CurrentAuthority, Db(lease.LocalNegativeWitness)];
         List<object?[]> rows;
         if (boundary != null)
         {
@@ -31,23 +34,23 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
             // rows with equal timestamps, so a boundary row is never repeated or skipped. For
             // example, after a boundary at time 5 with id "b", "older" returns time 5 with id "a",
             // then rows at time 4.
-            rows = Rows(basis + $" AND (r.time {op} $3 OR (r.time=$3 AND r.id COLLATE BINARY {op} $4)) ORDER BY r.time {order},r.id COLLATE BINARY {order} LIMIT $5", null, lease.Owner.Namespace, conversation, range, boundary.Time, boundary.Id, limit);
+            rows = Rows(basis + $" AND (r.time {op} $3 OR (r.time=$3 AND r.id COLLATE BINARY {op} $4)) ORDER BY r.time {order},r.id COLLATE BINARY {order} LIMIT $5", null, V(lease.Owner.Namespace, conversation, range, boundary.Time, boundary.Id, limit));
             // Newer rows are fetched ascending so the LIMIT keeps the ones nearest the boundary.
             // Reversing them restores the newest-first order every branch returns.
             if (boundary.Direction == "newer") rows.Reverse();
         }
-        else if (window.Anchor is { } anchor && Rows(basis + " AND r.id=$3", null, lease.Owner.Namespace, conversation, range, anchor).FirstOrDefault() is { } anchorRow)
+        else if (window.Anchor is { } anchor && Rows(basis + " AND r.id=$3", null, V(lease.Owner.Namespace, conversation, range, anchor)).FirstOrDefault() is { } anchorRow)
         {
             // This is the half of the page strictly after the anchor. It is fetched ascending and
             // then reversed, so the page stays newest-first. With a limit of 20 it holds at most
             // 10 rows.
-            rows = Rows(basis + " AND (r.time>$3 OR (r.time=$3 AND r.id COLLATE BINARY>$4)) ORDER BY r.time ASC,r.id COLLATE BINARY ASC LIMIT $5", null, lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit / 2);
+            rows = Rows(basis + " AND (r.time>$3 OR (r.time=$3 AND r.id COLLATE BINARY>$4)) ORDER BY r.time ASC,r.id COLLATE BINARY ASC LIMIT $5", null, V(lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit / 2));
             // The older half includes the anchor itself, through <=, and fills the rest of the
             // limit. If only 3 newer rows exist, up to 17 older rows follow, so the anchor stays
             // on the page even near the newest edge.
-            rows.Reverse(); rows.AddRange(Rows(basis + " AND (r.time<$3 OR (r.time=$3 AND r.id COLLATE BINARY<=$4)) ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $5", null, lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit - rows.Count));
+            rows.Reverse(); rows.AddRange(Rows(basis + " AND (r.time<$3 OR (r.time=$3 AND r.id COLLATE BINARY<=$4)) ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $5", null, V(lease.Owner.Namespace, conversation, range, anchorRow[1]!, anchor, limit - rows.Count)));
         }
-        else rows = Rows(basis + " ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $3", null, lease.Owner.Namespace, conversation, range, limit);
+        else rows = Rows(basis + " ORDER BY r.time DESC,r.id COLLATE BINARY DESC LIMIT $3", null, V(lease.Owner.Namespace, conversation, range, limit));
         var items = new List<LockedActivityItem>();
         // The associated identity binds each sealed payload to its namespace, kind and id. A
         // payload copied onto another row fails to unseal.

@@ -303,20 +303,20 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
     {
         foreach(var effect in effects.DistinctBy(x=>(x.Type,x.Id,x.Representation)))
         {
-            string? projection=null;
+            string? projection=null,account=null;
             if(effect.Representation is not null)
             {
                 var refs=Rows(
-                    "SELECT local_projection_id FROM shared_sync_refs "
+                    "SELECT local_projection_id,local_account_id FROM shared_sync_refs "
                     +"WHERE client_id=$0 AND resource_type=$1 AND resource_id=$2 "
                     +"AND representation_id=$3 AND scope_id=(SELECT scope_id FROM shared_sync_state WHERE client_id=$0) "
                     +"AND representation_version=(SELECT representation_version FROM shared_sync_state WHERE client_id=$0)",
                     null,client,effect.Type,effect.Id,effect.Representation);
-                if(refs.Count==1)projection=S(refs[0][0]);
+                if(refs.Count==1){projection=S(refs[0][0]);account=S(refs[0][1]);}
             }
             SharedWithdrawalCommitted?.Invoke(new SharedSyncWithdrawalNotice(
                 lease.CurrentAuthority,effect.Type,effect.Id,projection,
-                effect.Target??"resource",CurrentInvalidationEpoch));
+                effect.Target??"resource",CurrentInvalidationEpoch,account));
         }
     }
 

@@ -256,7 +256,7 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
         ConversationCacheLease lease, string? account, CancellationToken ct) => Run(async () =>
     {
         Require(lease); RequireCurrentLease(lease);
-        foreach (var row in Rows("SELECT payload FROM records WHERE ns=$0 AND kind='current_sync' AND id<>'unscoped' ORDER BY time DESC",
+        foreach (var row in Rows("SELECT payload,id FROM records WHERE ns=$0 AND kind='current_sync' AND id<>'unscoped' ORDER BY time DESC",
             null, lease.Owner.Namespace))
         {
             var sync = await Unseal<BlockedSyncState>((byte[])row[0]!,

@@ -43,7 +43,8 @@ public sealed record SharedSyncWithdrawalNotice(
                     string ResourceId,
                     string ProjectionId,
                     string TargetKind = "resource",
-                    long LocalInvalidationEpoch = 0)
+                    long LocalInvalidationEpoch = 0,
+                    string? ScopeAccountId = null)
 {
     /// <summary>
     /// Matches only chat-message resources whose id and thread both equal the row's. Other target

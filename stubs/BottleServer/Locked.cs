@@ -1,0 +1,236 @@
+// Stand-in: serves every locked operation of the registry generically. It applies the checks the
+// client relies on (credential, parameters, Idempotency-Key replay, no-store, the meta block the
+// executor validates) and hands the request to the operation's handler; an operation without a
+// handler answers 501.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace BottleServer;
+
+/// <summary>A refusal the client decodes as LockedOperationException.</summary>
+internal sealed class LockedError(int status, string code, string message) : Exception(message)
+{
+    public int Status { get; } = status;
+    public string Code { get; } = code;
+}
+
+/// <summary>One request, checked and parsed, for a handler.</summary>
+internal sealed class LockedCall
+{
+    public required LockedOperation Operation { get; init; }
+    public required StandInState State { get; init; }
+    public required HttpContext Http { get; init; }
+    public required IReadOnlyDictionary<string, string> Path { get; init; }
+    public required IReadOnlyDictionary<string, string> Query { get; init; }
+    public string? IfMatch { get; init; }
+    public string? IdempotencyKey { get; init; }
+    /// <summary>Where the answer to this Idempotency-Key is stored, to forget it later.</summary>
+    public string? ReplayKey { get; init; }
+    public JsonElement? Body { get; init; }
+    /// <summary>The session the access or refresh token belongs to.</summary>
+    public NativeSession? Session { get; init; }
+
+    public NativeSession RequireSession() => Session ?? throw new LockedError(401, "authentication_required", "A credential is required.");
+
+    public JsonElement RequireBody(params string[] fields)
+    {
+        if (Body is not { ValueKind: JsonValueKind.Object } body)
+            throw new LockedError(400, "invalid_request", "A JSON object body is required.");
+        var names = body.EnumerateObject().Select(x => x.Name).ToArray();
+        if (names.Length != fields.Length || !names.ToHashSet(StringComparer.Ordinal).SetEquals(fields))
+            throw new LockedError(400, "invalid_request", "The body fields are not " + string.Join(", ", fields) + ".");
+        return body;
+    }
+
+    public static string Text(JsonElement value, string name) =>
+        value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 } text
+            ? text
+            : throw new LockedError(400, "invalid_request", $"{name} must be a non-empty string.");
+
+    /// <summary>Refuses the request unless If-Match names the resource's current tag.</summary>
+    public void RequireIfMatch(string current)
+    {
+        if (IfMatch is null) throw new LockedError(428, "precondition_required", "If-Match is required.");
+        if (!StringComparer.Ordinal.Equals(IfMatch, current)) throw new LockedError(412, "precondition_failed", "The resource changed.");
+    }
+}
+
+/// <summary>
+/// A handler's answer. Data becomes the envelope's data; Scope, when set, puts the session's
+/// organization and authorization revision in meta.
+/// </summary>
+internal sealed record LockedReply(int Status, object? Data = null, NativeSession? Scope = null, string? ETag = null,
+    IReadOnlyDictionary<string, object?>? Meta = null, string? Schema = null);
+
+internal delegate LockedReply LockedHandler(LockedCall call);
+
+internal static class Locked
+{
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private const string JsonType = "application/json; charset=utf-8";
+
+    /// <summary>Maps every registry operation to its method and path.</summary>
+    public static void Map(WebApplication app, StandInState state, IReadOnlyList<LockedOperation> operations,
+        IReadOnlyDictionary<string, LockedHandler> handlers)
+    {
+        foreach (var operation in operations)
+        {
+            handlers.TryGetValue(operation.OperationId, out var handler);
+            app.MapMethods(operation.Path, [operation.Method], (HttpContext http) => ServeAsync(http, state, operation, handler));
+        }
+    }
+
+    private static async Task ServeAsync(HttpContext http, StandInState state, LockedOperation operation, LockedHandler? handler)
+    {
+        http.Response.Headers.CacheControl = "no-store";
+        var requestId = StandInState.NewId("req_");
+        try
+        {
+            var body = await ReadBodyAsync(http, operation);
+            var credential = Credential(http, operation);
+            var ifMatch = Header(http, "If-Match");
+            var key = operation.Takes("Idempotency-Key") ? Header(http, "Idempotency-Key") : null;
+            var query = http.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString(), StringComparer.Ordinal);
+            Require(operation, query, http);
+
+            // A repeated Idempotency-Key with the same credential replays the stored answer, even
+            // when that credential has since been rotated: holding it proves the first request.
+            string? replayKey = null, fingerprint = null;
+            if (key is not null)
+            {
+                replayKey = string.Join('\n', operation.OperationId, StandInState.Hash(credential ?? ""), key);
+                fingerprint = StandInState.Hash(string.Join('\n', http.Request.Method, http.Request.Path, http.Request.QueryString, ifMatch, body?.GetRawText()));
+                StoredReply? stored;
+                lock (state.Gate) state.Replies.TryGetValue(replayKey, out stored);
+                if (stored is not null)
+                {
+                    if (stored.Fingerprint != fingerprint) throw new LockedError(409, "idempotency_conflict", "The Idempotency-Key was used for another request.");
+                    await WriteAsync(http, stored.Status, stored.Body, stored.ETag);
+                    return;
+                }
+            }
+
+            if (handler is null) { await WriteErrorAsync(http, 501, "not_implemented", $"The stand-in does not serve {operation.OperationId}.", requestId); return; }
+
+            LockedReply reply;
+            lock (state.Gate)
+            {
+                var session = Authenticate(state, operation, credential);
+                if (operation.ActiveOrganizationRequired && session?.ActiveOrganizationId is null)
+                    throw new LockedError(403, "permission_denied", "An organization must be selected.");
+                reply = handler(new LockedCall
+                {
+                    Operation = operation, State = state, Http = http,
+                    Path = http.Request.RouteValues.ToDictionary(x => x.Key, x => Convert.ToString(x.Value) ?? "", StringComparer.Ordinal),
+                    Query = query, IfMatch = ifMatch, IdempotencyKey = key, ReplayKey = replayKey, Body = body, Session = session,
+                });
+            }
+            var bytes = reply.Status == 204 ? null : Envelope(operation, reply, requestId);
+            if (replayKey is not null)
+                lock (state.Gate) state.Replies[replayKey] = new StoredReply(fingerprint!, reply.Status, bytes, reply.ETag);
+            await WriteAsync(http, reply.Status, bytes, reply.ETag);
+        }
+        catch (LockedError error)
+        {
+            if (!operation.Errors.TryGetValue(error.Status, out var codes) || !codes.Contains(error.Code))
+                throw new InvalidOperationException($"The stand-in answered {operation.OperationId} with an undeclared {error.Status} {error.Code}.");
+            await WriteErrorAsync(http, error.Status, error.Code, error.Message, requestId);
+        }
+    }
+
+    private static async Task<JsonElement?> ReadBodyAsync(HttpContext http, LockedOperation operation)
+    {
+        using var buffer = new MemoryStream();
+        await http.Request.Body.CopyToAsync(buffer);
+        if (buffer.Length == 0)
+        {
+            if (operation.BodyAllowed) throw new LockedError(400, "invalid_request", "A JSON body is required.");
+            return null;
+        }
+        if (!operation.BodyAllowed) throw new LockedError(400, "invalid_request", "This operation takes no body.");
+        if (http.Request.ContentType?.StartsWith("application/json", StringComparison.OrdinalIgnoreCase) != true)
+            throw new LockedError(400, "invalid_request", "The body must be application/json.");
+        try { using var document = JsonDocument.Parse(buffer.ToArray()); return document.RootElement.Clone(); }
+        catch (JsonException) { throw new LockedError(400, "invalid_request", "The body is not JSON."); }
+    }
+
+    private static string? Header(HttpContext http, string name) =>
+        http.Request.Headers.TryGetValue(name, out var values) && values.Count == 1 ? values[0] : null;
+
+    /// <summary>The credential's value, from Authorization with its scheme or from its own header.</summary>
+    private static string? Credential(HttpContext http, LockedOperation operation)
+    {
+        if (operation.Credential is not { } required) return null;
+        var value = Header(http, required.Name);
+        if (required.Name == "Authorization")
+        {
+            var prefix = required.Scheme + " ";
+            value = value is not null && value.StartsWith(prefix, StringComparison.Ordinal) ? value[prefix.Length..] : null;
+        }
+        return string.IsNullOrWhiteSpace(value) ? throw new LockedError(401, "authentication_required", "The credential is absent.") : value;
+    }
+
+    private static void Require(LockedOperation operation, IReadOnlyDictionary<string, string> query, HttpContext http)
+    {
+        if (query.Keys.Any(x => !operation.Query.Contains(x)) || operation.RequiredQuery.Any(x => !query.ContainsKey(x)))
+            throw new LockedError(400, "invalid_request", "The query parameters do not fit the operation.");
+        foreach (var header in operation.RequiredHeaders)
+        {
+            if (operation.Credential?.Name == header || Header(http, header) is not null) continue;
+            if (header == "If-Match") throw new LockedError(428, "precondition_required", "If-Match is required.");
+            throw new LockedError(400, "invalid_request", header + " is required.");
+        }
+    }
+
+    private static NativeSession? Authenticate(StandInState state, LockedOperation operation, string? credential)
+    {
+        if (credential is null) return null;
+        var tokens = operation.Credential?.Kind switch
+        {
+            "access_token" => state.AccessTokens,
+            "refresh_token" => state.RefreshTokens,
+            _ => throw new LockedError(401, "authentication_required", "The stand-in does not know this credential."),
+        };
+        if (!tokens.TryGetValue(credential, out var session) || session.Revoked)
+            throw new LockedError(401, "authentication_required", "The credential is not current.");
+        var expires = operation.Credential.Kind == "access_token" ? session.AccessTokenExpiresAt : session.RefreshTokenExpiresAt;
+        if (expires is { } end && end <= state.Now || session.ExpiresAt is { } sessionEnd && sessionEnd <= state.Now)
+            throw new LockedError(401, "session_expired", "The credential has expired.");
+        return session;
+    }
+
+    private static byte[] Envelope(LockedOperation operation, LockedReply reply, string requestId)
+    {
+        var schema = reply.Schema ?? operation.Success.Single(x => x.Status == reply.Status).Schema;
+        var meta = new Dictionary<string, object?> { ["schema"] = schema, ["requestId"] = requestId };
+        if (reply.Scope is { } scope)
+        {
+            meta["organizationId"] = scope.ActiveOrganizationId;
+            meta["authorizationRevision"] = scope.AuthorizationRevision.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+        foreach (var item in reply.Meta ?? new Dictionary<string, object?>()) meta[item.Key] = item.Value;
+        return JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?> { ["success"] = true, ["data"] = reply.Data, ["meta"] = meta }, Json);
+    }
+
+    private static async Task WriteAsync(HttpContext http, int status, byte[]? body, string? etag)
+    {
+        http.Response.StatusCode = status;
+        if (etag is not null) http.Response.Headers.ETag = etag;
+        if (body is null) return;
+        http.Response.ContentType = JsonType;
+        http.Response.ContentLength = body.Length;
+        await http.Response.Body.WriteAsync(body);
+    }
+
+    private static Task WriteErrorAsync(HttpContext http, int status, string code, string message, string requestId) =>
+        WriteAsync(http, status, JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            success = false,
+            error = new { code, message, retryable = status is 429 or 503 },
+            meta = new { requestId },
+        }, Json), null);
+
+    /// <summary>SHA-256 of ASCII text, URL-safe, as the client's S256 proof.</summary>
+    public static string S256(string value) => StandInState.Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(value)));
+}
