@@ -32,12 +32,13 @@ internal static class Auth
                 if (transaction.ExpiresAt <= state.Now || transaction.State == TransactionState.Consumed)
                     return Results.Content(Page("This sign-in link has expired."), "text/html", statusCode: 410);
                 transaction.State = TransactionState.Approved;
-                transaction.User = state.Options.User;
+                var chosen = http.Request.Query["user"].ToString();
+                transaction.User = state.Options.Teammates.FirstOrDefault(x => x.UserId == chosen) ?? state.Options.User;
                 transaction.Organizations = state.Options.Organizations;
             }
             var callback = $"{CallbackBase}?transactionId={transaction.TransactionId}&handoffProof={transaction.HandoffProof}";
             http.Response.Headers.Location = callback;
-            return Results.Content(Page($"Signed in as {WebUtility.HtmlEncode(state.Options.User.DisplayName)}. " +
+            return Results.Content(Page($"Signed in as {WebUtility.HtmlEncode(transaction.User!.DisplayName)}. " +
                 $"<a href=\"{WebUtility.HtmlEncode(callback)}\">Return to Bottle</a>"), "text/html", statusCode: 302);
         });
 

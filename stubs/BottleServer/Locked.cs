@@ -30,6 +30,8 @@ internal sealed class LockedCall
     public JsonElement? Body { get; init; }
     /// <summary>The session the access or refresh token belongs to.</summary>
     public NativeSession? Session { get; init; }
+    /// <summary>The credential's value as sent (for credentials a handler checks itself: tickets, receiver proofs).</summary>
+    public string? Credential { get; init; }
 
     public NativeSession RequireSession() => Session ?? throw new LockedError(401, "authentication_required", "A credential is required.");
 
@@ -61,7 +63,11 @@ internal sealed class LockedCall
 /// organization and authorization revision in meta.
 /// </summary>
 internal sealed record LockedReply(int Status, object? Data = null, NativeSession? Scope = null, string? ETag = null,
-    IReadOnlyDictionary<string, object?>? Meta = null, string? Schema = null);
+    IReadOnlyDictionary<string, object?>? Meta = null, string? Schema = null, RawContent? Raw = null,
+    Func<HttpContext, Task>? Stream = null);
+
+/// <summary>A body answered as it is, outside the JSON envelope (images, recordings, exports).</summary>
+internal sealed record RawContent(string ContentType, byte[] Bytes);
 
 internal delegate LockedReply LockedHandler(LockedCall call);
 
@@ -123,8 +129,17 @@ internal static class Locked
                 {
                     Operation = operation, State = state, Http = http,
                     Path = http.Request.RouteValues.ToDictionary(x => x.Key, x => Convert.ToString(x.Value) ?? "", StringComparer.Ordinal),
-                    Query = query, IfMatch = ifMatch, IdempotencyKey = key, ReplayKey = replayKey, Body = body, Session = session,
+                    Query = query, IfMatch = ifMatch, IdempotencyKey = key, ReplayKey = replayKey, Body = body, Session = session, Credential = credential,
                 });
+            }
+            if (reply.Stream is { } stream) { await stream(http); return; }
+            if (reply.Raw is { } raw)
+            {
+                http.Response.StatusCode = reply.Status;
+                http.Response.ContentType = raw.ContentType;
+                http.Response.ContentLength = raw.Bytes.Length;
+                await http.Response.Body.WriteAsync(raw.Bytes);
+                return;
             }
             var bytes = reply.Status == 204 ? null : Envelope(operation, reply, requestId);
             if (replayKey is not null)
@@ -186,6 +201,8 @@ internal static class Locked
     private static NativeSession? Authenticate(StandInState state, LockedOperation operation, string? credential)
     {
         if (credential is null) return null;
+        // A ticket or receiver proof in its own header is checked by the operation's handler.
+        if (operation.Credential?.Kind is null) return null;
         var tokens = operation.Credential?.Kind switch
         {
             "access_token" => state.AccessTokens,

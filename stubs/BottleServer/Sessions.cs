@@ -189,7 +189,7 @@ internal static class Sessions
         }
         else
         {
-            var account = call.State.Options.CommunicationAccounts.SingleOrDefault(x => x.CommunicationAccountId == accountId && x.OrganizationId == organizationId)
+            var account = call.State.Account(organizationId, accountId)
                 ?? throw new LockedError(422, "validation_failed", "The account is not in this organization.");
             session.Selection = new AccountSelection(account.CommunicationAccountId, account.Type, organizationId, account.CommunicationAccountId);
         }

@@ -57,8 +57,11 @@ public static class StandInServer
         var handlers = new Dictionary<string, LockedHandler>(StringComparer.Ordinal);
         Auth.Register(handlers);
         Sessions.Register(handlers);
+        Messaging.Register(app, state, handlers);
         Locked.Map(app, state, Registry.Load(), handlers);
         Auth.MapStartPage(app, state);
+        Inbound.Map(app, state);
+        LiveShell.Map(app, state);
         return app;
     }
 

@@ -5,12 +5,20 @@ using System.Text;
 
 namespace BottleServer;
 
-public sealed record StandInUser(string UserId, string DisplayName);
+public sealed record StandInUser(string UserId, string DisplayName, string? EmailAddress = null);
+
+/// <summary>A crew of the organization: a named group of its members.</summary>
+public sealed record StandInCrew(string CrewId, string DisplayName, IReadOnlyList<string> MemberUserIds);
 
 public sealed record StandInOrganization(string OrganizationId, string DisplayName);
 
 /// <summary>A communication account (an SMS number or a mailbox) of one organization.</summary>
-public sealed record StandInCommunicationAccount(string CommunicationAccountId, string OrganizationId, string Type);
+public sealed record StandInCommunicationAccount(string CommunicationAccountId, string OrganizationId, string Type)
+{
+    /// <summary>The mailbox address or E.164 number; one is made from the id when absent.</summary>
+    public string? Address { get; init; }
+    public string? DisplayName { get; init; }
+}
 
 /// <summary>
 /// Who the browser sign-in page signs in, and what that user may do in each organization.
@@ -32,6 +40,9 @@ public sealed class StandInOptions
         "internal_chat", "mail_read", "mail_compose",
     ];
     public IReadOnlyList<StandInCommunicationAccount> CommunicationAccounts { get; init; } = [];
+    /// <summary>The other members of the organizations; the start page signs one in with <c>?user=ID</c>.</summary>
+    public IReadOnlyList<StandInUser> Teammates { get; init; } = [];
+    public IReadOnlyList<StandInCrew> Crews { get; init; } = [];
     /// <summary>Where make-cert.sh left server.crt and server.key.</summary>
     public string CertificateDirectory { get; init; } =
         Environment.GetEnvironmentVariable("BOTTLE_STAND_IN_CERT_DIR") is { Length: > 0 } dir ? dir : "/var/lib/bottle-stand-in";

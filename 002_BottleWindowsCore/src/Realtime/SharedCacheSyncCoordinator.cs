@@ -272,7 +272,7 @@ public sealed class SharedCacheSyncCoordinator
     private async Task<SharedSyncProgress> Reconcile(SharedSyncProgress state, CancellationToken ct)
     {
         var lease = await _openStore(ct);
-        var request = JsonSerializer.SerializeToElement(new { clientId = state.ClientId, replayUnavailable = LockedSharedCacheService.Checkpoint(_context, state), resourceTypes = ResourceTypes });
+        var request = JsonSerializer.SerializeToElement(new { clientId = state.ClientId, priorCheckpoint = LockedSharedCacheService.Checkpoint(_context, state), resourceTypes = ResourceTypes });
         var intent = await _disk.PrepareSharedReconciliationAsync(lease, state.ClientId, request, ct);
         JsonElement result;
         try { result = await _service.ReconcileAsync(_context, request, intent.Key, ct); }
@@ -293,6 +293,157 @@ public sealed class SharedCacheSyncCoordinator
         _protected = false;
         ReadinessChanged?.Invoke();
         AuthoritativeRefreshRequested?.Invoke();
+        return state;
+    }
+
+    /// <summary>
+    /// The shared-sync loop. Each round negotiates the admission, settles an acknowledgement an
+    /// earlier round left, installs a baseline when none is installed (or reconciles after an
+    /// authority frame or a rebaseline error), pulls the journal up to its head, then holds the
+    /// SSE stream open and pulls again on each changes frame. A failed round is followed by the
+    /// next after the server's retry hint or 1, 2, 4 … 300 seconds plus up to 249 ms of jitter; a
+    /// stream that was ready starts the backoff again at 1. A SessionGateException, a refused access
+    /// token or rejected authority ends the loop and asks for authorization.
+    /// </summary>
+    public async Task RunAsync(CancellationToken ct)
+    {
+        var delay = 1;
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                _stage = "admission";
+                await Negotiate(ct);
+                _stage = "ack";
+                var state = await Acknowledge(await Progress(ct), ct);
+                if (state.Position is null)
+                {
+                    _stage = "baseline";
+                    state = await Baseline(state, ct);
+                }
+                else if (_reconcile)
+                {
+                    _stage = "reconcile";
+                    state = await Reconcile(state, ct);
+                }
+                state = await Changes(state, ct);
+                _stage = "ticket";
+                // The ticket carries the checkpoint just reached, which ready must repeat.
+                var (descriptor, ticket, serverTime, started) = await _service.TicketAsync(_context, state, "windows_ticket_" + Guid.NewGuid().ToString("N"), ct);
+                Owner(ct);
+                using var connection = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                // A stream that never becomes ready is dropped after the 90 seconds a missed
+                // heartbeat is allowed; ReadWire re-arms the same bound after ready.
+                connection.CancelAfter(TimeSpan.FromSeconds(90));
+                var frames = Channel.CreateBounded<JsonElement>(new BoundedChannelOptions(64) { SingleReader = true, SingleWriter = true });
+                var reader = ReadWire(descriptor, ticket, state, frames.Writer, connection, ct, serverTime, started);
+                try
+                {
+                    // A changes frame only says the journal moved; frames queued meanwhile are
+                    // folded into the same pull. ReadWire always completes the queue with the
+                    // failure that ended the stream, so this loop ends by throwing it.
+                    await foreach (var _ in frames.Reader.ReadAllAsync(ct))
+                    {
+                        while (frames.Reader.TryRead(out var _)) { }
+                        state = await Changes(state, ct);
+                    }
+                }
+                finally
+                {
+                    connection.Cancel();
+                    await reader;
+                    if (_connected)
+                    {
+                        Connected(false);
+                        delay = 1;
+                        ReadinessChanged?.Invoke();
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception error)
+            {
+                RecordFailure(error);
+                if (error is SessionGateException gate)
+                {
+                    ReauthorizationRequired?.Invoke(gate.RecoveryReason);
+                    return;
+                }
+                // purge_and_close already asked for reauthorization.
+                if (_rejected)
+                {
+                    return;
+                }
+                if (error is LockedOperationException { Status: System.Net.HttpStatusCode.Unauthorized })
+                {
+                    ReauthorizationRequired?.Invoke(LockedSessionRecoveryReason.AccessExpired);
+                    return;
+                }
+                // permission_denied and scope_revoked carry the purge action.
+                if (error is LockedOperationException { Status: System.Net.HttpStatusCode.Forbidden })
+                {
+                    _rejected = true;
+                    ReadinessChanged?.Invoke();
+                    ReauthorizationRequired?.Invoke(LockedSessionRecoveryReason.ProtocolPurgeRequired);
+                    return;
+                }
+                // These codes carry the rebaseline action; with a baseline installed, the next
+                // round replaces it through reconciliation.
+                if (error is LockedOperationException { Error.Code: "resource_not_found" or "checkpoint_conflict" or "view_expired" })
+                {
+                    _reconcile = true;
+                }
+                var pause = delay;
+                delay = Math.Min(delay * 2, 300);
+                if (error is LockedOperationException { RetryAfterSeconds: { } retry })
+                {
+                    pause = retry;
+                }
+                await Task.Delay(TimeSpan.FromMilliseconds(pause * 1000 + Random.Shared.Next(250)), ct);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Pulls the change journal from the stored checkpoint to its head. Each page's references are
+    /// resolved, the page is applied with the resolved values, resolved withdrawals follow, and
+    /// the new checkpoint is acknowledged before the next page is asked for. When the position
+    /// moved, the window is asked for an authoritative refresh.
+    /// </summary>
+    private async Task<SharedSyncProgress> Changes(SharedSyncProgress state, CancellationToken ct)
+    {
+        var start = state.Position;
+        bool more;
+        do
+        {
+            _stage = "changes";
+            var page = await _service.ChangesAsync(_context, state, ct);
+            Owner(ct);
+            var references = _service.PresentedReferences(page, state, _context);
+            var resolved = references.Count == 0 ? new SharedSyncResolveBatch([], []) : await _service.ResolveAsync(_context, state, references, ct);
+            Owner(ct);
+            var applied = await _disk.ApplySharedChangePageAsync(await _openStore(ct), state.ClientId, state.CheckpointToken, state.ContinuationToken, page, ct, resolved.Values);
+            Owner(ct);
+            // A page that withdrew something moved the disk epoch, so the resolved withdrawals
+            // take a fresh lease.
+            if (resolved.Withdrawals.Count > 0)
+            {
+                await _disk.ApplySharedResolvedWithdrawalsAsync(await _openStore(ct), state.ClientId, resolved.Withdrawals, ct);
+                Owner(ct);
+            }
+            _progress = applied;
+            more = page.GetProperty("hasMore").GetBoolean();
+            _stage = "ack";
+            state = await Acknowledge(applied, ct);
+        }
+        while (more);
+        if (state.Position != start)
+        {
+            AuthoritativeRefreshRequested?.Invoke();
+        }
         return state;
     }
 

@@ -1,4 +1,5 @@
 using Bottle.Windows.Core.Api;
+using Bottle.Windows.Core.Session;
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace Bottle.Windows.Core.State;
@@ -25,6 +26,21 @@ public async Task<ConversationDiskPage?> RestoreAsync(string conversation,Cancel
  // Read order is the current page, then the prefetched head, then the deeper prefetch; the lease
  // is checked again before the result is handed out.
  var page=await disk.ReadCurrentPageAsync(lease,conversation,account,ct)??await disk.ReadPageAsync(lease,conversation,"prefetch-head:"+(account is null?"all":"account:"+account),20,ct)??await disk.ReadPageAsync(lease,conversation,Prefetch(account),20,ct);Current(lease,ct);return page;}
+/// <summary>
+/// One history page for a window that is not showing current windows. The cached window comes
+/// first, read against the conversation the stored windows hold; a miss goes to the network, which
+/// revalidates the conversation and reads 20 items from the cursor, centred on the anchor. When the
+/// anchor no longer exists there, the newest page is read and marked so the reader returns to the
+/// latest item.
+/// </summary>
+ public async Task<LockedActivityPage<LockedActivityItem>> ReadAsync(string conversationId,string? cursor,string? anchor,string direction,CancellationToken ct,string? account=null)
+ {if((await RestoreAsync(conversationId,ct,account))?.Window.CurrentConversation is {} held&&held.ScopeAccountId==account&&await ReadCachedNavigation(held,cursor,anchor,direction,ct) is {} cached)return cached.Page;
+  var exact=await revalidate(conversationId,account,ct);if(exact.ContactConversationId!=conversationId||exact.ScopeAccountId!=account)throw new ConversationCacheScopeException();
+  // A local cursor means nothing to the service, so the network read keeps only the anchor.
+  var remote=ConversationDiskCache.IsLocalCursor(cursor)?null:cursor;
+  try{return (await fetch(exact,remote,anchor,20,ct)).Page;}
+  catch(LockedOperationException refused)when(anchor is not null&&refused is{Status:System.Net.HttpStatusCode.NotFound,Error.Code:"resource_not_found"})
+  {ct.ThrowIfCancellationRequested();return (await fetch(exact,null,null,20,ct)).Page with{ReaderAnchorInvalidated=true};}}
  public Task<ConversationDiskPage?> TryReadCachedNavigationAsync(LockedActivityConversation conversation,string? cursor,string? anchor,string direction,CancellationToken ct)=>ReadCachedNavigation(conversation,cursor,anchor,direction,ct);
  async Task<ConversationDiskPage?> ReadCachedNavigation(LockedActivityConversation conversation,string? cursor,string? anchor,string direction,CancellationToken ct){var lease=await EnsureAsync(ct);var account=conversation.ScopeAccountId;var purposes=new[]{"current:"+(account is null?"all":"account:"+account),"prefetch-head:"+(account is null?"all":"account:"+account),Prefetch(account)};ConversationDiskPage? cached=null;string? source=null;
   if(ConversationDiskCache.IsLocalCursor(cursor)){source=disk.CurrentCursorPurpose(lease,conversation.ContactConversationId,account,cursor,direction);cached=await disk.ReadCursorAsync(lease,conversation.ContactConversationId,cursor,20,ct,source);}
@@ -53,6 +69,60 @@ public async Task<ConversationDiskPage?> RestoreAsync(string conversation,Cancel
  public async Task SaveAnchorAsync(string conversation,string id,double? offset,CancellationToken ct,string? account=null){var lease=await EnsureAsync(ct);var purpose="current:"+(account is null?"all":"account:"+account);if(await disk.ReadCurrentPageAsync(lease,conversation,account,ct)is null)
   {var former=await disk.ReadPageAsync(lease,conversation,"prefetch-head:"+(account is null?"all":"account:"+account),1,ct);purpose=former is not null?"prefetch-head:"+(account is null?"all":"account:"+account):Prefetch(account);}
   Current(lease,ct);await disk.SaveAnchorAsync(lease,conversation,purpose,id,offset,ct);Current(lease,ct);}
+/// <summary>
+/// The job loop. Work waits until the owner is accepted, the network is ready and the shared sync
+/// has admitted a scope, since every job key embeds it. The root job walks the all-conversations
+/// catalog when the session may read it, otherwise the readable accounts. Each round runs one due
+/// job; the lease is kept across rounds and taken again only once it is no longer current, so an
+/// idle loop does not end the windows' leases.
+/// </summary>
+ public async Task RunAsync(CancellationToken ct)
+ {ConversationCacheLease? lease=null;
+  while(!ct.IsCancellationRequested)
+  {CurrentCacheJob? job=null;Exception failure;
+   try
+   {if(!acceptedOwner()||!networkReady()||sharedOwner() is null){lease=null;await Task.Delay(TimeSpan.FromSeconds(1),ct);continue;}
+    if(lease is null||!disk.IsCurrentEpoch(lease)){lease=await EnsureAsync(ct);await Seed(lease,hasAllScope()?new CurrentCacheJob(Prefix+"catalog:all","catalog"):new CurrentCacheJob(Prefix+"accounts","accounts"),ct);}
+    job=await Next(lease,ct);if(job is null){await Task.Delay(TimeSpan.FromSeconds(10),ct);continue;}
+    await Work(lease,job,ct);continue;}
+   catch(OperationCanceledException)when(ct.IsCancellationRequested){return;}
+   catch(Exception error){failure=error;}
+   // A refused access token or a SessionGateException ends the loop; the runtime asks for authorization again.
+   if(failure is SessionGateException or LockedOperationException{Status:System.Net.HttpStatusCode.Unauthorized}){AuthorityFailed?.Invoke();return;}
+   // A lease or owner that moved on ends the round only; the next round takes a fresh lease.
+   if(lease is null||!disk.IsCurrentEpoch(lease)||!acceptedOwner()){lease=null;await Task.Delay(TimeSpan.FromSeconds(1),ct);continue;}
+   if(job is null){await Task.Delay(TimeSpan.FromSeconds(10),ct);continue;}
+   try{await Defer(lease,job,failure,ct);}catch(Exception)when(!ct.IsCancellationRequested){lease=null;}}}
+/// <summary>
+/// The next due job: the open conversation's history first (seeded when it has none); then, while
+/// the disk leaves room for bulk work, the most urgent job (lowest priority value) of the next scan
+/// batch. The scan goes on from where the last round stopped and wraps once; null when nothing is
+/// due.
+/// </summary>
+ async Task<CurrentCacheJob?> Next(ConversationCacheLease lease,CancellationToken ct)
+ {var now=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+  if(Volatile.Read(ref _open) is {} open)
+  {var key=HistoryKey(open.Item1,open.Item2);var job=await disk.CurrentJobAsync(lease,key,ct);
+   if(job is null)await Seed(lease,job=new CurrentCacheJob(key,"history",open.Item1,open.Item2,null,0,false,10,0),ct);
+   Current(lease,ct);if(!job.Complete&&job.RetryAt<=now)return job;}
+  // After a full disk, bulk work waits until a hundredth of the capacity is free again.
+  _pressure=!disk.BulkExpansionAllowed(_pressure);if(_pressure)return null;
+  for(var wrapped=_scanAfter is null;;)
+  {var batch=await disk.CurrentJobBatchAsync(lease,_scanAfter,now,ct);Current(lease,ct);_scanAfter=batch.FullBatch?batch.LastPhysicalKey:null;
+   if(batch.Jobs.OrderBy(x=>x.Priority).ThenBy(x=>x.Key,StringComparer.Ordinal).FirstOrDefault() is {} next)return next;
+   if(_scanAfter is null){if(wrapped)return null;wrapped=true;}}}
+/// <summary>
+/// A failed job is read back first, since its step may have saved part of its work. A full disk
+/// also stops bulk work; a conversation, account or attachment the service refuses (403, 404, 410)
+/// ends the job; a walk whose data did not fit (a moved snapshot, a repeated cursor) starts again
+/// from the newest page. A job that goes on waits the server's retry hint or a minute.
+/// </summary>
+ async Task Defer(ConversationCacheLease lease,CurrentCacheJob job,Exception failure,CancellationToken ct)
+ {if(failure is ConversationCacheCapacityException)_pressure=true;
+  if(await disk.CurrentJobAsync(lease,job.Key,ct) is not {Complete:false} stored)return;Current(lease,ct);
+  var retry=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()+(failure is LockedOperationException{RetryAfterSeconds:{} seconds}?seconds*1000L:60000L);
+  await disk.PutCurrentJobAsync(lease,failure is LockedOperationException{Status:System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.Gone}?stored with{Complete=true,RetryAt=0}
+   :failure is InvalidDataException?stored with{Cursor=null,Snapshot=null,RetryAt=retry}:stored with{RetryAt=retry},ct);}
  async Task Seed(ConversationCacheLease lease,CurrentCacheJob job,CancellationToken ct)=>await disk.PutCurrentJobAsync(lease,job,ct,true);
  async Task Work(ConversationCacheLease lease,CurrentCacheJob job,CancellationToken ct)
  {if(job.Kind=="accounts")
@@ -87,8 +157,8 @@ public async Task<ConversationDiskPage?> RestoreAsync(string conversation,Cancel
  // Priority climbs with pages fetched: page 1 gives 1010, page 2 gives 2010, page 3 gives 103000;
  // from 2147383 pages on it is int.MaxValue, so the cast cannot overflow.
  var priority=pages is<3?10+(int)pages*1000:pages>=2147383?int.MaxValue:100000+(int)pages*1000;
- await disk.SaveCurrentPrefetchAsync(lease,exact,response,new(next,response.Page.NewerCursor,response.Page.SnapshotRevision,null,null,former?.Window.RangeId??Guid.NewGuid().ToString("N"),null,null),
-  job with{Cursor=next,Pages=pages,Complete=next is null,Snapshot=response.Page.SnapshotRevision,RetryAt=0,Priority=priority},ct,job.Kind=="refresh");
+ await disk.SavePrefetchPageAsync(lease,exact,response,new(next,response.Page.NewerCursor,response.Page.SnapshotRevision,null,null,former?.Window.RangeId??Guid.NewGuid().ToString("N"),null,null),job.Kind=="refresh",
+  job with{Cursor=next,Pages=pages,Complete=next is null,Snapshot=response.Page.SnapshotRevision,RetryAt=0,Priority=priority},ct);
  foreach(var content in response.Contents)
  {foreach(var item in content.GetProperty("attachments").EnumerateArray().Where(x=>x.GetProperty("state").GetString()=="available"))
  {var a=DecodeAttachment(item);await Seed(lease,new CurrentCacheJob(Prefix+"attachment:"+a.AttachmentId+":"+a.Sha256,"attachment",null,null,null,0,false,100010,0,null,content.GetProperty("communicationId").GetString(),content.GetProperty("communicationRevision").GetString(),a.AttachmentId),ct);}}

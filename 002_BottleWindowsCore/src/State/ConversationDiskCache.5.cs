@@ -296,8 +296,9 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
 
     /// <summary>
     /// Sends one notice per type, id and representation, even if the batch repeated it.
-    /// Message-level effects have no representation, so they get no projection lookup and a null
-    /// projection.
+    /// Message-level effects have no representation, so they get no binding lookup and a null
+    /// projection and account. A resource notice carries the projection and account its local
+    /// binding recorded.
     /// </summary>
     void NotifySharedNegatives(ConversationCacheLease lease,string client,IEnumerable<SharedEffect> effects)
     {
