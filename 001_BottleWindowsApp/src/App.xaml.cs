@@ -110,7 +110,13 @@ public partial class App : Application
             catch (InvalidDataException) { /* A malformed OS callback must not kill active session state. */ }
         }
         // Launched with --shell, the live shell (MainWindow) opens instead of the locked gate.
-        if (MainWindow.ShellRequested) { await MainWindow.OpenShellAsync(window => _window = window, CancellationToken.None); return; }
+        if (MainWindow.ShellRequested)
+        {
+            await MainWindow.OpenShellAsync(window => _window = window, CancellationToken.None);
+            // A notification that launched the app opens in the shell's notification center.
+            if (_pendingNotificationId is { } launched) { _pendingNotificationId = null; OnNotificationActivation(launched); }
+            return;
+        }
         var appLink = ReadProtocolActivation(activation);
         // Redirects and cookies are off, so every request and response is handled explicitly
         // against the configured base address.
@@ -181,7 +187,9 @@ public partial class App : Application
         {
             await EnsureInitialLaunchAsync();
             var appLink = ReadProtocolActivation(activation);
-            if (appLink is not null)
+            // The live shell completes its own sign-in by polling; its app-link callback only
+            // brings the shell forward.
+            if (appLink is not null && _window is not MainWindow)
             {
                 // Serializes app-link completion with logout, revoke and cancellation, which take
                 // the same semaphore.
@@ -834,6 +842,12 @@ public partial class App : Application
 
     private void OnNotificationActivation(string notificationId)
     {
+        // The live shell opens the notification through its own notification center.
+        if (_window is MainWindow shell)
+        {
+            shell.DispatcherQueue.TryEnqueue(() => _ = shell.ViewModel.OpenNotificationIdAsync(notificationId, CancellationToken.None));
+            return;
+        }
         // A newer activation overwrites an earlier pending one; only the latest notification is
         // routed.
         _pendingNotificationId = notificationId;

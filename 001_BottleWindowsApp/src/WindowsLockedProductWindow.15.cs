@@ -89,7 +89,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             // Match on projection id and replace the entry in place, so the list never holds two
             // entries for one conversation.
             var existing = _activityConversations.Items.OfType<LockedActivityConversation>().FirstOrDefault(
-                item => item.ActivityConversationProjectionId == id);
+                item => item.ActivityConversationProjectionId == record.Value.ActivityConversationProjectionId);
             if (existing is null) _activityConversations.Items.Add(record.Value);
             else _activityConversations.Items[_activityConversations.Items.IndexOf(existing)] = record.Value;
             _activityConversations.SelectedItem = record.Value;
@@ -125,7 +125,7 @@ public sealed partial class WindowsLockedProductWindow : Window
 
         bool AdmittedConversation() => Admitted() &&
             _activityConversations.SelectedItem is LockedActivityConversation selected &&
-            selected.ActivityConversationProjectionId == id && selected.ScopeAccountId == routeAccount;
+            selected.ContactConversationId == id && selected.ScopeAccountId == routeAccount;
     }
 
     /// <summary>

@@ -351,14 +351,12 @@ public sealed partial class WindowsLockedProductWindow : Window {
           return;
         }
         // Only a user gesture's final view change pages; intermediate frames of a manipulation are
-        // ignored.
+        // ignored. The gesture stays set until AdmitActivityScrollEdgeAsync pages with it.
         if (!_activityPageGesture || value.IsIntermediate) {
           return;
         }
-        _activityPageGesture = false;
-        DispatcherQueue.TryEnqueue(async () => {
-          await AdmitActivityScrollEdgeAsync(scroll);
-        });
+        // Saves the reading anchor, then admits the edge.
+        DispatcherQueue.TryEnqueue(() => ScrollActivityPositionAsync(scroll));
       };
     };
     _activityItems.LayoutUpdated += (_, _) => {

@@ -145,7 +145,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             _mailObservationSubmitting = false;
         }
     }
-    private void WireMailScroll(ListView list, bool older, Func<string?> cursor, Func<Task> load) => ScrollPageView.Attach(list, older, () => _navigation.SelectedItem is NavigationViewItem { Tag: "mail" } && _mailVisitThreadId is not null && cursor() is not null, load, () => Environment.TickCount64);
+    private void WireMailScroll(ListView list, bool older, Func<string?> cursor, Func<Task> load) => ScrollPageView.Attach(list, older, () => _navigation.SelectedItem is NavigationViewItem { Tag: "inbox" } && _mailVisitThreadId is not null && cursor() is not null, load, () => Environment.TickCount64);
     private void ResetConversationVisit()
     {
         _conversationVisit = null;

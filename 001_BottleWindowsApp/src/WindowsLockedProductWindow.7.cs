@@ -67,11 +67,9 @@ public sealed partial class WindowsLockedProductWindow : Window
         // Closing the flyout, switching pages or closing the window all discard the search state.
         // Hide is false because the flyout is already closing or the window is going away.
         _searchFlyout.Closed += (_, _) => CancelWorkspaceSearch(false);
-        _searchResults.ItemClick += async (_, args) =>
-        {
-            if (args.ClickedItem is LockedCommunicationSearchResult result)
-                await OpenWorkspaceSearchResultAsync(result);
-        };
+        // The rows are ListViewItems tagged with their result; the handler finds the row either
+        // way ItemClick reports it.
+        _searchResults.ItemClick += WorkspaceSearchResult_Click;
         // The scroll loader only fires while the current search is still valid, and is passed the
         // request number so stale loads can be recognised.
         ScrollPageView.Attach(_searchResults, false, () => _searchCurrent?.Invoke() == true,
@@ -86,7 +84,8 @@ public sealed partial class WindowsLockedProductWindow : Window
         Action<SharedSyncWithdrawalNotice> withdrawal = notice => OnConfirmedWithdrawal(notice);
         _runtime.ReadinessChanged += () => ApplyRuntimeReadiness();
         _runtime.ConfirmedWithdrawal += withdrawal;
-        _navigation.SelectionChanged += (_, _) => CancelWorkspaceSearch(false);
+        // Opening a result switches to All itself (_searchOwnNavigation); that switch keeps the search.
+        _navigation.SelectionChanged += (_, _) => { if (!_searchOwnNavigation) CancelWorkspaceSearch(false); };
         Closed += (_, _) => { _runtime.ConfirmedWithdrawal -= withdrawal; CancelWorkspaceSearch(false); };
         return _workspaceSearch;
     }
@@ -326,7 +325,7 @@ public sealed partial class WindowsLockedProductWindow : Window
             signOut, _settingsVersions);
 
         AddPage("all", "All", Symbol.AllApps, messages, scroll: false);
-        AddPage("inbox", "Inbox", Symbol.Mail, email, navigation: false);
+        AddPage("inbox", "Inbox", Symbol.Mail, email);
         AddPage("people", "Contacts", Symbol.People, _directory, scroll: false);
         AddPage("settings", "Settings", Symbol.Setting, settings, navigation: false);
         _navigation.SelectionChanged += async (_, args) =>
@@ -360,8 +359,8 @@ public sealed partial class WindowsLockedProductWindow : Window
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         } : content;
-        // Inbox and Settings are registered as pages but get no navigation item, so they are
-        // reached only through other UI.
+        // Settings is registered as a page but gets no navigation item: the settings dialog shows
+        // it.
         if (!navigation) return;
         _navigation.MenuItems.Add(new NavigationViewItem
         {

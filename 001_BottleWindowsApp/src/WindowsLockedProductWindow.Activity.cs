@@ -95,6 +95,8 @@ public sealed partial class WindowsLockedProductWindow
                 _activityStatus.Text = "Conversations load once the secure connection is ready.";
             return;
         }
+        // The shared sync follows the scope on screen.
+        if (reset) _runtime.SelectSharedScope(page.account, page.ScopeCurrent);
         long admission = _runtime.CaptureCurrentCommandEpoch();
         var lease = page.cacheLease = await _runtime.OpenCurrentCacheAsync(page.AnyCurrent);
         _catalogReadAdmission = lease;

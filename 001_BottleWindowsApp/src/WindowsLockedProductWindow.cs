@@ -150,6 +150,7 @@ public sealed partial class WindowsLockedProductWindow : Window
     private readonly ListView _searchResults = new()
     {
         SelectionMode = ListViewSelectionMode.None,
+        IsItemClickEnabled = true,
         MaxHeight = 320,
         MinWidth = 340,
     };
@@ -509,7 +510,10 @@ public sealed partial class WindowsLockedProductWindow : Window
         _settingsVersions.TextAlignment = TextAlignment.Center;
         _settingsVersions.TextWrapping = TextWrapping.Wrap;
         _settingsVersions.Opacity = .68;
-        Stack.Children.Add(_settingsVersions);
+        // The settings page (notification preferences, sign out and the version line) is one
+        // shared element: it is this dialog's last part and is detached again when it closes.
+        FrameworkElement settingsPage = _pages["settings"];
+        Stack.Children.Add(settingsPage);
         ContentDialog Dialog = new()
         {
             Title = "Settings",
@@ -527,7 +531,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         _ = RefreshSettingsVersionsAsync(_lifetime.Token);
 
         try { await Dialog.ShowAsync(); }
-        finally { _settingsDialog = null; await RefreshWorkspaceAsync(); }
+        finally { Stack.Children.Remove(settingsPage); _settingsDialog = null; await RefreshWorkspaceAsync(); }
     }
 
     /// <summary>Builds the matching action flyout attached to the account button.</summary>
@@ -627,6 +631,8 @@ public sealed partial class WindowsLockedProductWindow : Window
                     BottleLogoView.ApplyDefaultPerson(headerAvatar, state.Identity.Name, state.Identity.ProductAccountId, ImageElementReporting.WindowsAccountAvatar, true);
                     accountName.Text = string.IsNullOrWhiteSpace(state.Identity.Name) ? "Your account" : state.Identity.Name;
                     accountEmail.Text = state.Identity.Email;
+                    // The profile read then puts the account's avatar picture back.
+                    await RefreshProfile();
                     return;
                 }
             }

@@ -19,6 +19,7 @@ internal sealed class StoredAccount
     /// <summary>The mailbox address or the E.164 number.</summary>
     public required string Address { get; init; }
     public required string DisplayName { get; init; }
+    public DateTimeOffset CreatedAt { get; init; }
     public string Channel => Type == "mailbox" ? "email" : "sms";
 }
 
@@ -56,9 +57,13 @@ internal sealed class StoredThread
     /// <summary>The newest communication the organization has read, or null.</summary>
     public string? ReadThroughCommunicationId { get; set; }
     public bool Unread { get; set; }
-    /// <summary>"open", "needs_reply" or "completed".</summary>
+    /// <summary>"open", "needs_reply" or "complete".</summary>
     public string Workflow { get; set; } = "open";
+    public string? AssigneeUserId { get; set; }
     public ulong Revision { get; set; } = 1;
+    public ulong ReadRevision { get; set; } = 1;
+    public ulong WorkflowRevision { get; set; } = 1;
+    public DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
 }
 
@@ -154,6 +159,8 @@ public sealed partial class StandInState
     internal Dictionary<string, StoredAttachment> Attachments { get; } = new(StringComparer.Ordinal);
     internal Dictionary<string, StoredRecording> Recordings { get; } = new(StringComparer.Ordinal);
     private long _sequence;
+    /// <summary>Counts every change to the communications store; pages name it as their snapshot.</summary>
+    internal ulong CommunicationsRevision { get; private set; } = 1;
     private bool _accountsSeeded;
 
     /// <summary>
@@ -186,7 +193,7 @@ public sealed partial class StandInState
         var account = new StoredAccount
         {
             CommunicationAccountId = StandInState.NewId(type == "mailbox" ? "mbx_" : "num_"),
-            OrganizationId = organizationId, Type = type, Address = normalized, DisplayName = normalized,
+            OrganizationId = organizationId, Type = type, Address = normalized, DisplayName = normalized, CreatedAt = Now,
         };
         Accounts[account.CommunicationAccountId] = account;
         return account;
@@ -204,7 +211,7 @@ public sealed partial class StandInState
             Accounts[item.CommunicationAccountId] = new StoredAccount
             {
                 CommunicationAccountId = item.CommunicationAccountId, OrganizationId = item.OrganizationId,
-                Type = item.Type, Address = NormalizeAddress(address), DisplayName = item.DisplayName ?? address,
+                Type = item.Type, Address = NormalizeAddress(address), DisplayName = item.DisplayName ?? address, CreatedAt = Now,
             };
         }
     }
@@ -279,7 +286,7 @@ public sealed partial class StandInState
                     ChannelThreadId = NewId(channel switch { "email" => "eth_", "sms" => "sth_", "voice" => "vth_", _ => "ith_" }),
                     OrganizationId = input.OrganizationId, ContactConversationId = conversation.ContactConversationId,
                     CommunicationAccountId = account.CommunicationAccountId, Channel = threadChannel, Counterpart = counterpart,
-                    Subject = subject, Folder = input.Direction == "outbound" ? "sent" : "inbox",
+                    Subject = subject, Folder = input.Direction == "outbound" ? "sent" : "inbox", CreatedAt = input.OccurredAt ?? Now,
                 };
                 Threads[thread.ChannelThreadId] = thread;
             }
@@ -306,18 +313,33 @@ public sealed partial class StandInState
         if (inbound)
         {
             thread.Unread = true;
-            if (thread.Workflow == "completed") thread.Workflow = "open";
+            if (thread.Workflow == "complete") { thread.Workflow = "open"; thread.WorkflowRevision++; }
+            thread.ReadRevision++;
             if (thread.Folder == "archive") thread.Folder = "inbox";
             // New inbound activity brings an archived conversation back; spam stays spam.
             foreach (var key in conversation.Dispositions.Where(x => x.Value == "archived").Select(x => x.Key).ToArray())
                 conversation.Dispositions[key] = "active";
         }
-        thread.Revision++;
         thread.UpdatedAt = when;
-        conversation.Revision++;
+        Touch(thread);
         conversation.UpdatedAt = when;
         CommunicationStored?.Invoke(communication);
         return communication;
+    }
+
+    /// <summary>A thread changed: it, its conversation and the store get a new revision.</summary>
+    internal void Touch(StoredThread thread)
+    {
+        thread.Revision++;
+        Conversations[thread.ContactConversationId].Revision++;
+        CommunicationsRevision++;
+    }
+
+    /// <summary>A conversation changed without a thread changing (e.g. its disposition).</summary>
+    internal void Touch(StoredConversation conversation)
+    {
+        conversation.Revision++;
+        CommunicationsRevision++;
     }
 
     internal StoredAttachment StoreAttachment(string organizationId, string fileName, string contentType, byte[] bytes)
@@ -334,6 +356,23 @@ public sealed partial class StandInState
     /// <summary>The communications of a thread or conversation, newest first.</summary>
     internal IEnumerable<StoredCommunication> Newest(Func<StoredCommunication, bool> filter) =>
         Communications.Values.Where(filter).OrderByDescending(x => x.Sequence);
+}
+
+/// <summary>Registers the communications operations and maps the routes the client calls directly.</summary>
+internal static class CommunicationsArea
+{
+    public static void Register(WebApplication app, StandInState state, Dictionary<string, LockedHandler> handlers)
+    {
+        Activity.Register(handlers);
+        Triage.Register(handlers);
+        Email.Register(handlers);
+        Content.Register(handlers);
+        Search.Register(handlers);
+        Compose.Register(handlers);
+        Catalog.Register(handlers);
+        Content.MapAttachments(app, state);
+        Uploads.Map(app, state);
+    }
 }
 
 /// <summary>The stand-in-only inbound endpoint: mail, SMS and calls from outside.</summary>

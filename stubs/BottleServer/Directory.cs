@@ -33,19 +33,17 @@ public sealed partial class StandInState
         return profile;
     }
 
-    /// <summary>Stores an image and returns its avatar id.</summary>
-    public string StoreAvatar(string userId, string contentType, byte[] bytes)
+    /// <summary>Stores an image as the user's avatar and returns its avatar id.</summary>
+    internal string StoreAvatar(string userId, string contentType, byte[] bytes)
     {
-        lock (Gate)
-        {
-            var avatar = new StoredAvatar(NewId("avt_"), contentType, bytes);
-            Avatars[avatar.AvatarId] = avatar;
-            var profile = Profile(userId);
-            profile.AvatarId = avatar.AvatarId;
-            profile.Revision++;
-            PeopleRevision++;
-            return avatar.AvatarId;
-        }
+        var avatar = new StoredAvatar(NewId("avt_"), contentType, bytes);
+        Avatars[avatar.AvatarId] = avatar;
+        var profile = Profile(userId);
+        if (profile.AvatarId is { } old) Avatars.Remove(old);
+        profile.AvatarId = avatar.AvatarId;
+        profile.Revision++;
+        PeopleRevision++;
+        return avatar.AvatarId;
     }
 }
 
@@ -57,6 +55,8 @@ internal static class People
         handlers["directory.crew.list"] = Crews;
         handlers["profile.read"] = ReadProfile;
         handlers["avatar.content.read"] = ReadAvatar;
+        handlers["profile.avatar.put"] = call => ChangeAvatar(call, true);
+        handlers["profile.avatar.delete"] = call => ChangeAvatar(call, false);
     }
 
     public static object User(StandInState state, StandInUser user) =>
@@ -84,6 +84,34 @@ internal static class People
             session, Meta: page.MetaBlock);
     }
 
+    private static string ProfileETag(StandInUser user, StoredProfile profile) =>
+        "\"profile_" + StandInState.Hash(user.UserId + ":" + profile.Revision)[..32] + "\"";
+
+    /// <summary>Sets the avatar from an uploaded image attachment, or removes it.</summary>
+    private static LockedReply ChangeAvatar(LockedCall call, bool set)
+    {
+        var session = call.RequireSession();
+        var state = call.State;
+        var profile = state.Profile(session.User.UserId);
+        call.RequireIfMatch(ProfileETag(session.User, profile));
+        if (set)
+        {
+            var id = LockedCall.Text(call.RequireBody("attachmentId"), "attachmentId");
+            if (!state.Attachments.TryGetValue(id, out var attachment) || attachment.OrganizationId != session.ActiveOrganizationId
+                || !attachment.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+                throw new LockedError(422, "validation_failed", "The avatar must be an uploaded image.");
+            state.StoreAvatar(session.User.UserId, attachment.ContentType, attachment.Bytes);
+        }
+        else
+        {
+            if (profile.AvatarId is { } old) state.Avatars.Remove(old);
+            profile.AvatarId = null;
+            profile.Revision++;
+            state.PeopleRevision++;
+        }
+        return ReadProfile(call);
+    }
+
     private static LockedReply ReadProfile(LockedCall call)
     {
         var session = call.RequireSession();
@@ -100,7 +128,7 @@ internal static class People
                 revision, user = userPart, emailAddress = email,
                 department = (string?)null, location = (string?)null, extension = (string?)null, mobilePhone = (string?)null,
             },
-        }, session, "\"profile_" + StandInState.Hash(user.UserId + ":" + revision)[..32] + "\"");
+        }, session, ProfileETag(user, profile));
     }
 
     /// <summary>The image bytes, answered raw (not in the JSON envelope).</summary>

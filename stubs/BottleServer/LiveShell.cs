@@ -17,7 +17,7 @@ internal sealed class LiveError(int status, string code, string message) : Excep
 }
 
 /// <summary>A live answer: the whole JSON body (null for none), its status and ETag.</summary>
-internal sealed record LiveReply(int Status, object? Body, string? ETag = null);
+internal sealed record LiveReply(int Status, object? Body, string? ETag = null, object? ReplayBody = null);
 
 /// <summary>One live request, with the session its bearer belongs to (when the route needs one).</summary>
 internal sealed class LiveCall
@@ -107,15 +107,20 @@ internal static partial class LiveShell
             lock (state.Gate)
             {
                 var session = signed ? Authenticate(http, state) : null;
-                string? replayKey = null;
                 if (key is not null && session is not null)
                 {
-                    replayKey = string.Join('\n', session.SessionId, http.Request.Method, http.Request.Path, key);
-                    if (state.LiveReplies.TryGetValue(replayKey, out var stored)) reply = stored;
+                    // The same key with the same request replays the first answer; with another request it is refused.
+                    var replayKey = string.Join('\n', session.SessionId, http.Request.Method, http.Request.Path, key);
+                    var fingerprint = StandInState.Hash(http.Request.QueryString + "\n" + body?.GetRawText());
+                    if (state.LiveReplies.TryGetValue(replayKey, out var stored))
+                    {
+                        if (stored.Fingerprint != fingerprint) throw new LiveError(409, "idempotency_conflict", "The Idempotency-Key was used for another request.");
+                        reply = stored.Reply with { Body = stored.Reply.ReplayBody ?? stored.Reply.Body };
+                    }
                     else
                     {
                         reply = handler(Call(http, state, session, body, key));
-                        state.LiveReplies[replayKey] = reply;
+                        state.LiveReplies[replayKey] = (fingerprint, reply);
                     }
                 }
                 else reply = handler(Call(http, state, session, body, key));
@@ -350,7 +355,8 @@ public sealed partial class StandInState
     internal Dictionary<string, LiveTransaction> LiveTransactions { get; } = new(StringComparer.Ordinal);
     /// <summary>The client device each live session signed in from, by session id.</summary>
     internal Dictionary<string, string> LiveDevices { get; } = new(StringComparer.Ordinal);
-    internal Dictionary<string, LiveReply> LiveReplies { get; } = new(StringComparer.Ordinal);
+    /// <summary>The first answer to each Idempotency-Key, with the fingerprint of its request.</summary>
+    internal Dictionary<string, (string Fingerprint, LiveReply Reply)> LiveReplies { get; } = new(StringComparer.Ordinal);
 
     /// <summary>When the organization's communications last changed: the snapshot a page is cut from.</summary>
     internal DateTimeOffset LiveSnapshotAt(string organizationId) =>

@@ -294,7 +294,7 @@ internal static partial class LiveShell
                 displayValue = conversation.CounterpartName ?? thread.Counterpart,
                 contactId = conversation.ContactId,
                 associationState = conversation.ContactId is null ? "unlinked" : "confirmed",
-                associationRevision = (long)conversation.Revision,
+                associationRevision = state.LiveAssociationRevision(conversation.ContactConversationId),
                 contactDisplayName = conversation.ContactId is null ? null : contactName,
                 companyName = (string?)null,
             });

@@ -123,7 +123,8 @@ internal static class Locked
             lock (state.Gate)
             {
                 var session = Authenticate(state, operation, credential);
-                if (operation.ActiveOrganizationRequired && session?.ActiveOrganizationId is null)
+                // A ticket-authenticated stream carries its organization in the ticket.
+                if (operation.ActiveOrganizationRequired && operation.Credential?.Kind is not null && session?.ActiveOrganizationId is null)
                     throw new LockedError(403, "permission_denied", "An organization must be selected.");
                 reply = handler(new LockedCall
                 {
@@ -150,7 +151,8 @@ internal static class Locked
         {
             if (!operation.Errors.TryGetValue(error.Status, out var codes) || !codes.Contains(error.Code))
                 throw new InvalidOperationException($"The stand-in answered {operation.OperationId} with an undeclared {error.Status} {error.Code}.");
-            await WriteErrorAsync(http, error.Status, error.Code, error.Message, requestId);
+            if (operation.OperationId.StartsWith("cache_sync.", StringComparison.Ordinal)) await CacheSync.WriteErrorAsync(http, error, requestId);
+            else await WriteErrorAsync(http, error.Status, error.Code, error.Message, requestId);
         }
     }
 

@@ -13,5 +13,6 @@ internal static class Messaging
         Notifications.Register(handlers, state);
         Push.Register(handlers);
         Push.MapWorker(app, state);
+        CacheSync.Register(handlers, state);
     }
 }

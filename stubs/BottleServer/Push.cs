@@ -49,8 +49,8 @@ internal static class Push
     public static void Register(Dictionary<string, LockedHandler> handlers)
     {
         handlers["receiver.enroll"] = Enroll;
-        handlers["receiver.activate"] = call => Rotate(call, "pending", x => x.ActivationProof, "Bottle-Receiver-Activation");
-        handlers["receiver.refresh"] = call => Rotate(call, "active", x => x.RefreshProof, "Bottle-Receiver-Refresh");
+        handlers["receiver.activate"] = call => Rotate(call, "pending", x => x.ActivationProof);
+        handlers["receiver.refresh"] = call => Rotate(call, "active", x => x.RefreshProof);
         handlers["receiver.revoke"] = Revoke;
     }
 
@@ -96,7 +96,7 @@ internal static class Push
     }
 
     /// <summary>Activation (pending to active) and refresh (active stays active) both spend their proof and issue a new refresh proof.</summary>
-    private static LockedReply Rotate(LockedCall call, string from, Func<StoredReceiver, string?> proof, string header)
+    private static LockedReply Rotate(LockedCall call, string from, Func<StoredReceiver, string?> proof)
     {
         var state = call.State;
         if (!state.Receivers.TryGetValue(call.Path["receiverId"], out var receiver))
@@ -111,7 +111,6 @@ internal static class Push
         receiver.Revision++;
         receiver.ExpiresAt = state.Now + ReceiverLifetime;
         call.Http.Response.Headers["Bottle-Receiver-Refresh"] = receiver.RefreshProof;
-        _ = header;
         return new LockedReply(200, new { receiver = Receiver(receiver) }, Meta: Scope(receiver));
     }
 

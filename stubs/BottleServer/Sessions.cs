@@ -12,7 +12,7 @@ internal static class Sessions
 {
     public const string LongLivedContract = "bottle_long_lived_session.v1";
     private const string CacheDomain = "bottle_communications_cache";
-    private const string RepresentationVersion = "bottle_cache_sync_v1";
+    internal const string RepresentationVersion = "bottle_cache_sync_v1";
     private static readonly Regex OpaqueId = new("^[A-Za-z0-9_-]{16,128}$", RegexOptions.CultureInvariant);
 
     public static void Register(Dictionary<string, LockedHandler> handlers)
@@ -207,6 +207,10 @@ internal static class Sessions
     private static LockedReply ReadAdmission(LockedCall call) =>
         new(200, Admission(call.RequireSession(), Client(call.Query["clientId"])), call.Session);
 
+    /// <summary>The cache scope of a user's account selection in an organization.</summary>
+    internal static string ScopeId(string organizationId, string userId, string selectionId) =>
+        "scope_" + StandInState.Hash(string.Join('\n', organizationId, userId, selectionId))[..40];
+
     private static string Client(string value) =>
         OpaqueId.IsMatch(value) ? value : throw new LockedError(400, "invalid_request", "clientId is not an opaque id.");
 
@@ -235,7 +239,7 @@ internal static class Sessions
                 authority = new
                 {
                     domainId = CacheDomain,
-                    scopeId = "scope_" + StandInState.Hash(string.Join('\n', organizationId, session.User.UserId, selection.Id))[..40],
+                    scopeId = ScopeId(organizationId, session.User.UserId, selection.Id),
                     representationVersion = RepresentationVersion,
                     organizationId,
                     userId = session.User.UserId,

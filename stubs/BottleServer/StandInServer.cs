@@ -57,6 +57,7 @@ public static class StandInServer
         var handlers = new Dictionary<string, LockedHandler>(StringComparer.Ordinal);
         Auth.Register(handlers);
         Sessions.Register(handlers);
+        CommunicationsArea.Register(app, state, handlers);
         Messaging.Register(app, state, handlers);
         Locked.Map(app, state, Registry.Load(), handlers);
         Auth.MapStartPage(app, state);

@@ -30,7 +30,7 @@ public sealed class StandInFixture : IAsyncLifetime
     }
 
     /// <summary>Runs make-cert.sh (which does nothing when the certificate is already there).</summary>
-    private static void EnsureCertificate()
+    internal static void EnsureCertificate()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "stubs", "BottleServer", "make-cert.sh")))

@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 
 namespace Bottle.Windows.App.Services;
 
-/// <summary>Streams one selected draft attachment; no caller path enters this transport.</summary>
+/// <summary>Streams one selected draft attachment; the live shell's document store hands it each upload.</summary>
 public sealed class WindowsDraftAttachmentUploader : IDraftAttachmentUploader
 {
     private readonly HttpClient _client;

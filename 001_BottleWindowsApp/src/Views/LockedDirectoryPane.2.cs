@@ -181,10 +181,11 @@ public sealed partial class LockedDirectoryPane : UserControl
 
     /// <summary>
     /// Runtime events may arrive off the UI thread. The work is queued on the dispatcher because it
-    /// touches controls and shared row state.
+    /// touches controls and shared row state. PendingWithdrawalAsync takes both kinds of notice: a
+    /// resource hint is revalidated, a message withdrawal removes the rows.
     /// </summary>
     private void OnSharedChatWithdrawal(SharedSyncWithdrawalNotice notice) =>
-        DispatcherQueue.TryEnqueue(() => _ = ProtectAndRevalidateChatHintAsync(notice));
+        DispatcherQueue.TryEnqueue(() => _ = PendingWithdrawalAsync(notice));
 
     /// <summary>
     /// True only when the id is present with a null epoch. A missing id is not pending.
