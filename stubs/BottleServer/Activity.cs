@@ -2,7 +2,6 @@
 // accounts or one), a conversation's history, visits and read observations, the communication
 // account catalog, and the cache window of a conversation's messages.
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 
 namespace BottleServer;
@@ -39,30 +38,6 @@ internal static class Views
         var session = call.RequireSession();
         if (permissions.Any(x => !session.Permissions.Contains(x)))
             throw new LockedError(403, "permission_denied", "The user may not do this.");
-    }
-
-    public static int Limit(LockedCall call, int fallback = 50)
-    {
-        if (!call.Query.TryGetValue("limit", out var text)) return fallback;
-        return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var limit) && limit is >= 1 and <= 100
-            ? limit : throw new LockedError(400, "invalid_request", "limit must be 1 to 100.");
-    }
-
-    /// <summary>An offset page of the items; the cursor names the offset.</summary>
-    public static (T[] Items, string? Next) Page<T>(IReadOnlyList<T> all, LockedCall call, int limit)
-    {
-        var offset = 0;
-        if (call.Query.TryGetValue("cursor", out var cursor))
-        {
-            string text;
-            try { text = Encoding.UTF8.GetString(Convert.FromBase64String(cursor.Replace('-', '+').Replace('_', '/').PadRight(cursor.Length + (4 - cursor.Length % 4) % 4, '='))); }
-            catch (FormatException) { throw new LockedError(400, "invalid_request", "The cursor is not valid."); }
-            if (!text.StartsWith("o:", StringComparison.Ordinal) || !int.TryParse(text[2..], out offset) || offset < 0)
-                throw new LockedError(400, "invalid_request", "The cursor is not valid.");
-        }
-        var items = all.Skip(offset).Take(limit).ToArray();
-        var next = offset + items.Length < all.Count ? StandInState.Base64Url(Encoding.UTF8.GetBytes("o:" + (offset + items.Length).ToString(CultureInfo.InvariantCulture))) : null;
-        return (items, next);
     }
 
     public static StoredAccount Account(LockedCall call, string accountId) =>
@@ -191,7 +166,7 @@ internal static class Views
     }
 
     public static string ConversationETag(StandInState state, StoredConversation conversation, string? accountId) =>
-        "\"" + state.Projection(conversation.ContactConversationId, accountId).ProjectionId + "_r" + Text(conversation.Revision) + "\"";
+        StandInState.Tag("cnv", state.Projection(conversation.ContactConversationId, accountId).ProjectionId, conversation.Revision);
 
     /// <summary>A conversation reply: the representation, its tag, in the session's scope.</summary>
     public static LockedReply ConversationReply(LockedCall call, int status, string name, StoredConversation conversation, string? accountId)
@@ -222,26 +197,25 @@ internal static class Views
         var page = all.Skip(start).Take(limit).ToArray();
         var older = start + page.Length < all.Length ? "o" + page[^1].Sequence.ToString(CultureInfo.InvariantCulture) : null;
         var newer = start > 0 && page.Length > 0 ? "n" + page[0].Sequence.ToString(CultureInfo.InvariantCulture) : null;
-        return (page, PageMeta(call.State, limit, older, older, newer, directional: true));
+        var meta = new Dictionary<string, object?>
+        {
+            ["limit"] = limit, ["snapshotRevision"] = Text(call.State.CommunicationsRevision),
+            ["nextCursor"] = older, ["olderCursor"] = older, ["newerCursor"] = newer,
+        };
+        return (page, new Dictionary<string, object?> { ["page"] = meta });
     }
 
-    /// <summary>Adds the server time and a short metadata lease, never past the access token.</summary>
-    public static Dictionary<string, object?> Lease(LockedCall call, Dictionary<string, object?>? meta = null)
+    /// <summary>The meta block with the server time and a short metadata lease, never past the access token.</summary>
+    public static Dictionary<string, object?> Lease(LockedCall call, IReadOnlyDictionary<string, object?>? meta = null)
     {
         var now = call.State.Now;
         var end = now.AddMinutes(1);
         if (call.RequireSession().AccessTokenExpiresAt < end) end = call.RequireSession().AccessTokenExpiresAt;
-        meta ??= [];
-        meta["serverTime"] = now;
-        meta["metadataLeaseExpiresAt"] = end;
-        return meta;
-    }
-
-    public static Dictionary<string, object?> PageMeta(StandInState state, int limit, string? next, string? older = null, string? newer = null, bool directional = false)
-    {
-        var page = new Dictionary<string, object?> { ["limit"] = limit, ["snapshotRevision"] = Text(state.CommunicationsRevision), ["nextCursor"] = next };
-        if (directional) { page["olderCursor"] = older; page["newerCursor"] = newer; }
-        return new Dictionary<string, object?> { ["page"] = page };
+        return new Dictionary<string, object?>(meta ?? new Dictionary<string, object?>())
+        {
+            ["serverTime"] = now,
+            ["metadataLeaseExpiresAt"] = end,
+        };
     }
 }
 
@@ -267,9 +241,8 @@ internal static class Activity
         var all = call.State.Conversations.Values.Where(x => x.OrganizationId == organization)
             .Select(x => Views.Conversation(call.State, x, accountId)).OfType<Dictionary<string, object?>>()
             .OrderByDescending(x => (DateTimeOffset)x["updatedAt"]!).ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
-        return new LockedReply(200, new { conversations = items }, call.Session, Meta: Views.PageMeta(call.State, limit, next), Schema: schema);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        return new LockedReply(200, new { conversations = page.Items }, call.Session, Meta: page.MetaBlock, Schema: schema);
     }
 
     private static LockedReply Read(LockedCall call)
@@ -289,8 +262,7 @@ internal static class Activity
         Views.RequirePermission(call, "communications_read");
         var conversation = Views.Conversation(call, call.Path["contactConversationId"]);
         string? accountId = call.Query.TryGetValue("communicationAccountId", out var account) ? Views.Account(call, account).CommunicationAccountId : null;
-        var limit = Views.Limit(call);
-        var (page, meta) = Views.Window(call, Views.InScope(call.State, conversation.ContactConversationId, accountId), limit);
+        var (page, meta) = Views.Window(call, Views.InScope(call.State, conversation.ContactConversationId, accountId), Pages.Limit(call));
         var activities = page.Select(x => Views.Activity(call.State, x)).ToArray();
         if (!withContents) return new LockedReply(200, new { activities }, call.Session, Meta: meta);
         // The bodies go with the window only for a user who may see content.
@@ -369,10 +341,9 @@ internal static class Activity
     {
         Views.RequirePermission(call, "communications_read");
         var session = call.RequireSession();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(call.State.AccountsOf(Views.Organization(call)), call, limit);
-        return new LockedReply(200, new { catalog = new { accounts = items.Select(x => Account(x, session)).ToArray() } }, session,
-            Meta: Views.PageMeta(call.State, limit, next));
+        var page = Pages.Cut(call, call.State.AccountsOf(Views.Organization(call)), call.State.CommunicationsRevision);
+        return new LockedReply(200, new { catalog = new { accounts = page.Items.Select(x => Account(x, session)).ToArray() } }, session,
+            Meta: page.MetaBlock);
     }
 
     public static object Account(StoredAccount account, NativeSession session)

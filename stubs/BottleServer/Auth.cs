@@ -42,7 +42,8 @@ internal static class Auth
                 $"<a href=\"{WebUtility.HtmlEncode(callback)}\">Return to Bottle</a>"), "text/html", statusCode: 302);
         });
 
-    private static string Page(string text) =>
+    /// <summary>The plain page the browser shows.</summary>
+    public static string Page(string text) =>
         $"<!doctype html><html><head><title>Bottle stand-in sign-in</title></head><body><p>{text}</p></body></html>";
 
     private static LockedReply Create(LockedCall call)

@@ -3,7 +3,6 @@
 // journal from its checkpoint, resolves the references it was given into values, acknowledges
 // checkpoints, and holds a Server-Sent Events stream that says when the journal moved.
 using System.Globalization;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -57,8 +56,7 @@ internal static class CacheSync
     private const string Protocol = "bottle_cache_sync.v1";
     private static readonly Lazy<IReadOnlyDictionary<string, (bool Retryable, string Action)>> Errors = new(() =>
     {
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BottleServer.Registry.cache-sync-v1.protocol.json")!;
-        using var document = JsonDocument.Parse(stream);
+        using var document = Registry.Open("cache-sync-v1.protocol.json");
         return document.RootElement.GetProperty("errors").EnumerateArray().ToDictionary(
             x => x.GetProperty("code").GetString()!, x => (x.GetProperty("retryable").GetBoolean(), x.GetProperty("action").GetString()!));
     });
@@ -84,17 +82,13 @@ internal static class CacheSync
     public static Task WriteErrorAsync(HttpContext http, LockedError error, string requestId)
     {
         var (retryable, action) = Errors.Value[error.Code];
-        http.Response.StatusCode = error.Status;
         if (retryable) http.Response.Headers.RetryAfter = "5";
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(new
+        return Locked.WriteAsync(http, error.Status, JsonSerializer.SerializeToUtf8Bytes(new
         {
             success = false,
             error = new { code = error.Code, message = error.Message, retryable, action },
             meta = new { requestId, schema = "cache_sync_error.v1", serverTime = Time(DateTimeOffset.UtcNow) },
-        }, Locked.Json);
-        http.Response.ContentType = "application/json; charset=utf-8";
-        http.Response.ContentLength = bytes.Length;
-        return http.Response.Body.WriteAsync(bytes).AsTask();
+        }, Locked.Json), null);
     }
 
     private static void Publish(StandInState state, StoredCommunication communication)

@@ -48,7 +48,7 @@ internal static class Catalog
         handlers["signature.read"] = ReadSignature;
     }
 
-    private static string ETag(string id, ulong revision) => "\"" + id + "_r" + Views.Text(revision) + "\"";
+    private static string ETag(string id, ulong revision) => StandInState.Tag("cat", id, revision);
 
     private static Dictionary<string, object?> Template(StoredTemplate x, bool detail)
     {
@@ -130,10 +130,10 @@ internal static class Catalog
         if (channel is not ("email" or "sms")) throw new LockedError(400, "invalid_request", "channel is email or sms.");
         var all = call.State.Templates.Values.Where(x => x.OrganizationId == Views.Organization(call) && x.Channel == channel)
             .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.TemplateId, StringComparer.Ordinal).ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new { channel, templates = items.Select(x => Template(x, false)).ToArray() }, call.Session,
-            Meta: Views.Lease(call, Views.PageMeta(call.State, limit, next)));
+            Meta: Views.Lease(call, page.MetaBlock));
     }
 
     private static LockedReply ReadTemplate(LockedCall call)
@@ -167,10 +167,10 @@ internal static class Catalog
     {
         RequireSignatures(call);
         var all = Own(call).OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.SignatureId, StringComparer.Ordinal).ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new { signatures = items.Select(x => Signature(x, false)).ToArray() }, call.Session,
-            Meta: Views.Lease(call, Views.PageMeta(call.State, limit, next)));
+            Meta: Views.Lease(call, page.MetaBlock));
     }
 
     private static LockedReply ReadSignature(LockedCall call)

@@ -20,12 +20,12 @@ internal sealed class ChatThread
     /// <summary>Each participant's read mark: how many messages they have read, and its revision.</summary>
     public Dictionary<string, (int Through, ulong Revision, DateTimeOffset ChangedAt)> Reads { get; } = new(StringComparer.Ordinal);
 
-    public string ETag => "\"ict_" + StandInState.Hash(ThreadId + ":" + Revision)[..32] + "\"";
+    public string ETag => StandInState.Tag("ict", ThreadId, Revision);
 
     public (int Through, ulong Revision, DateTimeOffset ChangedAt) Read(string userId) =>
         Reads.TryGetValue(userId, out var read) ? read : (0, 1, DateTimeOffset.UnixEpoch);
 
-    public string ReadETag(string userId) => "\"icr_" + StandInState.Hash(ThreadId + ":" + userId + ":" + Read(userId).Revision)[..32] + "\"";
+    public string ReadETag(string userId) => StandInState.Tag("icr", ThreadId + ":" + userId, Read(userId).Revision);
 
     public int Unread(string userId) => Messages.Skip(Read(userId).Through).Count(x => x.SenderId != userId);
 }
@@ -33,6 +33,44 @@ internal sealed class ChatThread
 public sealed partial class StandInState
 {
     internal Dictionary<string, ChatThread> ChatThreads { get; } = new(StringComparer.Ordinal);
+
+    internal ChatThread? DirectThread(string organizationId, string userId, string otherUserId) =>
+        ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == organizationId && x.Kind == "direct"
+            && x.ParticipantIds.Contains(userId) && x.ParticipantIds.Contains(otherUserId));
+
+    internal ChatThread? CrewThread(string organizationId, string crewId) =>
+        ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == organizationId && x.CrewId == crewId);
+
+    /// <summary>The direct thread of two members, made on first use.</summary>
+    internal ChatThread OpenDirectThread(string organizationId, string userId, string otherUserId) =>
+        DirectThread(organizationId, userId, otherUserId)
+            ?? AddChatThread(new ChatThread { ThreadId = NewId("ict_"), OrganizationId = organizationId, Kind = "direct", ParticipantIds = [userId, otherUserId] });
+
+    /// <summary>The crew's thread, made on first use.</summary>
+    internal ChatThread OpenCrewThread(string organizationId, StandInCrew crew) =>
+        CrewThread(organizationId, crew.CrewId)
+            ?? AddChatThread(new ChatThread { ThreadId = NewId("ict_"), OrganizationId = organizationId, Kind = "crew", CrewId = crew.CrewId, ParticipantIds = crew.MemberUserIds });
+
+    private ChatThread AddChatThread(ChatThread thread)
+    {
+        ChatThreads[thread.ThreadId] = thread;
+        PeopleRevision++;
+        return thread;
+    }
+
+    /// <summary>Posts a message: the sender has read what they sent, and the other participants are notified.</summary>
+    internal ChatMessage PostChat(ChatThread thread, string senderId, string text, string[] mentions)
+    {
+        var message = new ChatMessage(NewId("icm_"), thread.ThreadId, senderId, text, mentions, Now);
+        thread.Messages.Add(message);
+        thread.Revision++;
+        var read = thread.Read(senderId);
+        thread.Reads[senderId] = (thread.Messages.Count, read.Revision + 1, message.SentAt);
+        PeopleRevision++;
+        foreach (var participant in thread.ParticipantIds.Where(x => x != senderId))
+            BottleServer.Notifications.NotifyChat(this, thread.OrganizationId, participant, thread, message, mentions.Contains(participant));
+        return message;
+    }
 }
 
 internal static class Chat
@@ -84,24 +122,20 @@ internal static class Chat
         var recipient = body.GetProperty("recipient");
         var kind = LockedCall.Text(recipient, "kind");
         var id = LockedCall.Text(recipient, "id");
-        ChatThread? thread;
+        ChatThread thread;
         if (kind == "user")
         {
             if (id == userId) throw new LockedError(422, "validation_failed", "A direct thread needs another user.");
             state.Member(id);
-            thread = state.ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == session.ActiveOrganizationId && x.Kind == "direct"
-                && x.ParticipantIds.Contains(userId) && x.ParticipantIds.Contains(id));
-            thread ??= new ChatThread { ThreadId = StandInState.NewId("ict_"), OrganizationId = session.ActiveOrganizationId!, Kind = "direct", ParticipantIds = [userId, id] };
+            thread = state.OpenDirectThread(session.ActiveOrganizationId!, userId, id);
         }
         else if (kind == "crew")
         {
             var crew = state.Options.Crews.FirstOrDefault(x => x.CrewId == id) ?? throw new LockedError(422, "validation_failed", "No such crew.");
             if (!crew.MemberUserIds.Contains(userId)) throw new LockedError(403, "permission_denied", "Only the crew's members chat in it.");
-            thread = state.ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == session.ActiveOrganizationId && x.CrewId == id);
-            thread ??= new ChatThread { ThreadId = StandInState.NewId("ict_"), OrganizationId = session.ActiveOrganizationId!, Kind = "crew", CrewId = id, ParticipantIds = crew.MemberUserIds };
+            thread = state.OpenCrewThread(session.ActiveOrganizationId!, crew);
         }
         else throw new LockedError(422, "validation_failed", "Unknown recipient kind.");
-        state.ChatThreads[thread.ThreadId] = thread;
         var message = Post(state, thread, session, body.GetProperty("initialMessage"));
         return new LockedReply(201, new { thread = Thread(state, thread, userId), message = Message(state, message) }, session, thread.ETag);
     }
@@ -180,19 +214,10 @@ internal static class Chat
         var mentions = mentionList.EnumerateArray().Select(x => x.GetString() ?? "").ToArray();
         if (mentions.Any(x => !thread.ParticipantIds.Contains(x)))
             throw new LockedError(422, "validation_failed", "Only participants can be mentioned.");
-        var message = new ChatMessage(StandInState.NewId("icm_"), thread.ThreadId, session.User.UserId, text, mentions, state.Now);
-        thread.Messages.Add(message);
-        thread.Revision++;
-        // The sender has read what they sent.
-        var read = thread.Read(session.User.UserId);
-        thread.Reads[session.User.UserId] = (thread.Messages.Count, read.Revision + 1, message.SentAt);
-        state.PeopleRevision++;
-        foreach (var participant in thread.ParticipantIds.Where(x => x != session.User.UserId))
-            Notifications.NotifyChat(state, thread.OrganizationId, participant, thread, message, mentions.Contains(participant));
-        return message;
+        return state.PostChat(thread, session.User.UserId, text, mentions);
     }
 
-    private static string MessageETag(ChatMessage message) => "\"icm_" + StandInState.Hash(message.MessageId + ":1")[..32] + "\"";
+    private static string MessageETag(ChatMessage message) => StandInState.Tag("icm", message.MessageId, 1);
 
     private static object Thread(StandInState state, ChatThread thread, string userId)
     {

@@ -2,9 +2,7 @@
 // (mailboxes and numbers), contact conversations, channel threads, communications (email, SMS,
 // calls with recording and transcript, internal notes) and attachment bytes, and the one
 // stand-in-only endpoint POST /stand-in/inbound through which outside mail, SMS and calls arrive.
-using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace BottleServer;
@@ -204,16 +202,11 @@ public sealed partial class StandInState
         if (_accountsSeeded) return;
         _accountsSeeded = true;
         foreach (var item in Options.CommunicationAccounts)
-        {
-            var address = item.Address ?? (item.Type == "mailbox"
-                ? item.CommunicationAccountId.ToLowerInvariant() + "@stand-in.example"
-                : "+1555" + (Math.Abs(item.CommunicationAccountId.GetHashCode(StringComparison.Ordinal)) % 10_000_000).ToString("D7", CultureInfo.InvariantCulture));
             Accounts[item.CommunicationAccountId] = new StoredAccount
             {
                 CommunicationAccountId = item.CommunicationAccountId, OrganizationId = item.OrganizationId,
-                Type = item.Type, Address = NormalizeAddress(address), DisplayName = item.DisplayName ?? address, CreatedAt = Now,
+                Type = item.Type, Address = NormalizeAddress(item.Address), DisplayName = item.DisplayName ?? item.Address, CreatedAt = Now,
             };
-        }
     }
 
     /// <summary>Email addresses in lower case; phone numbers as '+' and digits.</summary>
@@ -394,30 +387,30 @@ internal static class Inbound
             {
                 lock (state.Gate)
                 {
-                    var organizationId = Optional(body, "organizationId") ?? state.Options.Organizations[0].OrganizationId;
+                    var organizationId = LockedCall.Optional(body, "organizationId") ?? state.Options.Organizations[0].OrganizationId;
                     if (state.Options.Organizations.All(x => x.OrganizationId != organizationId))
                         return Results.BadRequest(new { error = "Unknown organization." });
-                    var kind = Required(body, "kind");
+                    var kind = LockedCall.Text(body, "kind");
                     if (kind is not ("email" or "sms" or "call" or "voicemail")) return Results.BadRequest(new { error = "kind is email, sms, call or voicemail." });
                     var attachments = new List<string>();
                     if (body.TryGetProperty("attachments", out var items) && items.ValueKind == JsonValueKind.Array)
                         foreach (var item in items.EnumerateArray())
-                            attachments.Add(state.StoreAttachment(organizationId, Required(item, "fileName"),
-                                Optional(item, "contentType") ?? "application/octet-stream",
-                                Convert.FromBase64String(Required(item, "contentBase64"))).AttachmentId);
+                            attachments.Add(state.StoreAttachment(organizationId, LockedCall.Text(item, "fileName"),
+                                LockedCall.Optional(item, "contentType") ?? "application/octet-stream",
+                                Convert.FromBase64String(LockedCall.Text(item, "contentBase64"))).AttachmentId);
                     StoredRecording? recording = null;
                     if (body.TryGetProperty("recording", out var rec) && rec.ValueKind == JsonValueKind.Object)
-                        recording = new StoredRecording(StandInState.NewId("rec_"), Optional(rec, "contentType") ?? "audio/mpeg",
-                            Convert.FromBase64String(Required(rec, "contentBase64")),
+                        recording = new StoredRecording(StandInState.NewId("rec_"), LockedCall.Optional(rec, "contentType") ?? "audio/mpeg",
+                            Convert.FromBase64String(LockedCall.Text(rec, "contentBase64")),
                             rec.TryGetProperty("durationSeconds", out var d) ? d.GetInt32() : 0);
                     var stored = state.StoreCommunication(new NewCommunication
                     {
                         OrganizationId = organizationId, Kind = kind, Direction = "inbound",
-                        Counterpart = Required(body, "from"), CounterpartName = Optional(body, "fromName"),
-                        AccountAddress = Required(body, "to"),
+                        Counterpart = LockedCall.Text(body, "from"), CounterpartName = LockedCall.Optional(body, "fromName"),
+                        AccountAddress = LockedCall.Text(body, "to"),
                         Cc = body.TryGetProperty("cc", out var cc) && cc.ValueKind == JsonValueKind.Array ? cc.EnumerateArray().Select(x => x.GetString()!).ToArray() : [],
-                        Subject = Optional(body, "subject"), Text = Optional(body, "text") ?? "", Html = Optional(body, "html"),
-                        Recording = recording, Transcript = Optional(body, "transcript"), AttachmentIds = attachments,
+                        Subject = LockedCall.Optional(body, "subject"), Text = LockedCall.Optional(body, "text") ?? "", Html = LockedCall.Optional(body, "html"),
+                        Recording = recording, Transcript = LockedCall.Optional(body, "transcript"), AttachmentIds = attachments,
                     });
                     return Results.Json(new
                     {
@@ -425,20 +418,12 @@ internal static class Inbound
                         contactConversationId = stored.ContactConversationId,
                         channelThreadId = stored.ChannelThreadId,
                         communicationAccountId = stored.CommunicationAccountId,
-                        recordingId = recording?.RecordingId,
-                        attachmentIds = attachments,
                     }, statusCode: 201);
                 }
             }
-            catch (Exception error) when (error is ArgumentException or FormatException or KeyNotFoundException or InvalidOperationException)
+            catch (Exception error) when (error is LockedError or ArgumentException or FormatException or KeyNotFoundException or InvalidOperationException)
             {
                 return Results.BadRequest(new { error = error.Message });
             }
         });
-
-    private static string Required(JsonElement value, string name) =>
-        Optional(value, name) ?? throw new ArgumentException(name + " is required.");
-
-    private static string? Optional(JsonElement value, string name) =>
-        value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 } text ? text : null;
 }

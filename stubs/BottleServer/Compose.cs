@@ -77,10 +77,10 @@ internal static class Compose
         var mailboxes = Mailboxes(call);
         var all = mailboxes.Select((x, i) => (Mailbox: x, Default: i == 0))
             .Where(x => !call.Query.TryGetValue("communicationAccountId", out var account) || x.Mailbox.CommunicationAccountId == account).ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new { sendingIdentities = items.Select(x => IdentityView(x.Mailbox, x.Default)).ToArray() }, call.Session,
-            Meta: Views.Lease(call, Views.PageMeta(call.State, limit, next)));
+            Meta: Views.Lease(call, page.MetaBlock));
     }
 
     private static LockedReply ReadIdentity(LockedCall call)
@@ -97,7 +97,7 @@ internal static class Compose
             ? draft : throw new LockedError(404, "resource_not_found", "No such draft.");
     }
 
-    private static string ETag(StoredDraft draft) => "\"" + draft.EmailDraftId + "_r" + Views.Text(draft.Revision) + "\"";
+    private static string ETag(StoredDraft draft) => StandInState.Tag("drf", draft.EmailDraftId, draft.Revision);
 
     /// <summary>A later inbound message in the thread being replied to, which the sender should review.</summary>
     private static StoredCommunication? Later(StandInState state, StoredDraft draft) =>
@@ -191,7 +191,7 @@ internal static class Compose
         if (content.GetProperty("format").GetString() != BodyFormat) throw new LockedError(422, "validation_failed", "The body format is not known.");
         var recipients = body.GetProperty("recipients").EnumerateArray().Select(x => new DraftRecipient(
             x.GetProperty("kind").GetString() ?? "", x.GetProperty("role").GetString() ?? "",
-            Optional(x, "address"), Optional(x, "displayName"), Optional(x, "contactId"), Optional(x, "contactEndpointId"))).ToList();
+            LockedCall.Optional(x, "address"), LockedCall.Optional(x, "displayName"), LockedCall.Optional(x, "contactId"), LockedCall.Optional(x, "contactEndpointId"))).ToList();
         if (recipients.Any(x => x.Role is not ("to" or "cc" or "bcc") || x.Kind is not ("email_address" or "contact_endpoint") ||
                 x.Kind == "email_address" && (x.Address is null || !x.Address.Contains('@'))))
             throw new LockedError(422, "validation_failed", "A recipient is not valid.");
@@ -221,9 +221,6 @@ internal static class Compose
         return known ? (id, value.GetProperty("revision").GetString() ?? "") : throw new LockedError(422, "validation_failed", $"No such {idName}.");
     }
 
-    private static string? Optional(JsonElement value, string name) =>
-        value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String ? item.GetString() : null;
-
     private static LockedReply List(LockedCall call)
     {
         RequireCompose(call);
@@ -232,8 +229,8 @@ internal static class Compose
         var all = call.State.Drafts.Values
             .Where(x => x.OrganizationId == session.ActiveOrganizationId && x.OwnerUserId == session.User.UserId && (account is null || x.CommunicationAccountId == account))
             .OrderByDescending(x => x.UpdatedAt).ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new
         {
             drafts = items.Select(x => new
@@ -243,7 +240,7 @@ internal static class Compose
                 sendingIdentityStatus = "active", collision = Collision(call.State, x), subject = x.Subject,
                 recipientCount = x.Recipients.Count, attachmentCount = x.AttachmentIds.Count, createdAt = x.CreatedAt, updatedAt = x.UpdatedAt,
             }).ToArray(),
-        }, session, Meta: Views.Lease(call, Views.PageMeta(call.State, limit, next)));
+        }, session, Meta: Views.Lease(call, page.MetaBlock));
     }
 
     private static LockedReply Delete(LockedCall call)
@@ -265,9 +262,9 @@ internal static class Compose
         var draft = Draft(call);
         call.RequireIfMatch(ETag(draft));
         var body = call.Body is { ValueKind: JsonValueKind.Object } value ? value : throw new LockedError(400, "invalid_request", "A JSON object is required.");
-        var resolution = Optional(body, "collisionResolution");
+        var resolution = LockedCall.Optional(body, "collisionResolution");
         var later = Later(call.State, draft);
-        if (later is not null && (resolution != "send_anyway" || Optional(body, "reviewedLaterCommunicationId") != later.CommunicationId))
+        if (later is not null && (resolution != "send_anyway" || LockedCall.Optional(body, "reviewedLaterCommunicationId") != later.CommunicationId))
             throw new LockedError(409, "state_conflict", "A later message must be reviewed first.");
         var to = draft.Recipients.Where(x => x.Role == "to" && x.Kind == "email_address").Select(x => x.Address!).ToArray();
         if (to.Length == 0) throw new LockedError(422, "validation_failed", "The draft has no recipient address.");

@@ -35,7 +35,7 @@ internal sealed class StoredContact
     public DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
     public List<StoredEndpoint> Endpoints { get; } = [];
-    public string ETag => "\"ctc_" + StandInState.Hash(ContactId + ":" + Revision)[..32] + "\"";
+    public string ETag => StandInState.Tag("ctc", ContactId, Revision);
 }
 
 internal sealed class StoredCompany
@@ -49,7 +49,7 @@ internal sealed class StoredCompany
     public DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset UpdatedAt { get; set; }
     public List<StoredEndpoint> Endpoints { get; } = [];
-    public string ETag => "\"cco_" + StandInState.Hash(ContactCompanyId + ":" + Revision)[..32] + "\"";
+    public string ETag => StandInState.Tag("cco", ContactCompanyId, Revision);
 }
 
 public sealed partial class StandInState
@@ -143,25 +143,22 @@ internal static class Contacts
         }, session, Meta: page.MetaBlock);
     }
 
-    private static string? Nullable(JsonElement body, string name) =>
-        body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } text ? text : null;
-
     private static void Apply(StandInState state, NativeSession session, StoredContact contact, JsonElement body)
     {
-        var name = Nullable(body, "display_name") ?? throw new LockedError(422, "validation_failed", "display_name is required.");
-        var company = Nullable(body, "contact_company_id");
+        var name = LockedCall.Optional(body, "display_name") ?? throw new LockedError(422, "validation_failed", "display_name is required.");
+        var company = LockedCall.Optional(body, "contact_company_id");
         if (company is not null) FindCompany(state, session, company);
         contact.DisplayName = name;
-        contact.GivenName = Nullable(body, "given_name");
-        contact.FamilyName = Nullable(body, "family_name");
-        contact.BusinessName = Nullable(body, "business_name");
+        contact.GivenName = LockedCall.Optional(body, "given_name");
+        contact.FamilyName = LockedCall.Optional(body, "family_name");
+        contact.BusinessName = LockedCall.Optional(body, "business_name");
         contact.ContactCompanyId = company;
-        contact.Department = Nullable(body, "department");
-        contact.Birthday = Nullable(body, "birthday");
-        contact.Notes = Nullable(body, "notes");
-        contact.Website = Nullable(body, "website");
+        contact.Department = LockedCall.Optional(body, "department");
+        contact.Birthday = LockedCall.Optional(body, "birthday");
+        contact.Notes = LockedCall.Optional(body, "notes");
+        contact.Website = LockedCall.Optional(body, "website");
         contact.PostalAddress = body.TryGetProperty("postal_address", out var address) && address.ValueKind == JsonValueKind.Object
-            ? AddressFields.ToDictionary(f => f, f => Nullable(address, f)) : new();
+            ? AddressFields.ToDictionary(f => f, f => LockedCall.Optional(address, f)) : new();
         contact.Tags = body.TryGetProperty("tags", out var tags) && tags.ValueKind == JsonValueKind.Array
             ? tags.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x.Length > 0).Distinct(StringComparer.Ordinal).ToArray() : [];
         contact.UpdatedAt = state.Now;
@@ -239,7 +236,7 @@ internal static class Contacts
     {
         var body = call.RequireBody("displayName", "website");
         company.DisplayName = LockedCall.Text(body, "displayName");
-        company.Website = Nullable(body, "website");
+        company.Website = LockedCall.Optional(body, "website");
         company.UpdatedAt = call.State.Now;
         call.State.CatalogRevision++;
     }

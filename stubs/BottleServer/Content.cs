@@ -102,7 +102,7 @@ internal static class Content
         app.MapGet("/api/v2/attachments/{attachmentId}", (HttpContext http, string attachmentId) => Direct.Serve(http, state, call =>
         {
             var attachment = Readable(call, attachmentId, disclose: true);
-            return Direct.Json(call, 200, "attachment.v1", new { attachment = Attachment(attachment) }, "\"att_" + attachment.AttachmentId + "_r1\"");
+            return Direct.Json(call, 200, "attachment.v1", new { attachment = Attachment(attachment) }, StandInState.Tag("att", attachment.AttachmentId, 1));
         }));
         app.MapGet("/api/v2/attachments/{attachmentId}/content", (HttpContext http, string attachmentId) => Direct.Serve(http, state, call =>
         {

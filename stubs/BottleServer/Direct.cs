@@ -23,11 +23,7 @@ internal sealed class DirectCall
         catch (JsonException) { throw new LockedError(400, "invalid_request", "The body is not JSON."); }
     }
 
-    public void RequireIfMatch(string current)
-    {
-        if (IfMatch is null) throw new LockedError(428, "precondition_required", "If-Match is required.");
-        if (!StringComparer.Ordinal.Equals(IfMatch, current)) throw new LockedError(412, "precondition_failed", "The resource changed.");
-    }
+    public void RequireIfMatch(string current) => Locked.RequireIfMatch(IfMatch, current);
 
     public string RequireIdempotencyKey() => IdempotencyKey ?? throw new LockedError(400, "invalid_request", "Idempotency-Key is required.");
 }
@@ -38,8 +34,6 @@ internal sealed record DirectBytes(ReadOnlyMemory<byte> Body) : DirectResult;
 
 internal static class Direct
 {
-    private const string JsonType = "application/json; charset=utf-8";
-
     public static DirectResult Json(DirectCall call, int status, string schema, object data, string? etag) =>
         new DirectJson(status, JsonSerializer.SerializeToUtf8Bytes(new
         {
@@ -55,12 +49,7 @@ internal static class Direct
     public static DirectResult Error(DirectCall call, int status, string code, string message) => Error(call.RequestId, status, code, message);
 
     private static DirectJson Error(string requestId, int status, string code, string message) =>
-        new(status, JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            success = false,
-            error = new { code, message, retryable = status is 429 or 503 },
-            meta = new { requestId },
-        }, Locked.Json), null);
+        new(status, Locked.ErrorBody(status, code, message, requestId), null);
 
     public static DirectResult Bytes(ReadOnlyMemory<byte> body) => new DirectBytes(body);
 
@@ -76,11 +65,7 @@ internal static class Direct
         switch (result)
         {
             case DirectJson json:
-                http.Response.StatusCode = json.Status;
-                if (json.ETag is not null) http.Response.Headers.ETag = json.ETag;
-                http.Response.ContentType = JsonType;
-                http.Response.ContentLength = json.Body.Length;
-                await http.Response.Body.WriteAsync(json.Body);
+                await Locked.WriteAsync(http, json.Status, json.Body, json.ETag);
                 break;
             case DirectBytes bytes:
                 await http.Response.Body.WriteAsync(bytes.Body);
@@ -93,18 +78,15 @@ internal static class Direct
         string? replayKey = null, fingerprint = null;
         try
         {
-            var authorization = http.Request.Headers.Authorization.ToString();
-            var token = authorization.StartsWith("Bearer ", StringComparison.Ordinal) ? authorization["Bearer ".Length..] : null;
-            if (token is null || !state.AccessTokens.TryGetValue(token, out var session) || session.Revoked)
-                throw new LockedError(401, "authentication_required", "The credential is not current.");
-            if (session.AccessTokenExpiresAt <= state.Now) throw new LockedError(401, "session_expired", "The credential has expired.");
+            var token = Locked.Bearer(http);
+            var session = state.SessionOf(token);
             if (session.ActiveOrganizationId is null) throw new LockedError(403, "permission_denied", "An organization must be selected.");
-            var key = Header(http, "Idempotency-Key");
-            var ifMatch = Header(http, "If-Match");
+            var key = Locked.Header(http, "Idempotency-Key");
+            var ifMatch = Locked.Header(http, "If-Match");
             if (key is not null)
             {
-                replayKey = string.Join('\n', "direct", http.Request.Method, StandInState.Hash(token), key);
-                fingerprint = StandInState.Hash(string.Join('\n', http.Request.Path, ifMatch, Header(http, "Content-Range"), Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raw))));
+                replayKey = string.Join('\n', "direct", http.Request.Method, StandInState.Hash(token!), key);
+                fingerprint = StandInState.Hash(string.Join('\n', http.Request.Path, ifMatch, Locked.Header(http, "Content-Range"), Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raw))));
                 if (state.Replies.TryGetValue(replayKey, out var stored))
                     return stored.Fingerprint == fingerprint
                         ? new DirectJson(stored.Status, stored.Body!, stored.ETag)
@@ -124,6 +106,4 @@ internal static class Direct
         }
     }
 
-    private static string? Header(HttpContext http, string name) =>
-        http.Request.Headers.TryGetValue(name, out var values) && values.Count == 1 ? values[0] : null;
 }

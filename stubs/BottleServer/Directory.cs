@@ -85,7 +85,7 @@ internal static class People
     }
 
     private static string ProfileETag(StandInUser user, StoredProfile profile) =>
-        "\"profile_" + StandInState.Hash(user.UserId + ":" + profile.Revision)[..32] + "\"";
+        StandInState.Tag("profile", user.UserId, profile.Revision);
 
     /// <summary>Sets the avatar from an uploaded image attachment, or removes it.</summary>
     private static LockedReply ChangeAvatar(LockedCall call, bool set)

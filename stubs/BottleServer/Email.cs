@@ -69,10 +69,10 @@ internal static class Email
             .Where(x => state is null || (state is "read" or "unread" ? x.Unread == (state == "unread") : x.Workflow == state))
             .OrderByDescending(x => x.UpdatedAt).ThenBy(x => x.ChannelThreadId, StringComparer.Ordinal)
             .ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(all, call, limit);
+        var page = Pages.Cut(call, all, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new { threads = items.Select(x => Triage.Thread(call.State, x)).ToArray() }, call.Session,
-            Meta: Views.PageMeta(call.State, limit, next));
+            Meta: page.MetaBlock);
     }
 
     /// <summary>A thread's messages, newest first, in windows joined by older and newer cursors.</summary>
@@ -81,8 +81,7 @@ internal static class Email
         RequireMail(call);
         var thread = EmailThread(call, call.Path["channelThreadId"]);
         var all = call.State.Newest(x => x.ChannelThreadId == thread.ChannelThreadId && x.Channel == "email").ToArray();
-        var limit = Views.Limit(call);
-        var (page, meta) = Views.Window(call, all, limit);
+        var (page, meta) = Views.Window(call, all, Pages.Limit(call));
         return new LockedReply(200, new
         {
             messages = page.Select(x => new

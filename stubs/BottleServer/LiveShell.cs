@@ -9,13 +9,6 @@ using System.Text.RegularExpressions;
 
 namespace BottleServer;
 
-/// <summary>A refusal, answered as {"success":false,"error":{"code","message"}}.</summary>
-internal sealed class LiveError(int status, string code, string message) : Exception(message)
-{
-    public int Status { get; } = status;
-    public string Code { get; } = code;
-}
-
 /// <summary>A live answer: the whole JSON body (null for none), its status and ETag.</summary>
 internal sealed record LiveReply(int Status, object? Body, string? ETag = null, object? ReplayBody = null);
 
@@ -29,42 +22,25 @@ internal sealed class LiveCall
     public string? IfMatch { get; init; }
     public string? IdempotencyKey { get; init; }
 
-    public NativeSession Session => Signed ?? throw new LiveError(401, "authentication_required", "A bearer is required.");
+    public NativeSession Session => Signed ?? throw new LockedError(401, "authentication_required", "A bearer is required.");
     public string OrganizationId => Session.ActiveOrganizationId!;
     public StandInUser User => Session.User;
 
     public string Route(string name) => Convert.ToString(Http.Request.RouteValues[name], CultureInfo.InvariantCulture) ?? "";
     public string? Query(string name) => Http.Request.Query.TryGetValue(name, out var value) ? value.ToString() : null;
-    public string RequireQuery(string name) => Query(name) is { Length: > 0 } value ? value : throw new LiveError(400, "invalid_request", name + " is required.");
+    public string RequireQuery(string name) => Query(name) is { Length: > 0 } value ? value : throw new LockedError(400, "invalid_request", name + " is required.");
 
-    public int Limit(int fallback, int maximum)
-    {
-        var text = Query("limit") ?? Query("perPage");
-        if (text is null) return fallback;
-        return int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var value) && value >= 1 && value <= maximum
-            ? value : throw new LiveError(400, "invalid_request", "limit is out of range.");
-    }
+    public int Limit(int fallback, int maximum) => Pages.Limit(Query("limit") ?? Query("perPage"), fallback, maximum);
 
-    public JsonElement RequireBody() => Body is { ValueKind: JsonValueKind.Object } body ? body : throw new LiveError(400, "invalid_request", "A JSON object body is required.");
-    public string Text(string name) => Text(RequireBody(), name);
-    public string? OptionalText(string name) => OptionalText(RequireBody(), name);
+    public JsonElement RequireBody() => Body is { ValueKind: JsonValueKind.Object } body ? body : throw new LockedError(400, "invalid_request", "A JSON object body is required.");
+    public string Text(string name) => LockedCall.Text(RequireBody(), name);
+    public string? OptionalText(string name) => LockedCall.Optional(RequireBody(), name);
 
-    public static string Text(JsonElement value, string name) =>
-        OptionalText(value, name) ?? throw new LiveError(400, "invalid_request", name + " must be a non-empty string.");
-
-    public static string? OptionalText(JsonElement value, string name) =>
-        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 } text ? text : null;
-
-    public void RequireIfMatch(string current)
-    {
-        if (IfMatch is null) throw new LiveError(428, "precondition_required", "If-Match is required.");
-        if (IfMatch != current) throw new LiveError(412, "precondition_failed", "The resource changed.");
-    }
+    public void RequireIfMatch(string current) => Locked.RequireIfMatch(IfMatch, current);
 }
 
 internal static partial class LiveShell
 {
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     public const string Contract = "communications.v1";
     private static readonly Regex Challenge = new("^[A-Za-z0-9_-]{43}$", RegexOptions.CultureInvariant);
     private static readonly Regex Verifier = new("^[A-Za-z0-9._~-]{43,128}$", RegexOptions.CultureInvariant);
@@ -100,9 +76,9 @@ internal static partial class LiveShell
             if (http.Request.ContentLength is > 0 || http.Request.Headers.TransferEncoding.Count > 0)
             {
                 try { body = (await JsonDocument.ParseAsync(http.Request.Body)).RootElement.Clone(); }
-                catch (JsonException) { throw new LiveError(400, "invalid_request", "The body is not JSON."); }
+                catch (JsonException) { throw new LockedError(400, "invalid_request", "The body is not JSON."); }
             }
-            var key = Header(http, "Idempotency-Key");
+            var key = Locked.Header(http, "Idempotency-Key");
             LiveReply reply;
             lock (state.Gate)
             {
@@ -114,7 +90,7 @@ internal static partial class LiveShell
                     var fingerprint = StandInState.Hash(http.Request.QueryString + "\n" + body?.GetRawText());
                     if (state.LiveReplies.TryGetValue(replayKey, out var stored))
                     {
-                        if (stored.Fingerprint != fingerprint) throw new LiveError(409, "idempotency_conflict", "The Idempotency-Key was used for another request.");
+                        if (stored.Fingerprint != fingerprint) throw new LockedError(409, "idempotency_conflict", "The Idempotency-Key was used for another request.");
                         reply = stored.Reply with { Body = stored.Reply.ReplayBody ?? stored.Reply.Body };
                     }
                     else
@@ -127,7 +103,7 @@ internal static partial class LiveShell
             }
             await WriteAsync(http, reply.Status, reply.Body, reply.ETag);
         }
-        catch (LiveError error)
+        catch (LockedError error)
         {
             await WriteAsync(http, error.Status, new { success = false, error = new { code = error.Code, message = error.Message } }, null);
         }
@@ -135,37 +111,20 @@ internal static partial class LiveShell
 
     private static LiveCall Call(HttpContext http, StandInState state, NativeSession? session, JsonElement? body, string? key) => new()
     {
-        State = state, Http = http, Signed = session, Body = body, IfMatch = Header(http, "If-Match"), IdempotencyKey = key,
+        State = state, Http = http, Signed = session, Body = body, IfMatch = Locked.Header(http, "If-Match"), IdempotencyKey = key,
     };
-
-    private static string? Header(HttpContext http, string name) =>
-        http.Request.Headers.TryGetValue(name, out var values) && values.Count == 1 && !string.IsNullOrWhiteSpace(values[0]) ? values[0] : null;
 
     /// <summary>The session of the bearer; the named organization must be the session's.</summary>
     private static NativeSession Authenticate(HttpContext http, StandInState state)
     {
-        var authorization = Header(http, "Authorization");
-        if (authorization is null || !authorization.StartsWith("Bearer ", StringComparison.Ordinal))
-            throw new LiveError(401, "authentication_required", "A bearer is required.");
-        if (!state.AccessTokens.TryGetValue(authorization["Bearer ".Length..], out var session) || session.Revoked)
-            throw new LiveError(401, "authentication_required", "The bearer is not current.");
-        if (session.AccessTokenExpiresAt <= state.Now || session.ExpiresAt is { } end && end <= state.Now)
-            throw new LiveError(401, "session_expired", "The bearer has expired.");
-        if (session.ActiveOrganizationId is null || Header(http, "X-Bottle-Organization-Id") is { } named && named != session.ActiveOrganizationId)
-            throw new LiveError(403, "permission_denied", "The organization is not the session's.");
+        var session = state.SessionOf(Locked.Bearer(http));
+        if (session.ActiveOrganizationId is null || Locked.Header(http, "X-Bottle-Organization-Id") is { } named && named != session.ActiveOrganizationId)
+            throw new LockedError(403, "permission_denied", "The organization is not the session's.");
         return session;
     }
 
-    private static async Task WriteAsync(HttpContext http, int status, object? body, string? etag)
-    {
-        http.Response.StatusCode = status;
-        if (etag is not null) http.Response.Headers.ETag = etag;
-        if (body is null) return;
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(body, Json);
-        http.Response.ContentType = "application/json; charset=utf-8";
-        http.Response.ContentLength = bytes.Length;
-        await http.Response.Body.WriteAsync(bytes);
-    }
+    private static Task WriteAsync(HttpContext http, int status, object? body, string? etag) =>
+        Locked.WriteAsync(http, status, body is null ? null : JsonSerializer.SerializeToUtf8Bytes(body, Locked.Json), etag);
 
     /// <summary>{"success":true,"data":...}.</summary>
     private static LiveReply Ok(object data, int status = 200, string? etag = null) => new(status, new { success = true, data }, etag);
@@ -186,19 +145,13 @@ internal static partial class LiveShell
 
     internal sealed record LivePage(DateTimeOffset SnapshotAt, string? NextCursor);
 
-    /// <summary>Cuts one page from the items; the cursor is the next offset.</summary>
-    private static (IReadOnlyList<T> Items, LivePage Page) Cut<T>(LiveCall call, IReadOnlyList<T> all, int limit)
+    /// <summary>Cuts one page from the items, from the snapshot of the organization's communications (or the one given).</summary>
+    private static (IReadOnlyList<T> Items, LivePage Page) Cut<T>(LiveCall call, IReadOnlyList<T> all, int limit, DateTimeOffset? snapshotAt = null)
     {
-        var offset = 0;
-        if (call.Query("cursor") is { } cursor && !(int.TryParse(cursor, NumberStyles.None, CultureInfo.InvariantCulture, out offset) && offset <= all.Count))
-            throw new LiveError(400, "invalid_request", "The cursor is not current.");
-        var items = all.Skip(offset).Take(limit).ToArray();
-        var next = offset + items.Length < all.Count ? (offset + items.Length).ToString(CultureInfo.InvariantCulture) : null;
-        return (items, new LivePage(call.State.LiveSnapshotAt(call.OrganizationId), next));
+        var snapshot = snapshotAt ?? call.State.LiveSnapshotAt(call.OrganizationId);
+        var (items, next) = Pages.Slice(all, call.Query("cursor"), snapshot.UtcTicks.ToString(CultureInfo.InvariantCulture), limit);
+        return (items, new LivePage(snapshot, next));
     }
-
-    private static string Tag(string kind, string id, ulong revision) =>
-        "\"" + kind + "_" + StandInState.Hash(id + ":" + revision.ToString(CultureInfo.InvariantCulture))[..24] + "\"";
 
     // ---- sign-in -----------------------------------------------------------------------------
 
@@ -211,7 +164,7 @@ internal static partial class LiveShell
             var returnUri = call.Text("returnUri");
             if (call.Text("platform") != "desktop" || !Challenge.IsMatch(challenge) ||
                 !Uri.TryCreate(returnUri, UriKind.Absolute, out var target) || target.Scheme != Uri.UriSchemeHttps)
-                throw new LiveError(422, "validation_failed", "A desktop S256 handoff challenge and an https return URI are required.");
+                throw new LockedError(422, "validation_failed", "A desktop S256 handoff challenge and an https return URI are required.");
             var transaction = new LiveTransaction
             {
                 TransactionId = StandInState.NewId("ntx_"), Challenge = challenge, ClientDeviceId = device,
@@ -240,27 +193,27 @@ internal static partial class LiveShell
             {
                 state.LiveTransactions.TryGetValue(transactionId, out transaction);
                 if (transaction is null || transaction.ExpiresAt <= state.Now || transaction.Consumed)
-                    return Results.Content("<!doctype html><p>This sign-in link is unknown or has expired.</p>", "text/html", statusCode: 410);
+                    return Results.Content(Auth.Page("This sign-in link is unknown or has expired."), "text/html", statusCode: 410);
                 transaction.Approved = true;
             }
             var back = new UriBuilder(transaction.ReturnUri) { Query = "transactionId=" + transaction.TransactionId }.Uri.AbsoluteUri;
             http.Response.Headers.Location = back;
-            return Results.Content($"<!doctype html><p>Signed in as {WebUtility.HtmlEncode(state.Options.User.DisplayName)}. " +
-                $"<a href=\"{WebUtility.HtmlEncode(back)}\">Return to Bottle</a></p>", "text/html", statusCode: 302);
+            return Results.Content(Auth.Page($"Signed in as {WebUtility.HtmlEncode(state.Options.User.DisplayName)}. " +
+                $"<a href=\"{WebUtility.HtmlEncode(back)}\">Return to Bottle</a>"), "text/html", statusCode: 302);
         });
 
         Anonymous(app, state, "POST", "/api/v2/auth/native/transactions/{transactionId}/complete", call =>
         {
             if (!call.State.LiveTransactions.TryGetValue(call.Route("transactionId"), out var transaction))
-                throw new LiveError(404, "resource_not_found", "The transaction is unknown.");
-            if (transaction.Consumed || transaction.ExpiresAt <= call.State.Now) throw new LiveError(410, "transaction_expired", "The transaction has expired or was used.");
+                throw new LockedError(404, "resource_not_found", "The transaction is unknown.");
+            if (transaction.Consumed || transaction.ExpiresAt <= call.State.Now) throw new LockedError(410, "transaction_expired", "The transaction has expired or was used.");
             var verifier = call.Text("handoffVerifier");
             if (call.Text("platform") != "desktop" || call.Text("clientDeviceId") != transaction.ClientDeviceId)
-                throw new LiveError(422, "validation_failed", "The completion does not match the transaction.");
-            if (!transaction.Approved) throw new LiveError(425, "authorization_pending", "The browser sign-in has not finished.");
+                throw new LockedError(422, "validation_failed", "The completion does not match the transaction.");
+            if (!transaction.Approved) throw new LockedError(425, "authorization_pending", "The browser sign-in has not finished.");
             transaction.Consumed = true;
             if (!Verifier.IsMatch(verifier) || Locked.S256(verifier) != transaction.Challenge)
-                throw new LiveError(401, "handoff_rejected", "The verifier does not match the transaction.");
+                throw new LockedError(401, "handoff_rejected", "The verifier does not match the transaction.");
             var session = new NativeSession
             {
                 SessionId = StandInState.NewId("ses_"), User = call.State.Options.User, Organizations = call.State.Options.Organizations,

@@ -28,13 +28,13 @@ internal static partial class LiveShell
             var users = call.State.Members.Where(x => x.UserId != userId).Select(x => (Name: x.DisplayName, Item: (object)new
             {
                 type = "direct", userId = (string?)x.UserId, crewId = (string?)null, name = x.DisplayName, subtitle = "Teammate",
-                avatarUrl = Avatar(call.State, x.UserId), threadId = DirectThread(call, x.UserId)?.ThreadId,
+                avatarUrl = Avatar(call.State, x.UserId), threadId = call.State.DirectThread(call.OrganizationId, call.User.UserId, x.UserId)?.ThreadId,
             }));
             var crewItems = Crews(call).Select(x => (Name: x.DisplayName, Item: (object)new
             {
                 type = "crew", userId = (string?)null, crewId = (string?)x.CrewId, name = x.DisplayName,
                 subtitle = x.MemberUserIds.Count.ToString(CultureInfo.InvariantCulture) + " members", avatarUrl = (string?)null,
-                threadId = CrewThread(call, x.CrewId)?.ThreadId,
+                threadId = call.State.CrewThread(call.OrganizationId, x.CrewId)?.ThreadId,
             }));
             var all = users.Concat(crewItems).Where(x => x.Name.Contains(search, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).Select(x => x.Item).ToArray();
@@ -43,7 +43,7 @@ internal static partial class LiveShell
 
         Route(app, state, "POST", "/api/v2/internal-chat/threads", call =>
         {
-            if (call.Text("organizationId") != call.OrganizationId) throw new LiveError(403, "permission_denied", "The organization is not the session's.");
+            if (call.Text("organizationId") != call.OrganizationId) throw new LockedError(403, "permission_denied", "The organization is not the session's.");
             var userId = call.User.UserId;
             var body = call.RequireBody();
             var participants = body.GetProperty("participantUserIds").EnumerateArray().Select(x => x.GetString() ?? "").ToArray();
@@ -52,23 +52,16 @@ internal static partial class LiveShell
             {
                 case "direct":
                     if (participants.Length != 1 || participants[0] == userId || call.State.Members.All(x => x.UserId != participants[0]))
-                        throw new LiveError(422, "validation_failed", "A direct thread needs one other member.");
-                    thread = DirectThread(call, participants[0]) ?? new ChatThread
-                    {
-                        ThreadId = StandInState.NewId("ict_"), OrganizationId = call.OrganizationId, Kind = "direct", ParticipantIds = [userId, participants[0]],
-                    };
+                        throw new LockedError(422, "validation_failed", "A direct thread needs one other member.");
+                    thread = call.State.OpenDirectThread(call.OrganizationId, userId, participants[0]);
                     break;
                 case "crew":
                     var crew = Crews(call).FirstOrDefault(x => x.CrewId == call.OptionalText("crewId"))
-                        ?? throw new LiveError(422, "validation_failed", "The user is not in that crew.");
-                    thread = CrewThread(call, crew.CrewId) ?? new ChatThread
-                    {
-                        ThreadId = StandInState.NewId("ict_"), OrganizationId = call.OrganizationId, Kind = "crew", CrewId = crew.CrewId, ParticipantIds = crew.MemberUserIds,
-                    };
+                        ?? throw new LockedError(422, "validation_failed", "The user is not in that crew.");
+                    thread = call.State.OpenCrewThread(call.OrganizationId, crew);
                     break;
-                default: throw new LiveError(422, "validation_failed", "type is direct or crew.");
+                default: throw new LockedError(422, "validation_failed", "type is direct or crew.");
             }
-            if (call.State.ChatThreads.TryAdd(thread.ThreadId, thread)) call.State.PeopleRevision++;
             return Ok(new { thread = ChatThreadOf(call, thread) }, 201);
         });
 
@@ -84,15 +77,7 @@ internal static partial class LiveShell
         {
             var thread = ChatThreadFor(call);
             var text = call.Text("body").Trim();
-            var message = new ChatMessage(StandInState.NewId("icm_"), thread.ThreadId, call.User.UserId, text, [], call.State.Now);
-            thread.Messages.Add(message);
-            thread.Revision++;
-            // The sender has read what they sent.
-            var read = thread.Read(call.User.UserId);
-            thread.Reads[call.User.UserId] = (thread.Messages.Count, read.Revision + 1, message.SentAt);
-            call.State.PeopleRevision++;
-            foreach (var participant in thread.ParticipantIds.Where(x => x != call.User.UserId))
-                Notifications.NotifyChat(call.State, thread.OrganizationId, participant, thread, message, false);
+            var message = call.State.PostChat(thread, call.User.UserId, text, []);
             return Ok(new { message = ChatMessageOf(call.State, thread, message) }, 201);
         });
 
@@ -115,7 +100,7 @@ internal static partial class LiveShell
     {
         var query = (call.Query("query") ?? "").Trim();
         var wanted = call.Query("state") ?? "active";
-        if (wanted is not ("active" or "archived" or "spam" or "all")) throw new LiveError(400, "invalid_request", "Unknown state.");
+        if (wanted is not ("active" or "archived" or "spam" or "all")) throw new LockedError(400, "invalid_request", "Unknown state.");
         var all = call.State.Contacts.Values
             .Where(x => x.OrganizationId == call.OrganizationId && wanted switch { "active" => !x.Archived, "archived" => x.Archived, "spam" => false, _ => true })
             .Where(x => query.Length == 0 || x.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
@@ -156,17 +141,10 @@ internal static partial class LiveShell
     private static IEnumerable<StandInCrew> Crews(LiveCall call) =>
         call.State.Options.Crews.Where(x => x.MemberUserIds.Contains(call.User.UserId)).OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase);
 
-    private static ChatThread? DirectThread(LiveCall call, string otherUserId) =>
-        call.State.ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == call.OrganizationId && x.Kind == "direct" &&
-            x.ParticipantIds.Contains(call.User.UserId) && x.ParticipantIds.Contains(otherUserId));
-
-    private static ChatThread? CrewThread(LiveCall call, string crewId) =>
-        call.State.ChatThreads.Values.FirstOrDefault(x => x.OrganizationId == call.OrganizationId && x.CrewId == crewId);
-
     private static ChatThread ChatThreadFor(LiveCall call) =>
         call.State.ChatThreads.TryGetValue(call.Route("threadId"), out var thread) && thread.OrganizationId == call.OrganizationId &&
         thread.ParticipantIds.Contains(call.User.UserId)
-            ? thread : throw new LiveError(404, "resource_not_found", "No such thread.");
+            ? thread : throw new LockedError(404, "resource_not_found", "No such thread.");
 
     private static string? Avatar(StandInState state, string userId) =>
         state.Profiles.TryGetValue(userId, out var profile) && profile.AvatarId is { } avatar ? $"/api/v2/avatars/{avatar}/content" : null;
@@ -177,7 +155,7 @@ internal static partial class LiveShell
 
     private static object CrewOf(LiveCall call, StandInCrew crew)
     {
-        var thread = CrewThread(call, crew.CrewId);
+        var thread = call.State.CrewThread(call.OrganizationId, crew.CrewId);
         var latest = thread?.Messages.LastOrDefault();
         var initials = new string(crew.DisplayName.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => char.ToUpperInvariant(x[0])).Take(3).ToArray());
         return new

@@ -25,7 +25,7 @@ internal sealed class LiveDraft
     public ulong Revision { get; set; } = 1;
     public DateTimeOffset UpdatedAt { get; set; }
     public List<LiveDraftAttachment> Attachments { get; } = [];
-    public string ETag => LiveShell.DraftTag(DraftId, Revision);
+    public string ETag => StandInState.Tag("dft", DraftId, Revision);
 }
 
 internal sealed class LiveDraftAttachment
@@ -66,8 +66,6 @@ internal static partial class LiveShell
     private static string? ContactName(StandInState state, StoredConversation conversation) =>
         conversation.ContactId is { } id && state.Contacts.TryGetValue(id, out var contact) ? contact.DisplayName : null;
 
-    internal static string DraftTag(string draftId, ulong revision) => Tag("dft", draftId, revision);
-
     private static readonly Regex UnsafeHtml = new(
         @"<\s*(?:script|iframe|object|embed|form|input|button|textarea|select|base|meta)\b|javascript:|vbscript:|\son[a-z]+\s*=|\s(?:srcdoc|formaction|autofocus|download|contenteditable)\b|(?:href|src|action)\s*=\s*['""]?\s*(?:data|file|blob):",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -81,7 +79,7 @@ internal static partial class LiveShell
         {
             RequireLive(call, "mail:read");
             var communication = Communication(call, call.Route("communicationId"));
-            if (communication.Channel != "email") throw new LiveError(404, "resource_not_found", "The communication has no mail content.");
+            if (communication.Channel != "email") throw new LockedError(404, "resource_not_found", "The communication has no mail content.");
             var ordinal = 0;
             return Ok(new
             {
@@ -120,7 +118,7 @@ internal static partial class LiveShell
             {
                 NativeSession session;
                 try { session = Authenticate(http, state); }
-                catch (LiveError error) { return Results.Json(new { success = false, error = new { code = error.Code, message = error.Message } }, statusCode: error.Status); }
+                catch (LockedError error) { return Results.Json(new { success = false, error = new { code = error.Code, message = error.Message } }, statusCode: error.Status); }
                 if (!state.Communications.TryGetValue(communicationId, out var communication) || communication.OrganizationId != session.ActiveOrganizationId ||
                     !communication.AttachmentIds.Contains(attachmentId))
                     return Results.Json(new { success = false, error = new { code = "resource_not_found", message = "No such attachment." } }, statusCode: 404);
@@ -150,7 +148,7 @@ internal static partial class LiveShell
             RequireLive(call, "mail:send");
             Mailbox(call, call.Text("mailboxId"));
             var address = StandInState.NormalizeAddress(call.Text("address"));
-            if (!address.Contains('@')) throw new LiveError(422, "validation_failed", "An email address is required.");
+            if (!address.Contains('@')) throw new LockedError(422, "validation_failed", "An email address is required.");
             var endpoint = EndpointId(address);
             call.State.LiveEndpoints[endpoint] = address;
             var contact = ContactWith(call.State, call.OrganizationId, address);
@@ -172,7 +170,7 @@ internal static partial class LiveShell
         {
             var thread = EmailThread(call, call.Route("threadId"));
             var through = Communication(call, call.Text("throughCommunicationId"));
-            if (through.ChannelThreadId != thread.ChannelThreadId) throw new LiveError(422, "validation_failed", "The communication is not in the thread.");
+            if (through.ChannelThreadId != thread.ChannelThreadId) throw new LockedError(422, "validation_failed", "The communication is not in the thread.");
             var now = call.State.Now;
             // A read mark never moves back: an older mark answers with the current one.
             if (thread.ReadThroughCommunicationId is { } current && call.State.Communications[current].Sequence > through.Sequence)
@@ -198,10 +196,11 @@ internal static partial class LiveShell
             RequireLive(call, "communication:workflow");
             var thread = EmailThread(call, call.Route("threadId"));
             var wanted = call.Text("state");
-            if (wanted is not ("open" or "complete")) throw new LiveError(422, "validation_failed", "state is open or complete.");
+            if (wanted is not ("open" or "complete")) throw new LockedError(422, "validation_failed", "state is open or complete.");
             if (call.RequireBody().GetProperty("expectedRevision").GetInt64() != (long)thread.Revision)
-                throw new LiveError(409, "revision_conflict", "The thread changed.");
-            thread.Workflow = wanted == "complete" ? "completed" : "open";
+                throw new LockedError(409, "revision_conflict", "The thread changed.");
+            thread.Workflow = wanted;
+            thread.WorkflowRevision++;
             thread.Revision++;
             var now = call.State.Now;
             call.State.LiveWork[thread.ChannelThreadId] = new LiveWorkMark(call.User.UserId, call.User.DisplayName, now);
@@ -225,9 +224,9 @@ internal static partial class LiveShell
             RequireLive(call, "communication:workflow");
             var thread = EmailThread(call, call.Route("threadId"));
             var folder = call.Text("folder");
-            if (folder is not ("inbox" or "archive" or "spam" or "trash")) throw new LiveError(422, "validation_failed", "Unknown folder.");
+            if (folder is not ("inbox" or "archive" or "spam" or "trash")) throw new LockedError(422, "validation_failed", "Unknown folder.");
             var expected = call.RequireBody().GetProperty("expectedRevision").GetInt64();
-            if (expected != 0 && expected != (long)thread.Revision) throw new LiveError(409, "revision_conflict", "The thread changed.");
+            if (expected != 0 && expected != (long)thread.Revision) throw new LockedError(409, "revision_conflict", "The thread changed.");
             if (thread.Folder != folder)
             {
                 thread.Folder = folder;
@@ -269,7 +268,7 @@ internal static partial class LiveShell
                 RequireLive(call, "communication:internal-note:write");
                 var thread = EmailThread(call, call.Route("threadId"));
                 var target = Communication(call, call.Route("targetId"));
-                if (target.ChannelThreadId != thread.ChannelThreadId) throw new LiveError(404, "resource_not_found", "The target is not in the thread.");
+                if (target.ChannelThreadId != thread.ChannelThreadId) throw new LockedError(404, "resource_not_found", "The target is not in the thread.");
                 var key = (thread.ChannelThreadId, target.CommunicationId);
                 var pinned = call.Http.Request.Method == "PUT";
                 if (pinned) call.State.LivePins.TryAdd(key, new LivePin(call.User.UserId, call.State.Now));
@@ -292,9 +291,9 @@ internal static partial class LiveShell
         {
             RequireLive(call, "communication:reassign");
             var (communication, conversation, revision) = Associable(call);
-            if (call.RequireBody().GetProperty("moveHistoricalThread").GetBoolean()) throw new LiveError(422, "validation_failed", "Moving history is not offered.");
+            if (call.RequireBody().GetProperty("moveHistoricalThread").GetBoolean()) throw new LockedError(422, "validation_failed", "Moving history is not offered.");
             if (!call.State.Contacts.TryGetValue(call.Text("contactId"), out var contact) || contact.OrganizationId != call.OrganizationId || contact.Archived)
-                throw new LiveError(404, "resource_not_found", "No such contact.");
+                throw new LockedError(404, "resource_not_found", "No such contact.");
             return Ok(Associate(call, communication, conversation, contact, revision));
         });
 
@@ -303,15 +302,15 @@ internal static partial class LiveShell
             RequireLive(call, "communication:reassign");
             var (communication, conversation, revision) = Associable(call);
             var input = call.RequireBody().GetProperty("contact");
-            var name = LiveCall.Text(input, "name");
-            var email = StandInState.NormalizeAddress(LiveCall.Text(input, "email"));
+            var name = LockedCall.Text(input, "name");
+            var email = StandInState.NormalizeAddress(LockedCall.Text(input, "email"));
             if (communication.Direction != "inbound" || communication.Channel != "email" || email != communication.Counterpart)
-                throw new LiveError(422, "validation_failed", "The contact's email must be the inbound sender.");
+                throw new LockedError(422, "validation_failed", "The contact's email must be the inbound sender.");
             var contact = new StoredContact
             {
                 ContactId = StandInState.NewId("ctc_"), OrganizationId = call.OrganizationId, CreatedAt = call.State.Now, UpdatedAt = call.State.Now,
-                DisplayName = name, GivenName = LiveCall.OptionalText(input, "firstName"), FamilyName = LiveCall.OptionalText(input, "lastName"),
-                BusinessName = LiveCall.OptionalText(input, "company"),
+                DisplayName = name, GivenName = LockedCall.Optional(input, "firstName"), FamilyName = LockedCall.Optional(input, "lastName"),
+                BusinessName = LockedCall.Optional(input, "company"),
             };
             call.State.Contacts[contact.ContactId] = contact;
             var association = Associate(call, communication, conversation, contact, revision);
@@ -343,7 +342,7 @@ internal static partial class LiveShell
         var conversation = call.State.Conversations[communication.ContactConversationId];
         var revision = call.State.LiveAssociationRevision(conversation.ContactConversationId);
         if (call.RequireBody().GetProperty("expectedAssociationRevision").GetInt64() != revision)
-            throw new LiveError(409, "revision_conflict", "The association changed.");
+            throw new LockedError(409, "revision_conflict", "The association changed.");
         return (communication, conversation, revision);
     }
 
@@ -394,13 +393,13 @@ internal static partial class LiveShell
             var from = call.Text("fromEndpointId");
             var to = call.Text("toEndpointId");
             if (from != EndpointId(mailbox.Address) || !call.State.LiveEndpoints.ContainsKey(to))
-                throw new LiveError(422, "validation_failed", "Unknown sender or recipient endpoint.");
+                throw new LockedError(422, "validation_failed", "Unknown sender or recipient endpoint.");
             var body = call.RequireBody();
             var draft = new LiveDraft
             {
                 DraftId = StandInState.NewId("dft_"), OrganizationId = call.OrganizationId, UserId = call.User.UserId,
                 MailboxId = mailbox.CommunicationAccountId, ThreadId = threadId, FromEndpointId = from, ToEndpointId = to,
-                Subject = call.Text("subject"), PlainText = LiveCall.OptionalText(body.GetProperty("content"), "plainText") ?? "",
+                Subject = call.Text("subject"), PlainText = LockedCall.Optional(body.GetProperty("content"), "plainText") ?? "",
                 SignatureReference = Reference(body, "signatureReference"), TemplateReference = Reference(body, "templateReference"),
                 BaseThreadRevision = body.TryGetProperty("baseThreadRevision", out var b) && b.ValueKind == JsonValueKind.Number ? b.GetInt64() : null,
                 UpdatedAt = call.State.Now,
@@ -420,8 +419,8 @@ internal static partial class LiveShell
             var draft = Draft(call);
             call.RequireIfMatch(draft.ETag);
             var body = call.RequireBody();
-            if (body.GetProperty("expectedRevision").GetInt64() != (long)draft.Revision) throw new LiveError(412, "precondition_failed", "The draft changed.");
-            draft.PlainText = LiveCall.OptionalText(body.GetProperty("content"), "plainText") ?? "";
+            if (body.GetProperty("expectedRevision").GetInt64() != (long)draft.Revision) throw new LockedError(412, "precondition_failed", "The draft changed.");
+            draft.PlainText = LockedCall.Optional(body.GetProperty("content"), "plainText") ?? "";
             draft.SignatureReference = Reference(body, "signatureReference");
             draft.TemplateReference = Reference(body, "templateReference");
             draft.Revision++;
@@ -441,10 +440,10 @@ internal static partial class LiveShell
         {
             var draft = Draft(call);
             var body = call.RequireBody();
-            if (body.GetProperty("expectedDraftRevision").GetInt64() != (long)draft.Revision) throw new LiveError(412, "precondition_failed", "The draft changed.");
+            if (body.GetProperty("expectedDraftRevision").GetInt64() != (long)draft.Revision) throw new LockedError(412, "precondition_failed", "The draft changed.");
             if (draft.ThreadId is { } threadId && body.GetProperty("expectedThreadRevision").GetInt64() is var expected && expected != 0 &&
                 expected != (long)call.State.Threads[threadId].Revision)
-                throw new LiveError(409, "send_collision", "The thread changed since the draft was written.");
+                throw new LockedError(409, "send_collision", "The thread changed since the draft was written.");
             var attachments = draft.Attachments.Where(x => x.UploadState == "finalized")
                 .Select(x => call.State.StoreAttachment(call.OrganizationId, x.FileName, x.DeclaredContentType, x.Bytes!).AttachmentId).ToArray();
             var sent = call.State.StoreCommunication(new NewCommunication
@@ -470,11 +469,11 @@ internal static partial class LiveShell
         {
             var draft = Draft(call);
             var body = call.RequireBody();
-            if (body.GetProperty("expectedDraftRevision").GetInt64() != (long)draft.Revision) throw new LiveError(412, "precondition_failed", "The draft changed.");
+            if (body.GetProperty("expectedDraftRevision").GetInt64() != (long)draft.Revision) throw new LockedError(412, "precondition_failed", "The draft changed.");
             var size = body.GetProperty("sizeBytes").GetInt64();
             var ordinal = body.GetProperty("ordinal").GetInt32();
             if (size is < 0 or > 20L * 1024 * 1024 || draft.Attachments.Any(x => x.Ordinal == ordinal && x.UploadState != "removed"))
-                throw new LiveError(422, "validation_failed", "The attachment does not fit the draft.");
+                throw new LockedError(422, "validation_failed", "The attachment does not fit the draft.");
             var attachment = new LiveDraftAttachment
             {
                 AttachmentId = StandInState.NewId("dat_"), FileName = call.Text("fileName"), DeclaredContentType = call.Text("declaredContentType"),
@@ -504,27 +503,27 @@ internal static partial class LiveShell
             {
                 lock (state.Gate)
                 {
-                    var call = Call(http, state, Authenticate(http, state), null, Header(http, "Idempotency-Key"));
+                    var call = Call(http, state, Authenticate(http, state), null, Locked.Header(http, "Idempotency-Key"));
                     var draft = Draft(call);
                     var attachment = draft.Attachments.FirstOrDefault(x => x.AttachmentId == attachmentId && x.UploadState != "removed")
-                        ?? throw new LiveError(404, "resource_not_found", "No such attachment.");
+                        ?? throw new LockedError(404, "resource_not_found", "No such attachment.");
                     if (bytes is null || bytes.LongLength != attachment.SizeBytes ||
                         Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant() != attachment.Sha256)
-                        throw new LiveError(422, "validation_failed", "The upload does not match the staged attachment.");
+                        throw new LockedError(422, "validation_failed", "The upload does not match the staged attachment.");
                     attachment.Bytes = bytes;
                     if (attachment.UploadState == "staged") attachment.UploadState = "uploaded";
                     attachment.UpdatedAt = state.Now;
                     reply = Ok(AttachmentOf(draft, attachment));
                 }
             }
-            catch (LiveError error) { reply = new LiveReply(error.Status, new { success = false, error = new { code = error.Code, message = error.Message } }); }
+            catch (LockedError error) { reply = new LiveReply(error.Status, new { success = false, error = new { code = error.Code, message = error.Message } }); }
             await WriteAsync(http, reply.Status, reply.Body, reply.ETag);
         });
 
         Route(app, state, "POST", "/api/v2/email-drafts/{draftId}/attachments/{attachmentId}/finalize", call =>
         {
             var (draft, attachment) = DraftAttachment(call);
-            if (attachment.UploadState is not ("uploaded" or "finalized")) throw new LiveError(409, "upload_incomplete", "The attachment was not uploaded.");
+            if (attachment.UploadState is not ("uploaded" or "finalized")) throw new LockedError(409, "upload_incomplete", "The attachment was not uploaded.");
             attachment.UploadState = "finalized";
             attachment.UpdatedAt = call.State.Now;
             return Ok(AttachmentOf(draft, attachment));
@@ -547,14 +546,14 @@ internal static partial class LiveShell
     {
         RequireLive(call, "mail:send");
         return call.State.LiveDrafts.TryGetValue(call.Route("draftId"), out var draft) && draft.UserId == call.User.UserId && draft.OrganizationId == call.OrganizationId
-            ? draft : throw new LiveError(404, "resource_not_found", "No such draft.");
+            ? draft : throw new LockedError(404, "resource_not_found", "No such draft.");
     }
 
     private static (LiveDraft, LiveDraftAttachment) DraftAttachment(LiveCall call)
     {
         var draft = Draft(call);
         var attachment = draft.Attachments.FirstOrDefault(x => x.AttachmentId == call.Route("attachmentId"))
-            ?? throw new LiveError(404, "resource_not_found", "No such attachment.");
+            ?? throw new LockedError(404, "resource_not_found", "No such attachment.");
         return (draft, attachment);
     }
 

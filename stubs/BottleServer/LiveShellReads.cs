@@ -57,7 +57,7 @@ internal static partial class LiveShell
         {
             var mailbox = Mailbox(call, call.Route("mailboxId"));
             var folder = call.Query("folder") ?? "inbox";
-            if (Folders.All(x => x.Key != folder)) throw new LiveError(400, "invalid_request", "Unknown folder.");
+            if (Folders.All(x => x.Key != folder)) throw new LockedError(400, "invalid_request", "Unknown folder.");
             var all = call.State.Threads.Values
                 .Where(x => x.CommunicationAccountId == mailbox.CommunicationAccountId && x.Channel == "email" && x.Folder == folder)
                 .OrderByDescending(x => x.UpdatedAt).ThenBy(x => x.ChannelThreadId, StringComparer.Ordinal)
@@ -246,7 +246,7 @@ internal static partial class LiveShell
     /// <summary>The inbound communication a thread waits to answer, or null.</summary>
     private static StoredCommunication? NeedsReply(StandInState state, StoredThread thread)
     {
-        if (thread.Workflow == "completed") return null;
+        if (thread.Workflow == "complete") return null;
         var latest = state.Newest(x => x.ChannelThreadId == thread.ChannelThreadId && x.Direction != "internal").FirstOrDefault();
         var inbound = state.Newest(x => x.ChannelThreadId == thread.ChannelThreadId && x.Direction == "inbound").FirstOrDefault();
         return thread.Workflow == "needs_reply" || latest?.Direction == "inbound" ? inbound : null;
@@ -283,7 +283,7 @@ internal static partial class LiveShell
             thread.Folder,
             new LiveThreadRead(read.Unread, read.LastRead, read.Latest, read.ReadBy,
                 read.ReadBy is null ? null : new { userId = read.ReadBy, displayName = read.ReadByName, avatarUrl = (string?)null }, read.ReadAt),
-            new LiveWorkState(thread.Workflow == "completed" ? "complete" : "open", basis is not null, basis?.CommunicationId, workUser,
+            new LiveWorkState(thread.Workflow == "complete" ? "complete" : "open", basis is not null, basis?.CommunicationId, workUser,
                 new { userId = workUser, displayName = workName, avatarUrl = (string?)null }, work?.At ?? thread.UpdatedAt, (long)thread.Revision),
             (long)thread.Revision,
             thread.UpdatedAt,
@@ -393,30 +393,30 @@ internal static partial class LiveShell
 
     private static StoredConversation Conversation(LiveCall call, string id) =>
         call.State.Conversations.TryGetValue(id, out var conversation) && conversation.OrganizationId == call.OrganizationId
-            ? conversation : throw new LiveError(404, "resource_not_found", "No such conversation.");
+            ? conversation : throw new LockedError(404, "resource_not_found", "No such conversation.");
 
     private static StoredAccount Mailbox(LiveCall call, string id)
     {
         RequireLive(call, "mail:read");
-        return call.State.Account(call.OrganizationId, id) is { Type: "mailbox" } account ? account : throw new LiveError(404, "resource_not_found", "No such mailbox.");
+        return call.State.Account(call.OrganizationId, id) is { Type: "mailbox" } account ? account : throw new LockedError(404, "resource_not_found", "No such mailbox.");
     }
 
     private static StoredThread EmailThread(LiveCall call, string id)
     {
         RequireLive(call, "mail:read");
         return call.State.Threads.TryGetValue(id, out var thread) && thread.OrganizationId == call.OrganizationId && thread.Channel == "email"
-            ? thread : throw new LiveError(404, "resource_not_found", "No such email thread.");
+            ? thread : throw new LockedError(404, "resource_not_found", "No such email thread.");
     }
 
     private static StoredCommunication Communication(LiveCall call, string id) =>
         call.State.Communications.TryGetValue(id, out var communication) && communication.OrganizationId == call.OrganizationId
-            ? communication : throw new LiveError(404, "resource_not_found", "No such communication.");
+            ? communication : throw new LockedError(404, "resource_not_found", "No such communication.");
 
     /// <summary>Refuses the call unless the session holds the live permission.</summary>
     private static void RequireLive(LiveCall call, string permission)
     {
         if (!LiveAuthority(call.Session).Permissions.Contains(permission))
-            throw new LiveError(403, "permission_denied", "The session may not do this.");
+            throw new LockedError(403, "permission_denied", "The session may not do this.");
     }
 
     private static string? UserName(StandInState state, string userId) =>

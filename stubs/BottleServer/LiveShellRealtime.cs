@@ -83,7 +83,7 @@ internal static partial class LiveShell
         {
             if (call.Text("transport") != "desktop_websocket" || call.Text("activeOrganizationId") != call.OrganizationId ||
                 call.Text("clientDeviceId") != call.State.LiveDevices.GetValueOrDefault(call.Session.SessionId))
-                throw new LiveError(422, "validation_failed", "The ticket request does not match the session.");
+                throw new LockedError(422, "validation_failed", "The ticket request does not match the session.");
             var ticket = new LiveTicket
             {
                 Ticket = StandInState.Base64Url(RandomNumberGenerator.GetBytes(32)), SessionId = call.Session.SessionId,
@@ -130,8 +130,8 @@ internal static partial class LiveShell
         Route(app, state, "GET", "/api/v2/sync/snapshot", call =>
         {
             var catchup = Catchup(call, call.RequireQuery("catchupId"));
-            if (call.RequireQuery("resource") != Resource) throw new LiveError(404, "resource_not_found", "No such snapshot resource.");
-            var (items, page) = Cut(call, Conversations(call.State, catchup.OrganizationId).ToArray(), call.Limit(200, 500));
+            if (call.RequireQuery("resource") != Resource) throw new LockedError(404, "resource_not_found", "No such snapshot resource.");
+            var (items, page) = Cut(call, Conversations(call.State, catchup.OrganizationId).ToArray(), call.Limit(200, 500), catchup.SnapshotAt);
             return Ok(new
             {
                 resource = Resource,
@@ -147,7 +147,7 @@ internal static partial class LiveShell
         {
             var catchup = Catchup(call, call.RequireQuery("catchupId"));
             if (!long.TryParse(call.RequireQuery("afterSequence"), out var after) || after < 0)
-                throw new LiveError(400, "invalid_request", "afterSequence is invalid.");
+                throw new LockedError(400, "invalid_request", "afterSequence is invalid.");
             var limit = call.Limit(200, 500);
             var changes = call.State.LiveChanges(catchup.OrganizationId, after).Take(limit + 1).ToArray();
             var more = changes.Length > limit;
@@ -177,7 +177,7 @@ internal static partial class LiveShell
             if (catchup.ReceiverId != call.Route("receiverId") || call.Text("syncToken") != catchup.SyncToken ||
                 call.Text("cacheGeneration") != catchup.CacheGeneration ||
                 call.RequireBody().GetProperty("authorizationRevision").GetInt64() != catchup.AuthorizationRevision)
-                throw new LiveError(409, "catchup_conflict", "The completion does not match the catch-up.");
+                throw new LockedError(409, "catchup_conflict", "The completion does not match the catch-up.");
             var applied = call.RequireBody().GetProperty("appliedThroughSequence").GetInt64();
             var high = Math.Max(applied, call.State.LiveHighWatermark(catchup.OrganizationId));
             call.State.LiveCheckpoints[catchup.SessionId] = applied;
@@ -195,12 +195,12 @@ internal static partial class LiveShell
     private static LiveCatchup Catchup(LiveCall call, string catchupId)
     {
         if (!call.State.LiveCatchups.TryGetValue(catchupId, out var catchup) || catchup.SessionId != call.Session.SessionId)
-            throw new LiveError(404, "resource_not_found", "The catch-up is unknown.");
-        if (catchup.ExpiresAt <= call.State.Now) throw new LiveError(410, "catchup_expired", "The catch-up has expired.");
+            throw new LockedError(404, "resource_not_found", "The catch-up is unknown.");
+        if (catchup.ExpiresAt <= call.State.Now) throw new LockedError(410, "catchup_expired", "The catch-up has expired.");
         return catchup;
     }
 
-    private static byte[] Frame(object value) => JsonSerializer.SerializeToUtf8Bytes(value, Json);
+    private static byte[] Frame(object value) => JsonSerializer.SerializeToUtf8Bytes(value, Locked.Json);
 
     /// <summary>A stored communication as the resource event the receiver applies.</summary>
     private static byte[] EventFrame(StandInState state, StoredCommunication communication)
@@ -239,9 +239,9 @@ internal static partial class LiveShell
             {
                 using var frame = first is null ? null : JsonDocument.Parse(first);
                 var root = frame?.RootElement;
-                if (root is { } value && LiveCall.OptionalText(value, "type") == "receiver.authenticate" &&
+                if (root is { } value && LockedCall.Optional(value, "type") == "receiver.authenticate" &&
                     value.TryGetProperty("protocolVersion", out var version) && version.ValueKind == JsonValueKind.Number && version.GetInt32() == 1 &&
-                    LiveCall.OptionalText(value, "ticket") is { } text && state.LiveTickets.TryGetValue(text, out var ticket) &&
+                    LockedCall.Optional(value, "ticket") is { } text && state.LiveTickets.TryGetValue(text, out var ticket) &&
                     !ticket.Used && ticket.ExpiresAt > state.Now && state.Sessions.TryGetValue(ticket.SessionId, out var session) &&
                     !session.Revoked && session.ActiveOrganizationId == ticket.OrganizationId)
                 {
@@ -270,7 +270,7 @@ internal static partial class LiveShell
             while (await ReceiveAsync(socket, stopping) is { } bytes)
             {
                 string? type = null;
-                try { using var document = JsonDocument.Parse(bytes); type = LiveCall.OptionalText(document.RootElement, "type"); }
+                try { using var document = JsonDocument.Parse(bytes); type = LockedCall.Optional(document.RootElement, "type"); }
                 catch (JsonException) { }
                 if (type == "receiver.heartbeat")
                     receiver.Outbox.Writer.TryWrite(Frame(new { type = "receiver.heartbeat.ack", receiverId = receiver.ReceiverId }));

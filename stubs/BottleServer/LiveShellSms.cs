@@ -39,15 +39,15 @@ internal static partial class LiveShell
             if (call.OptionalText("contactId") is { } contactId)
             {
                 contact = call.State.Contacts.TryGetValue(contactId, out var found) && found.OrganizationId == call.OrganizationId && !found.Archived && Phone(found) is not null
-                    ? found : throw new LiveError(404, "resource_not_found", "No such textable contact.");
+                    ? found : throw new LockedError(404, "resource_not_found", "No such textable contact.");
             }
             else
             {
                 var manual = body.GetProperty("contact");
-                var phone = StandInState.NormalizeAddress(LiveCall.Text(manual, "phoneNumber"));
-                if (!E164(phone)) throw new LiveError(422, "validation_failed", "An E.164 number is required.");
+                var phone = StandInState.NormalizeAddress(LockedCall.Text(manual, "phoneNumber"));
+                if (!E164(phone)) throw new LockedError(422, "validation_failed", "An E.164 number is required.");
                 contact = call.State.Contacts.Values.FirstOrDefault(x => x.OrganizationId == call.OrganizationId && !x.Archived && Phone(x) == phone)
-                    ?? NewContact(call, LiveCall.OptionalText(manual, "name") ?? phone, phone);
+                    ?? NewContact(call, LockedCall.Optional(manual, "name") ?? phone, phone);
             }
             var counterpart = Phone(contact)!;
             var conversation = call.State.ConversationFor(call.OrganizationId, counterpart, contact.DisplayName);
@@ -79,7 +79,7 @@ internal static partial class LiveShell
         {
             var thread = SmsThread(call);
             var text = call.Text("message");
-            if (call.OptionalText("type") is { } type && type != "SMS") throw new LiveError(422, "validation_failed", "Only SMS is sent here.");
+            if (call.OptionalText("type") is { } type && type != "SMS") throw new LockedError(422, "validation_failed", "Only SMS is sent here.");
             var sent = call.State.StoreCommunication(new NewCommunication
             {
                 OrganizationId = call.OrganizationId, Kind = "sms", Direction = "outbound", ChannelThreadId = thread.ChannelThreadId,
@@ -108,7 +108,7 @@ internal static partial class LiveShell
     private static void RequireOrganization(LiveCall call)
     {
         if (call.Query("organizationId") is { } named && named != call.OrganizationId)
-            throw new LiveError(403, "permission_denied", "The organization is not the session's.");
+            throw new LockedError(403, "permission_denied", "The organization is not the session's.");
     }
 
     private static bool E164(string value) =>
@@ -133,11 +133,11 @@ internal static partial class LiveShell
     }
 
     private static StoredAccount Number(LiveCall call, string id) =>
-        call.State.Account(call.OrganizationId, id) is { Type: "number" } account ? account : throw new LiveError(404, "resource_not_found", "No such number.");
+        call.State.Account(call.OrganizationId, id) is { Type: "number" } account ? account : throw new LockedError(404, "resource_not_found", "No such number.");
 
     private static StoredThread SmsThread(LiveCall call) =>
         call.State.Threads.TryGetValue(call.Route("conversationId"), out var thread) && thread.OrganizationId == call.OrganizationId && thread.Channel == "sms"
-            ? thread : throw new LiveError(404, "resource_not_found", "No such SMS conversation.");
+            ? thread : throw new LockedError(404, "resource_not_found", "No such SMS conversation.");
 
     private static object NumberOf(StoredAccount account) => new
     {
@@ -212,7 +212,7 @@ internal static partial class LiveShell
         int Number(string name, int fallback, int maximum) =>
             call.Query(name) is not { } text ? fallback
             : int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var value) && value >= 1 && value <= maximum ? value
-            : throw new LiveError(400, "invalid_request", name + " is out of range.");
+            : throw new LockedError(400, "invalid_request", name + " is out of range.");
         var page = Number("page", 1, 1_000_000);
         var perPage = Number("perPage", 100, 100);
         var totalPages = (all.Count + perPage - 1) / perPage;

@@ -34,7 +34,7 @@ internal static partial class LiveShell
         {
             RequireLive(call, "voice:transcript:read");
             var communication = Communication(call, call.Route("communicationId"));
-            if (communication.Channel != "voice") throw new LiveError(404, "resource_not_found", "The communication is not a call.");
+            if (communication.Channel != "voice") throw new LockedError(404, "resource_not_found", "The communication is not a call.");
             var conversation = call.State.Conversations[communication.ContactConversationId];
             var recording = communication.Recording;
             var ended = recording is null ? (DateTimeOffset?)null : communication.OccurredAt;
@@ -88,7 +88,7 @@ internal static partial class LiveShell
         app.MapGet("/api/v2/communications/{communicationId}/transcript", async (HttpContext http, string communicationId) =>
         {
             string? text = null;
-            LiveError? refusal = null;
+            LockedError? refusal = null;
             StoredCommunication? communication = null;
             lock (state.Gate)
             {
@@ -97,13 +97,13 @@ internal static partial class LiveShell
                     var call = Call(http, state, Authenticate(http, state), null, null);
                     RequireLive(call, "voice:transcript:read");
                     communication = Communication(call, communicationId);
-                    if (communication.Channel != "voice") throw new LiveError(404, "resource_not_found", "The communication is not a call.");
-                    if (communication.Transcript is null) throw new LiveError(409, "transcript_absent", "The call has no transcript.");
+                    if (communication.Channel != "voice") throw new LockedError(404, "resource_not_found", "The communication is not a call.");
+                    if (communication.Transcript is null) throw new LockedError(409, "transcript_absent", "The call has no transcript.");
                     if (call.Query("communicationRevision") != ((long)communication.Revision).ToString(CultureInfo.InvariantCulture) || call.Query("transcriptVersion") != "1")
-                        throw new LiveError(409, "revision_conflict", "The transcript is not at that revision.");
+                        throw new LockedError(409, "revision_conflict", "The transcript is not at that revision.");
                     text = communication.Transcript;
                 }
-                catch (LiveError error) { refusal = error; }
+                catch (LockedError error) { refusal = error; }
             }
             http.Response.Headers.CacheControl = "private, no-store";
             if (refusal is not null)
@@ -143,7 +143,7 @@ internal static partial class LiveShell
             RequireLive(call, "communication:summary:request");
             var thread = DigestThread(call);
             if (!call.State.LiveDigests.Remove(thread.ChannelThreadId, out var digest))
-                throw new LiveError(409, "digest_absent", "The thread has no digest.");
+                throw new LockedError(409, "digest_absent", "The thread has no digest.");
             return DigestReply(call, thread, null, [digest.ArtifactId]);
         });
     }
@@ -224,7 +224,7 @@ internal static partial class LiveShell
         var who = latest.Direction == "inbound" ? (latest.FromName ?? latest.From) : "the team";
         var preview = Preview(latest);
         var currentState = Clip($"Latest from {who}: {(preview.Length == 0 ? "(no text)" : preview)}", 320);
-        var status = thread.Workflow == "completed" ? "resolved" : latest.Direction == "inbound" ? "waitingOnUs" : "waitingOnContact";
+        var status = thread.Workflow == "complete" ? "resolved" : latest.Direction == "inbound" ? "waitingOnUs" : "waitingOnContact";
         string? nextAction = status == "waitingOnUs" ? Clip($"Reply to {who}.", 320) : null;
         var latestSupports = new List<string> { "/digest/currentState", "/workflowSuggestions/status" };
         if (nextAction is not null) latestSupports.Add("/workflowSuggestions/nextAction");

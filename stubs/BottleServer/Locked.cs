@@ -8,7 +8,10 @@ using System.Text.Json;
 
 namespace BottleServer;
 
-/// <summary>A refusal the client decodes as LockedOperationException.</summary>
+/// <summary>
+/// A refusal: its status and error code. The locked operations answer it in their error envelope
+/// (the code must be one the registry declares); the live shell's routes in theirs.
+/// </summary>
 internal sealed class LockedError(int status, string code, string message) : Exception(message)
 {
     public int Status { get; } = status;
@@ -45,17 +48,17 @@ internal sealed class LockedCall
         return body;
     }
 
+    /// <summary>A non-empty string member of a JSON object, or a 400.</summary>
     public static string Text(JsonElement value, string name) =>
-        value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 } text
-            ? text
-            : throw new LockedError(400, "invalid_request", $"{name} must be a non-empty string.");
+        Optional(value, name) ?? throw new LockedError(400, "invalid_request", $"{name} must be a non-empty string.");
+
+    /// <summary>A non-empty string member of a JSON object, or null.</summary>
+    public static string? Optional(JsonElement value, string name) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String
+            && item.GetString() is { Length: > 0 } text ? text : null;
 
     /// <summary>Refuses the request unless If-Match names the resource's current tag.</summary>
-    public void RequireIfMatch(string current)
-    {
-        if (IfMatch is null) throw new LockedError(428, "precondition_required", "If-Match is required.");
-        if (!StringComparer.Ordinal.Equals(IfMatch, current)) throw new LockedError(412, "precondition_failed", "The resource changed.");
-    }
+    public void RequireIfMatch(string current) => Locked.RequireIfMatch(IfMatch, current);
 }
 
 /// <summary>
@@ -172,8 +175,20 @@ internal static class Locked
         catch (JsonException) { throw new LockedError(400, "invalid_request", "The body is not JSON."); }
     }
 
-    private static string? Header(HttpContext http, string name) =>
-        http.Request.Headers.TryGetValue(name, out var values) && values.Count == 1 ? values[0] : null;
+    /// <summary>Refuses a change unless If-Match names the resource's current tag.</summary>
+    public static void RequireIfMatch(string? ifMatch, string current)
+    {
+        if (ifMatch is null) throw new LockedError(428, "precondition_required", "If-Match is required.");
+        if (!StringComparer.Ordinal.Equals(ifMatch, current)) throw new LockedError(412, "precondition_failed", "The resource changed.");
+    }
+
+    /// <summary>A header sent once and not blank, or null.</summary>
+    public static string? Header(HttpContext http, string name) =>
+        http.Request.Headers.TryGetValue(name, out var values) && values.Count == 1 && !string.IsNullOrWhiteSpace(values[0]) ? values[0] : null;
+
+    /// <summary>The token of an "Authorization: Bearer" header, or null.</summary>
+    public static string? Bearer(HttpContext http) =>
+        Header(http, "Authorization") is { } value && value.StartsWith("Bearer ", StringComparison.Ordinal) ? value["Bearer ".Length..] : null;
 
     /// <summary>The credential's value, from Authorization with its scheme or from its own header.</summary>
     private static string? Credential(HttpContext http, LockedOperation operation)
@@ -200,24 +215,11 @@ internal static class Locked
         }
     }
 
-    private static NativeSession? Authenticate(StandInState state, LockedOperation operation, string? credential)
-    {
-        if (credential is null) return null;
+    private static NativeSession? Authenticate(StandInState state, LockedOperation operation, string? credential) =>
         // A ticket or receiver proof in its own header is checked by the operation's handler.
-        if (operation.Credential?.Kind is null) return null;
-        var tokens = operation.Credential?.Kind switch
-        {
-            "access_token" => state.AccessTokens,
-            "refresh_token" => state.RefreshTokens,
-            _ => throw new LockedError(401, "authentication_required", "The stand-in does not know this credential."),
-        };
-        if (!tokens.TryGetValue(credential, out var session) || session.Revoked)
-            throw new LockedError(401, "authentication_required", "The credential is not current.");
-        var expires = operation.Credential.Kind == "access_token" ? session.AccessTokenExpiresAt : session.RefreshTokenExpiresAt;
-        if (expires is { } end && end <= state.Now || session.ExpiresAt is { } sessionEnd && sessionEnd <= state.Now)
-            throw new LockedError(401, "session_expired", "The credential has expired.");
-        return session;
-    }
+        credential is null || operation.Credential?.Kind is not { } kind ? null
+        : kind is "access_token" or "refresh_token" ? state.SessionOf(credential, refresh: kind == "refresh_token")
+        : throw new LockedError(401, "authentication_required", "The stand-in does not know this credential.");
 
     private static byte[] Envelope(LockedOperation operation, LockedReply reply, string requestId)
     {
@@ -232,7 +234,8 @@ internal static class Locked
         return JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?> { ["success"] = true, ["data"] = reply.Data, ["meta"] = meta }, Json);
     }
 
-    private static async Task WriteAsync(HttpContext http, int status, byte[]? body, string? etag)
+    /// <summary>Writes a JSON answer (none for a null body) with its status and tag.</summary>
+    public static async Task WriteAsync(HttpContext http, int status, byte[]? body, string? etag)
     {
         http.Response.StatusCode = status;
         if (etag is not null) http.Response.Headers.ETag = etag;
@@ -243,12 +246,16 @@ internal static class Locked
     }
 
     private static Task WriteErrorAsync(HttpContext http, int status, string code, string message, string requestId) =>
-        WriteAsync(http, status, JsonSerializer.SerializeToUtf8Bytes(new
+        WriteAsync(http, status, ErrorBody(status, code, message, requestId), null);
+
+    /// <summary>The error envelope the locked clients decode.</summary>
+    public static byte[] ErrorBody(int status, string code, string message, string requestId) =>
+        JsonSerializer.SerializeToUtf8Bytes(new
         {
             success = false,
             error = new { code, message, retryable = status is 429 or 503 },
             meta = new { requestId },
-        }, Json), null);
+        }, Json);
 
     /// <summary>SHA-256 of ASCII text, URL-safe, as the client's S256 proof.</summary>
     public static string S256(string value) => StandInState.Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(value)));

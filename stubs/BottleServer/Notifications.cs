@@ -23,7 +23,7 @@ internal sealed class StoredNotification
     public ulong Revision { get; set; } = 1;
     /// <summary>Position in the order notifications changed, for push delivery.</summary>
     public long Sequence { get; set; }
-    public string ETag => "\"ntf_" + StandInState.Hash(NotificationId + ":" + Revision)[..32] + "\"";
+    public string ETag => StandInState.Tag("ntf", NotificationId, Revision);
 }
 
 internal sealed class StoredPreferences
@@ -36,7 +36,7 @@ internal sealed class StoredPreferences
     public bool InternalChat { get; set; } = true;
     public bool Mentions { get; set; } = true;
     public bool NewCommunications { get; set; } = true;
-    public string ETag => "\"npf_" + StandInState.Hash(PreferencesId + ":" + Revision)[..32] + "\"";
+    public string ETag => StandInState.Tag("npf", PreferencesId, Revision);
 }
 
 public sealed partial class StandInState
@@ -143,7 +143,9 @@ internal static class Notifications
     private static LockedReply List(LockedCall call)
     {
         var session = call.RequireSession();
-        var mine = Of(call.State, session.ActiveOrganizationId!, session.User.UserId).ToArray();
+        // The client's notification list presents chat and mention notifications only; those of
+        // messages from outside reach it through push and notification.read.
+        var mine = Of(call.State, session.ActiveOrganizationId!, session.User.UserId).Where(x => x.Category is "internal_chat" or "mention").ToArray();
         var selected = (call.Query.GetValueOrDefault("state") ?? "all") switch
         {
             "all" => mine,

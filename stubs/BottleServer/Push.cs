@@ -155,8 +155,7 @@ internal static class Push
         }
         catch (LockedError error)
         {
-            return Results.Json(new { success = false, error = new { code = error.Code, message = error.Message, retryable = false }, meta = new { requestId = StandInState.NewId("req_") } },
-                Locked.Json, "application/json; charset=utf-8", error.Status);
+            return Results.Text(Locked.ErrorBody(error.Status, error.Code, error.Message, StandInState.NewId("req_")), "application/json; charset=utf-8", error.Status);
         }
     }
 
@@ -184,10 +183,10 @@ internal static class Push
 
     private static StoredReceiver Worker(HttpContext http, StandInState state, string receiverId)
     {
-        var header = http.Request.Headers.Authorization.ToString();
+        var token = Locked.Bearer(http);
         lock (state.Gate)
         {
-            if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !state.WorkerSessions.TryGetValue(header[7..], out var session)
+            if (token is null || !state.WorkerSessions.TryGetValue(token, out var session)
                 || session.ReceiverId != receiverId || session.ExpiresAt <= state.Now)
                 throw new LockedError(401, "authentication_required", "The worker session is not current.");
             return Active(state, receiverId);

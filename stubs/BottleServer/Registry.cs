@@ -40,7 +40,8 @@ internal static class Registry
         return operations;
     }
 
-    private static JsonDocument Open(string name)
+    /// <summary>One of the registry files, parsed.</summary>
+    public static JsonDocument Open(string name)
     {
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BottleServer.Registry." + name)
             ?? throw new InvalidOperationException($"Registry file {name} is not embedded.");

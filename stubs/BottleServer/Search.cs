@@ -28,8 +28,8 @@ internal static class Search
             .Select(x => (Communication: x, Field: Matched(x, text)))
             .Where(x => x.Field is not null)
             .ToArray();
-        var limit = Views.Limit(call);
-        var (items, next) = Views.Page(matches, call, limit);
+        var page = Pages.Cut(call, matches, call.State.CommunicationsRevision);
+        var items = page.Items;
         return new LockedReply(200, new
         {
             results = items.Select(x => new
@@ -47,7 +47,7 @@ internal static class Search
                 },
                 activity = Views.Activity(call.State, x.Communication),
             }).ToArray(),
-        }, call.Session, Meta: Views.PageMeta(call.State, limit, next));
+        }, call.Session, Meta: page.MetaBlock);
     }
 
     private static string? Matched(StoredCommunication c, string text) =>
@@ -69,7 +69,7 @@ internal static class Search
         return (start > 0 ? "…" : "") + value.Substring(start, length) + (start + length < value.Length ? "…" : "");
     }
 
-    public static string ETag(StoredCommunication c) => "\"" + c.CommunicationId + "_r" + Views.Text(c.Revision) + "\"";
+    public static string ETag(StoredCommunication c) => StandInState.Tag("com", c.CommunicationId, c.Revision);
 
     private static LockedReply Read(LockedCall call)
     {

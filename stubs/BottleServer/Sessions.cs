@@ -2,7 +2,6 @@
 // the five session admission operations (long-lived contract, attempt acknowledgement, account
 // selection, cache installation and cache admission).
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -95,27 +94,12 @@ internal static class Sessions
     private static LockedReply Organizations(LockedCall call)
     {
         var session = call.RequireSession();
-        var limit = call.Query.TryGetValue("limit", out var text) && int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) && parsed is >= 1 and <= 100
-            ? parsed
-            : call.Query.ContainsKey("limit") ? throw new LockedError(400, "invalid_request", "limit must be 1 to 100.") : 50;
         var all = session.Organizations;
         var snapshot = "orgs_" + StandInState.Hash(string.Join('\n', all.Select(x => x.OrganizationId + "\t" + x.DisplayName)))[..32];
-        var offset = 0;
-        if (call.Query.TryGetValue("cursor", out var cursor))
-        {
-            // A cursor names the snapshot it was cut from and the next offset in it.
-            var parts = Encoding.UTF8.GetString(FromBase64Url(cursor)).Split(':');
-            if (parts.Length != 2 || parts[0] != snapshot || !int.TryParse(parts[1], out offset) || offset < 0 || offset > all.Count)
-                throw new LockedError(400, "invalid_request", "The cursor is not current.");
-        }
-        var page = all.Skip(offset).Take(limit).ToArray();
-        var next = offset + page.Length < all.Count
-            ? StandInState.Base64Url(Encoding.UTF8.GetBytes(snapshot + ":" + (offset + page.Length).ToString(CultureInfo.InvariantCulture)))
-            : null;
+        var page = Pages.Cut(call, all, snapshot);
         return new LockedReply(200,
-            new { organizations = page.Select(x => new { organizationId = x.OrganizationId, displayName = x.DisplayName }) },
-            session,
-            Meta: new Dictionary<string, object?> { ["page"] = new { limit, snapshotRevision = snapshot, nextCursor = next } });
+            new { organizations = page.Items.Select(x => new { organizationId = x.OrganizationId, displayName = x.DisplayName }) },
+            session, Meta: page.MetaBlock);
     }
 
     private static LockedReply SelectOrganization(LockedCall call)
@@ -247,15 +231,5 @@ internal static class Sessions
                 },
             };
         return new { admission, selectedCommunicationAccount = selection is null ? null : Selection(selection) };
-    }
-
-    private static byte[] FromBase64Url(string value)
-    {
-        try
-        {
-            var text = value.Replace('-', '+').Replace('_', '/');
-            return Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
-        }
-        catch (FormatException) { throw new LockedError(400, "invalid_request", "The cursor is not current."); }
     }
 }

@@ -15,8 +15,6 @@ internal static class Sms
         handlers["channel_thread.internal_note.create"] = CreateNote;
     }
 
-    public static string ThreadETag(StoredThread thread) => "\"cth_" + StandInState.Hash(thread.ChannelThreadId + ":" + thread.Revision)[..32] + "\"";
-
     /// <summary>An SMS or call thread as the SMS decoder reads it.</summary>
     public static object Thread(StandInState state, StoredThread thread)
     {
@@ -34,7 +32,7 @@ internal static class Sms
             route = new { channel = thread.Channel, communicationAccountId = thread.CommunicationAccountId },
             remoteParticipant = new { address = thread.Counterpart, displayName = conversation.CounterpartName },
             readState = new { state = thread.Unread ? "unread" : "read", revision },
-            workflow = new { state = thread.Workflow == "completed" ? "complete" : thread.Workflow, revision, pinned = thread.Pinned },
+            workflow = new { state = thread.Workflow, revision, pinned = thread.Pinned },
             createdAt = created,
             updatedAt = thread.UpdatedAt,
         };
@@ -83,23 +81,14 @@ internal static class Sms
         }
         return new LockedReply(existing ? 200 : 201,
             new { thread = Thread(state, thread), disposition = existing ? "existing" : "created", replayed = false },
-            session, ThreadETag(thread));
+            session, Triage.ThreadETag(thread));
     }
-
-    private static StoredThread FindThread(LockedCall call, NativeSession session)
-    {
-        if (!call.State.Threads.TryGetValue(call.Path["channelThreadId"], out var thread) || thread.OrganizationId != session.ActiveOrganizationId)
-            throw new LockedError(404, "resource_not_found", "No such thread.");
-        return thread;
-    }
-
-    private static string Preview(string text) => text.Length <= 280 ? text : text[..279] + "…";
 
     private static LockedReply Send(LockedCall call)
     {
         var session = call.RequireSession();
         var state = call.State;
-        var thread = FindThread(call, session);
+        var thread = Views.Thread(call, call.Path["channelThreadId"]);
         if (thread.Channel != "sms") throw new LockedError(422, "validation_failed", "The thread is not an SMS thread.");
         var body = call.RequireBody("text", "attachmentIds", "traceStartId", "signatureId");
         var text = body.GetProperty("text").ValueKind == JsonValueKind.String ? body.GetProperty("text").GetString() : null;
@@ -124,7 +113,7 @@ internal static class Sms
                 contactConversationId = sent.ContactConversationId,
                 direction = "outbound",
                 occurredAt = sent.OccurredAt,
-                preview = Preview(text is { Length: > 0 } ? text : $"{attachments.Length} attachment(s)"),
+                preview = Views.Preview(text is { Length: > 0 } ? text : $"{attachments.Length} attachment(s)"),
                 contentState = "available",
                 attachmentCount = attachments.Length,
                 delivery = new { state = sent.Delivery },
@@ -133,14 +122,14 @@ internal static class Sms
             },
             acceptedAt = sent.OccurredAt,
             replayed = false,
-        }, session, "\"com_" + StandInState.Hash(sent.CommunicationId + ":" + sent.Revision)[..32] + "\"");
+        }, session, Search.ETag(sent));
     }
 
     private static LockedReply CreateNote(LockedCall call)
     {
         var session = call.RequireSession();
         var state = call.State;
-        var thread = FindThread(call, session);
+        var thread = Views.Thread(call, call.Path["channelThreadId"]);
         var body = call.Body is { ValueKind: JsonValueKind.Object } value && value.TryGetProperty("mentionUserIds", out _)
             ? call.RequireBody("text", "mentionUserIds") : call.RequireBody("text");
         var text = LockedCall.Text(body, "text");
@@ -163,7 +152,7 @@ internal static class Sms
                 communicationAccountId = note.CommunicationAccountId,
                 contactConversationId = note.ContactConversationId,
                 author = new { userId = session.User.UserId, displayName = session.User.DisplayName },
-                preview = Preview(text),
+                preview = Views.Preview(text),
                 contentState = "available",
                 occurredAt = note.OccurredAt,
             },

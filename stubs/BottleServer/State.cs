@@ -15,8 +15,8 @@ public sealed record StandInOrganization(string OrganizationId, string DisplayNa
 /// <summary>A communication account (an SMS number or a mailbox) of one organization.</summary>
 public sealed record StandInCommunicationAccount(string CommunicationAccountId, string OrganizationId, string Type)
 {
-    /// <summary>The mailbox address or E.164 number; one is made from the id when absent.</summary>
-    public string? Address { get; init; }
+    /// <summary>The mailbox address or E.164 number.</summary>
+    public required string Address { get; init; }
     public string? DisplayName { get; init; }
 }
 
@@ -121,7 +121,7 @@ internal sealed class NativeSession
     public string ScopeState => ActiveOrganizationId is null ? "scope_selection_required" : "selected";
 
     /// <summary>A strong tag that changes with every revision of the session.</summary>
-    public string ETag => "\"session_" + StandInState.Base64Url(SHA256.HashData(Encoding.UTF8.GetBytes(SessionId + ":" + Revision))) + "\"";
+    public string ETag => StandInState.Tag("session", SessionId, Revision);
 }
 
 /// <summary>A stored answer to an Idempotency-Key, replayed for the same request.</summary>
@@ -152,6 +152,21 @@ public sealed partial class StandInState
     internal static string NewId(string prefix) => prefix + Base64Url(RandomNumberGenerator.GetBytes(16));
 
     internal static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
+
+    /// <summary>A strong entity tag that changes with every revision of what the key names.</summary>
+    internal static string Tag(string kind, string key, ulong revision) => "\"" + kind + "_" + Hash(key + ":" + revision)[..32] + "\"";
+
+    /// <summary>The session a current access (or refresh) token belongs to; refuses an unknown, revoked or expired one.</summary>
+    internal NativeSession SessionOf(string? token, bool refresh = false)
+    {
+        var tokens = refresh ? RefreshTokens : AccessTokens;
+        if (token is null || !tokens.TryGetValue(token, out var session) || session.Revoked)
+            throw new LockedError(401, "authentication_required", "The credential is not current.");
+        var tokenEnd = refresh ? session.RefreshTokenExpiresAt : session.AccessTokenExpiresAt;
+        if (tokenEnd is { } end && end <= Now || session.ExpiresAt is { } sessionEnd && sessionEnd <= Now)
+            throw new LockedError(401, "session_expired", "The credential has expired.");
+        return session;
+    }
 
     /// <summary>Issues a new access and refresh token pair for the session and forgets the old pair.</summary>
     internal void IssueTokens(NativeSession session)

@@ -55,7 +55,7 @@ internal static class Triage
         handlers["activity_conversation.export.content.read"] = call => new LockedReply(200, Raw: new RawContent("application/json", Stored(call).Bytes));
     }
 
-    public static string ThreadETag(StoredThread thread) => "\"" + thread.ChannelThreadId + "_r" + Views.Text(thread.Revision) + "\"";
+    public static string ThreadETag(StoredThread thread) => StandInState.Tag("cth", thread.ChannelThreadId, thread.Revision);
 
     /// <summary>A channel thread as LockedChannelThreadWorkflowService.DecodeThread reads it.</summary>
     public static Dictionary<string, object?> Thread(StandInState state, StoredThread thread)

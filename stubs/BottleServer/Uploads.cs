@@ -49,7 +49,7 @@ internal static class Uploads
         app.MapDelete("/api/v2/attachment-uploads/{uploadId}", (HttpContext http, string uploadId) => Direct.Serve(http, state, call => Delete(call, uploadId)));
     }
 
-    private static string ETag(StoredUpload upload) => "\"" + upload.UploadId + "_r" + Views.Text(upload.Revision) + "\"";
+    private static string ETag(StoredUpload upload) => StandInState.Tag("upl", upload.UploadId, upload.Revision);
 
     private static object View(StoredUpload x) => new
     {

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Bottle.Windows.Core.Api;
+using static Bottle.Windows.Tests.StandIn;
 using static Bottle.Windows.Tests.Workspace;
 
 namespace Bottle.Windows.Tests;
@@ -117,8 +118,12 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
     {
         using var w = await SignInAsync(standIn.OneOrganization);
         var mail = await w.EmailAsync(Sender("dee"), "Contract", "The contract terms are fine.");
-        var message = Confirmed(await w.Disclosures.DiscloseCommunicationAsync(w.Context, mail.CommunicationId, Key("windows_disclose_"), None));
+        var key = Key("windows_disclose_");
+        var message = Confirmed(await w.Disclosures.DiscloseCommunicationAsync(w.Context, mail.CommunicationId, key, None));
         Assert.Equal("The contract terms are fine.", message.Representation.GetProperty("content").GetProperty("plainText").GetString());
+        // A retry with the same Idempotency-Key is answered with the first disclosure.
+        var again = Confirmed(await w.Disclosures.DiscloseCommunicationAsync(w.Context, mail.CommunicationId, key, None));
+        Assert.Equal(message.Representation.GetRawText(), again.Representation.GetRawText());
 
         var audio = RandomNumberGenerator.GetBytes(4096);
         var call = await w.InboundAsync(new
@@ -135,13 +140,6 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
         }
         var transcript = Confirmed(await w.Disclosures.DiscloseTranscriptAsync(w.Context, call.CommunicationId, Key("windows_transcript_"), None));
         Assert.Equal("Please call me back.", transcript.Representation.GetProperty("text").GetString());
-
-        // The same Idempotency-Key is answered with the first answer, request id and all.
-        var request = new LockedOperationRequest(new Dictionary<string, string> { ["communicationId"] = mail.CommunicationId }, null,
-            new Dictionary<string, string> { ["Idempotency-Key"] = Key("windows_disclose_") }, null);
-        using var once = await w.Executor.ExecuteAsync("communication.disclose", request, w.Context, None);
-        using var twice = await w.Executor.ExecuteAsync("communication.disclose", request, w.Context, None);
-        Assert.Equal(once.Bytes, twice.Bytes);
     }
 
     [Fact]

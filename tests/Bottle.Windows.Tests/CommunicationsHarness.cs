@@ -1,15 +1,10 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using Bottle.Windows.Core.Api;
 using BottleServer;
 
 namespace Bottle.Windows.Tests;
 
-/// <summary>The stored ids the stand-in's inbound endpoint answers with.</summary>
-public sealed record Delivered(string CommunicationId, string ContactConversationId, string ChannelThreadId, string CommunicationAccountId);
-
 /// <summary>
-/// A signed-in user with the locked services built as WindowsLockedProductApiRuntime.Create builds
+/// A signed-in member with the locked services built as WindowsLockedProductApiRuntime.Create builds
 /// them (one executor, one HttpClient), plus mail, SMS and calls arriving from outside.
 /// </summary>
 public sealed class Workspace : IDisposable
@@ -46,25 +41,22 @@ public sealed class Workspace : IDisposable
         Attachments = new LockedAttachmentService(http, () => true);
     }
 
-    public static async Task<Workspace> SignInAsync(StandInHost host)
+    /// <summary>Signs in through the browser: the stand-in's user, or the member given.</summary>
+    public static async Task<Workspace> SignInAsync(StandInHost host, StandInUser? asUser = null)
     {
         var http = LockedSignIn.AppHttp(host);
-        return new Workspace(host, http, await LockedSignIn.SignInAsync(http));
+        return new Workspace(host, http, await LockedSignIn.SignInAsync(http, asUser));
     }
+
+    /// <summary>The same member, over the same HttpClient, with credentials the session has since given.</summary>
+    public Workspace With(LockedNativeSessionCredentials credentials) => new(_host, Http, credentials);
 
     /// <summary>A sender address no other test uses.</summary>
     public static string Sender(string name) => $"{name}.{Guid.NewGuid():N}@outside.example";
 
     public static string Phone() => "+1555" + Random.Shared.Next(1_000_000, 9_999_999);
 
-    /// <summary>Delivers mail, an SMS or a call from outside through POST /stand-in/inbound.</summary>
-    public async Task<Delivered> InboundAsync(object message)
-    {
-        using var client = new HttpClient { BaseAddress = _host.Address };
-        using var response = await client.PostAsJsonAsync("stand-in/inbound", message);
-        response.EnsureSuccessStatusCode();
-        return (await response.Content.ReadFromJsonAsync<Delivered>(new JsonSerializerOptions(JsonSerializerDefaults.Web)))!;
-    }
+    public Task<Delivered> InboundAsync(object message) => StandIn.InboundAsync(_host, message);
 
     public Task<Delivered> EmailAsync(string from, string subject, string text, object[]? attachments = null) =>
         InboundAsync(new { kind = "email", from, to = Mailbox, subject, text, attachments = attachments ?? [] });
@@ -72,8 +64,6 @@ public sealed class Workspace : IDisposable
     /// <summary>The conversation as the all-accounts timeline lists it.</summary>
     public async Task<LockedActivityConversation> ConversationAsync(string contactConversationId) =>
         (await Activity.ListAllAsync(Context, null, CancellationToken.None, 100)).Items.Single(x => x.ContactConversationId == contactConversationId);
-
-    public static string Key(string prefix) => LockedSignIn.Key(prefix);
 
     public void Dispose() => Http.Dispose();
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Contracts;
 using Bottle.Windows.Core.Realtime;
@@ -23,11 +22,7 @@ public sealed class LiveShellFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // The shared fixture makes the certificate the stand-in serves.
-        var shared = new StandInFixture();
-        await shared.InitializeAsync();
-        await shared.DisposeAsync();
-        Host = await StandInServer.StartAsync("https://127.0.0.1:0", new StandInOptions
+        Host = await StandIn.StartAsync(new StandInOptions
         {
             User = StandInFixture.User,
             Organizations = [StandInFixture.First],
@@ -89,12 +84,10 @@ internal sealed class LiveShellHarness : IDisposable
     public NativeSmsInitiationService SmsInitiation { get; }
     public NativeSmsMessagingService SmsMessaging { get; }
 
-    public static HttpClient NewClient(StandInHost host) => new() { BaseAddress = host.Address, Timeout = TimeSpan.FromSeconds(30) };
-
     /// <summary>The shell's sign-in: browser transaction, completion, and binding through the first realtime catch-up.</summary>
     public static async Task<LiveShellHarness> SignInAsync(StandInHost host)
     {
-        var http = NewClient(host);
+        var http = new HttpClient { BaseAddress = host.Address, Timeout = TimeSpan.FromSeconds(30) };
         var transport = new BottleHttpTransport(http);
         var cache = new ScopedResponseCache();
         var realtime = new RealtimeApiService(transport);
@@ -118,14 +111,7 @@ internal sealed class LiveShellHarness : IDisposable
         () => new SystemRealtimeSocket());
 
     /// <summary>Mail, SMS or a call arriving from outside, through the stand-in's inbound endpoint.</summary>
-    public async Task<Inbound> ReceiveAsync(object message)
-    {
-        using var response = await Http.PostAsJsonAsync("/stand-in/inbound", message);
-        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-        return (await response.Content.ReadFromJsonAsync<Inbound>())!;
-    }
-
-    public sealed record Inbound(string CommunicationId, string ContactConversationId, string ChannelThreadId, string CommunicationAccountId, string? RecordingId);
+    public Task<Delivered> ReceiveAsync(object message) => StandIn.InboundAsync(Host, message);
 
     /// <summary>The file upload of a staged draft attachment, as the app's WindowsDraftAttachmentUploader sends it.</summary>
     public async Task UploadAsync(string draftId, string attachmentId, byte[] bytes, string contentType, string fileName)
@@ -133,7 +119,7 @@ internal sealed class LiveShellHarness : IDisposable
         using var request = new HttpRequestMessage(HttpMethod.Put, BottleApiRoutes.DraftAttachment(draftId, attachmentId) + "/content");
         Context.Session.Bearer.Authorize(request);
         request.Headers.TryAddWithoutValidation("X-Bottle-Organization-Id", Context.OrganizationId);
-        request.Headers.TryAddWithoutValidation("Idempotency-Key", Key("windows_upload_"));
+        request.Headers.TryAddWithoutValidation("Idempotency-Key", StandIn.Key("windows_upload_"));
         using var multipart = new MultipartFormDataContent();
         var file = new ByteArrayContent(bytes);
         file.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
@@ -143,8 +129,6 @@ internal sealed class LiveShellHarness : IDisposable
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
     }
 
-    public static string Key(string prefix) => prefix + Guid.NewGuid().ToString("N");
-
     public static string Unique(string local) => local + Guid.NewGuid().ToString("N")[..8];
 
     public void Dispose() => Http.Dispose();
@@ -152,11 +136,7 @@ internal sealed class LiveShellHarness : IDisposable
     /// <summary>The system browser: opens the start page, which answers with the app link.</summary>
     private sealed class Browser : INativeBrowserLauncher
     {
-        public async Task<bool> LaunchAsync(Uri uri, CancellationToken cancellationToken)
-        {
-            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var page = await browser.GetAsync(uri, cancellationToken);
-            return page.StatusCode == HttpStatusCode.Redirect && page.Headers.Location?.AbsoluteUri.StartsWith(ReturnUri.AbsoluteUri, StringComparison.Ordinal) == true;
-        }
+        public async Task<bool> LaunchAsync(Uri uri, CancellationToken cancellationToken) =>
+            (await LockedSignIn.OpenInBrowserAsync(uri)).AbsoluteUri.StartsWith(ReturnUri.AbsoluteUri, StringComparison.Ordinal);
     }
 }

@@ -29,7 +29,7 @@ internal static class LockedSignIn
         var verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
         var proof = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         using var response = await executor.ExecuteAsync("auth.native_transaction.create", LockedCredential.Anonymous,
-            new LockedOperationRequest(null, null, new Dictionary<string, string> { ["Idempotency-Key"] = Key("windows_native_") },
+            new LockedOperationRequest(null, null, new Dictionary<string, string> { ["Idempotency-Key"] = StandIn.Key("windows_native_") },
                 JsonSerializer.SerializeToUtf8Bytes(new { platform = "windows", handoffProof = proof, proofMethod = "S256" })),
             null, CancellationToken.None);
         Assert.Equal("native_auth_transaction_created.v1", response.Schema);
@@ -56,19 +56,19 @@ internal static class LockedSignIn
         return LockedNativeSessionService.DecodeCredentials(response, "native_session_created.v1");
     }
 
-    public static async Task<LockedNativeSessionCredentials> SignInAsync(HttpClient http)
+    /// <summary>Signs in the stand-in's user, or the member the person at the browser signs in as.</summary>
+    public static async Task<LockedNativeSessionCredentials> SignInAsync(HttpClient http, StandInUser? asUser = null)
     {
         var executor = new LockedOperationExecutor(http, null, null, null);
         var begun = await BeginAsync(executor);
-        var callback = Parameters(NativeAuthCallbackTransport.Normalize(await OpenInBrowserAsync(begun.BrowserStartUrl)));
+        var start = asUser is null ? begun.BrowserStartUrl : new Uri(begun.BrowserStartUrl + "?user=" + Uri.EscapeDataString(asUser.UserId));
+        var callback = Parameters(NativeAuthCallbackTransport.Normalize(await OpenInBrowserAsync(start)));
         Assert.Equal(begun.TransactionId, callback["transactionId"]);
         return await CompleteAsync(executor, begun.TransactionId, begun.Verifier, callback["handoffProof"]);
     }
 
     public static IReadOnlyDictionary<string, string> Parameters(Uri callback) =>
         callback.Query.TrimStart('?').Split('&').Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x[1]));
-
-    public static string Key(string prefix) => prefix + Guid.NewGuid().ToString("N");
 
     public static string Base64Url(ReadOnlySpan<byte> bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');

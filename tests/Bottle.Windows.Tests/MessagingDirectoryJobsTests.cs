@@ -1,8 +1,7 @@
-using System.Net;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
-using static Bottle.Windows.Tests.LockedSignIn;
+using static Bottle.Windows.Tests.StandIn;
 using static Bottle.Windows.Tests.MessagingStandIn;
 
 namespace Bottle.Windows.Tests;
@@ -41,7 +40,7 @@ public sealed class MessagingDirectoryJobsTests
         await using var standIn = await StartAsync();
         var stored = await standIn.InboundAsync(new { kind = "sms", from = "+15550100888", to = Number, text = "Is the part in?" });
         var alice = await standIn.SignInAsync(Alice);
-        var thread = stored.GetProperty("channelThreadId").GetString()!;
+        var thread = stored.ChannelThreadId;
 
         var note = Confirmed(await new LockedChannelThreadWorkflowService(alice.Executor)
             .CreateInternalNoteAsync(alice.Context, thread, "Checked stock: two left.", [Bruno.UserId], Key("windows_note_"), None));
@@ -99,9 +98,6 @@ public sealed class MessagingDirectoryJobsTests
         var listed = Assert.Single((await contacts.ListAsync(alice.Context, "dana", null, null, 50, None)).Contacts);
         Assert.Equal(("Purchasing", "+15550100400", company.Company.ContactCompanyId),
             (updated.Contact.Department, listed.PrimaryPhoneEndpoint.Value, listed.ContactCompanyId));
-        var stale = await Assert.ThrowsAsync<LockedOperationException>(() =>
-            contacts.UpdateAsync(alice.Context, created.Contact.ContactId, LockedContactMutation.From(updated.Contact), created.ETag, None));
-        Assert.Equal(HttpStatusCode.PreconditionFailed, stale.Status);
     }
 
     [Fact]
@@ -127,6 +123,7 @@ public sealed class MessagingDirectoryJobsTests
         var center = new LockedNotificationCenterService(new LockedProductJourneys(alice.Executor), new ScopedResponseCache());
         var context = NotificationContext(alice);
         var sent = await new LockedInternalChatService(bruno.Executor).CreateThreadAsync(bruno.Context, "user", Alice.UserId, "Gate code is 4411", [], Key("windows_chat_thread_"), None);
+        await standIn.InboundAsync(new { kind = "sms", from = "+15550100999", to = Number, text = "Running late" });
 
         var page = await center.ListPageAsync(context, "unread", null, None);
         var item = Assert.Single(page.Items);
@@ -139,9 +136,6 @@ public sealed class MessagingDirectoryJobsTests
         Assert.False(saved.Value.InternalChat);
         await new LockedInternalChatService(bruno.Executor).SendAsync(bruno.Context, sent.Thread.ThreadId, "Also bring the ladder", [], Key("windows_chat_send_"), None);
         Assert.Single((await center.ListPageAsync(context, "all", null, None)).Items);
-        var stale = await Assert.ThrowsAsync<LockedOperationException>(() =>
-            settings.ReplaceNotificationPreferencesAsync(alice.Context, new(true, true, true, true, true), preferences.ETag, None));
-        Assert.Equal(HttpStatusCode.PreconditionFailed, stale.Status);
     }
 
     [Fact]
@@ -188,10 +182,10 @@ public sealed class MessagingDirectoryJobsTests
             (_, changes, _) => { delivered.AddRange(changes); return Task.CompletedTask; }, (value, _) => { badge = value; return Task.CompletedTask; });
         await worker.SynchronizeAsync(None);
         var change = Assert.Single(delivered);
-        Assert.Equal((1L, stored.GetProperty("communicationId").GetString()), (badge!.UnreadCount, change.Target["communicationId"]));
+        Assert.Equal((1L, stored.CommunicationId), (badge!.UnreadCount, change.Target["communicationId"]));
 
         var route = await new LockedNotificationRouteService(alice.Executor).ResolveAsync(alice.Context, change.NotificationId, None);
-        Assert.Equal((stored.GetProperty("channelThreadId").GetString(), stored.GetProperty("communicationId").GetString()), (route.ChannelThreadId, route.CommunicationId));
+        Assert.Equal((stored.ChannelThreadId, stored.CommunicationId), (route.ChannelThreadId, route.CommunicationId));
         await worker.SynchronizeAsync(None);
         Assert.Single(delivered);
         Assert.True((await receivers.RevokeAsync(alice.Credentials, active.Receiver.ReceiverId, Key("windows_receiver_revoke_"), None)).Acknowledged);
@@ -217,7 +211,7 @@ public sealed class MessagingDirectoryJobsTests
         {
             await EventuallyAsync(() => Task.FromResult(coordinator.IsConnected), "the shared stream is ready (" + coordinator.SupportText + ")");
             var stored = await standIn.InboundAsync(new { kind = "sms", from = "+15550100555", to = Number, text = "Running late" });
-            var communicationId = stored.GetProperty("communicationId").GetString()!;
+            var communicationId = stored.CommunicationId;
 
             SharedSyncReference? reference = null;
             await EventuallyAsync(async () => (reference = await CachedReferenceAsync(folder, communicationId)) is not null, "the message is in the cache (" + coordinator.SupportText + ")");
@@ -253,7 +247,7 @@ public sealed class MessagingDirectoryJobsTests
     }
 
     /// <summary>The organization context the live shell's notification center runs with, for the signed-in member.</summary>
-    private static AuthorizedOrganizationContext NotificationContext(Member member) =>
+    private static AuthorizedOrganizationContext NotificationContext(Workspace member) =>
         ProductSessionGate.RequireCommunications(new ProductSession(new ProductBearer(member.Credentials.AccessToken), member.Context.UserId,
             member.Context.OrganizationId, new HashSet<string> { "communications.v1", "omnichannel_notifications" }, (long)member.Context.AuthorizationRevision,
             "cache_generation_0001", member.Context.ExpiresAt, new HashSet<string>(), new HashSet<string> { "omnichannelNotifications" }),

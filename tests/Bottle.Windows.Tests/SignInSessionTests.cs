@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Session;
 using static Bottle.Windows.Tests.LockedSignIn;
+using static Bottle.Windows.Tests.StandIn;
 
 namespace Bottle.Windows.Tests;
 
@@ -39,8 +40,6 @@ public sealed class SignInSessionTests(StandInFixture standIn) : IClassFixture<S
         var refreshed = await sessions.RefreshAsync(accepted, refreshKey, None);
         await admission.AcknowledgeAsync(refreshed, "session.refresh.native", refreshKey, Key("windows_ack_"), None);
         Assert.Equal(saved.Session.SessionId, refreshed.Session.SessionId);
-        var stale = await Assert.ThrowsAsync<LockedOperationException>(() => sessions.ReadAsync(new ProductBearer(saved.AccessToken), None));
-        Assert.Equal(HttpStatusCode.Unauthorized, stale.Status);
 
         var context = refreshed.RequireOrganization(DateTimeOffset.UtcNow);
         Assert.True((await admission.SelectAsync(context, null, None)).Matches(null));

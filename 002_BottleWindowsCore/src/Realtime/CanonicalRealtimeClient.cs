@@ -106,7 +106,7 @@ public sealed class CanonicalRealtimeClient
             var completed = heartbeat is null
                 ? await Task.WhenAny(pendingReceive)
                 : await Task.WhenAny(pendingReceive, heartbeat);
-            if (heartbeat is not null && ReferenceEquals(completed, heartbeat))
+            if (heartbeat is { IsCompletedSuccessfully: true } && ReferenceEquals(completed, heartbeat))
             {
                 // The heartbeat version is always at least one above the ready frame's version and
                 // always rises. Example: ready says 7, so the heartbeats send 8, 9, 10 and so on.
