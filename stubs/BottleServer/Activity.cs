@@ -1,6 +1,6 @@
 // Stand-in: the activity timeline computed from the stored communications: conversation pages (all
 // accounts or one), a conversation's history, visits and read observations, the communication
-// account catalog, and the cache window of a conversation's messages.
+// account catalog, the cache window of a conversation's messages, and how the user can answer it.
 using System.Globalization;
 using System.Text.Json;
 
@@ -232,6 +232,36 @@ internal static class Activity
         handlers["activity_conversation.visit.open"] = OpenVisit;
         handlers["activity_conversation.read_observation.create"] = ObserveRead;
         handlers["communication_account.list"] = Accounts;
+        handlers["activity_conversation.response_options.read"] = ResponseOptions;
+    }
+
+    /// <summary>
+    /// How the user can answer a conversation: per channel (SMS, email) the thread of its newest
+    /// message, and for email that message to reply to; a route is available when the
+    /// conversation has one and the user may send on it. The default is the channel of the newest
+    /// available route, or "none".
+    /// </summary>
+    private static LockedReply ResponseOptions(LockedCall call)
+    {
+        Views.RequirePermission(call, "communications_read");
+        var conversation = Views.Conversation(call, call.Path["contactConversationId"]);
+        var permissions = call.RequireSession().Permissions;
+        var newest = Views.InScope(call.State, conversation.ContactConversationId, null);
+        var routes = new[] { ("sms", "communications_send_sms"), ("email", "communications_send_email") }.ToDictionary(x => x.Item1, x =>
+        {
+            var latest = newest.FirstOrDefault(c => c.Channel == x.Item1);
+            var route = new Dictionary<string, object?>
+            {
+                ["channel"] = x.Item1, ["available"] = latest is not null && permissions.Contains(x.Item2), ["channelThreadId"] = latest?.ChannelThreadId,
+            };
+            if (x.Item1 == "email") route["sourceCommunicationId"] = latest?.CommunicationId;
+            return route;
+        });
+        var defaultChannel = newest.Select(x => x.Channel).FirstOrDefault(x => routes.TryGetValue(x, out var route) && (bool)route["available"]!) ?? "none";
+        return new LockedReply(200, new
+        {
+            responseOptions = new { contactConversationId = conversation.ContactConversationId, defaultChannel, sms = routes["sms"], email = routes["email"] },
+        }, call.Session);
     }
 
     private static LockedReply List(LockedCall call, string? accountId, string? schema)

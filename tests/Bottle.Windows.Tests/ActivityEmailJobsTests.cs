@@ -61,6 +61,16 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
         var mail = await w.EmailAsync(Sender("brook"), "Broken", "It broke again.");
         var conversation = await w.ConversationAsync(mail.ContactConversationId);
 
+        // Reply offers the email route: the thread and its newest message to answer.
+        using (var response = await w.Executor.ExecuteAsync("activity_conversation.response_options.read",
+            new LockedOperationRequest(new Dictionary<string, string> { ["contactConversationId"] = mail.ContactConversationId }), w.Context, None))
+        {
+            var options = JsonDocument.Parse(response.Bytes!).RootElement.GetProperty("data").GetProperty("responseOptions");
+            var email = options.GetProperty("email");
+            Assert.Equal(("activity_conversation_response_options.v1", "email", true, mail.ChannelThreadId, mail.CommunicationId), (response.Schema, options.GetProperty("defaultChannel").GetString(),
+                email.GetProperty("available").GetBoolean(), email.GetProperty("channelThreadId").GetString(), email.GetProperty("sourceCommunicationId").GetString()));
+        }
+
         await w.Activity.SetPinnedAsync(w.Context, conversation, true, None);
         Assert.Equal(1, (await w.ConversationAsync(mail.ContactConversationId)).PinnedThreadCount);
         await w.Activity.SetPinnedAsync(w.Context, conversation, false, None);
