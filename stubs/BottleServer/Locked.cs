@@ -5,6 +5,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace BottleServer;
 
@@ -78,6 +79,8 @@ internal static class Locked
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private const string JsonType = "application/json; charset=utf-8";
+    /// <summary>The service version the session answers carry, which the settings dialog shows.</summary>
+    private const string BackendVersion = "stand-in-1.0";
 
     /// <summary>Maps every registry operation to its method and path.</summary>
     public static void Map(WebApplication app, StandInState state, IReadOnlyList<LockedOperation> operations,
@@ -93,6 +96,7 @@ internal static class Locked
     private static async Task ServeAsync(HttpContext http, StandInState state, LockedOperation operation, LockedHandler? handler)
     {
         http.Response.Headers.CacheControl = "no-store";
+        if (operation.OperationId.StartsWith("session.", StringComparison.Ordinal)) http.Response.Headers["Bottle-Backend-Version"] = BackendVersion;
         var requestId = StandInState.NewId("req_");
         try
         {
@@ -115,7 +119,7 @@ internal static class Locked
                 if (stored is not null)
                 {
                     if (stored.Fingerprint != fingerprint) throw new LockedError(409, "idempotency_conflict", "The Idempotency-Key was used for another request.");
-                    await WriteAsync(http, stored.Status, stored.Body, stored.ETag);
+                    await WriteAsync(http, stored.Status, Replayed(stored.Body), stored.ETag);
                     return;
                 }
             }
@@ -232,6 +236,14 @@ internal static class Locked
         }
         foreach (var item in reply.Meta ?? new Dictionary<string, object?>()) meta[item.Key] = item.Value;
         return JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?> { ["success"] = true, ["data"] = reply.Data, ["meta"] = meta }, Json);
+    }
+
+    /// <summary>A stored answer as it is replayed: one that tells whether it was replayed says so.</summary>
+    private static byte[]? Replayed(byte[]? body)
+    {
+        if (body is null || JsonNode.Parse(body) is not JsonObject root || root["data"] is not JsonObject data || !data.ContainsKey("replayed")) return body;
+        data["replayed"] = true;
+        return JsonSerializer.SerializeToUtf8Bytes(root, Json);
     }
 
     /// <summary>Writes a JSON answer (none for a null body) with its status and tag.</summary>

@@ -48,7 +48,7 @@ public sealed class StandInOptions
         Environment.GetEnvironmentVariable("BOTTLE_STAND_IN_CERT_DIR") is { Length: > 0 } dir ? dir : "/var/lib/bottle-stand-in";
 
     /// <summary>
-    /// Reads <c>--user ID:NAME</c> and repeated <c>--organization ID:NAME</c> from the command line.
+    /// Reads <c>--user ID:NAME</c> or <c>--user ID:NAME:EMAIL</c> and repeated <c>--organization ID:NAME</c> from the command line.
     /// </summary>
     public static StandInOptions FromArgs(string[] args)
     {
@@ -56,7 +56,7 @@ public sealed class StandInOptions
         var organizations = new List<StandInOrganization>();
         for (var i = 0; i + 1 < args.Length; i++)
         {
-            if (args[i] == "--user") user = Pair(args[++i], (id, name) => new StandInUser(id, name));
+            if (args[i] == "--user") user = Pair(args[++i], (id, name) => name.Split(':', 2) is [var shown, var email] ? new StandInUser(id, shown, email) : new StandInUser(id, name));
             else if (args[i] == "--organization") organizations.Add(Pair(args[++i], (id, name) => new StandInOrganization(id, name)));
         }
         var defaults = new StandInOptions();

@@ -231,8 +231,12 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
         var current = await w.EmailCompose.ReadAsync(w.Context, draftId, None);
         Assert.Equal(updated.ETag, current.ETag);
 
-        var sent = await w.EmailCompose.SendAsync(w.Context, draftId, new LockedEmailDraftSend("none", null), current.ETag!, Key("windows_send_"), None);
+        var sendKey = Key("windows_send_");
+        var sent = await w.EmailCompose.SendAsync(w.Context, draftId, new LockedEmailDraftSend("none", null), current.ETag!, sendKey, None);
         Assert.Equal(inbound.ChannelThreadId, sent.ChannelThreadId);
+        // A send repeated with its key after an unknown outcome is answered as a replay of the first.
+        var again = await w.EmailCompose.SendAsync(w.Context, draftId, new LockedEmailDraftSend("none", null), current.ETag!, sendKey, None);
+        Assert.Equal((false, true, sent.CommunicationId), (sent.Replayed, again.Replayed, again.CommunicationId));
         var messages = await w.EmailRead.ListMessagesAsync(w.Context, inbound.ChannelThreadId, null, null, 50, None);
         Assert.Equal([(sent.CommunicationId, "outbound", 1), (inbound.CommunicationId, "inbound", 0)],
             messages.Messages.Select(x => (x.CommunicationId, x.Direction, x.AttachmentCount)));

@@ -63,14 +63,19 @@ public sealed class SignInSessionTests(StandInFixture standIn) : IClassFixture<S
     }
 
     [Fact]
-    public async Task SigningOutRefusesTheOldBearer()
+    public async Task SigningOutAfterTheSyncsAcceptSendsTheSessionAsStoredAndRefusesTheOldBearer()
     {
         using var http = AppHttp(standIn.OneOrganization);
         var credentials = await SignInAsync(http);
-        var journeys = new LockedProductJourneys(new LockedOperationExecutor(http));
+        var executor = new LockedOperationExecutor(http);
+        var journeys = new LockedProductJourneys(executor);
         var bearer = new ProductBearer(credentials.AccessToken);
+        // The shared sync's accept gives the stored session a new ETag; the one the window held is refused.
+        var accepted = await new LockedSessionAdmissionService(executor).AcceptAsync(credentials, Key("windows_accept_"), None);
+        var stale = await Assert.ThrowsAsync<LockedOperationException>(() => journeys.SessionLogoutAsync(bearer, credentials.ETag, Key("windows_logout_"), None));
+        Assert.Equal(HttpStatusCode.PreconditionFailed, stale.Status);
 
-        using (var logout = await journeys.SessionLogoutAsync(bearer, credentials.ETag, Key("windows_logout_"), None))
+        using (var logout = await journeys.SessionLogoutAsync(bearer, accepted.ETag, Key("windows_logout_"), None))
             Assert.Equal(LockedResponseKind.Empty, logout.Kind);
         var refused = await Assert.ThrowsAsync<LockedOperationException>(() => new LockedNativeSessionService(journeys).ReadAsync(bearer, None));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.Status);

@@ -146,6 +146,9 @@ public sealed partial class WindowsLockedSessionBootstrap
         var journeys = new LockedProductJourneys(new LockedOperationExecutor(_http));
         try
         {
+            // The shared sync's accept rewrites the session and its ETag in the vault only, so
+            // sign-out sends the session as the vault holds it when it has the same owner.
+            if (_vault.Restore(DateTimeOffset.UtcNow) is { } stored && SameOwner(current, stored)) current = stored;
             // A fresh idempotency key makes each sign-out call its own request.
             using var logout = await journeys.SessionLogoutAsync(new Bottle.Windows.Core.Session.ProductBearer(current.AccessToken), current.ETag, "windows_logout_" + Guid.NewGuid().ToString("N"), cancellationToken);
             if (logout.Kind != LockedResponseKind.Empty) throw new Bottle.Windows.Core.Contracts.ContractViolationException("Locked logout acknowledgement is invalid.");
