@@ -80,4 +80,28 @@ public sealed class ConversationDiskCacheTests
             Assert.Equal([Item], restored!.Page.Items);
         }
     });
+
+    [Fact]
+    public Task ALeaseStaysCurrentAcrossAReopenAndASaveUntilTheOwnerChangesOrAWithdrawal() => InFolderAsync(async folder =>
+    {
+        var (disk, runtime) = Open(folder);
+        await using (runtime)
+        {
+            // The window opens a lease, then its persist call opens another under a check of the
+            // window's lease, saves the catalog and a page and reads the catalog back.
+            var first = await runtime.EnsureAsync(None);
+            var second = await disk.OpenCurrentAsync(Owner, Authority, () => true, None, () => disk.IsCurrentEpoch(first));
+            await disk.SaveCurrentCatalogAsync(second, new CurrentConversationCatalog(Account, [Conversation], "12", null, null, Authority), None);
+            await disk.SaveCurrentPageAsync(second, Conversation, Page, null, "latest", None);
+            await disk.ReadCurrentCatalogAsync(second, Account, None);
+            Assert.True(disk.IsCurrentEpoch(first));
+
+            // A withdrawal, then an owner change, make earlier leases stale.
+            await disk.RetireCurrentMessageAsync(second, Item.CommunicationId, None);
+            Assert.False(disk.IsCurrentEpoch(first));
+            var third = await runtime.EnsureAsync(None);
+            await disk.OpenCurrentAsync(Owner with { AuthorizationRevision = "8" }, Authority, () => true, None);
+            Assert.False(disk.IsCurrentEpoch(third));
+        }
+    });
 }

@@ -200,10 +200,11 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
         CancellationToken ct, Func<bool>? currentOperation = null) =>
         Run(() =>
         {
-            // Replacing the owner and authority, then bumping the epoch, invalidates every lease
-            // handed out before this call.
-            Open(); _currentAuthority = authority; _currentOwner = owner; _currentOwnerCheck = currentOwner;
-            _epoch = Math.Max(_epoch, Interlocked.Increment(ref _currentEpoch)); Volatile.Write(ref _currentEpoch, _epoch);
+            // A new owner or authority bumps the epoch, which invalidates every lease handed out
+            // before this call. Another open by the same owner and authority keeps them current.
+            Open(); var changed = _currentOwner != owner || !StringComparer.Ordinal.Equals(_currentAuthority, authority);
+            _currentAuthority = authority; _currentOwner = owner; _currentOwnerCheck = currentOwner;
+            _epoch = Math.Max(_epoch, changed ? Interlocked.Increment(ref _currentEpoch) : Volatile.Read(ref _currentEpoch)); Volatile.Write(ref _currentEpoch, _epoch);
             // The lease captures the current _epoch value, not _currentEpoch. Its ownerCurrent
             // check compares the two live fields and does not use the captured value.
             var lease = new ConversationCacheLease(owner, null, _epoch, null, null, authority,
@@ -244,9 +245,6 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
             // The lease is checked again just before commit, because the owner or session may have
             // changed during the awaited seals.
             Require(lease); ct.ThrowIfCancellationRequested(); tx.Commit();
-            // Each committed change bumps the epoch. Leases taken before the change no longer pass
-            // IsCurrentEpoch, so readers must reopen.
-            Interlocked.Increment(ref _currentEpoch);
             return true;
         }
         finally { tx?.Dispose(); }
