@@ -195,8 +195,8 @@ public sealed partial class WindowsLockedProductWindow : Window {
         _messageSurface.ColumnDefinitions[0].Width = wide ? new GridLength(320) : listVisible ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
         _messageSurface.ColumnDefinitions[1].Width = new GridLength(wide ? 1 : 0);
         _messageSurface.ColumnDefinitions[2].Width = wide || !listVisible ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
-        // The composer is shown only on the "all" and "people" pages.
-        _inlineCompose.Visibility = _workspacePageKey == "all" || _workspacePageKey == "people" ? Visibility.Visible : Visibility.Collapsed;
+        // The composer is shown only on the "all", "people" and "inbox" pages.
+        _inlineCompose.Visibility = _workspacePageKey is "all" or "people" or "inbox" ? Visibility.Visible : Visibility.Collapsed;
         var currentComposeHost = _inlineCompose.Parent as Panel;
         // On the "all" page the composer docks in row 3 of the detail pane; on other pages it sits
         // in row 1 of the workspace grid. An element can have only one parent, so it is removed

@@ -207,7 +207,7 @@ public sealed partial class WindowsLockedProductWindow
 
     /// <summary>
     /// Opens the contact (or company) behind the conversation in Contacts for editing; with
-    /// several parties, choice names the one picked.
+    /// several parties, choice names the one picked, and without it the sole party is edited.
     /// </summary>
     private async Task EditConversationPartyAsync(LockedActivityConversation conversation,
         LockedConversationContactChoice? choice = null)
@@ -215,7 +215,7 @@ public sealed partial class WindowsLockedProductWindow
         try
         {
             SelectPage("people");
-            await _directory.EditConversationContactAsync(conversation, choice);
+            await _directory.EditConversationContactAsync(conversation, choice ?? (conversation.EditableParties is [var sole] ? sole : null));
         }
         catch (Exception error) { await HandleWorkspaceErrorAsync(error, WorkspaceFailureStage.Directory); }
     }

@@ -41,19 +41,19 @@ public sealed partial class WindowsLockedProductWindow : Window
     private readonly CancellationTokenSource _lifetime = new();
     // ---- native activity inbox ----
     private readonly ListView _activityConversations = new() { SelectionMode = ListViewSelectionMode.Single };
-    private readonly ListView _activityItems = new() { SelectionMode = ListViewSelectionMode.None };
+    private readonly ListView _activityItems = new();
     private readonly TextBlock _activityStatus = new() { FontWeight = FontWeights.SemiBold };
     private LockedRevisioned<LockedActivityConversation> _selectedActivityConversation;
     private readonly ComboBox
-        _accounts = new(),
-        _folders = new();
+        _accounts = new() { DisplayMemberPath = "DisplayName" },
+        _folders = new() { DisplayMemberPath = "FolderKey" };
     private readonly ListView
-        _threads = new() { SelectionMode = ListViewSelectionMode.Single },
+        _threads = new() { SelectionMode = ListViewSelectionMode.Single, DisplayMemberPath = "Subject" },
         _messages = new() { SelectionMode = ListViewSelectionMode.Single };
     private readonly TextBlock _disclosedContent = LockedMailPresentation.Create();
     private readonly ListView _attachments = new()
     {
-        SelectionMode = ListViewSelectionMode.None,
+        DisplayMemberPath = "FileName",
     };
 
     private readonly TextBlock _mailStatus = new() { FontWeight = FontWeights.SemiBold };

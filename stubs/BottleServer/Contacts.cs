@@ -217,6 +217,14 @@ internal static class Contacts
         var contact = Find(call.State, session, call.Path["contactId"]);
         call.RequireIfMatch(contact.ETag);
         var created = ChangeEndpoints(call, contact.Endpoints, action);
+        // A new handle links the organization's conversations with that address to the contact.
+        if (contact.Endpoints.FirstOrDefault(x => x.ContactEndpointId == created) is { } handle)
+            foreach (var conversation in call.State.Conversations.Values.Where(x => x.OrganizationId == contact.OrganizationId
+                && x.Counterpart == StandInState.NormalizeAddress(handle.Value) && x.ContactId != contact.ContactId))
+            {
+                conversation.ContactId = contact.ContactId;
+                call.State.Touch(conversation);
+            }
         contact.Revision++;
         contact.UpdatedAt = call.State.Now;
         call.State.CatalogRevision++;

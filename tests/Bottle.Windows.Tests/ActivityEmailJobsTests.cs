@@ -105,6 +105,21 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
     }
 
     [Fact]
+    public async Task EditingAConversationsSolePartyMakesAContactThatTheConversationThenShows()
+    {
+        using var w = await SignInAsync(standIn.OneOrganization);
+        var mail = await w.EmailAsync(Sender("cleo"), "Quote", "Please send a quote.");
+        var party = Assert.Single((await w.ConversationAsync(mail.ContactConversationId)).EditableParties!);
+
+        // As the directory pane saves its prefilled form: the contact, then the party's handle.
+        var created = await new LockedContactAdapter(w.Executor).CreateAsync(w.Context,
+            new LockedContactMutation("", null, null, null) with { DisplayName = party.DisplayName }, Key("windows_contact_"), None);
+        await new LockedContactCatalogMutationService(w.Executor).CreateEndpointAsync(w.Context, created.Contact.ContactId,
+            new(party.Kind, party.Address, "main", true), created.ETag, Key("windows_contact_handle_"), None);
+        Assert.Equal(created.Contact.ContactId, (await w.ConversationAsync(mail.ContactConversationId)).ContactId);
+    }
+
+    [Fact]
     public async Task AMailboxShowsItsFoldersThreadsAndMessages()
     {
         using var w = await SignInAsync(standIn.OneOrganization);

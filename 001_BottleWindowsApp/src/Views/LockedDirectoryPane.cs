@@ -94,19 +94,12 @@ public sealed partial class LockedDirectoryPane : UserControl
         _endpointKind.SelectionChanged += (_, _) => _endpointDirty = true;
         _endpointPrimary.Checked += (_, _) => _endpointDirty = _applyingEndpoint || _endpointPrimary.IsChecked != _company?.Endpoints.FirstOrDefault(x => x.ContactEndpointId == _selectedEndpoint?.ContactEndpointId)?.IsPrimary;
         _endpointPrimary.Unchecked += (_, _) => _endpointDirty = _applyingEndpoint || _endpointPrimary.IsChecked != _company?.Endpoints.FirstOrDefault(x => x.ContactEndpointId == _selectedEndpoint?.ContactEndpointId)?.IsPrimary;
-        _companies.SelectionChanged += async (_, _) =>
-        {
-            if (_companies.SelectedItem is LockedContactCompany company)
-                await RunAsync(() => SelectCompanyAsync(company.ContactCompanyId));
-        };
-        _companyEndpoints.SelectionChanged += (_, _) =>
-        {
-            if (!_suppressSelection) ShowEndpoint(_companyEndpoints.SelectedItem is ListViewItem { Tag: LockedContactEndpoint endpoint } ? endpoint : null);
-        };
-        _newEndpoint.Click += (_, _) => { ShowEndpoint(null); UpdateEnabled(); };
-        _saveEndpoint.Click += async (_, _) => await RunAsync(SaveCompanyEndpointAsync);
-        _unlinkEndpoint.Click += async (_, _) => await RunAsync(UnlinkSelectedEndpointAsync);
-        _composeEndpoint.Click += async (_, _) => await RunAsync(ComposeCompanyEndpointAsync);
+        _companies.SelectionChanged += OnCompanySelectionChanged;
+        _companyEndpoints.SelectionChanged += OnCompanyEndpointSelectionChanged;
+        _newEndpoint.Click += OnNewEndpointClick;
+        _saveEndpoint.Click += OnSaveEndpointClick;
+        _unlinkEndpoint.Click += OnUnlinkEndpointClick;
+        _composeEndpoint.Click += OnComposeEndpointClick;
         var companyPanel = new StackPanel { Spacing = 10 };
         foreach (var item in new UIElement[] { _companyQuery, Action("Search Companies", LoadCompaniesAsync), _companies,
             _companyTitle, Action("Reload Company handles", RetryCurrentCompanyAsync), _companyEndpoints, _composeEndpoint,
