@@ -77,15 +77,16 @@ public sealed class LockedActivityShellDataSource : IShellConversationDataSource
         // Same rule as for email threads: a non-numeric revision aborts the whole page conversion.
         if (!long.TryParse(value.Revision, out var revision)) throw new ContractViolationException("Conversation revision is invalid.");
         var latest = value.LatestActivity;
+        var channel = Channel(latest.Channel);
         return new ActivityConversation(
             value.ContactConversationId,
             _context.OrganizationId,
             new ActivitySubject(value.IsUnresolvedParty ? "unresolved" : "contact", null, null, value.DisplayName),
-            [latest.Channel],
-            new LatestActivity(latest.CommunicationId, latest.Channel, latest.Direction, latest.OccurredAt, latest.Preview, Route(latest)),
+            [channel],
+            new LatestActivity(latest.CommunicationId, channel, latest.Direction, latest.OccurredAt, latest.Preview, Route(latest)),
             new ConversationReadState(value.UnreadThreadCount, 0, null, null, null),
             value.NeedsReplyThreadCount > 0,
-            new ActivityTarget(latest.Channel, latest.CommunicationAccountId, latest.ChannelThreadId, latest.CommunicationId),
+            new ActivityTarget(channel, latest.CommunicationAccountId, latest.ChannelThreadId, latest.CommunicationId),
             value.UpdatedAt.ToUniversalTime().ToString("O"),
             revision);
     }
@@ -102,7 +103,7 @@ public sealed class LockedActivityShellDataSource : IShellConversationDataSource
             _context.OrganizationId,
             conversation.Subject.ContactId,
             value.CommunicationId,
-            value.Channel,
+            Channel(value.Channel),
             "communication",
             value.Direction,
             value.OccurredAt,
@@ -114,6 +115,17 @@ public sealed class LockedActivityShellDataSource : IShellConversationDataSource
             null,
             new ActivityReadState(read, null, null));
     }
+
+    /// <summary>
+    /// The restricted feed names calls "voice" and notes "internal"; the shell names them
+    /// "voice_history" and "internal_chat". Email and SMS keep their names.
+    /// </summary>
+    private static string Channel(string value) => value switch
+    {
+        "voice" => "voice_history",
+        "internal" => "internal_chat",
+        _ => value
+    };
 
     /// <summary>
     /// Any direction other than "inbound" maps to "sending".
