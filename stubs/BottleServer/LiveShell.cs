@@ -288,6 +288,12 @@ internal static partial class LiveShell
             features.Add("aiSummaries");
             permissions.AddRange(["communication:summary:read", "communication:summary:request"]);
         }
+        if (C("omnichannel_notifications"))
+        {
+            capabilities.AddRange(["notifications.v1", "omnichannel_notifications"]);
+            features.Add("omnichannelNotifications");
+            permissions.AddRange(["notification:read", "notification:preferences:write"]);
+        }
         return (capabilities.ToArray(), permissions.ToArray(), features.ToArray());
     }
 }

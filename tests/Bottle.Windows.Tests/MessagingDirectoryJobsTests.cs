@@ -1,5 +1,4 @@
 using Bottle.Windows.Core.Api;
-using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
 using static Bottle.Windows.Tests.StandIn;
 using static Bottle.Windows.Tests.MessagingStandIn;
@@ -120,8 +119,10 @@ public sealed class MessagingDirectoryJobsTests
         var alice = await standIn.SignInAsync(Alice);
         var bruno = await standIn.SignInAsync(Bruno);
         var settings = new LockedSettingsService(alice.Executor);
-        var center = new LockedNotificationCenterService(new LockedProductJourneys(alice.Executor), new ScopedResponseCache());
-        var context = NotificationContext(alice);
+        // Alice's notification center and crew chat as the live shell runs them after its own sign-in.
+        using var shell = await LiveShellHarness.SignInAsync(standIn.Host);
+        var center = new LockedNotificationCenterService(new LockedProductJourneys(new LockedOperationExecutor(shell.Http)), shell.Cache);
+        var context = shell.Context;
         var sent = await new LockedInternalChatService(bruno.Executor).CreateThreadAsync(bruno.Context, "user", Alice.UserId, "Gate code is 4411", [], Key("windows_chat_thread_"), None);
         await standIn.InboundAsync(new { kind = "sms", from = "+15550100999", to = Number, text = "Running late" });
 
@@ -129,6 +130,8 @@ public sealed class MessagingDirectoryJobsTests
         var item = Assert.Single(page.Items);
         Assert.Equal((1, sent.Thread.ThreadId, sent.InitialMessage.MessageId), (page.UnseenCount, item.Target.Id, item.Target.ActivityId));
         Assert.Equal("read", (await center.MarkReadAsync(context, item.Id, Key("windows_notification_read_"), None)).State);
+        var opened = await new LockedInternalChatService(new LockedOperationExecutor(shell.Http)).ListMessagesAsync(context, item.Target.Id, null!, None);
+        Assert.Equal(item.Target.ActivityId, Assert.Single(opened.Items).MessageId);
         Assert.Equal(0, (await center.ListPageAsync(context, "unread", null, None)).UnseenCount);
 
         var preferences = await settings.ReadNotificationPreferencesAsync(alice.Context, None);
@@ -245,11 +248,4 @@ public sealed class MessagingDirectoryJobsTests
         }
         catch (Microsoft.Data.Sqlite.SqliteException) { return null; }
     }
-
-    /// <summary>The organization context the live shell's notification center runs with, for the signed-in member.</summary>
-    private static AuthorizedOrganizationContext NotificationContext(Workspace member) =>
-        ProductSessionGate.RequireCommunications(new ProductSession(new ProductBearer(member.Credentials.AccessToken), member.Context.UserId,
-            member.Context.OrganizationId, new HashSet<string> { "communications.v1", "omnichannel_notifications" }, (long)member.Context.AuthorizationRevision,
-            "cache_generation_0001", member.Context.ExpiresAt, new HashSet<string>(), new HashSet<string> { "omnichannelNotifications" }),
-            member.Context.OrganizationId, DateTimeOffset.UtcNow);
 }

@@ -68,6 +68,16 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                     Key("notification_read"),
                     cancellationToken);
             }
+            // An internal-chat notification targets a crew chat thread, not a customer
+            // conversation: its thread opens in the crew chat.
+            if (selected.Source.Target.Kind == "internal_thread")
+            {
+                await OpenThreadAsync(selected.Source.Target.Id, "Crew conversation", cancellationToken);
+                await RefreshNotificationsAsync(cancellationToken);
+                NotificationStatus = "Notification opened at its authorized Bottle message.";
+                ActionStatus = "Notification opened at its authorized Bottle message.";
+                return;
+            }
             // If the target is not among the loaded conversations, the list is reloaded once and
             // searched again. A second miss counts as an authorization or contract failure.
             var target = FindNotificationConversation(route);
