@@ -1,7 +1,7 @@
 // Stand-in: the live shell's call detail and transcript disclosure for stored calls and
 // voicemails, and email thread digests: an extractive digest computed from the thread's stored
 // messages (headline from the subject, state and open questions from the newest messages, each
-// claim anchored to the bytes it came from).
+// claim anchored to the bytes it came from), prepared again as each message of the thread is stored.
 using System.Globalization;
 using System.Text;
 
@@ -30,6 +30,12 @@ internal static partial class LiveShell
 
     private static void MapVoice(WebApplication app, StandInState state)
     {
+        // The service prepares a thread's digest itself from the thread's messages; a read finds it ready.
+        state.CommunicationStored += communication =>
+        {
+            if (communication.Kind == "email") PrepareDigest(state, state.Threads[communication.ChannelThreadId]);
+        };
+
         Route(app, state, "GET", "/api/v2/communications/{communicationId}/call", call =>
         {
             RequireLive(call, "voice:transcript:read");
@@ -132,10 +138,7 @@ internal static partial class LiveShell
         {
             RequireLive(call, "communication:summary:request");
             var thread = DigestThread(call);
-            var (_, sha, _, _) = DigestInput(call.State, thread);
-            var digest = new LiveDigest { ArtifactId = StandInState.NewId("dig_"), ThreadId = thread.ChannelThreadId, Sha256 = sha, GeneratedAt = call.State.Now };
-            call.State.LiveDigests[thread.ChannelThreadId] = digest;
-            return DigestReply(call, thread, digest, null);
+            return DigestReply(call, thread, PrepareDigest(call.State, thread), null);
         });
 
         Route(app, state, "DELETE", "/api/v2/email-threads/{threadId}/digest", call =>
@@ -147,6 +150,14 @@ internal static partial class LiveShell
             return DigestReply(call, thread, null, [digest.ArtifactId]);
         });
     }
+
+    /// <summary>A new digest of the thread, from its messages as they stand, replacing any earlier one.</summary>
+    private static LiveDigest PrepareDigest(StandInState state, StoredThread thread) =>
+        state.LiveDigests[thread.ChannelThreadId] = new LiveDigest
+        {
+            ArtifactId = StandInState.NewId("dig_"), ThreadId = thread.ChannelThreadId,
+            Sha256 = DigestInput(state, thread).Sha256, GeneratedAt = state.Now,
+        };
 
     private static string TranscriptPath(StoredCommunication communication) =>
         $"/api/v2/communications/{communication.CommunicationId}/transcript?communicationRevision={(long)communication.Revision}&transcriptVersion=1";

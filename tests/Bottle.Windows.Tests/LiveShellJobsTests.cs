@@ -144,21 +144,27 @@ public sealed class LiveShellJobsTests(LiveShellFixture standIn) : IClassFixture
             kind = "call", from = "+15550002222", to = "+15559990000", transcript = "Hi, this is Sam about the invoice.",
             recording = new { contentType = "audio/mpeg", contentBase64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }), durationSeconds = 42 },
         });
-        var detail = await live.Voice.GetCallAsync(context, call.CommunicationId, None);
+        // The call row as the shell's conversation source reads it, then its disclosure.
+        var row = Assert.Single((await new LockedActivityService(new LockedOperationExecutor(live.Http)).ListActivityAsync(context, call.ContactConversationId, null, None)).Items);
+        var detail = await live.Voice.GetCallAsync(context, row.CommunicationId, None);
         Assert.Equal(("available", 42_000L), (detail.Transcript.State, detail.Call.DurationMs));
         Assert.Equal("Hi, this is Sam about the invoice.", await live.Voice.GetTranscriptAsync(context, detail, None));
 
+        var sender = Unique("sam") + "@customer.example";
         var email = await live.ReceiveAsync(new
         {
-            kind = "email", from = Unique("sam") + "@customer.example", fromName = "Sam", to = "support@stand-in.example",
+            kind = "email", from = sender, fromName = "Sam", to = "support@stand-in.example",
             subject = "Invoice 7", text = "The invoice total looks wrong. Can you check it?",
         });
-        var none = await live.Digest.GetAsync(context, email.ChannelThreadId, null!, None);
-        Assert.Equal("notGenerated", none.State);
-        var ready = await live.Digest.RequestAsync(context, email.ChannelThreadId, Key("windows_digest_"), none.Source, None);
+        // The shell only reads digests: the first refresh finds one the service prepared itself.
+        var ready = await live.Digest.GetAsync(context, email.ChannelThreadId, null!, None);
         Assert.Equal(("ready", "Invoice 7", "Can you check it?"), (ready.State, ready.Digest.Headline, Assert.Single(ready.OpenQuestions!)));
-        var deleted = await live.Digest.DeleteAsync(context, email.ChannelThreadId, Key("windows_digest_"), ready.Source, None);
-        Assert.Equal([ready.Id], deleted.DeletedArtifactIds);
+        await live.ReceiveAsync(new { kind = "email", from = sender, fromName = "Sam", to = "support@stand-in.example", subject = "Re: Invoice 7", text = "It says 90. Is tax included?" });
+        var again = await live.Digest.GetAsync(context, email.ChannelThreadId, ready.Source, None);
+        Assert.Equal(("ready", "Latest from Sam: It says 90. Is tax included?", "Is tax included?"), (again.State, again.Digest.CurrentState, Assert.Single(again.OpenQuestions!)));
+        var deleted = await live.Digest.DeleteAsync(context, email.ChannelThreadId, Key("windows_digest_"), again.Source, None);
+        Assert.Equal([again.Id], deleted.DeletedArtifactIds);
+        Assert.Equal("ready", (await live.Digest.RequestAsync(context, email.ChannelThreadId, Key("windows_digest_"), deleted.Source, None)).State);
     }
 
     [Fact]
