@@ -122,11 +122,11 @@ internal static class Views
     public static string Disposition(StoredConversation conversation, string? accountId) =>
         conversation.Dispositions.TryGetValue(accountId ?? "all", out var value) ? value : "active";
 
-    private static object Party(StoredConversation conversation)
+    private static object Party(StandInState state, StoredConversation conversation)
     {
         var name = conversation.CounterpartName;
         if (conversation.ContactId is { } contactId)
-            return new { kind = "contact", contact = new { contactId, displayName = name ?? conversation.Counterpart } };
+            return new { kind = "contact", contact = new { contactId, displayName = LiveShell.ContactName(state, conversation) ?? name ?? conversation.Counterpart } };
         if (conversation.Counterpart.Contains('@'))
             return new Dictionary<string, object?>
             {
@@ -160,7 +160,7 @@ internal static class Views
             ["needsReplyThreadCount"] = threads.Count(x => x.Workflow == "needs_reply"),
             ["pinnedThreadCount"] = threads.Count(x => x.Pinned),
             ["scope"] = Scope(accountId),
-            ["party"] = Party(conversation),
+            ["party"] = Party(state, conversation),
             ["latestActivity"] = Activity(state, communications[0]),
         };
     }

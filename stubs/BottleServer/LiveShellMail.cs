@@ -63,7 +63,7 @@ public sealed partial class StandInState
 
 internal static partial class LiveShell
 {
-    private static string? ContactName(StandInState state, StoredConversation conversation) =>
+    internal static string? ContactName(StandInState state, StoredConversation conversation) =>
         conversation.ContactId is { } id && state.Contacts.TryGetValue(id, out var contact) ? contact.DisplayName : null;
 
     private static readonly Regex UnsafeHtml = new(

@@ -111,12 +111,14 @@ public sealed class ActivityEmailJobsTests(StandInFixture standIn) : IClassFixtu
         var mail = await w.EmailAsync(Sender("cleo"), "Quote", "Please send a quote.");
         var party = Assert.Single((await w.ConversationAsync(mail.ContactConversationId)).EditableParties!);
 
-        // As the directory pane saves its prefilled form: the contact, then the party's handle.
+        // As the directory pane saves its prefilled form, renamed by the user: the contact, then the party's handle.
         var created = await new LockedContactAdapter(w.Executor).CreateAsync(w.Context,
-            new LockedContactMutation("", null, null, null) with { DisplayName = party.DisplayName }, Key("windows_contact_"), None);
+            new LockedContactMutation("", null, null, null) with { DisplayName = "Jonas Berg" }, Key("windows_contact_"), None);
         await new LockedContactCatalogMutationService(w.Executor).CreateEndpointAsync(w.Context, created.Contact.ContactId,
             new(party.Kind, party.Address, "main", true), created.ETag, Key("windows_contact_handle_"), None);
-        Assert.Equal(created.Contact.ContactId, (await w.ConversationAsync(mail.ContactConversationId)).ContactId);
+        var linked = await w.ConversationAsync(mail.ContactConversationId);
+        Assert.Equal((created.Contact.ContactId, "Jonas Berg"), (linked.ContactId, linked.DisplayName));
+        Assert.Equal("Jonas Berg", (await w.Activity.ReadAsync(w.Context, mail.ContactConversationId, None)).Value.DisplayName);
     }
 
     [Fact]
