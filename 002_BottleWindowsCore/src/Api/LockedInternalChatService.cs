@@ -251,17 +251,7 @@ public sealed partial class LockedInternalChatService
         RequireId(threadId);
         RequireIdempotency(idempotencyKey);
         ValidateText(text);
-        // Up to 20 mentions are allowed, with no duplicates. Each one must then pass the same id
-        // rule as a thread id.
-        if (mentionUserIds.Count > 20 || mentionUserIds.Distinct(StringComparer.Ordinal).Count() != mentionUserIds.Count)
-        {
-            throw new ContractViolationException("Internal-chat mentions are invalid.");
-        }
-
-        foreach (var mentionUserId in mentionUserIds)
-        {
-            RequireId(mentionUserId);
-        }
+        RequireMentions(mentionUserIds);
 
         try
         {
@@ -315,15 +305,7 @@ public sealed partial class LockedInternalChatService
         RequireId(recipientId);
         RequireIdempotency(idempotencyKey);
         ValidateText(initialMessage);
-        if (mentionUserIds.Count > 20 || mentionUserIds.Distinct(StringComparer.Ordinal).Count() != mentionUserIds.Count)
-        {
-            throw new ContractViolationException("Internal-chat mentions are invalid.");
-        }
-
-        foreach (var mentionUserId in mentionUserIds)
-        {
-            RequireId(mentionUserId);
-        }
+        RequireMentions(mentionUserIds);
 
         try
         {
@@ -485,6 +467,21 @@ public sealed partial class LockedInternalChatService
             || write && !context.Permissions.Contains("internal_chat_write"))
         {
             throw new SessionGateException("Internal-chat authorization is unavailable.");
+        }
+    }
+
+    private static void RequireMentions(IReadOnlyList<string> mentionUserIds)
+    {
+        // Up to 20 mentions are allowed, with no duplicates. Each one must then pass the same id
+        // rule as a thread id.
+        if (mentionUserIds.Count > 20 || mentionUserIds.Distinct(StringComparer.Ordinal).Count() != mentionUserIds.Count)
+        {
+            throw new ContractViolationException("Internal-chat mentions are invalid.");
+        }
+
+        foreach (var mentionUserId in mentionUserIds)
+        {
+            RequireId(mentionUserId);
         }
     }
 
