@@ -157,8 +157,16 @@ public sealed partial class WindowsLockedSessionBootstrap
         {
             // Local data is purged even when the sign-out call fails or returns an invalid
             // acknowledgement.
-            _vault.Purge();
-            global::Windows.Storage.ApplicationData.Current.LocalSettings.Values.Remove(RefreshIntentKey);
+            await _sessionMutation.WaitAsync();
+            try
+            {
+                _vault.Purge();
+                global::Windows.Storage.ApplicationData.Current.LocalSettings.Values.Remove(RefreshIntentKey);
+            }
+            finally
+            {
+                _sessionMutation.Release();
+            }
         }
     }
 
