@@ -249,6 +249,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             InternalChatStatus = "Thread outcome is unknown. Select the same recipient to retry with the original key.";
         }
+        catch (SessionGateException) { PurgeDirectoryUi("Crew authorization changed. Sign in again."); }
         catch (Exception) { InternalChatStatus = "Internal conversation is unavailable."; }
     }
 
@@ -263,11 +264,17 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // The next page number is computed before the await but stored only once the page has
             // been applied.
             int nextPage = _internalMessagePage + 1;
+            string threadId = _internalThreadId;
+            string? cursor = _internalMessageCursor;
             LockedCursorPage<LockedChatMessage> page = await _internalChat.ListMessagesAsync(
                 _organizationContext,
-                _internalThreadId,
-                _internalMessageCursor,
+                threadId,
+                cursor,
                 cancellationToken);
+            if (_internalThreadId != threadId || _internalMessageCursor != cursor || _organizationContext is null)
+            {
+                return;
+            }
             // Message ids already on screen are collected so an overlapping or repeated page adds
             // no duplicate rows; ordinal comparison matches the id dictionaries used elsewhere in
             // this class.
