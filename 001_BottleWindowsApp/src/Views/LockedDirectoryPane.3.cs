@@ -80,7 +80,7 @@ public sealed partial class LockedDirectoryPane : UserControl
             else
             {
                 _tabs.SelectedIndex = 0;
-                if ((choice?.ContactId ?? conversation.ContactId) is string contactId)
+                if ((choice is null ? conversation.ContactId : choice.ContactId) is string contactId)
                     await SelectContactAsync(contactId);
                 else if (choice is null)
                     _status.Text = "No editable correspondent was returned. Refresh and retry.";
