@@ -35,7 +35,7 @@ public sealed partial class WindowsLockedProductWindow : Window
         internal bool CacheCurrent() => AnyCurrent() && (cacheLease==null||product._runtime.CurrentCacheEpoch(cacheLease));
         internal bool LiveCurrent() => CacheCurrent() && product._runtime.CanReadCurrentWindows;
         internal bool ScopeCurrent() => !product._lifetime.IsCancellationRequested && product._activityScopeAccount==account;
-        internal bool CachePartCurrent(CatalogRenderedPage part) => !product._runtime.CurrentCacheEpoch(part.Admission);
+        internal bool CachePartCurrent(CatalogRenderedPage part) => product._runtime.CurrentCacheEpoch(part.Admission);
         internal bool RetainedIsOutside(LockedActivityConversation x) => x.ScopeAccountId!=account;
         internal bool RetainedIsAnchor(LockedActivityConversation x) => x.ActivityConversationProjectionId==retained.ActivityConversationProjectionId;
         internal bool RetainedIsRefresh(LockedActivityConversation x) => x.ActivityConversationProjectionId!=retained.ActivityConversationProjectionId;
