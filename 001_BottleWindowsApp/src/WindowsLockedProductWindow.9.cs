@@ -295,15 +295,25 @@ public sealed partial class WindowsLockedProductWindow : Window
         var requestCenter = _activityNewerCursor is null
             ? null
             : front.CommunicationId;
-        var page = await _runtime.ConversationCache.ReadAsync(
-            selected.Value.ContactConversationId, null, requestCenter,
-            "refresh", _lifetime.Token, selected.Value.ScopeAccountId);
-        if (epoch != _activityEpoch || token != _activityNavigationToken ||
-            !_runtime.IsReady || _lifetime.IsCancellationRequested)
-            return;
-        ApplyActivityHistory(page, "refresh");
-        if (page.ReaderAnchorInvalidated)
-            ScrollActivityToLatest();
+        try
+        {
+            var page = await _runtime.ConversationCache.ReadAsync(
+                selected.Value.ContactConversationId, null, requestCenter,
+                "refresh", _lifetime.Token, selected.Value.ScopeAccountId);
+            if (epoch != _activityEpoch || token != _activityNavigationToken ||
+                !_runtime.IsReady || _lifetime.IsCancellationRequested)
+                return;
+            ApplyActivityHistory(page, "refresh");
+            if (page.ReaderAnchorInvalidated)
+                ScrollActivityToLatest();
+        }
+        catch (Exception ex)
+        {
+            if (epoch != _activityEpoch || token != _activityNavigationToken ||
+                _lifetime.IsCancellationRequested)
+                return;
+            await HandleAsync(ex, _activityStatus, "History could not be loaded. Please retry.");
+        }
     }
 
     private async Task LoadMoreMailThreadsAsync()
