@@ -133,7 +133,7 @@ public sealed class LockedEmailReadAdapter
 
     private static LockedEmailMessageSummary Message(JsonElement x) => new(Text(x, "communicationId"),
         Text(x, "channelThreadId"), Text(x, "communicationAccountId"), Text(x, "contactConversationId"),
-        Text(x, "direction"), Text(x, "contentState"), Text(x, "preview"), Revision(x, "revision"),
+        Text(x, "direction"), Text(x, "contentState"), OptionalText(x, "preview"), Revision(x, "revision"),
         Time(x, "occurredAt"), Int(x, "attachmentCount"));
 
     internal static void RequirePermission(LockedOrganizationContext context, string permission)
