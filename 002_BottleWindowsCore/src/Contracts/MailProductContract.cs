@@ -73,7 +73,7 @@ public static class MailProductContract
     {
         if (value.DraftId != draftId || value.AttachmentId.Length == 0 ||
             value.Ordinal is < 0 or > 24 || value.SizeBytes is < 0 or > MaximumAttachmentBytes ||
-            value.Sha256.Length != 64 ||
+            value.Sha256?.Length != 64 ||
             value.UploadState is not ("staged" or "uploaded" or "finalized" or "removed") ||
             value.ScanState is not ("pending" or "clean" or "quarantined" or "rejected" or "failed") ||
             value.ReleaseState is not ("blocked" or "released") ||
