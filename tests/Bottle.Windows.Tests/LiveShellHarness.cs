@@ -102,13 +102,14 @@ internal sealed class LiveShellHarness : IDisposable
         return harness;
     }
 
-    /// <summary>The canonical realtime client as the composition builds it.</summary>
-    public CanonicalRealtimeClient NewRealtimeClient() => new(
+    /// <summary>The canonical realtime client as the composition builds it; a test may wrap its socket and pace its reconnects.</summary>
+    public CanonicalRealtimeClient NewRealtimeClient(Func<IRealtimeSocket>? socket = null, IRealtimeDelay? delay = null) => new(
         Realtime,
         new CanonicalCatchupCoordinator(Realtime, Reads, Cache),
         new ConvergingAllProjection(new CommunicationsConvergence(Cache), Reads),
         Cache,
-        () => new SystemRealtimeSocket());
+        socket ?? (() => new SystemRealtimeSocket()),
+        delay);
 
     /// <summary>Mail, SMS or a call arriving from outside, through the stand-in's inbound endpoint.</summary>
     public Task<Delivered> ReceiveAsync(object message) => StandIn.InboundAsync(Host, message);

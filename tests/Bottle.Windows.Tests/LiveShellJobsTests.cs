@@ -1,6 +1,7 @@
 using System.Net;
 using Bottle.Windows.Core.Api;
 using Bottle.Windows.Core.Contracts;
+using Bottle.Windows.Core.Realtime;
 using Bottle.Windows.Core.Session;
 using Bottle.Windows.Core.State;
 using static Bottle.Windows.Tests.LiveShellHarness;
@@ -53,6 +54,44 @@ public sealed class LiveShellJobsTests(LiveShellFixture standIn) : IClassFixture
 
         stop.Cancel();
         try { await running; } catch (OperationCanceledException) { }
+    }
+
+    [Fact]
+    public async Task RealtimeReconnectsAfterEveryDropOfAConnectionThatWasReady()
+    {
+        using var live = await SignInAsync(standIn.Host);
+        using var stop = new CancellationTokenSource();
+        var connections = 0;
+        // Every connection reaches ready and then drops; the seventh is the end of the test.
+        var client = live.NewRealtimeClient(() =>
+        {
+            if (++connections == 7) stop.Cancel();
+            return new DroppedAfterReady(new SystemRealtimeSocket());
+        }, new NoPause());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.RunAsync(live.Context, "1.0.0", stop.Token).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.Equal(7, connections);
+    }
+
+    private sealed class NoPause : IRealtimeDelay
+    {
+        public Task WaitAsync(TimeSpan delay, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    /// <summary>A socket whose transport closes right after the server's ready frame.</summary>
+    private sealed class DroppedAfterReady(IRealtimeSocket socket) : IRealtimeSocket
+    {
+        private bool _ready;
+        public Task ConnectAsync(Uri uri, CancellationToken cancellationToken) => socket.ConnectAsync(uri, cancellationToken);
+        public Task SendTextAsync(byte[] utf8, CancellationToken cancellationToken) => socket.SendTextAsync(utf8, cancellationToken);
+        public async Task<byte[]> ReceiveTextAsync(CancellationToken cancellationToken)
+        {
+            if (_ready) return null!;
+            var frame = await socket.ReceiveTextAsync(cancellationToken);
+            _ready = frame is not null && System.Text.Encoding.UTF8.GetString(frame).Contains("\"receiver.ready\"");
+            return frame!;
+        }
+        public Task CloseAsync(CancellationToken cancellationToken) => socket.CloseAsync(cancellationToken);
+        public ValueTask DisposeAsync() => socket.DisposeAsync();
     }
 
     [Fact]

@@ -26,6 +26,7 @@ public sealed class CanonicalRealtimeClient
     private NotificationCenterConvergence? _notificationCenter;
     private readonly HashSet<string> _eventIds = new(StringComparer.Ordinal);
     private readonly Dictionary<string, long> _resourceSequences = new(StringComparer.Ordinal);
+    private bool _connectionReady;
 
     public CanonicalRealtimeClient(RealtimeApiService api, CanonicalCatchupCoordinator catchup, ConvergingAllProjection allProjection, ScopedResponseCache cache,
         Func<IRealtimeSocket> socketFactory, IRealtimeDelay? delay = null, IRealtimeLog? log = null, ComposePresenceConvergence? composePresence = null,
@@ -49,13 +50,15 @@ public sealed class CanonicalRealtimeClient
         try
         {
             var attempt = 1;
-            // Six connection attempts in all. A connection that ends normally (cancellation)
+            // Six consecutive connection attempts that never reach ready. A connection that reached
+            // ready starts the count again. A connection that ends normally (cancellation)
             // returns without retrying, and the sixth failed attempt throws instead of waiting
             // again.
             while (attempt <= 6)
             {
                 var shouldReconnect = await RunConnectionAsync(context, appVersion, cancellationToken);
                 if (!shouldReconnect) return;
+                if (_connectionReady) attempt = 1;
                 _log?.Record("realtime_reconnect", 0, attempt);
                 if (attempt == 6) throw new BottleTransportException("reconnect_exhausted", false);
                 // Delay is 2^(attempt-1) seconds, capped at 16, plus 0–2 seconds of jitter, then
@@ -82,6 +85,7 @@ public sealed class CanonicalRealtimeClient
         // Presence is cleared at the start of every connection, because presence from an earlier
         // socket cannot be trusted after a reconnect.
         _composePresence.Purge();
+        _connectionReady = false;
         var ticket = await _api.IssueTicketAsync(context, appVersion, cancellationToken);
         await using var socket = _socketFactory();
         await socket.ConnectAsync(ticket.WebsocketUrl, cancellationToken);
@@ -133,6 +137,7 @@ public sealed class CanonicalRealtimeClient
                         ready = Decode<ReceiverReadyFrame>(frame);
                         ValidateReady(ready);
                         signalVersion = ready.SignalVersion;
+                        _connectionReady = true;
                         break;
                     case "receiver.catchup_required":
                         if (ready is null) throw new ContractViolationException("Catch-up preceded ready.");
