@@ -289,6 +289,14 @@ public sealed class LockedRealtimeCoordinator(
                     // filter in ConnectAsync then turns that cancellation into a
                     // SessionGateException, because _reauthorizationObserved is already set.
                     connection.Cancel();
+                    if (frame.Type == "sync.resync_required")
+                    {
+                        await ResyncAsync(frame, CancellationToken.None);
+                    }
+                    if (frame.Type == "authorization.scope_revoked")
+                    {
+                        await cache.PurgeAsync(CancellationToken.None);
+                    }
                     throw new SessionGateException(
                         "Realtime authority requires fresh session authorization.");
                 }
