@@ -195,7 +195,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
         var next = job with { OlderCursor = page.OlderCursor, VerifierHash = System.Security.Cryptography.SHA256.HashData(handoff) };
         // No bodies are saved. Passing the source purpose makes SavePageCore demand current
         // witnesses for that source window and its items.
-        return await SavePageCore(lease, conversation.ContactConversationId, page, [], window, conversation.ContactConversationId+":"+next.TargetPurpose, ct, null, true, next, cursor, job.SourcePurpose);
+        return await SavePageCore(lease, conversation.ContactConversationId, page, [], window, next.TargetPurpose, ct, null, true, next, cursor, job.SourcePurpose);
     }, ct);
 
     private static string Cursor(LocalBoundary value)
@@ -299,6 +299,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
             var wr=Rows("SELECT payload FROM records WHERE ns=$0 AND kind='window' AND id=$1",null,lease.Owner.Namespace,id).FirstOrDefault();
             if(wr is null || lease.CanonicalGeneration is null && !HasCurrentWitness(lease, "window", id)) return null;
             var window=await Unseal<ConversationCacheWindow>((byte[])wr[0],$"{lease.Owner.Namespace}:window:{id}",ct);
+            Require(lease); if (lease.CurrentAuthority is not null && window.CurrentAuthority != lease.CurrentAuthority) return null;
             // The anchor must be a member of the window's current range. Its stored time becomes
             // the paging boundary.
             var member=Rows("SELECT r.time FROM records r JOIN members m ON r.ns=m.ns AND r.id=m.message WHERE r.ns=$0 AND r.kind='message' AND r.id=$1 AND m.conversation=$2 AND m.range_id=$3",null,lease.Owner.Namespace,anchor,conversation,purpose+":"+window.RangeId).FirstOrDefault();
