@@ -150,6 +150,7 @@ public sealed class NotificationCenterConvergence
     private INotificationCenterService _service;
     private readonly SemaphoreSlim _refresh = new(1, 1);
     private long _lastChangeSequence;
+    private long _purgeEpoch;
 
     public NotificationCenterConvergence(INotificationCenterService service) => _service = service;
 
@@ -171,11 +172,15 @@ public sealed class NotificationCenterConvergence
             // advances the recorded sequence.
             if (changeSequence > 0 && changeSequence <= _lastChangeSequence)
                 return null;
+            var epoch = Interlocked.Read(ref _purgeEpoch);
             var page = await _service.ListPageAsync(context, "all", null, cancellationToken);
             // The unseen count may differ from the number of unread items only when more pages
             // exist; on a complete single page they must agree.
             if (page.UnseenCount != page.Items.Count(item => item.State == "unread") && page.NextCursor is null)
                 throw new ContractViolationException("Notification count did not converge with its complete first page.");
+            // A purge during the page request discards the result; it belongs to the purged scope.
+            if (epoch != Interlocked.Read(ref _purgeEpoch))
+                return null;
             _lastChangeSequence = Math.Max(_lastChangeSequence, changeSequence);
             var snapshot = new NotificationCenterSnapshot(page.Items, page.UnseenCount, _lastChangeSequence);
             Changed?.Invoke(snapshot);
@@ -189,6 +194,7 @@ public sealed class NotificationCenterConvergence
 
     public void Purge()
     {
+        Interlocked.Increment(ref _purgeEpoch);
         _lastChangeSequence = 0;
         Changed?.Invoke(new NotificationCenterSnapshot(Array.Empty<NotificationCenterItem>(), 0, 0, true));
     }
