@@ -268,7 +268,7 @@ public sealed class LockedSharedCacheService
         }
         else throw new ContractViolationException("Resolved type has no admitted native projection decoder.");
     }
-    public async Task<(JsonElement Data, string Ticket, DateTimeOffset ServerTime, long RequestCompletedElapsedNs)> TicketAsync(LockedOrganizationContext context, SharedSyncProgress progress, string key, CancellationToken ct)
+    public async Task<(JsonElement Data, string Ticket, DateTimeOffset ServerTime, long RequestStarted)> TicketAsync(LockedOrganizationContext context, SharedSyncProgress progress, string key, CancellationToken ct)
     {
         var requestStarted = System.Diagnostics.Stopwatch.GetTimestamp();
         var (data, ticket, serverTime, duration) = await Call("cache_sync.realtime.ticket.create", context, new { clientId = Id(progress.ClientId), protocol = "bottle_cache_sync.v1", checkpoint = Checkpoint(context, progress) }, ct, key);
