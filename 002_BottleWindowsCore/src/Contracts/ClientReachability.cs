@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Bottle.Windows.Core.Contracts;
 
 /// <summary>
-/// DA-proto.md §4.3 supplementary reachability. Realtime is required; Push and
+/// Supplementary reachability. Realtime is required; Push and
 /// Voice are reported when known.
 /// </summary>
 public sealed record ClientReachability(
