@@ -137,12 +137,12 @@ public sealed class NativeSmsMessagingService
             MaxDepth = 32
         });
         var root = document.RootElement;
-        var first = root.GetProperty("data");
+        var data = root.GetProperty("data");
         // Only the first element of "data" selects the decoder. A "Conversation" property there
         // marks the legacy record shape. An empty or non-array "data" goes to the strict contract
         // deserializer.
-        var envelope = first.ValueKind == JsonValueKind.Array && first.GetArrayLength() > 0 ? first[0] : default;
-        var value = envelope.ValueKind == JsonValueKind.Object && envelope.TryGetProperty("Conversation", out _)
+        var firstMessage = data.ValueKind == JsonValueKind.Array && data.GetArrayLength() > 0 ? data[0] : default;
+        var value = firstMessage.ValueKind == JsonValueKind.Object && firstMessage.TryGetProperty("Conversation", out _)
             ? DecodeProtectedLegacyPage(root, conversationId)
             : JsonSerializer.Deserialize<NativeSmsMessagePage>(bytes, CommunicationsJson.StrictOptions)
                 ?? throw new ContractViolationException("SMS message page decoded to null.");
