@@ -164,13 +164,13 @@ public sealed class NotificationCenterService : INotificationCenterService
             cancellationToken);
         try
         {
-            var envelope = Decode<NotificationCount>(response.Body);
-            if (envelope.UnreadCount < 0)
+            var count = Decode<NotificationCount>(response.Body);
+            if (count.UnreadCount < 0)
             {
                 throw new ContractViolationException(
                     "Notification count is negative.");
             }
-            return envelope.UnreadCount;
+            return count.UnreadCount;
         }
         finally
         {
