@@ -56,11 +56,11 @@ public sealed class NotificationDeliveryWorker(HttpClient http,Func<Notification
   Require(state=="available");
   // Sender is optional, but when present its key counts toward the exact-key check, and it may be
   // null.
-  var keys=presentation.TryGetProperty("sender",out var sender);
-  Exact(presentation,keys?new[]{"title","body","target","attention","sender"}:new[]{"title","body","target","attention"});
+  var hasSender=presentation.TryGetProperty("sender",out var sender);
+  Exact(presentation,hasSender?new[]{"title","body","target","attention","sender"}:new[]{"title","body","target","attention"});
   // Display names are counted in Unicode scalar values rather than UTF-16 units, so characters
   // outside the BMP count once.
-  if(keys&&sender.ValueKind!=JsonValueKind.Null){Require(sender.ValueKind==JsonValueKind.Object);Exact(sender,["schema","canonicalId","displayName"]);Require(sender.GetProperty("schema").GetString()=="notification_sender.v1"&&Regex.IsMatch(sender.GetProperty("canonicalId").GetString()!,"^bottle_sender_[0-9a-f]{64}\\z"));var displayName=sender.GetProperty("displayName");Require(displayName.ValueKind==JsonValueKind.Null||displayName.ValueKind==JsonValueKind.String&&displayName.GetString()!.EnumerateRunes().Count() is >= 1 and <= 90);}
+  if(hasSender&&sender.ValueKind!=JsonValueKind.Null){Require(sender.ValueKind==JsonValueKind.Object);Exact(sender,["schema","canonicalId","displayName"]);Require(sender.GetProperty("schema").GetString()=="notification_sender.v1"&&Regex.IsMatch(sender.GetProperty("canonicalId").GetString()!,"^bottle_sender_[0-9a-f]{64}\\z"));var displayName=sender.GetProperty("displayName");Require(displayName.ValueKind==JsonValueKind.Null||displayName.ValueKind==JsonValueKind.String&&displayName.GetString()!.EnumerateRunes().Count() is >= 1 and <= 90);}
   // A title runs 1 to 120 runes and a body 0 to 320.
   var titleRaw=presentation.GetProperty("title").GetString();var title=titleRaw!;var bodyRaw=presentation.GetProperty("body").GetString();var body=bodyRaw!;var count=title.EnumerateRunes().Count();Require(count>=1&&count<=120&&body.EnumerateRunes().Count()<=320);
   var attention=presentation.GetProperty("attention");Exact(attention,["policyVersion","groupKey","audible"]);var group=attention.GetProperty("groupKey").GetString();var groupValue=group!;Require(attention.GetProperty("policyVersion").GetString()=="notification-attention.v1"&&Regex.IsMatch(groupValue,"^[0-9a-f]{64}$"));
