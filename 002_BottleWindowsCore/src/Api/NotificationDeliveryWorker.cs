@@ -62,8 +62,8 @@ public sealed class NotificationDeliveryWorker(HttpClient http,Func<Notification
   // outside the BMP count once.
   if(hasSender&&sender.ValueKind!=JsonValueKind.Null){Require(sender.ValueKind==JsonValueKind.Object);Exact(sender,["schema","canonicalId","displayName"]);Require(sender.GetProperty("schema").GetString()=="notification_sender.v1"&&Regex.IsMatch(sender.GetProperty("canonicalId").GetString()!,"^bottle_sender_[0-9a-f]{64}\\z"));var displayName=sender.GetProperty("displayName");Require(displayName.ValueKind==JsonValueKind.Null||displayName.ValueKind==JsonValueKind.String&&displayName.GetString()!.EnumerateRunes().Count() is >= 1 and <= 90);}
   // A title runs 1 to 120 runes and a body 0 to 320.
-  var titleRaw=presentation.GetProperty("title").GetString();var title=titleRaw!;var bodyRaw=presentation.GetProperty("body").GetString();var body=bodyRaw!;var count=title.EnumerateRunes().Count();Require(count>=1&&count<=120&&body.EnumerateRunes().Count()<=320);
-  var attention=presentation.GetProperty("attention");Exact(attention,["policyVersion","groupKey","audible"]);var group=attention.GetProperty("groupKey").GetString();var groupValue=group!;Require(attention.GetProperty("policyVersion").GetString()=="notification-attention.v1"&&Regex.IsMatch(groupValue,"^[0-9a-f]{64}$"));
+  var title=presentation.GetProperty("title").GetString()!;var body=presentation.GetProperty("body").GetString()!;var count=title.EnumerateRunes().Count();Require(count>=1&&count<=120&&body.EnumerateRunes().Count()<=320);
+  var attention=presentation.GetProperty("attention");Exact(attention,["policyVersion","groupKey","audible"]);var groupValue=attention.GetProperty("groupKey").GetString()!;Require(attention.GetProperty("policyVersion").GetString()=="notification-attention.v1"&&Regex.IsMatch(groupValue,"^[0-9a-f]{64}$"));
   var target=presentation.GetProperty("target");
   // Each target kind allows exactly its own reference fields. The references map keeps "kind"
   // itself, but only the other fields must match the Id pattern.
