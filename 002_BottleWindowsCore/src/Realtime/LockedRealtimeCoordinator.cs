@@ -222,18 +222,18 @@ public sealed class LockedRealtimeCoordinator(
             {
                 // Every frame must carry an envelope hash. A replayed event id is accepted only
                 // when its hash is identical.
-                var envelope = frame.EnvelopeSha256 ??
+                var envelopeHash = frame.EnvelopeSha256 ??
                     throw new ContractViolationException("Realtime wire identity is absent.");
                 if (seen.TryGetValue(frame.EventId, out var existing))
                 {
-                    if (existing != envelope)
+                    if (existing != envelopeHash)
                     {
                         throw new ContractViolationException("Realtime duplicate changed its envelope.");
                     }
                     continue;
                 }
 
-                seen.Add(frame.EventId, envelope);
+                seen.Add(frame.EventId, envelopeHash);
                 order.Enqueue(frame.EventId);
                 // Duplicate detection only covers the last 2048 distinct event ids. An id older
                 // than that window is treated as new.
