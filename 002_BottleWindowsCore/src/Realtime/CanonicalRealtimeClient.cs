@@ -64,8 +64,8 @@ public sealed class CanonicalRealtimeClient
                 // Delay is 2^(attempt-1) seconds, capped at 16, plus 0–2 seconds of jitter, then
                 // capped at 30. Example: attempt 3 gives 4 + jitter, so 4–6 seconds; attempt 5 and
                 // later give 16–18 seconds.
-                var exponential = Math.Min(30, (1 << Math.Min(attempt - 1, 4)) + Random.Shared.Next(0, 3));
-                await _delay.WaitAsync(TimeSpan.FromSeconds(exponential), cancellationToken);
+                var delaySeconds = Math.Min(30, (1 << Math.Min(attempt - 1, 4)) + Random.Shared.Next(0, 3));
+                await _delay.WaitAsync(TimeSpan.FromSeconds(delaySeconds), cancellationToken);
                 attempt++;
             }
         }
