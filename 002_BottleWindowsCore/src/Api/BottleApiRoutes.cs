@@ -28,8 +28,7 @@ public static class BottleApiRoutes {
 			:"/api/v2/activity-conversations?cursor="+
 				Uri.EscapeDataString(cursor);
 	public static string Activity(string conversationId,string? cursor=null) {
-		var id=Segment(conversationId);
-		var path="/api/v2/activity-conversations/"+id+"/activity";
+		var path="/api/v2/activity-conversations/"+Segment(conversationId)+"/activity";
 		return cursor is null
 			?path
 			:path+"?cursor="+Uri.EscapeDataString(cursor);
