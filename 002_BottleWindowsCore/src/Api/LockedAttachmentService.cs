@@ -100,7 +100,7 @@ public sealed class LockedAttachmentService
         // later. It is disposed here only if validation throws.
         try
         {
-            // item 218: permitted success statuses are 200 or 206; unexpected success statuses are rejected.
+            // Permitted success statuses are 200 or 206; unexpected success statuses are rejected.
             if (response.StatusCode is not HttpStatusCode.OK and not HttpStatusCode.PartialContent)
             {
                 await ThrowErrorAsync(response, cancellationToken);
