@@ -50,18 +50,18 @@ public sealed class LockedCommunicationDiscoveryService
             throw new ContractViolationException("Communication search result type is invalid.");
         // Optional filters are added only when present, so absent values are omitted from the
         // query rather than sent as empty strings.
-        var query_ = new Dictionary<string, string>
+        var queryParameters = new Dictionary<string, string>
         {
             ["query"] = query,
             ["limit"] = limit.ToString(CultureInfo.InvariantCulture)
         };
-        if (communicationAccountId is not null) query_["communicationAccountId"] = communicationAccountId;
-        if (resultType is not null) query_["resultType"] = resultType;
-        if (cursor is not null) query_["cursor"] = cursor;
+        if (communicationAccountId is not null) queryParameters["communicationAccountId"] = communicationAccountId;
+        if (resultType is not null) queryParameters["resultType"] = resultType;
+        if (cursor is not null) queryParameters["cursor"] = cursor;
         // The response is disposed when the method exits. DecodeSearch copies what it needs before
         // then.
         using var response = await executor.ExecuteAsync("communication.search", new LockedOperationRequest(
-            Query: query_), context, cancellationToken);
+            Query: queryParameters), context, cancellationToken);
         return DecodeSearch(response);
     }
 
