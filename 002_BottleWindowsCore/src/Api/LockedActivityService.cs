@@ -93,10 +93,9 @@ public sealed class LockedActivityService
             })), context, ct);
         using (created)
         {
-            var data = LockedApiShape.Parse(created, "activity_conversation_export_requested.v1", context).GetProperty("data").GetProperty("export");
             // Clone detaches the element from the response, which is disposed when the using block
             // ends.
-            var job = data.Clone();
+            var job = LockedApiShape.Parse(created, "activity_conversation_export_requested.v1", context).GetProperty("data").GetProperty("export").Clone();
             var id = LockedApiShape.Id(job, "activityConversationExportId");
             // The accepted service prepares from an immutable snapshot in the
             // background. A single synchronous read is only a short path, not
@@ -340,8 +339,7 @@ public sealed class LockedActivityService
             null,
             null), context, cancellationToken);
         var root = Parse(response, "activity_conversation.v1");
-        var data = root.GetProperty("data").GetProperty("conversation");
-        var conversation = DecodeConversation(data);
+        var conversation = DecodeConversation(root.GetProperty("data").GetProperty("conversation"));
         if (conversation.ContactConversationId != contactConversationId ||
             conversation.ScopeAccountId != communicationAccountId)
             throw new ContractViolationException("Activity conversation read crossed identity scope.");
