@@ -564,7 +564,7 @@ public sealed class LockedActivityService
             receipt = new(Required(by, "userId"), Required(by, "displayName"), receiptValue.GetProperty("readAt").GetDateTimeOffset());
         }
 
-        var voiceKind = channel is "voice" or "internal" ? Required(item, "kind") : null;
+        var activityKind = channel is "voice" or "internal" ? Required(item, "kind") : null;
         int? duration = null; string? recordingState = null, transcriptState = null;
         if (channel == "voice")
         {
@@ -572,7 +572,7 @@ public sealed class LockedActivityService
             recordingState = Required(item, "recordingState");
             transcriptState = Required(item, "transcriptState");
             // The duration is capped at 86,400 seconds, which is one day.
-            if (voiceKind is not ("call" or "voicemail") ||
+            if (activityKind is not ("call" or "voicemail") ||
                 duration is < 0 or > 86_400 ||
                 recordingState is not ("unavailable" or "available" or "restricted") ||
                 transcriptState is not ("unavailable" or "pending" or "available" or "failed"))
@@ -582,12 +582,12 @@ public sealed class LockedActivityService
         // Voice items build their preview from the kind and duration, so a 42-second call shows
         // "Call · 42s".
         var preview = channel == "voice"
-            ? (voiceKind == "voicemail" ? "Voicemail" : "Call") + $" · {duration}s"
+            ? (activityKind == "voicemail" ? "Voicemail" : "Call") + $" · {duration}s"
             : item.GetProperty("preview").GetString() ?? "";
         return new(Required(item, "communicationId"), Required(item, "contactConversationId"),
             Required(item, "channelThreadId"), account, channel, direction, item.GetProperty("occurredAt").GetDateTimeOffset(),
             preview, routeName, routeAddress, Required(item, "communicationRevision"), subject, delivery, receipt,
-            voiceKind, duration, recordingState, transcriptState, unresolvedSmsParticipantId);
+            activityKind, duration, recordingState, transcriptState, unresolvedSmsParticipantId);
     }
 
     /// <summary>
