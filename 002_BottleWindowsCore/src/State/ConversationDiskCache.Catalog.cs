@@ -35,7 +35,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
         Require(lease);RequireCurrentLease(lease);var key=CatalogKey(account);
         // The witness is checked both before and after unsealing, because the lease or authority
         // can change while the await runs.
-        var row=Rows("SELECT payload FROM records WHERE ns=$0 AND kind='catalog_window' AND id=$1",null,(object)lease.Owner.Namespace,key).FirstOrDefault();if(row==null||!HasCurrentWitness(lease,"catalog_window",key))return null;
+        var row=Rows("SELECT payload FROM records WHERE ns=$0 AND kind='catalog_window' AND id=$1",null,lease.Owner.Namespace,key).FirstOrDefault();if(row==null||!HasCurrentWitness(lease,"catalog_window",key))return null;
         var page=await Unseal<CurrentConversationCatalog>((byte[])row[0],lease.Owner.Namespace+":catalog_window:"+key,ct);Require(lease);
         if(!HasCurrentWitness(lease,"catalog_window",key)||page.Authority!=lease.CurrentAuthority||page.AccountId!=account||page.Items.Count>20)return null;
         // Withdrawn items are filtered on every load, since a withdrawal may be recorded after the
@@ -46,13 +46,13 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
     {
         // A withdrawal is rewritten only when the incoming revision is greater than the stored
         // one, so replays and older revisions leave the record unchanged.
-        Require(lease);RequireCurrentLease(lease);using var tx=_db.BeginTransaction();var witnessKey=CatalogWithdrawal(conversation.ContactConversationId,conversation.ScopeAccountId,conversation.ActivityConversationProjectionId);var existing=Rows("SELECT revision FROM records WHERE ns=$0 AND kind='withdrawn' AND id=$1",tx,(object)lease.Owner.Namespace,witnessKey).FirstOrDefault();if(existing==null||Decimal(conversation.Revision,(string)existing[0])>0)await Write("withdrawn",witnessKey,true,lease,tx,ct,conversation.Revision,"0");
+        Require(lease);RequireCurrentLease(lease);using var tx=_db.BeginTransaction();var witnessKey=CatalogWithdrawal(conversation.ContactConversationId,conversation.ScopeAccountId,conversation.ActivityConversationProjectionId);var existing=Rows("SELECT revision FROM records WHERE ns=$0 AND kind='withdrawn' AND id=$1",tx,lease.Owner.Namespace,witnessKey).FirstOrDefault();if(existing==null||Decimal(conversation.Revision,(string)existing[0])>0)await Write("withdrawn",witnessKey,true,lease,tx,ct,conversation.Revision,"0");
         // The catalog is pruned only when its authority is still current; a stale catalog is left
         // for the load-time checks to reject.
-        var catalogKey=CatalogKey(conversation.ScopeAccountId);var catalogRow=Rows("SELECT payload FROM records WHERE ns=$0 AND kind='catalog_window' AND id=$1",tx,(object)lease.Owner.Namespace,catalogKey).FirstOrDefault();if(catalogRow!=null){var page=await Unseal<CurrentConversationCatalog>((byte[])catalogRow[0],lease.Owner.Namespace+":catalog_window:"+catalogKey,ct);Require(lease);if(page.Authority==lease.CurrentAuthority)await Write("catalog_window",catalogKey,page with{Items=page.Items.Where(x=>x.ActivityConversationProjectionId!=conversation.ActivityConversationProjectionId).ToArray(),Selected=page.Selected?.ActivityConversationProjectionId==conversation.ActivityConversationProjectionId?null:page.Selected},lease,tx,ct,"0","0");}
+        var catalogKey=CatalogKey(conversation.ScopeAccountId);var catalogRow=Rows("SELECT payload FROM records WHERE ns=$0 AND kind='catalog_window' AND id=$1",tx,lease.Owner.Namespace,catalogKey).FirstOrDefault();if(catalogRow!=null){var page=await Unseal<CurrentConversationCatalog>((byte[])catalogRow[0],lease.Owner.Namespace+":catalog_window:"+catalogKey,ct);Require(lease);if(page.Authority==lease.CurrentAuthority)await Write("catalog_window",catalogKey,page with{Items=page.Items.Where(x=>x.ActivityConversationProjectionId!=conversation.ActivityConversationProjectionId).ToArray(),Selected=page.Selected?.ActivityConversationProjectionId==conversation.ActivityConversationProjectionId?null:page.Selected},lease,tx,ct,"0","0");}
         // The epoch advances only after commit, so readers never observe a new epoch alongside
         // uncommitted deletions.
-        Execute("DELETE FROM records WHERE ns=$0 AND kind='window' AND id=$1",tx,(object)lease.Owner.Namespace,conversation.ContactConversationId+":"+CurrentPurpose(conversation.ScopeAccountId));Require(lease);ct.ThrowIfCancellationRequested();tx.Commit();Interlocked.Increment(ref _currentEpoch);return true;
+        Execute("DELETE FROM records WHERE ns=$0 AND kind='window' AND id=$1",tx,lease.Owner.Namespace,conversation.ContactConversationId+":"+CurrentPurpose(conversation.ScopeAccountId));Require(lease);ct.ThrowIfCancellationRequested();tx.Commit();Interlocked.Increment(ref _currentEpoch);return true;
     }
     /// <summary>
     /// Page items must match the job's conversation and, when the conversation has an account

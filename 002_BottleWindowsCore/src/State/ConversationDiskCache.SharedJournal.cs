@@ -42,7 +42,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable {
     // cleared if it pointed at it. A cached window above 20 items is rejected instead of
     // rewritten.
     if(cat is not null){var cur=await Unseal<CurrentConversationCatalog>((byte[])cat[0],lease.Owner.Namespace+":catalog_window:"+key,ct);Require(lease);if(cur.Items.Count>20)throw new InvalidDataException("Cached catalog window bound.");await Write("catalog_window",key,cur with{Items=cur.Items.Where(x=>x.ActivityConversationProjectionId!=projection).ToArray(),Selected=cur.Selected?.ActivityConversationProjectionId==projection?null:cur.Selected},lease,tx,ct,"0","0",0,"");}
-    Execute("DELETE FROM records WHERE ns=$0 AND kind='window' AND id=$1",tx,lease.Owner.Namespace,((string)conv)+":"+CurrentPurpose(account));return true;}}}
+    Execute("DELETE FROM records WHERE ns=$0 AND kind='window' AND id=$1",tx,lease.Owner.Namespace,conv+":"+CurrentPurpose(account));return true;}}}
   return true;
  }
  /// <summary>
