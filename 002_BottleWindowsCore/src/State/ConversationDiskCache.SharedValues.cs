@@ -29,7 +29,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
             else throw new InvalidDataException("Unknown authority target.");
             // Action and reason are closed lists. Each one is checked separately, so a known
             // action paired with an unknown reason is still rejected.
-            var action=ST(control,"action");if(action is not("protect_and_reconcile" or "purge_and_close") ||ST(control,"reason") is not("scope_changed" or "scope_revoked" or "session_revoked"))throw new InvalidDataException("Unknown authority control.");
+            if(ST(control,"action") is not("protect_and_reconcile" or "purge_and_close") ||ST(control,"reason") is not("scope_changed" or "scope_revoked" or "session_revoked"))throw new InvalidDataException("Unknown authority control.");
             using var tx=_db.BeginTransaction();
             // Shared state is read again inside the transaction, so the write is made against the
             // row as it stands at commit time, not as it stood during validation.
@@ -79,8 +79,7 @@ public sealed partial class ConversationDiskCache : IAsyncDisposable
             // A positive comparison means the staged revision is newer than the incoming one. The
             // method then returns without writing, so a late, older value cannot replace a newer
             // staged one.
-            var order=Decimal((string)existing[0],value.Reference.Revision);
-            if(order>0)return;
+            if(Decimal((string)existing[0],value.Reference.Revision)>0)return;
             // Staging the same revision twice is allowed only when the canonical payload is
             // identical. Different content under one revision is treated as corrupt input.
             if((string)existing[0]==value.Reference.Revision)

@@ -13,7 +13,7 @@ public static class LockedCanonicalJson
     {
         // Strict UTF-8 without a BOM, so the bytes hashed are exactly the canonical text; invalid
         // UTF-16 throws.
-        var output = new StringBuilder(); Write(value,output); var bytes=new UTF8Encoding(false,true).GetBytes(output.ToString()); return bytes;
+        var output = new StringBuilder(); Write(value,output); return new UTF8Encoding(false,true).GetBytes(output.ToString());
     }
     /// <summary>
     /// The SHA-256 is returned as 64 lowercase hex characters.
