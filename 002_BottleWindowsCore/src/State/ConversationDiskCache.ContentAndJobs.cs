@@ -190,7 +190,7 @@ SELECT r.id,r.time,r.payload,r.snapshot FROM records r JOIN members m ON r.ns=m.
         // file.
         Execute("DELETE FROM records; DELETE FROM members; DELETE FROM jobs; PRAGMA wal_checkpoint(TRUNCATE);");
         // The pattern also matches leftover ".attachment.tmp" files.
-        foreach (var status in Directory.EnumerateFiles(_directory, "*.attachment*")) File.Delete(status);
+        foreach (var file in Directory.EnumerateFiles(_directory, "*.attachment*")) File.Delete(file);
         await Task.CompletedTask; return true;
     }, ct);
     public async ValueTask DisposeAsync()

@@ -80,6 +80,6 @@ public static class LockedCanonicalJson
         // Small values stay plain down to exponent -5, so 1E-06 is written as "0.000001".
         if(exponent<=0&&exponent>-6)return (negative?"-":"")+"0."+new string('0',-exponent)+digits;
         // Anything else uses one leading digit, so 1e21 gives "1e+21" and 1E-07 gives "1e-7".
-        var away=exponent-1;return (negative?"-":"")+digits[0]+(digits.Length>1?"."+digits[1..]:"")+"e"+(away>=0?"+":"")+away.ToString(CultureInfo.InvariantCulture);
+        var scientificExponent=exponent-1;return (negative?"-":"")+digits[0]+(digits.Length>1?"."+digits[1..]:"")+"e"+(scientificExponent>=0?"+":"")+scientificExponent.ToString(CultureInfo.InvariantCulture);
     }
 }
