@@ -1,4 +1,4 @@
-// Repeats LoadCurrentAccountChoicesAsync of WindowsLockedProductWindow.Activity.cs, whose built copy runs on AccountChoicesLoader (WindowsLockedProductWindow.14.cs); moved here from WindowsLockedProductWindow.Activity.cs.
+// Repeats LoadCurrentAccountChoicesAsync of WindowsLockedProductWindow.Activity.cs, whose built copy runs on AccountChoicesLoader (WindowsLockedProductWindow.Admissions.cs); moved here from WindowsLockedProductWindow.Activity.cs.
     private async Task LoadCurrentAccountChoicesAsync()
     {
         // The request number, scope and command epoch captured here make Current() false once

@@ -1,4 +1,4 @@
-// Repeats ShowSettingsAsync of WindowsLockedProductWindow.cs (the built copy); moved here from WindowsLockedProductWindow.19.cs.
+// Repeats ShowSettingsAsync of WindowsLockedProductWindow.cs (the built copy); moved here from WindowsLockedProductWindow.Dialogs.cs.
     private async Task ShowSettingsAsync()
     {
         // A second request while settings is open, or before the window has a XAML root, is

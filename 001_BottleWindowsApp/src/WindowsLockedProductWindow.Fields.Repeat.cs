@@ -1,4 +1,4 @@
-// Repeats the field block of WindowsLockedProductWindow.cs (the built copy); moved here from WindowsLockedProductWindow.2.cs.
+// Repeats the field block of WindowsLockedProductWindow.cs (the built copy); moved here from WindowsLockedProductWindow.Lifecycle.cs.
     /// <summary>
     /// Fields below are shared across the partial class files; most are touched only on the UI
     /// thread, and several request counters and epochs exist so an awaited call that returns late

@@ -1,4 +1,4 @@
-// Repeats the field block of WindowsLockedProductWindow.cs and the profile command PresentProfileAsync of WindowsLockedProductWindow.19.cs (the built copies); moved here from WindowsLockedProductWindow.6.cs.
+// Repeats the field block of WindowsLockedProductWindow.cs and the profile command PresentProfileAsync of WindowsLockedProductWindow.Dialogs.cs (the built copies); moved here from WindowsLockedProductWindow.MessagesSurface.cs.
     private readonly CancellationTokenSource _lifetime = new();
     private readonly ListView _activityConversations = new() { SelectionMode = ListViewSelectionMode.Single, IsItemClickEnabled = false };
     private readonly ListView _activityItems = new() {
