@@ -50,14 +50,14 @@ public sealed partial class WindowsLockedProductWindow : Window {
 					var content = await _runtime.Attachments.ReadContentAsync(context, file, null, token);
 					// The copy error is held so the content is always disposed before the error is
 					// rethrown with its original stack.
-					Exception? preview = null;
+					Exception? copyError = null;
 					try {
 						using var memory = new MemoryStream();
 						await content.Content.CopyToAsync(memory, token);
 						bytes = memory.ToArray();
-					} catch (Exception ex) { preview = ex; }
+					} catch (Exception ex) { copyError = ex; }
 					await content.DisposeAsync();
-					if (preview != null) ExceptionDispatchInfo.Capture(preview).Throw();
+					if (copyError != null) ExceptionDispatchInfo.Capture(copyError).Throw();
 				}
 				// Bytes may come from the cache, so this check covers both paths.
 				if (!current()) return;
