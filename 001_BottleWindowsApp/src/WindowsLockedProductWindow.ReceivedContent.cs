@@ -35,16 +35,16 @@ namespace Bottle.Windows.App
                 {
                     if (_currentWindowHistory)
                     {
-                        var disclosureEpoch = _activityEpoch;
-                        var disclosureNavigation = _activityNavigationToken;
+                        var anchorEpoch = _activityEpoch;
+                        var anchorNavigation = _activityNavigationToken;
                         // The predicate is built from values captured before the await. The
                         // runtime can then skip the save if the epoch, navigation token or
                         // displayed conversation changed while it was pending.
                         await _runtime.SaveCurrentAnchorAsync(
                             selected!, anchor.CommunicationId,
                             visible!.TransformToVisual(scroll).TransformPoint(default).Y,
-                            () => disclosureEpoch == _activityEpoch &&
-                                disclosureNavigation == _activityNavigationToken &&
+                            () => anchorEpoch == _activityEpoch &&
+                                anchorNavigation == _activityNavigationToken &&
                                 _displayedActivityConversation?.
                                     ActivityConversationProjectionId ==
                                 selected!.ActivityConversationProjectionId);
