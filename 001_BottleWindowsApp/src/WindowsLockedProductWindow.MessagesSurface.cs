@@ -260,12 +260,12 @@ public sealed partial class WindowsLockedProductWindow : Window {
             // Each load gets a fresh source linked to the window lifetime. Closing the window or
             // recycling the row cancels any download still running, and the source from an earlier
             // load is cancelled first.
-            var token = cancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            var source = cancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             var context = _runtime.Context;
             // Every row load bumps the shared request counter. A render keeps going only while no
             // later load has bumped it, so older renders stop adding content.
             long request = ++_activityRequest;
-            _ = RenderReceivedAttachmentsAsync(media, ReceivedBody(activity), context, () => request == _activityRequest, token.Token);
+            _ = RenderReceivedAttachmentsAsync(media, ReceivedBody(activity), context, () => request == _activityRequest, source.Token);
         };
         row.Unloaded += (_, _) => {
             // Unloading cancels the render and empties the panel. When the row is reused and
