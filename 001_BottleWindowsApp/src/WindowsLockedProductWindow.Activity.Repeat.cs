@@ -33,16 +33,16 @@
             loading = true;
             // The first page is requested with a null cursor and sets the snapshot baseline; later
             // pages must match its AccountsAsOf.
-            var continuation = first;
+            var firstPage = first;
             first = false;
             var page = await _runtime.CurrentReceipts.ListAccountsAsync(
-                _runtime.Context, continuation ? null : _accountChoicesCursor, _lifetime.Token);
+                _runtime.Context, firstPage ? null : _accountChoicesCursor, _lifetime.Token);
             loading = false;
             if (!Current()) return;
             // The next token is stored before the snapshot checks below, so a page that throws
             // still moves the cursor forward.
             _accountChoicesCursor = page.NextPageToken;
-            if (continuation)
+            if (firstPage)
             {
                 snapshot = new CurrentAccounts(page.AccountsAsOf, "", null, page.Accounts);
                 _accountsAsOf = page.AccountsAsOf;
