@@ -26,8 +26,7 @@ public sealed partial class WindowsLockedProductWindow
     {
         // The "All conversations" label appears only when no account is chosen and the runtime
         // grants all-conversation scope.
-        var display = _activityScopeAccount is null && _runtime.HasAllConversationScope ? "All conversations" : "Conversation account";
-        _activityScope.Content = display;
+        _activityScope.Content = _activityScopeAccount is null && _runtime.HasAllConversationScope ? "All conversations" : "Conversation account";
     }
     private async Task LoadActivityAsync() => await LoadCurrentCatalogAsync(null, reset: true);
 

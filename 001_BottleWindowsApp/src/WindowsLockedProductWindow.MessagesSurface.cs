@@ -73,13 +73,12 @@ public sealed partial class WindowsLockedProductWindow : Window {
         // before the close can then tell they belong to an earlier opening.
         _activityScopeChoices.Closed += (_, _) => _activityScopeRequest++;
         Grid detailHeader = (Grid)_messageSurface.FindName("DetailHeader");
-        var back = new Button {
+        _messageBack = new Button {
             Content = new SymbolIcon(Symbol.Back),
             MinWidth = 36,
             Margin = new Thickness(0, 0, 12, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        _messageBack = back;
         AutomationProperties.SetName(_messageBack, "Back to conversations");
         ToolTipService.SetToolTip(_messageBack, "Back to conversations");
         // The back button only matters in the narrow layout. It switches the view back to the list

@@ -350,8 +350,7 @@ public sealed partial class WindowsLockedProductWindow : Window
 
     private async Task LoadOlderMailMessagesAsync()
     {
-        var selectedItem = _threads.SelectedItem;
-        if (selectedItem is not LockedEmailThreadSummary thread || _mailOlderCursor is not { } cursor)
+        if (_threads.SelectedItem is not LockedEmailThreadSummary thread || _mailOlderCursor is not { } cursor)
             return;
         var epoch = _mailEpoch;
         var admission = await _runtime.OpenCurrentCacheAsync(

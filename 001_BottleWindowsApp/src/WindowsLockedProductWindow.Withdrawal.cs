@@ -209,8 +209,7 @@ public sealed partial class WindowsLockedProductWindow : Window
                 foreach (LockedActivityConversation current in _activityConversations.Items.OfType<LockedActivityConversation>()
                     .Where(x => x.ScopeAccountId == notice.ScopeAccountId).ToArray())
                     _activityConversations.Items.Remove(current);
-            LockedActivityConversation? displayed = _displayedActivityConversation;
-            if (displayed?.ScopeAccountId == notice.ScopeAccountId &&
+            if (_displayedActivityConversation?.ScopeAccountId == notice.ScopeAccountId &&
                 !CurrentAdmission(_messagePaintAdmission))
             {
                 ResetMessageObservation();
