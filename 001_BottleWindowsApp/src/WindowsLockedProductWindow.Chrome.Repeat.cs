@@ -307,8 +307,7 @@ Flyout CreateSettingsFlyout(PersonPicture headerAvatar)
     themes.Items.Add("System");
     themes.Items.Add("Light");
     themes.Items.Add("Dark");
-    var resources = ApplicationData.Current.LocalSettings.Values;
-    var saved = resources.TryGetValue("Bottle.Appearance", out var value) ? value as string : null;
+    var saved = ApplicationData.Current.LocalSettings.Values.TryGetValue("Bottle.Appearance", out var value) ? value as string : null;
     // Any stored value other than "light" or "dark", including a missing one, selects System.
     themes.SelectedIndex = saved switch { "light" => 1, "dark" => 2, _ => 0 };
     themes.SelectionChanged += (_, _) =>
