@@ -35,7 +35,7 @@ public sealed partial class WindowsLockedProductWindow
         var admission = _runtime.CaptureCurrentCommandEpoch();
         var navigation = _activityNavigationToken;
         // The visit is admitted only while the command epoch, navigation token, displayed
-        // conversation and agent hub epoch all still match.
+        // conversation and activity epoch all still match.
         bool Current() => _runtime.IsCurrentCommandEpoch(admission)
             && navigation == _activityNavigationToken
             && _displayedActivityConversation?.ContactConversationId
