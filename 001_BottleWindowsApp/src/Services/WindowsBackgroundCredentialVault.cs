@@ -5,7 +5,7 @@ using Windows.Storage;
 
 namespace Bottle.Windows.App.Services;
 
-// INVARIANTS.md §7.7: background-capable device storage for a durable
+// Background-capable device storage for a durable
 // refresh token uses Windows Credential Locker. A non-roaming local
 // setting records only a rotation pointer, and the vault credential
 // account name encodes both the receiver id and that pointer so a stale
