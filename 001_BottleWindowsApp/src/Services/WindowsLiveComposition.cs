@@ -77,8 +77,8 @@ public static class WindowsLiveComposition
             cache,
             new DurableSmsReplyWorkspace(cache)
         );
-        var lockedInternalChat = new DurableInternalChatWorkspace(cache);
-        var lockedInboxRoutes = new DurableInboxRouteStore(cache);
+        var internalChatWorkspace = new DurableInternalChatWorkspace(cache);
+        var inboxRoutes = new DurableInboxRouteStore(cache);
         var inboundAttachments = new WindowsInboundAttachmentService(
             new CoreApi.InboundAttachmentContentService(
                 new WindowsInboundAttachmentTransport(http),
@@ -131,8 +131,8 @@ public static class WindowsLiveComposition
             crewSource,
             nativeSmsInitiation,
             nativeSmsMessaging,
-            lockedInternalChat,
-            lockedInboxRoutes,
+            internalChatWorkspace,
+            inboxRoutes,
             inboundAttachments,
             convergence,
             canonical,

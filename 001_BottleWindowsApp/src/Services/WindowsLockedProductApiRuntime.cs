@@ -52,9 +52,9 @@ public sealed record WindowsLockedProductApiRuntime(
         }
         // Takes one more than the limit so an oversized window is detected without enumerating the
         // whole sequence; 101 rows rejects, 100 passes.
-        var withdrawn = rows.Take(MaximumCachedReviewItems + 1).ToArray();
+        var window = rows.Take(MaximumCachedReviewItems + 1).ToArray();
         // Unknown window types are rejected the same way as oversized ones.
-        if (withdrawn.Length > MaximumCachedReviewItems ||
+        if (window.Length > MaximumCachedReviewItems ||
             (type != "activity_conversation" && type != "communication" && type != "channel_thread")) {
             throw new IOException("An authoritative withdrawal rejected this window.");
         }

@@ -89,15 +89,15 @@ public sealed class WindowsNotificationDeliveryRuntime
     {
         SupportEntry last;
         int support;
-        string owner;
+        string flags;
         try
         {
             last = Volatile.Read(ref _supportEntry); support = Volatile.Read(ref _support);
             // Only the flags are reported once the owner is gone, so diagnostics from a previous
             // enrollment are not shown as if they were current.
-            owner = $"Push support: {(support < 0 ? "unobserved" : support == 1 ? "supported" : "unsupported")}; toast registered: {_registered}; push registered: {_pushRegistered}.";
-            if (_lifetime.IsCancellationRequested || last.Current?.Invoke() == false) return owner + " Current-owner operation: unobserved.";
-            string last1 = owner + $" Stage: {last.Stage}/{last.Outcome}; code: {(last.Code is int code ? ((uint)code).ToString("X8") : "none")}; channel status: {last.ChannelStatus?.ToString(CultureInfo.InvariantCulture) ?? "unobserved"}.";
+            flags = $"Push support: {(support < 0 ? "unobserved" : support == 1 ? "supported" : "unsupported")}; toast registered: {_registered}; push registered: {_pushRegistered}.";
+            if (_lifetime.IsCancellationRequested || last.Current?.Invoke() == false) return flags + " Current-owner operation: unobserved.";
+            string last1 = flags + $" Stage: {last.Stage}/{last.Outcome}; code: {(last.Code is int code ? ((uint)code).ToString("X8") : "none")}; channel status: {last.ChannelStatus?.ToString(CultureInfo.InvariantCulture) ?? "unobserved"}.";
             return last1 + $" Observed this enrollment: channel={last.ChannelCreated}, enrolled={last.Enrolled}, nativeShowAccepted={last.DisplayAccepted}, ack={last.Acknowledged}.";
         }
         catch { return "Push support: unobserved."; }
@@ -381,12 +381,12 @@ public sealed class WindowsNotificationDeliveryRuntime
             if (Authority()?.ReceiverId != badge.ReceiverId) throw new InvalidDataException("Notification receiver changed.");
             var settings = ApplicationData.Current.LocalSettings.Values;
             var seenReceiver = settings["Bottle.BadgeReceiver"] as string;
-            var expectedRevision = settings["Bottle.BadgeRevision"] as string;
+            var seenRevision = settings["Bottle.BadgeRevision"] as string;
             // The badge is written only when its revision is newer than the last one applied for
             // the same receiver; a replay or an out-of-order older badge would otherwise overwrite
             // a fresher count.
-            if (seenReceiver == badge.ReceiverId && expectedRevision is not null
-                && !NotificationDeliveryWorker.Newer(badge.Revision, expectedRevision)) return;
+            if (seenReceiver == badge.ReceiverId && seenRevision is not null
+                && !NotificationDeliveryWorker.Newer(badge.Revision, seenRevision)) return;
             var updater = BadgeUpdateManager.CreateBadgeUpdaterForApplication();
             // An unread count of zero clears the badge instead of showing a zero.
             if (badge.UnreadCount == 0) updater.Clear();
@@ -400,7 +400,7 @@ public sealed class WindowsNotificationDeliveryRuntime
     {
         // The diagnostics owner is captured before waiting on the gate, so progress is reported
         // against the owner that was current when this batch began.
-        var old = _supportOwner;
+        var supportOwner = _supportOwner;
         await _applicationGate.WaitAsync(cancellationToken);
         try
         {
@@ -427,9 +427,9 @@ public sealed class WindowsNotificationDeliveryRuntime
                     // its group.
                     if (previous is not null && tag.Length > 0 && !applied.Any(pair => pair.Key != identity && !pair.Value.Withdrawn && pair.Value.Tag == tag))
                     {
-                        if (old is not null) Report(SupportStage.Withdrawal, NotificationProgressOutcome.Started, old, cancellationToken);
+                        if (supportOwner is not null) Report(SupportStage.Withdrawal, NotificationProgressOutcome.Started, supportOwner, cancellationToken);
                         await _notifications.RemoveByTagAsync(tag);
-                        if (old is not null) Report(SupportStage.Withdrawal, NotificationProgressOutcome.Succeeded, old, cancellationToken);
+                        if (supportOwner is not null) Report(SupportStage.Withdrawal, NotificationProgressOutcome.Succeeded, supportOwner, cancellationToken);
                     }
                 }
                 else
@@ -443,13 +443,13 @@ public sealed class WindowsNotificationDeliveryRuntime
                     if (!change.Audible) builder.MuteAudio();
                     var notification = builder.BuildNotification();
                     notification.Tag = tag;
-                    if (old is not null) Report(SupportStage.Display, NotificationProgressOutcome.Started, old, cancellationToken);
+                    if (supportOwner is not null) Report(SupportStage.Display, NotificationProgressOutcome.Started, supportOwner, cancellationToken);
                     _notifications.Show(notification);
                     // An Id of zero after Show means Windows refused the toast; throwing here
                     // leaves this row out of the ledger, so the same change is offered again on
                     // the next sync.
                     if (notification.Id == 0) throw new InvalidOperationException("Windows did not accept the notification.");
-                    if (old is not null) Report(SupportStage.Display, NotificationProgressOutcome.Succeeded, old, cancellationToken);
+                    if (supportOwner is not null) Report(SupportStage.Display, NotificationProgressOutcome.Succeeded, supportOwner, cancellationToken);
                     foreach (var key in applied.Where(pair => pair.Value.Tag == tag).Select(pair => pair.Key).ToArray()) applied[key] = applied[key] with { Tag = "" };
                 }
                 // The ledger is rewritten after every change, through a temporary file that is
@@ -461,7 +461,7 @@ public sealed class WindowsNotificationDeliveryRuntime
                 File.Move(temporary, _ledgerPath, true);
             }
         }
-        catch (Exception error) { if (old is not null) Failure(error, old, cancellationToken); throw; }
+        catch (Exception error) { if (supportOwner is not null) Failure(error, supportOwner, cancellationToken); throw; }
         finally { _applicationGate.Release(); }
     }
 

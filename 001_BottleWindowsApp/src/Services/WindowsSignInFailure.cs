@@ -17,8 +17,8 @@ internal static class WindowsSignInFailure
         WindowsSignInFailureStage stage = WindowsSignInFailureStage.Unspecified;
         try
         {
-            if (error.Data[StageKey] is WindowsSignInFailureStage owner
-                && Enum.IsDefined(owner)) stage = owner;
+            if (error.Data[StageKey] is WindowsSignInFailureStage recorded
+                && Enum.IsDefined(recorded)) stage = recorded;
         }
         catch { }
         // For unavailable-storage wrappers the inner HResult is reported, since the wrapper's own

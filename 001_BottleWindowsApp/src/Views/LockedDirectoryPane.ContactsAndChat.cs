@@ -339,7 +339,7 @@ public sealed partial class LockedDirectoryPane : UserControl
     {
         // Scroll positions are captured by message ID before the items are rebuilt and restored
         // afterwards, so re-rendering does not make the view jump.
-        var positions = ScrollPageView.Capture(_messages, disposition => disposition switch {
+        var positions = ScrollPageView.Capture(_messages, item => item switch {
             StackPanel panel when panel.Tag is string id => id,
             _ => "" });
         _messages.Items.Clear();
