@@ -41,8 +41,7 @@ public sealed class WindowsDisclosureJournal
             var journal = new Journal { Scope = scope };
             if (File.Exists(JournalPath))
             {
-                var disclosureProtector = new WindowsUserCacheProtector();
-                var plain = await disclosureProtector.UnprotectAsync(await File.ReadAllBytesAsync(JournalPath, token),
+                var plain = await new WindowsUserCacheProtector().UnprotectAsync(await File.ReadAllBytesAsync(JournalPath, token),
                     token);
                 try
                 {

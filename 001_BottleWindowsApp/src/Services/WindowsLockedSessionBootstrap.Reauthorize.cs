@@ -66,7 +66,6 @@ public sealed partial class WindowsLockedSessionBootstrap
     private Task<LockedNativeSessionCredentials> RefreshCoreAsync(LockedNativeSessionCredentials current, CancellationToken ct)
     {
         RecoverySupportStage = "reauthorize.refresh";
-        var retainedIntent = ReadRefreshIntent(current);
-        return ExecuteAttempt(current, "session.refresh.native", retainedIntent?.IdempotencyKey, ct);
+        return ExecuteAttempt(current, "session.refresh.native", ReadRefreshIntent(current)?.IdempotencyKey, ct);
     }
 }

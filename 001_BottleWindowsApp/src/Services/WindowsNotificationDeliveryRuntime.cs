@@ -97,8 +97,7 @@ public sealed class WindowsNotificationDeliveryRuntime
             // enrollment are not shown as if they were current.
             flags = $"Push support: {(support < 0 ? "unobserved" : support == 1 ? "supported" : "unsupported")}; toast registered: {_registered}; push registered: {_pushRegistered}.";
             if (_lifetime.IsCancellationRequested || last.Current?.Invoke() == false) return flags + " Current-owner operation: unobserved.";
-            string last1 = flags + $" Stage: {last.Stage}/{last.Outcome}; code: {(last.Code is int code ? ((uint)code).ToString("X8") : "none")}; channel status: {last.ChannelStatus?.ToString(CultureInfo.InvariantCulture) ?? "unobserved"}.";
-            return last1 + $" Observed this enrollment: channel={last.ChannelCreated}, enrolled={last.Enrolled}, nativeShowAccepted={last.DisplayAccepted}, ack={last.Acknowledged}.";
+            return flags + $" Stage: {last.Stage}/{last.Outcome}; code: {(last.Code is int code ? ((uint)code).ToString("X8") : "none")}; channel status: {last.ChannelStatus?.ToString(CultureInfo.InvariantCulture) ?? "unobserved"}." + $" Observed this enrollment: channel={last.ChannelCreated}, enrolled={last.Enrolled}, nativeShowAccepted={last.DisplayAccepted}, ack={last.Acknowledged}.";
         }
         catch { return "Push support: unobserved."; }
     }

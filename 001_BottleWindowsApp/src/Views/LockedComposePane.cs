@@ -519,7 +519,7 @@ public sealed partial class LockedComposePane : UserControl {
     /// "create" must carry its immutable send snapshot; without it the retry could not resend
     /// exactly what was first submitted.
     /// </summary>
-    private async Task RestoreAsync(){if(!File.Exists(JournalPath))return;var unprotector=new WindowsUserCacheProtector();var bytes=await unprotector.UnprotectAsync(await File.ReadAllBytesAsync(JournalPath,_token),_token);try{using var document=JsonDocument.Parse(bytes);LockedSmsSendSnapshot.ValidateRestore(document.RootElement);var restored=JsonSerializer.Deserialize<ComposeState>(bytes);if(restored is not null&&SameWorkOwner(restored.Scope)){if(restored.Channel=="sms"&&restored.Pending is "send" or "create"&&restored.SmsSend is null)throw new InvalidDataException("Unconfirmed SMS is preserved but lacks its original immutable send snapshot.");_state=restored;return;}throw new SessionGateException("Saved work is preserved but does not belong to this current authorization scope.");}finally{CryptographicOperations.ZeroMemory(bytes);}}
+    private async Task RestoreAsync(){if(!File.Exists(JournalPath))return;var bytes=await new WindowsUserCacheProtector().UnprotectAsync(await File.ReadAllBytesAsync(JournalPath,_token),_token);try{using var document=JsonDocument.Parse(bytes);LockedSmsSendSnapshot.ValidateRestore(document.RootElement);var restored=JsonSerializer.Deserialize<ComposeState>(bytes);if(restored is not null&&SameWorkOwner(restored.Scope)){if(restored.Channel=="sms"&&restored.Pending is "send" or "create"&&restored.SmsSend is null)throw new InvalidDataException("Unconfirmed SMS is preserved but lacks its original immutable send snapshot.");_state=restored;return;}throw new SessionGateException("Saved work is preserved but does not belong to this current authorization scope.");}finally{CryptographicOperations.ZeroMemory(bytes);}}
     /// <summary>
     /// Failures while releasing the file token are ignored, so both journal files are always
     /// deleted.
@@ -531,8 +531,7 @@ public sealed partial class LockedComposePane : UserControl {
             byte[]? clear = null;
             try
             {
-                var unprotector = new WindowsUserCacheProtector();
-                clear = await unprotector.UnprotectAsync(await File.ReadAllBytesAsync(JournalPath), CancellationToken.None);
+                clear = await new WindowsUserCacheProtector().UnprotectAsync(await File.ReadAllBytesAsync(JournalPath), CancellationToken.None);
                 var token = JsonSerializer.Deserialize<ComposeState>(clear)?.Upload?.Token;
                 if (!string.IsNullOrEmpty(token) && StorageApplicationPermissions.FutureAccessList.ContainsItem(token)) StorageApplicationPermissions.FutureAccessList.Remove(token);
             }

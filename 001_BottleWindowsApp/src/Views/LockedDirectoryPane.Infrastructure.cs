@@ -51,7 +51,7 @@ public sealed partial class LockedDirectoryPane:UserControl
  {
   var grid=new Grid{ColumnSpacing=16,RowSpacing=12};grid.ColumnDefinitions.Add(new(){Width=new(280)});grid.ColumnDefinitions.Add(new());
   grid.RowDefinitions.Add(new());
-  var detailRow = new RowDefinition{Height=new(0)};grid.RowDefinitions.Add(detailRow);
+  grid.RowDefinitions.Add(new RowDefinition{Height=new(0)});
   grid.Children.Add(list);grid.Children.Add(detail);
   Grid.SetColumn(detail,1);
   return grid;}
