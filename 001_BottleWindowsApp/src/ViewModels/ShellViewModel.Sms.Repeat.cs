@@ -1,4 +1,4 @@
-// Repeats LoadDisclosedMessagesAsync (ShellViewModel.7.cs) and SendSmsReplyAsync (ShellViewModel.8.cs), the copies built; kept out of the build.
+// Repeats LoadDisclosedMessagesAsync (ShellViewModel.DisclosureAndDrafts.cs) and SendSmsReplyAsync (ShellViewModel.RowsAndSending.cs), the copies built; kept out of the build.
     private async Task LoadSelectedSmsAsync(ActivityConversation conversation, int generation, CancellationToken cancellationToken)
     {
         // SMS history requires an SMS target, the communications.v1 capability and both read

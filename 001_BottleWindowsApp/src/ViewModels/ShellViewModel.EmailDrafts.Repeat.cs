@@ -1,4 +1,4 @@
-// Repeats LoadDisclosedBodyAsync (.7), SaveDraftAsync, AttachDocumentAsync, DiscardDraftAsync (.6), SendDraftAsync (.8) and RemoveAttachmentAsync (.7), the copies built; kept out of the build.
+// Repeats LoadDisclosedBodyAsync (ShellViewModel.DisclosureAndDrafts.cs), SaveDraftAsync, AttachDocumentAsync, DiscardDraftAsync (ShellViewModel.DraftEditing.cs), SendDraftAsync (ShellViewModel.RowsAndSending.cs) and RemoveAttachmentAsync (ShellViewModel.DisclosureAndDrafts.cs), the copies built; kept out of the build.
     public async Task DiscloseSelectedEmailAsync(
         CancellationToken cancellationToken)
     {
