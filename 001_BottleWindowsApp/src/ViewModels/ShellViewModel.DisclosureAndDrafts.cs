@@ -149,8 +149,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             _draftAttachmentRemovalPending = false;
             try
             {
-                var updated = await _mailService.GetDraftAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
-                _draft = updated;
+                _draft = await _mailService.GetDraftAsync(_organizationContext, draftId, cancellationToken).ConfigureAwait(true);
                 _draftAttachmentRemovalRequiresRefresh = false;
                 ApplyDraft(_draft);
                 ActionStatus = "Attachment removed from this private draft.";

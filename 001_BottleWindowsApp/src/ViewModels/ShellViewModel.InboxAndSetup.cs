@@ -85,8 +85,7 @@ public sealed partial class ShellViewModel
             // The snapshot time is fixed by the first page and kept for every continuation, so
             // later pages read the same server view; a fresh load clears it through
             // ClearInboxMessageHistory before starting.
-            var pageSnapshotAt = _inboxMessageSnapshotAt ?? page.Value.Pagination.SnapshotAt;
-            _inboxMessageSnapshotAt = pageSnapshotAt;
+            _inboxMessageSnapshotAt = _inboxMessageSnapshotAt ?? page.Value.Pagination.SnapshotAt;
             _inboxMessageCursor = page.Value.Pagination.NextCursor;
             InboxStatus = page.FromProtectedCache ? "Offline protected thread history."
                 : InboxMessages.Count == 0 ? "This thread has no authorized messages."
