@@ -130,9 +130,9 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(CanSendCurrentDraft));
             OnPropertyChanged(nameof(CanSendAfterReview));
         }
-        catch (BottleTransportException outcomeUnknown)
+        catch (BottleTransportException exception)
         {
-            ActionStatus = outcomeUnknown.OutcomeUnknown
+            ActionStatus = exception.OutcomeUnknown
                 ? "Draft outcome is unknown. Save again with unchanged fields to recover safely."
                 : "Bottle is offline. Save again with unchanged fields after reconnecting.";
         }
