@@ -288,11 +288,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             // catch.
             if (detail.Transcript.State == "available")
             {
-                var text = await _voiceService.GetTranscriptAsync(
+                TranscriptText = await _voiceService.GetTranscriptAsync(
                     _organizationContext,
                     detail,
                     cancellationToken);
-                TranscriptText = text;
                 TranscriptStatus = "Transcript disclosed from its current authorized source.";
                 ActionStatus = "Call transcript disclosed from its exact authorized source.";
             }
