@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
         Bind(sendAfterReviewButton, Control.IsEnabledProperty, "CanSendAfterReview");
         Bind(saveDraftButton, Control.IsEnabledProperty, "CanSaveDraft");
         Bind(attachButton, Control.IsEnabledProperty, "CanAttach");
-        Bind(draftOnlyButton, Control.IsEnabledProperty, "HasDraft");
+        Bind(refreshDraftButton, Control.IsEnabledProperty, "HasDraft");
 
         Bind(activityList, ItemsControl.ItemsSourceProperty, "Activity");
         Bind(smsConversationPanel, UIElement.VisibilityProperty, "SmsConversationVisibility");
@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
         // not write SelectedTimelineFilter back to the view model.
         Bind(timelineFilterList, Selector.SelectedItemProperty, "SelectedTimelineFilter");
         Bind(discloseButton, Control.IsEnabledProperty, "CanDisclose");
-        Bind(liveActionButton, Control.IsEnabledProperty, "IsLive");
+        Bind(markReadButton, Control.IsEnabledProperty, "IsLive");
         // Pin and unpin share one flag, so both buttons are enabled or disabled together.
         Bind(pinButton, Control.IsEnabledProperty, "CanChangeSelectedPin");
         Bind(unpinButton, Control.IsEnabledProperty, "CanChangeSelectedPin");
