@@ -12,7 +12,7 @@ using Bottle.Windows.Core.State;
 
 namespace Bottle.Windows.Core.Api;
 
-/// <summary>Exhaustive closed R29 endpoint/schema service; owner authority is recomputed and classified locally.</summary>
+/// <summary>Exhaustive closed endpoint/schema service; owner authority is recomputed and classified locally.</summary>
 public sealed class LockedSharedCacheService
 {
     private readonly LockedOperationExecutor executor;
