@@ -106,7 +106,7 @@ public sealed class LockedSharedCacheService
         var units = page.GetProperty("units").EnumerateArray().ToArray();
         if (units.Length > 100) throw new ContractViolationException("Shared per-page headers bound.");
         var refs = new Dictionary<(string type, string id, string representation), SharedSyncReference>();
-        var seenUnits = new HashSet<string>(StringComparer.Ordinal);
+        var seenEventIds = new HashSet<string>(StringComparer.Ordinal);
         int transitions = 0;
         foreach (var unit in units)
         {
@@ -125,7 +125,7 @@ public sealed class LockedSharedCacheService
                 // The page may carry at most 16 changes across all of its units, which matches the
                 // limit of 16 sent by ChangesAsync. Event IDs must be unique across the whole
                 // page, and each change must repeat its unit's position exactly as text.
-                if (++transitions > 16 || !seenUnits.Add(Id(Text(change, "eventId"))) || Decimal(Text(change, "position")) != Text(unit, "position")) throw new ContractViolationException("Shared request16 change binding differs.");
+                if (++transitions > 16 || !seenEventIds.Add(Id(Text(change, "eventId"))) || Decimal(Text(change, "position")) != Text(unit, "position")) throw new ContractViolationException("Shared request16 change binding differs.");
                 var kind = Text(change, "kind");
                 if (kind == "upsert")
                 {
