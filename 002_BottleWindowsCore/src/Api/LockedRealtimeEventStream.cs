@@ -18,7 +18,7 @@ public sealed class LockedRealtimeEventStream : IAsyncDisposable {
     public async IAsyncEnumerable<LockedRealtimeFrame> ReadAllAsync([EnumeratorCancellation]CancellationToken cancellationToken) {
         // Stream bytes are reassembled here into records, and each record must end with a blank
         // line, i.e. two consecutive LF bytes.
-        var buffer = new byte[4096]; using var record = new MemoryStream(); var lastLf = -1;
+        var buffer = new byte[4096]; using var record = new MemoryStream(); var previousByte = -1;
         try {
             for (;;) {
                 var read = await _response.Stream.ReadAsync(buffer, cancellationToken);
@@ -32,14 +32,14 @@ public sealed class LockedRealtimeEventStream : IAsyncDisposable {
                     // The limit counts the record still being built, including its terminators, so
                     // an unterminated flood fails before the whole of it is buffered.
                     record.WriteByte(value); if (record.Length > _maxBytes) throw new ContractViolationException("Realtime frame is too large.");
-                    // lastLf holds the previous byte, so this fires on the second of two adjacent
+                    // previousByte holds the previous byte, so this fires on the second of two adjacent
                     // LFs.
-                    if (lastLf == '\n' && value == '\n') {
-                        var completed = record.ToArray(); record.SetLength(0); lastLf = -1;
+                    if (previousByte == '\n' && value == '\n') {
+                        var completed = record.ToArray(); record.SetLength(0); previousByte = -1;
                         // The trailing two LFs are trimmed; for a three-line record the span then
                         // holds exactly "id:…\nevent:…\ndata:…".
                         var frame = DecodeRecord(completed.AsSpan(0, completed.Length-2), _context); if (frame is not null) yield return frame;
-                    } else lastLf = value;
+                    } else previousByte = value;
                 }
             }
         } finally { Array.Clear(buffer); }
