@@ -104,7 +104,7 @@ public sealed class LockedSmsWorkflowService
         LockedThreadWorkflowState state = Required(work,"state") switch { "open" => LockedThreadWorkflowState.Open, "needs_reply" => LockedThreadWorkflowState.NeedsReply, "complete" => LockedThreadWorkflowState.Complete, _ => throw new ContractViolationException("SMS thread workflow state is invalid.") };
         // A missing or null assignee means unassigned; a present assignee must carry a non-empty
         // userId.
-        string? assignee = null; if (work.TryGetProperty("assignee", out JsonElement value2) && value2.ValueKind != JsonValueKind.Null) assignee = Required(value2,"userId");
+        string? assignee = null; if (work.TryGetProperty("assignee", out JsonElement assigneeElement) && assigneeElement.ValueKind != JsonValueKind.Null) assignee = Required(assigneeElement,"userId");
         return new(Required(value,"channelThreadId"), Revision(value,"revision"), "sms", expectedAccountId, Required(value,"contactConversationId"), readState, Revision(read,"revision"), state, Revision(work,"revision"), work.GetProperty("pinned").GetBoolean(), assignee, value.GetProperty("createdAt").GetDateTimeOffset(), value.GetProperty("updatedAt").GetDateTimeOffset(), value.Clone());
     }
 
