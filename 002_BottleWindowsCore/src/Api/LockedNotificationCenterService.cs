@@ -87,16 +87,16 @@ public sealed class LockedNotificationCenterService : INotificationCenterService
         // The thread id is required for every target. A null id is checked as an empty string so
         // that it fails validation instead of throwing a null reference.
         ClientDeviceContract.RequireIdentifier(value.NotificationId, "notification"); ClientDeviceContract.RequireIdentifier(value.Target.InternalChatThreadId ?? string.Empty, "internal chat thread");
-        string? message = value.Target.Kind == "internal_chat" ? value.Target.InternalChatMessageId : null;
+        string? messageId = value.Target.Kind == "internal_chat" ? value.Target.InternalChatMessageId : null;
         // A message id exists only for internal_chat targets, so every other target kind fails
         // here. The revision must parse as a positive long, so "0" or "-3" is rejected.
-        if (message is not { Length: > 0 } || value.Category is not ("internal_chat" or "mention") || !long.TryParse(value.Revision, out long revision) || revision < 1) throw new ContractViolationException("Notification target requires an incompatible Product API v1 presentation.");
-        ClientDeviceContract.RequireIdentifier(message, "internal chat message");
+        if (messageId is not { Length: > 0 } || value.Category is not ("internal_chat" or "mention") || !long.TryParse(value.Revision, out long revision) || revision < 1) throw new ContractViolationException("Notification target requires an incompatible Product API v1 presentation.");
+        ClientDeviceContract.RequireIdentifier(messageId, "internal chat message");
         string threadId = value.Target.InternalChatThreadId!;
         NotificationPresentation presentation = value.Category == "mention" ? new NotificationPresentation("You were mentioned", "Open the authorized internal conversation to view the message.") : new NotificationPresentation("New internal chat", "Open the authorized internal conversation to view the message.");
         // The read or unread state comes only from SeenAt. The API path escapes the thread id
         // before it is appended.
-        var item = new NotificationCenterItem(value.NotificationId, organizationId, "internal_chat", value.CreatedAt, value.SeenAt is null ? "unread" : "read", value.SeenAt, revision, new NotificationTarget("internal_thread", threadId, "/api/v2/internal-chat/threads/" + Uri.EscapeDataString(threadId), "/messages/crew", null, message, null, null, null, null), presentation);
+        var item = new NotificationCenterItem(value.NotificationId, organizationId, "internal_chat", value.CreatedAt, value.SeenAt is null ? "unread" : "read", value.SeenAt, revision, new NotificationTarget("internal_thread", threadId, "/api/v2/internal-chat/threads/" + Uri.EscapeDataString(threadId), "/messages/crew", null, messageId, null, null, null, null), presentation);
         NotificationCenterContract.Validate(item);
         return item;
     }
