@@ -186,8 +186,7 @@ public sealed class LockedRealtimeSyncService
         if (response.Kind != LockedResponseKind.Json || response.Schema != schema || response.Bytes is null) throw new ContractViolationException("Locked JSON response is invalid.");
         using var parsed = JsonDocument.Parse(response.Bytes);
         var root = parsed.RootElement;
-        var success = root.GetProperty("success");
-        if (success.ValueKind != JsonValueKind.True) throw new ContractViolationException("Locked response was unsuccessful.");
+        if (root.GetProperty("success").ValueKind != JsonValueKind.True) throw new ContractViolationException("Locked response was unsuccessful.");
         var meta = root.GetProperty("meta");
         // Revision is compared as text, so the server must send the same decimal form that
         // ToString produces for the context.

@@ -56,8 +56,7 @@ public sealed class LockedSessionAdmissionService
         // it is sent.
         var body = selectedAccount is null ? Body(new { type = "all", id = "all" }) : Body(new { communicationAccountId = Id(selectedAccount) });
         using var response = await _executor.ExecuteAsync("session.communication_account.select", new(Body: body), context, ct);
-        var values = Envelope(response, "communication_account_selected.v1", context).GetProperty("data");
-        var selected = Selection(values, context);
+        var selected = Selection(Envelope(response, "communication_account_selected.v1", context).GetProperty("data"), context);
         // The server's selection must still match what the caller asked for, so a concurrent
         // change in scope is refused.
         if (!selected.Matches(selectedAccount)) throw new ContractViolationException("Selected account does not match the current UI scope.");
