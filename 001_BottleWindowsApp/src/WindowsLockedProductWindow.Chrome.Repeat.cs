@@ -1,4 +1,4 @@
-// Repeats the window chrome (BuildWindowChrome) and the account flyout (BuildAccountFlyout) of WindowsLockedProductWindow.cs, which are the built copies; moved here from WindowsLockedProductWindow.13.cs.
+// Repeats the window chrome (BuildWindowChrome) and the account flyout (BuildAccountFlyout) of WindowsLockedProductWindow.cs, which are the built copies.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
