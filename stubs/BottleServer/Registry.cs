@@ -1,5 +1,5 @@
 // Stand-in: reads the same three registry files as the client's LockedOperationExecutor (linked from
-// 002_BottleWindowsCore/Registry), so every locked operation is served at the method and path, with
+// Bottle.Windows.Core/Registry), so every locked operation is served at the method and path, with
 // the credential, parameters, statuses and schemas, that the client runs it with.
 using System.Reflection;
 using System.Text.Json;
