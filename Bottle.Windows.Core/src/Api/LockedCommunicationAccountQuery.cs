@@ -70,8 +70,8 @@ public sealed record LockedSmsSendConstraints(
             constraints.MaxTextCodePoints is < 1 or > 16_000 ||
             constraints.MaxTextUtf8Bytes is < 1 or > 65_536 ||
             constraints.MaxAttachmentCount is < 0 or > 10 ||
-            constraints.MaxAttachmentBytes is < 0 or > 26_214_400 ||
-            constraints.MaxTotalAttachmentBytes is < 0 or > 26_214_400 ||
+            constraints.MaxAttachmentBytes is < 0 or > LockedAttachmentService.MaximumAttachmentBytes ||
+            constraints.MaxTotalAttachmentBytes is < 0 or > LockedAttachmentService.MaximumAttachmentBytes ||
             constraints.AllowedMediaTypes.Count > 100 ||
             constraints.AllowedMediaTypes.Distinct(StringComparer.Ordinal).Count() != constraints.AllowedMediaTypes.Count ||
             constraints.AllowedMediaTypes.Any(x => x is null || x.Length is < 3 or > 127 || !Regex.IsMatch(x, @"\A[a-z0-9.+-]+/[a-z0-9.+-]+\z")) ||
