@@ -189,6 +189,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         try
         {
             var content = await _mailService.GetContentAsync(_organizationContext, communicationId, cancellationToken);
+            // A response for a target that is no longer selected is dropped.
+            if (!IsCurrentInboxDisclosure(communicationId)) return;
             InboxDisclosurePlainText = content.PlainText;
             InboxDisclosureHtml = content.SanitizedHtml;
             InboxAttachments.Clear();
@@ -207,10 +209,15 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             // On failure, earlier disclosed content is cleared, so the pane never shows another
             // email's body under the new status.
+            if (!IsCurrentInboxDisclosure(communicationId)) return;
             ClearDisclosure();
             InboxStatus = "Email disclosure is unavailable. Retry after reconnecting.";
         }
     }
+
+    private bool IsCurrentInboxDisclosure(string communicationId) =>
+        (_selectedInboxMessage?.Source.Id
+            ?? (_selectedInboxSearchResult?.Source.Channel == "email" ? _selectedInboxSearchResult.Source.CommunicationId : null)) == communicationId;
 
     public async Task SelectInboxMessageAsync(InboxMessageRowViewModel row, CancellationToken cancellationToken)
     {
