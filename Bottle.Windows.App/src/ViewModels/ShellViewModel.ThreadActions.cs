@@ -203,9 +203,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 Selected?.Id != selected.Id) return;
             _timelineActivities.AddRange(activity);
             ApplyTimelineFilter();
-            _selectedEmailThread = await _dataSource.LoadEmailThreadAsync(
+            var emailThread = await _dataSource.LoadEmailThreadAsync(
                 claimedSource,
                 CancellationToken.None);
+            if (generation != _selectionGeneration ||
+                Selected?.Id != selected.Id) return;
+            _selectedEmailThread = emailThread;
             NotifySelectedWorkState();
             OnPropertyChanged(nameof(CanChangeSelectedPin));
             OnPropertyChanged(nameof(CanMutateSelectedEmail));
@@ -213,6 +216,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(CanReadThreadDigest));
             await LoadFromIdentitiesAsync(claimedSource);
             await LoadDisclosedMessagesAsync(claimedSource, generation, CancellationToken.None);
+            if (generation != _selectionGeneration ||
+                Selected?.Id != selected.Id) return;
             var draftId = _selectedEmailThread?.DraftId;
             if (draftId is not null && _mailService is not null && _organizationContext is not null)
             {
