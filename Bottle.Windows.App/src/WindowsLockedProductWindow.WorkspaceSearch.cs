@@ -70,9 +70,9 @@ public sealed partial class WindowsLockedProductWindow : Window
         // The rows are ListViewItems tagged with their result; the handler finds the row either
         // way ItemClick reports it.
         _searchResults.ItemClick += WorkspaceSearchResult_Click;
-        // The scroll loader only fires while the current search is still valid, and is passed the
-        // request number so stale loads can be recognised.
-        ScrollPageView.Attach(_searchResults, false, () => _searchCurrent?.Invoke() == true,
+        // The scroll loader only fires while the current search is still valid and has a next
+        // page, and is passed the request number so stale loads can be recognised.
+        ScrollPageView.Attach(_searchResults, false, () => _searchCurrent?.Invoke() == true && _searchCursor is not null,
             () => LoadWorkspaceSearchPageAsync(_searchCursor), () => _searchRequest);
         _searchResults.KeyDown += async (_, args) =>
         {
