@@ -268,7 +268,7 @@ CREATE TABLE IF NOT EXISTS jobs(ns TEXT NOT NULL,id TEXT NOT NULL,priority INTEG
                 continue;
             if ((await ReadRecord<BlockedSyncState>("current_sync", "requested:" + sync.ResourceId, lease, ct, "current_sync:requested")) is not null)
                 continue;
-            var rows = Rows("SELECT payload FROM records WHERE ns=$0 AND kind='catalog' AND parent=$1 AND time<$2", null,
+            var rows = Rows("SELECT payload,id FROM records WHERE ns=$0 AND kind='catalog' AND parent=$1 AND time<$2", null,
                 lease.Owner.Namespace, sync.ResourceId, row[0] is long epoch ? epoch : byte.MaxValue);
             var conversations = new List<LockedActivityConversation>();
             foreach (var item in rows)
