@@ -183,14 +183,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         // A selected message takes precedence. Otherwise only an email-channel search result can
         // be disclosed, and activity results yield no target.
-        var communicationId = _selectedInboxMessage?.Source.Id
-            ?? (_selectedInboxSearchResult?.Source.Channel == "email" ? _selectedInboxSearchResult.Source.CommunicationId : null);
+        var communicationId = InboxDisclosureTarget;
         if (_mailService is null || _organizationContext is null || communicationId is null || !CanDisclose) return;
         try
         {
             var content = await _mailService.GetContentAsync(_organizationContext, communicationId, cancellationToken);
             // A response for a target that is no longer selected is dropped.
-            if (!IsCurrentInboxDisclosure(communicationId)) return;
+            if (InboxDisclosureTarget != communicationId) return;
             InboxDisclosurePlainText = content.PlainText;
             InboxDisclosureHtml = content.SanitizedHtml;
             InboxAttachments.Clear();
@@ -209,15 +208,14 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             // On failure, earlier disclosed content is cleared, so the pane never shows another
             // email's body under the new status.
-            if (!IsCurrentInboxDisclosure(communicationId)) return;
+            if (InboxDisclosureTarget != communicationId) return;
             ClearDisclosure();
             InboxStatus = "Email disclosure is unavailable. Retry after reconnecting.";
         }
     }
 
-    private bool IsCurrentInboxDisclosure(string communicationId) =>
-        (_selectedInboxMessage?.Source.Id
-            ?? (_selectedInboxSearchResult?.Source.Channel == "email" ? _selectedInboxSearchResult.Source.CommunicationId : null)) == communicationId;
+    private string? InboxDisclosureTarget => _selectedInboxMessage?.Source.Id
+        ?? (_selectedInboxSearchResult?.Source.Channel == "email" ? _selectedInboxSearchResult.Source.CommunicationId : null);
 
     public async Task SelectInboxMessageAsync(InboxMessageRowViewModel row, CancellationToken cancellationToken)
     {
